@@ -1,0 +1,9 @@
+namespace brilaRen.Shared
+{
+    public class AirportGate
+    {
+        public string? GateName { get; set; }
+        public double Latitude { get; set; }
+        public double Longitude { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace CyvaNiaBlazorClient.Models;
+
+public class SimulationSettings
+{
+    public int SimulatedAltitude { get; set; }
+    public int SimulatedSpeed { get; set; }
+    public CoordinateSystem CoordinateSystem { get; set; }
+    public int ZoomLevel { get; set; }
+    /// <summary>
+    /// Off unless it is set explicitly.
+    /// </summary>
+    public bool AutoFollow { get; set; } = false;
+}

@@ -1,0 +1,7 @@
+using Microsoft.AspNetCore.Components;
+
+namespace CyvaNiaBlazorClient.Pages;
+
+public partial class Controls : ComponentBase
+{
+}
