@@ -79,8 +79,8 @@ public static class AircraftScripts
                 "a toggle - the checklist wants a position");
 
         // Only expressions that passed every rejection above get here; an IE token makes the kind
-        // IeToken.
-        var kind = IeTokenRx.IsMatch(expr) ? ScriptKind.IeToken : ScriptKind.Direct;
+        // InputEvent.
+        var kind = IeTokenRx.IsMatch(expr) ? ScriptKind.InputEvent : ScriptKind.MobiFlight;
         return new ScriptCommand(group, label, kind, expr, "");
     }
 

@@ -71,7 +71,7 @@ public static class ApproachSpeedSchedule
         var speed = kt > 0 ? kt.ToString() : ApproachSpeedName(m);
 
         // From step 2 on the gear is down, so " + GEAR" is appended.
-        var config = m.Labels[m.Schedule[step].FlapsIdx] + (step >= 2 ? " + GEAR" : "");
+        var config = m.Labels[m.Schedule[step].Detent] + (step >= 2 ? " + GEAR" : "");
         // Example: A320 at 12 NM, with the step-1 distance reached, gives "180" and the label of
         // that step's flaps.
         return new Target(speed, config,
@@ -95,7 +95,7 @@ public static class ApproachSpeedSchedule
         var m = model ?? FlapAdvisor.A320;
 
         // label of the config step, capped at the last step of the schedule
-        string L(int step) => m.Labels[m.Schedule[Math.Min(step, m.Schedule.Length - 1)].FlapsIdx];
+        string L(int step) => m.Labels[m.Schedule[Math.Min(step, m.Schedule.Length - 1)].Detent];
 
         // d is the FAF distance from the threshold; the whole ladder is measured against it.
         var d = fafToThrNm;
@@ -184,7 +184,7 @@ public static class ApproachSpeedSchedule
         // Only the first four steps are looked at, matching the four entries of StepKt. The last
         // step whose distance is met wins, so schedule distances must decrease.
         for (var i = 0; i < m.Schedule.Length && i < 4; i++)
-            if (distToDestNm <= m.Schedule[i].Nm) step = i;
+            if (distToDestNm <= m.Schedule[i].AtNm) step = i;
         return step;
     }
 

@@ -44,7 +44,7 @@ public sealed class HoldingCoach
         _mag = toMagnetic;
         // With no entry to fly the coach starts at the outbound turn, so a direct entry never uses
         // the entry timer.
-        Now = entry == HoldEntryKind.None ? Phase.TurnOutbound : Phase.EntryLeg;
+        Now = entry == HoldEntryKind.Direct ? Phase.TurnOutbound : Phase.EntryLeg;
     }
 
     public Phase Now { get; private set; }

@@ -128,7 +128,7 @@ namespace brilaRen.Shared
             // Step 2: Run the clean points through the smoothing algorithm
             var smoothedResults = FlightRouteMapRenderer.CompileSmoothRoute(
                 uniqueWaypoints,
-                arcInterpolationSteps: 25
+                rfSegments: 25
             );
 
             // Map it back to standard models

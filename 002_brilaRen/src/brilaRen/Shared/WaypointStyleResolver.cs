@@ -66,7 +66,7 @@ public static class WaypointStyleResolver
             style.ColorHex = "#FF5555";      // Red
             style.MarkerSize = 11;
             style.Shape = wp.FlyOverChar == 'Y'
-                ? MarkerShape.FlyOverCircle
+                ? MarkerShape.FilledCircle
                 : MarkerShape.Circle;
             return style;
         }

@@ -81,7 +81,7 @@ namespace brilaRen.Shared.ApproachMonitoring
                                     "GIJ".IndexOf(ApproachStabilityEngine.TypeLetter(c.ApproachIdent)) >= 0);
 
             var descent = flown.Where(x => AglFt(x) <= GateFt && AglFt(x) > FlareFt).ToList();
-            double? vref = c.Profile?.VrefKt();                              // typical only
+            double? vref = c.Profile?.VrefKt(0);                              // typical only
             var faults = new List<(string code, string text, double height)>();
             var runs = new Dictionary<string, (DateTime since, DebriefSample at, string text)>();
             foreach (var x in descent)

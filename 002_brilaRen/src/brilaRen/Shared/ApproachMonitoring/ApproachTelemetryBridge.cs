@@ -142,7 +142,7 @@ public static class ApproachTelemetryBridge
             ReceiverGlideSlopeDots = gsSignalled ? receiverGs : null,
             LocalizerReceived = locSignalled,
             GlideSlopeReceived = gsSignalled,
-            RnpSegment = hasPassedFaf ? RnpSegmentType.Final : RnpSegmentType.Intermediate,
+            RnpSegment = hasPassedFaf ? RnpSegmentType.FinalApproach : RnpSegmentType.Intermediate,
             RnpValueNm = c.RnpValueNm,
             AnpNm = s.AnpNm,
             NavigationValid = s.NavigationValid,
