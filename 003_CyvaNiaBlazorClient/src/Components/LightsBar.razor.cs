@@ -141,7 +141,7 @@ public class LightsBar : ComponentBase, IDisposable
             builder.CloseElement();
             // Test mode offers only the two test positions from AircraftVotes.TestValues. A light
             // without them is skipped above.
-            foreach (var pos in new[] { values.Value.First, values.Value.Second })
+            foreach (var pos in new[] { values.Value.on, values.Value.off })
             {
                 // This key has the same "label|value" form that AnswerAsync adds on a kept vote,
                 // which adds the tick to the button.
@@ -406,7 +406,7 @@ public class LightsBar : ComponentBase, IDisposable
         // Two seconds to move the switch away from this position first:
         // a switch already on the commanded position does not show it
         // moving.
-        var target = pos.Value == values.Value.First.Value ? values.Value.Second.Name : values.Value.First.Name;
+        var target = pos.Value == values.Value.on.Value ? values.Value.off.Name : values.Value.on.Name;
         // Any open question is cleared first, so an answer cannot be given for the previous send.
         _asking = null;
         // With PrepareMs at 2000, the message says "in 2 s".

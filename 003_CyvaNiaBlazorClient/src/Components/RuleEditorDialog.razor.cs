@@ -345,8 +345,8 @@ namespace CyvaNiaBlazorClient.Components
             {
                 // Returns without any message when the feature is gated off. The gate is checked
                 // before the quota so a disabled feature never uses up quota.
-                if (!Gate.IsEnabled(Feature.CustomRule)) return;
-                if (!await License.ConsumeQuotaAsync(Feature.CustomRule))
+                if (!Gate.IsEnabled(Feature.RulesEngineCreate)) return;
+                if (!await License.ConsumeQuotaAsync(Feature.RulesEngineCreate))
                 {
                     Snackbar.Add("Trial: rule limit reached for this trial — a subscription removes the limit.", Severity.Warning);
                     return;

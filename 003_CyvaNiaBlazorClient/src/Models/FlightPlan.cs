@@ -50,3 +50,6 @@ public class FlightPlan
     public double CruiseAltitude { get; set; }
     public double CruiseSpeed { get; set; }
 }
+
+/// <summary>What kind of fix a waypoint is; no caller names a kind yet.</summary>
+public enum WaypointType { }

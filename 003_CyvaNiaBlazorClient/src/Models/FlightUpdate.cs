@@ -107,3 +107,6 @@ public class FlightUpdate
     public bool ExtraVarsAvailable { get; set; }
     public double DistancetoDestinationNM { get; set; }
 }
+
+/// <summary>The gear handle position that GearCheckDn reports: 0 up, 1 down.</summary>
+public enum GearCheck { Up, Down }

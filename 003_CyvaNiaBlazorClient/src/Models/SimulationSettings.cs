@@ -11,3 +11,6 @@ public class SimulationSettings
     /// </summary>
     public bool AutoFollow { get; set; } = false;
 }
+
+/// <summary>How coordinates are shown; no caller names a system yet.</summary>
+public enum CoordinateSystem { }

@@ -386,7 +386,7 @@ namespace CyvaNiaBlazorClient.Pages
             // If the latest SimBrief OFP already is this flight, load it instead of generating a
             // new one.
             bool noSimbriefUser = false;
-            if (FeatureGate.IsEnabled(Feature.SimBrief))
+            if (FeatureGate.IsEnabled(Feature.SimbriefLoad))
             try
             {
                 var latestResp = await Http.GetAsync(SimBriefLatestUrl);
@@ -401,7 +401,7 @@ namespace CyvaNiaBlazorClient.Pages
                 {
                     // When the quota is not granted the OFP is not loaded and the flow goes on to
                     // generation or to the procedure fallback.
-                    if (await License.ConsumeQuotaAsync(Feature.SimBrief))
+                    if (await License.ConsumeQuotaAsync(Feature.SimbriefLoad))
                     {
                     FlightPlanState.SimBriefOfp = latest.Ofp;
                     WarnIfOfpAircraftDiffers(latest.Ofp);
@@ -423,7 +423,7 @@ namespace CyvaNiaBlazorClient.Pages
 
             // No OFP of this route: a SimBrief generation from the route string fills the flight
             // plan.
-            if (FeatureGate.IsEnabled(Feature.SimBriefGenerate) && !noSimbriefUser)
+            if (FeatureGate.IsEnabled(Feature.SimbriefGeneration) && !noSimbriefUser)
             {
                 // The approach is parked for the generation step, which runs asynchronously and
                 // picks it up later.

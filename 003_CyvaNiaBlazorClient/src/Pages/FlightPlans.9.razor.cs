@@ -524,10 +524,10 @@ namespace CyvaNiaBlazorClient.Pages
         private async Task LoadLatestSimBriefPlanAsync()
         {
             await RecordFlightPlansDemoAsync("LoadLatestSimBrief", "Load latest SimBrief plan", "Click", null);
-            if (!FeatureGate.IsEnabled(Feature.LoadPlanClick)) return;
+            if (!FeatureGate.IsEnabled(Feature.SimbriefLoad)) return;
             // The quota is consumed before the fetch, so a failed or empty load still counts
             // against the trial.
-            if (!await License.ConsumeQuotaAsync(Feature.LoadPlanClick))
+            if (!await License.ConsumeQuotaAsync(Feature.SimbriefLoad))
             {
                 Snackbar.Add("Trial: SimBrief load limit reached for this trial — a subscription removes the limit.", Severity.Warning);
                 return;

@@ -10,12 +10,7 @@ namespace CyvaNiaBlazorClient.Pages
     using Microsoft.AspNetCore.Components.Web;
     using Microsoft.AspNetCore.Components.Web.Virtualization;
     using Microsoft.JSInterop;
-    using brilaRen.Shared.Models;
     using MudBlazor;
-    using brilaRen.Shared.Interfaces;
-    using brilaRen.Shared.Settings;
-    using brilaRen.Shared.Conversions;
-    using brilaRen.Shared.Elevation;
 
 
     [Route("/introduction")]

@@ -41,7 +41,7 @@ namespace CyvaNiaBlazorClient.Pages
 
                 // The explanatory note appears only while editing is locked. Once the feature is
                 // enabled it is not drawn at all.
-                if (!FeatureGate.IsEnabled(Feature.MobiFlightEditing))
+                if (!FeatureGate.IsEnabled(Feature.MobiFlightEdit))
                 {
                     paper.OpenComponent<MudText>(9);
                     paper.AddComponentParameter(10, "Typo", Typo.caption);
@@ -460,7 +460,7 @@ namespace CyvaNiaBlazorClient.Pages
                         // GateName, so the user sees the same feature name wherever editing is
                         // locked.
                         item.OpenComponent<PremiumGate>(304);
-                        item.AddComponentParameter(305, "Feature", Feature.MobiFlightEditing);
+                        item.AddComponentParameter(305, "Feature", Feature.MobiFlightEdit);
                         item.AddComponentParameter(306, "FeatureName", GateName);
                         item.AddAttribute(307, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -485,7 +485,7 @@ namespace CyvaNiaBlazorClient.Pages
                     grid.AddAttribute(321, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<PremiumGate>(322);
-                        item.AddComponentParameter(323, "Feature", Feature.MobiFlightEditing);
+                        item.AddComponentParameter(323, "Feature", Feature.MobiFlightEdit);
                         item.AddComponentParameter(324, "FeatureName", GateName);
                         item.AddAttribute(325, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -525,7 +525,7 @@ namespace CyvaNiaBlazorClient.Pages
                     grid.AddAttribute(351, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<PremiumGate>(352);
-                        item.AddComponentParameter(353, "Feature", Feature.MobiFlightEditing);
+                        item.AddComponentParameter(353, "Feature", Feature.MobiFlightEdit);
                         item.AddComponentParameter(354, "FeatureName", GateName);
                         item.AddAttribute(355, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -606,7 +606,7 @@ namespace CyvaNiaBlazorClient.Pages
                     grid.AddAttribute(408, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<PremiumGate>(409);
-                        item.AddComponentParameter(410, "Feature", Feature.MobiFlightEditing);
+                        item.AddComponentParameter(410, "Feature", Feature.MobiFlightEdit);
                         item.AddComponentParameter(411, "FeatureName", GateName);
                         item.AddAttribute(412, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -693,7 +693,7 @@ namespace CyvaNiaBlazorClient.Pages
                     grid.AddAttribute(465, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<PremiumGate>(466);
-                        item.AddComponentParameter(467, "Feature", Feature.MobiFlightEditing);
+                        item.AddComponentParameter(467, "Feature", Feature.MobiFlightEdit);
                         item.AddComponentParameter(468, "FeatureName", GateName);
                         item.AddAttribute(469, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -719,7 +719,7 @@ namespace CyvaNiaBlazorClient.Pages
                     grid.AddAttribute(483, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<PremiumGate>(484);
-                        item.AddComponentParameter(485, "Feature", Feature.MobiFlightEditing);
+                        item.AddComponentParameter(485, "Feature", Feature.MobiFlightEdit);
                         item.AddComponentParameter(486, "FeatureName", GateName);
                         item.AddAttribute(487, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -796,7 +796,7 @@ namespace CyvaNiaBlazorClient.Pages
                     grid.AddAttribute(538, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<PremiumGate>(539);
-                        item.AddComponentParameter(540, "Feature", Feature.MobiFlightEditing);
+                        item.AddComponentParameter(540, "Feature", Feature.MobiFlightEdit);
                         item.AddComponentParameter(541, "FeatureName", GateName);
                         item.AddAttribute(542, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -910,7 +910,7 @@ namespace CyvaNiaBlazorClient.Pages
                     grid.AddAttribute(618, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<PremiumGate>(619);
-                        item.AddComponentParameter(620, "Feature", Feature.MobiFlightEditing);
+                        item.AddComponentParameter(620, "Feature", Feature.MobiFlightEdit);
                         item.AddComponentParameter(621, "FeatureName", GateName);
                         item.AddAttribute(622, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -1123,7 +1123,7 @@ namespace CyvaNiaBlazorClient.Pages
                     row.AddAttribute(796, "ChildContent", (RenderFragment)(cell =>
                     {
                         cell.OpenComponent<PremiumGate>(797);
-                        cell.AddComponentParameter(798, "Feature", Feature.MobiFlightEditing);
+                        cell.AddComponentParameter(798, "Feature", Feature.MobiFlightEdit);
                         cell.AddComponentParameter(799, "FeatureName", GateName);
                         cell.AddAttribute(800, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -1145,7 +1145,7 @@ namespace CyvaNiaBlazorClient.Pages
                         if (_hashSource == "staging")
                         {
                             cell.OpenComponent<PremiumGate>(809);
-                            cell.AddComponentParameter(810, "Feature", Feature.MobiFlightEditing);
+                            cell.AddComponentParameter(810, "Feature", Feature.MobiFlightEdit);
                             cell.AddComponentParameter(811, "FeatureName", GateName);
                             cell.AddAttribute(812, "ChildContent", (RenderFragment)(gate =>
                             {
@@ -1165,7 +1165,7 @@ namespace CyvaNiaBlazorClient.Pages
                         }
 
                         cell.OpenComponent<PremiumGate>(821);
-                        cell.AddComponentParameter(822, "Feature", Feature.MobiFlightEditing);
+                        cell.AddComponentParameter(822, "Feature", Feature.MobiFlightEdit);
                         cell.AddComponentParameter(823, "FeatureName", GateName);
                         cell.AddAttribute(824, "ChildContent", (RenderFragment)(gate =>
                         {
@@ -1407,7 +1407,7 @@ namespace CyvaNiaBlazorClient.Pages
                 builder.AddAttribute(975, "ChildContent", (RenderFragment)(text => text.AddContent(976, "Cancel")));
                 builder.CloseComponent();
                 builder.OpenComponent<PremiumGate>(978);
-                builder.AddComponentParameter(979, "Feature", Feature.MobiFlightEditing);
+                builder.AddComponentParameter(979, "Feature", Feature.MobiFlightEdit);
                 builder.AddComponentParameter(980, "FeatureName", GateName);
                 builder.AddAttribute(981, "ChildContent", (RenderFragment)(gate =>
                 {

@@ -104,7 +104,7 @@ public sealed class CalculatedVariablesState : IDisposable
             var max = m.MaxAltitude;
             // An "At" restriction with no explicit bounds takes the fix altitude as both floor and
             // ceiling.
-            if (m.RestrictionType == AltitudeRestrictionType.At && min == null && max == null && m.Altitude > 0)
+            if (m.RestrictionType == AltitudeRestrictionType.Exact && min == null && max == null && m.Altitude > 0)
                 min = max = m.Altitude;
             var (floor, ceiling) = VerticalLookAhead.Limits(m.RestrictionType, min, max, m.GlideSlopeAltitude);
             // A fix that yields neither floor nor ceiling imposes nothing to check.

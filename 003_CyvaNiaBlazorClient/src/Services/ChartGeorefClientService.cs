@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using brilaRen.Shared;
-using brilaRen.Shared.ChartGeoref;
+using static brilaRen.Shared.ChartGeoref;
 
 namespace CyvaNiaBlazorClient.Services;
 

@@ -49,14 +49,14 @@ public class FeatureGate : IFeatureGate
         if (Edition.IsCommunity && feature is Feature.Tracking or Feature.Resources) return false;
 
         // Community: Follow Plan Heading is always unlocked.
-        if (Edition.IsCommunity && feature == Feature.FollowPlanHeading) return true;
+        if (Edition.IsCommunity && feature == Feature.FollowPlanHdg) return true;
 
         // Community: Predict is available only with the user's own OpenAI key.
         if (Edition.IsCommunity && feature == Feature.Predict) return OwnAiKey;
 
         // Follow Plan Heading is free until 31 January 2027 (UTC); afterwards it drops to the
         // tier check below.
-        if (feature == Feature.FollowPlanHeading
+        if (feature == Feature.FollowPlanHdg
             && DateTime.UtcNow <= FollowPlanHdgFreeUntil) return true;
 
         // Outside Community, Tracking is available on every tier.

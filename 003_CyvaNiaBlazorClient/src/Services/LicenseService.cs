@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.JSInterop;
 using CyvaNia.Shared;
 using Tier = CyvaNia.Shared.Tier;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace CyvaNiaBlazorClient.Services;
 

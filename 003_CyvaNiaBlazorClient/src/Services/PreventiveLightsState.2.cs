@@ -54,7 +54,7 @@ public sealed class PreventiveLightsState : IDisposable
     /// starter has no picker, and the starter's Career is the sim's rules, no SFM machine
     /// suggestions.
     /// </summary>
-    public bool FreeTier => !_gate.IsEnabled(Feature.LiveDashboard);
+    public bool FreeTier => !_gate.IsEnabled(Feature.Dashboard);
 
     /// <summary>The starter's pack, whatever it is called on this server.</summary>
     public bool FreeCareerOnly => FreeTier && string.Equals((ActivePack ?? "").Trim(), CareerPack, StringComparison.OrdinalIgnoreCase);
@@ -343,7 +343,7 @@ public sealed class PreventiveLightsState : IDisposable
             _posLat = u.Latitude; _posLon = u.Longitude; _posAt = now;
         }
         // Runs after any relocation reset, so this update is the first of the new flight.
-        Engine.Update(u, _calc.Engine.Values, FlightPhaseState.ToToken(_phase.CurrentPhase), autoPhaseActive: _phase.AutoPhaseActive);
+        Engine.Update(u, _calc.Engine.Values, FlightPhaseState.ToToken(_phase.CurrentPhase), followChecklist: _phase.AutoPhaseActive);
         LastUpdateAt = DateTime.UtcNow;
         Changed?.Invoke();
     }

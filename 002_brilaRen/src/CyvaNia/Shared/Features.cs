@@ -41,7 +41,21 @@ namespace CyvaNia.Shared
         Dashboard,
         AircraftCommands,
         FollowPlanHdg,
-        GeneratePhaseRules
+        GeneratePhaseRules,
+        Tracking,
+        Resources,
+        Predict,
+        Analyse,
+        Autopredict,
+        FlyMove,
+        AdsbConvert,
+        ChecklistAi,
+        LightsBar,
+        MaxRules,
+        PhaseChecklist,
+        FindControl,
+        MobiFlight,
+        GeneratePlanClick
     }
 
     public static class EventReportRules

@@ -7,5 +7,7 @@ public enum Tier
 {
     Free,
     Trial,
-    Premium
+    Premium,
+    Paid,
+    Training
 }

@@ -1,0 +1,34 @@
+using Microsoft.AspNetCore.Components;
+
+namespace CyvaNiaBlazorClient.Pages;
+
+// Interim: bare components for the Workspace tabs whose pages are not in the build yet. Until a
+// page's own issue brings it in (and deletes its entry here), its tab opens empty.
+
+public class Setup : ComponentBase { }
+
+public class MovingMap : ComponentBase
+{
+    [Parameter] public bool UseExternalMap { get; set; }
+}
+
+public class PreventiveLights : ComponentBase { }
+
+public class FlightReports : ComponentBase { }
+
+public class NewAircraft : ComponentBase { }
+
+public class NewAircraft2 : ComponentBase { }
+
+public class FlightPlans : ComponentBase
+{
+    [Parameter] public bool UseExternalMap { get; set; }
+}
+
+public class Checklists : ComponentBase { }
+
+public class MobiFlight : ComponentBase { }
+
+public class Tools2 : ComponentBase { }
+
+public class Events : ComponentBase { }

@@ -1,0 +1,200 @@
+// The client's own browser functions, called from C# through IJSRuntime.
+// The map is drawn with Leaflet (wwwroot/lib/leaflet, copied from npm by Leaflet.targets); it
+// needs no WebGL.
+(function () {
+    'use strict';
+
+    // ---------------------------------------------------------------- map problems
+
+    let mapProblemRef = null;      // DotNetObjectReference of the Workspace page
+    let keyProblemReported = false;
+    let tileProbeRunning = false;
+
+    // Workspace registers itself so that map problems can be shown to the user. Its receivers:
+    // OnMapKeyProblem(int status) and OnMapGpuProblem(string renderer). Leaflet draws without
+    // WebGL, so a browser without graphics acceleration is no map problem here and
+    // OnMapGpuProblem is not called.
+    window.sfmRegisterMapProblemHandler = function (dotNetRef) {
+        mapProblemRef = dotNetRef || null;
+    };
+
+    function reportKeyProblem(status) {
+        if (keyProblemReported || !mapProblemRef) return;
+        keyProblemReported = true;
+        mapProblemRef.invokeMethodAsync('OnMapKeyProblem', status | 0).catch(function (e) {
+            console.warn('[map] OnMapKeyProblem failed:', e);
+        });
+    }
+
+    // A tile <img> that fails says nothing about why: ask the tile server once more for the same
+    // tile to learn its status (429 = quota reached). A tile that loads this time was a passing
+    // glitch and is not reported.
+    function onTileError(ev) {
+        if (keyProblemReported || tileProbeRunning) return;
+        const src = ev && ev.tile && ev.tile.src;
+        if (!src) { reportKeyProblem(0); return; }
+        tileProbeRunning = true;
+        fetch(src, { cache: 'no-store' })
+            .then(function (r) { if (!r.ok) reportKeyProblem(r.status); })
+            .catch(function () { reportKeyProblem(0); })   // no answer at all
+            .finally(function () { tileProbeRunning = false; });
+    }
+
+    // ---------------------------------------------------------------- the shared map
+
+    let mapPromise = null;   // one map for the whole app
+    let mapElement = null;   // Leaflet's own element, kept inside #mapContainer
+
+    function whenElement(id) {
+        return new Promise(function (resolve) {
+            const found = document.getElementById(id);
+            if (found) { resolve(found); return; }
+            const observer = new MutationObserver(function () {
+                const el = document.getElementById(id);
+                if (el) { observer.disconnect(); resolve(el); }
+            });
+            observer.observe(document.documentElement, { childList: true, subtree: true });
+        });
+    }
+
+    async function fetchTileConfig(provider) {
+        const url = 'api/config/mapconfig' + (provider ? '?provider=' + encodeURIComponent(provider) : '');
+        try {
+            const r = await fetch(url, { cache: 'no-store' });
+            if (!r.ok) return {};
+            const cfg = await r.json();
+            return cfg || {};
+        } catch (e) {
+            console.warn('[map] ' + url + ':', e);
+            return {};
+        }
+    }
+
+    async function createMap(key, provider) {
+        const container = await whenElement('mapContainer');
+        mapElement = document.createElement('div');
+        mapElement.className = 'sfm-leaflet-map';
+        container.appendChild(mapElement);
+
+        const map = L.map(mapElement, { worldCopyJump: true, minZoom: 2 }).setView([30, 0], 2);
+        window.sfmMap = map;
+
+        const cfg = await fetchTileConfig(provider);
+        const tileUrl = cfg.tileUrl || cfg.TileUrl || '';
+        if (tileUrl) {
+            // {key} in the URL template is filled from the map key the server handed out.
+            const layer = L.tileLayer(tileUrl, {
+                key: key || '',
+                maxZoom: 19,
+                attribution: cfg.attribution || cfg.Attribution || ''
+            });
+            layer.on('tileerror', onTileError);
+            layer.addTo(map);
+            window.sfmTileLayer = layer;
+        }
+        // With no tile server the map stays a plain dark background (see app.css).
+
+        window.addEventListener('resize', function () { map.invalidateSize(); });
+        return map;
+    }
+
+    // Called by Workspace (and FlightPlans) once the map key is known. Returns at once; the map
+    // comes up when #mapContainer is in the page. Later code can await window.sfmMapReady.
+    window.initializeMapWhenReady = function (key, provider) {
+        if (!mapPromise) {
+            mapPromise = createMap(key, provider);
+            mapPromise.catch(function (e) { console.error('[map] not created:', e); });
+            window.sfmMapReady = mapPromise;
+            return;
+        }
+        // The page was rendered again (a new #mapContainer): move the one map into it.
+        mapPromise.then(function (map) {
+            return whenElement('mapContainer').then(function (container) {
+                if (mapElement && mapElement.parentNode !== container) {
+                    container.appendChild(mapElement);
+                    map.invalidateSize();
+                }
+            });
+        }).catch(function () { });
+    };
+
+    // Workspace tells which tab is showing; a map that was hidden has a stale size.
+    window.setActiveMapTargetForTab = function (tab) {
+        window.sfmActiveMapTab = tab == null ? null : String(tab);
+        if (window.sfmMap) {
+            window.sfmMap.invalidateSize();
+            // Once more after the tab's layout has settled.
+            requestAnimationFrame(function () { if (window.sfmMap) window.sfmMap.invalidateSize(); });
+        }
+    };
+
+    // ---------------------------------------------------------------- licence token
+
+    // The licence public key (SPKI), the same text as PublicKeyPem in
+    // 002_brilaRen/src/CyvaNia/Shared/LicenseToken.cs. Verification only.
+    const LICENSE_PUBLIC_KEY_PEM =
+        "-----BEGIN PUBLIC KEY-----\n" +
+        "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAp/m+FlyBmcm6P1wXDDCfqwJScRdKqKR5\n" +
+        "gcknzKM9axbFU8imWf0S7Jb2+x2BksAJLmm9hIagBiK4YN2ObjjNCVCL5SROqb0jEKhNgDPbnnFZ\n" +
+        "V9WamqpBe9JB+XdXo0A1hR8ws2KOiyDraVlucSnagFX26yy/pL/AQXQ0psVmNcebJVrH5EAWgRB8\n" +
+        "oatInHOnJZiCwdiPWW5deReYiVWu2mc3Kv/JftuYVotKCVr1hMzF8KBlSKq8Je4Dfu8meP8WzWws\n" +
+        "k788CkLDXUetkpjRYuGN63btAt1wlqc6FCHEag+rDp142h8431yZ4hke9M7gnZnSaVBFnNl3R3MQ\n" +
+        "ZAEfwQIDAQAB\n" +
+        "-----END PUBLIC KEY-----";
+
+    const RSA_PKCS1_SHA256 = { name: 'RSASSA-PKCS1-v1_5', hash: 'SHA-256' };
+
+    function base64UrlToBytes(s) {
+        if (!/^[A-Za-z0-9_-]+={0,2}$/.test(s)) return null;
+        let b64 = s.replace(/-/g, '+').replace(/_/g, '/').replace(/=+$/, '');
+        if (b64.length % 4 === 1) return null;
+        b64 += '==='.slice(0, (4 - b64.length % 4) % 4);
+        const bin = atob(b64);
+        const bytes = new Uint8Array(bin.length);
+        for (let i = 0; i < bin.length; i++) bytes[i] = bin.charCodeAt(i);
+        return bytes;
+    }
+
+    function pemToDer(pem) {
+        const body = pem.replace(/-----(BEGIN|END) PUBLIC KEY-----/g, '').replace(/\s+/g, '');
+        const bin = atob(body);
+        const der = new Uint8Array(bin.length);
+        for (let i = 0; i < bin.length; i++) der[i] = bin.charCodeAt(i);
+        return der;
+    }
+
+    let publicKeyPromise = null;
+
+    async function verifyToken(token, pem) {
+        if (typeof token !== 'string') return null;
+        const parts = token.trim().split('.');
+        if (parts.length !== 2) return null;
+        const payload = base64UrlToBytes(parts[0]);
+        const signature = base64UrlToBytes(parts[1]);
+        if (!payload || !signature || payload.length === 0 || signature.length === 0) return null;
+
+        if (!publicKeyPromise) {
+            publicKeyPromise = crypto.subtle.importKey('spki', pemToDer(pem), RSA_PKCS1_SHA256, false, ['verify']);
+            publicKeyPromise.catch(function () { publicKeyPromise = null; });
+        }
+        const key = await publicKeyPromise;
+        // The signature is over the raw payload bytes, as they came in the token.
+        const ok = await crypto.subtle.verify(RSA_PKCS1_SHA256.name, key, signature, payload);
+        if (!ok) return null;
+
+        const json = new TextDecoder('utf-8', { fatal: true }).decode(payload);
+        const parsed = JSON.parse(json);
+        if (parsed === null || typeof parsed !== 'object' || Array.isArray(parsed)) return null;
+        return json;
+    }
+
+    // Returns (a Promise of) the payload JSON text when the token's signature is good, else null.
+    // Expiry and Hwid are the caller's business.
+    window.sfmVerifyLicenseToken = async function (token) {
+        try {
+            return await verifyToken(token, LICENSE_PUBLIC_KEY_PEM);
+        } catch (e) {
+            return null;   // bad base64, no WebCrypto (not a secure context), bad UTF-8 or JSON…
+        }
+    };
+})();
