@@ -1,5 +1,6 @@
 // A stand-in for the CyvaNia server: the /flightHub SignalR hub used by the client and the bridge.
 using CyvaNia.Shared;
+using CyvaNiaBlazorClient.Models;
 using Microsoft.AspNetCore.SignalR;
 
 namespace CyvaNiaServer;
