@@ -149,18 +149,15 @@
         let b64 = s.replace(/-/g, '+').replace(/_/g, '/').replace(/=+$/, '');
         if (b64.length % 4 === 1) return null;
         b64 += '==='.slice(0, (4 - b64.length % 4) % 4);
-        const bin = atob(b64);
-        const bytes = new Uint8Array(bin.length);
-        for (let i = 0; i < bin.length; i++) bytes[i] = bin.charCodeAt(i);
-        return bytes;
+        return base64ToBytes(b64);
+    }
+
+    function base64ToBytes(b64) {
+        return Uint8Array.from(atob(b64), function (c) { return c.charCodeAt(0); });
     }
 
     function pemToDer(pem) {
-        const body = pem.replace(/-----(BEGIN|END) PUBLIC KEY-----/g, '').replace(/\s+/g, '');
-        const bin = atob(body);
-        const der = new Uint8Array(bin.length);
-        for (let i = 0; i < bin.length; i++) der[i] = bin.charCodeAt(i);
-        return der;
+        return base64ToBytes(pem.replace(/-----(BEGIN|END) PUBLIC KEY-----/g, '').replace(/\s+/g, ''));
     }
 
     let publicKeyPromise = null;
