@@ -317,7 +317,7 @@ public class Workspace : ComponentBase, IDisposable
         return 1; // Setup
     }
 
-    private static string GetQueryValue(string uri, string key)
+    internal static string GetQueryValue(string uri, string key)
     {
         var query = new Uri(uri).Query;
         if (string.IsNullOrWhiteSpace(query))
