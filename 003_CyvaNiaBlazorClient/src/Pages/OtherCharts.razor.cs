@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using CyvaNia.Shared;
+using CyvaNiaBlazorClient.Components;
 
 namespace CyvaNiaBlazorClient.Pages;
 
@@ -18,9 +19,11 @@ public partial class OtherCharts : ComponentBase, IDisposable
     private long _bytesDownloaded;
     private long _totalBytes;
     private CancellationTokenSource? _pollCts;
+    private ChartAccessResponse? _access;
 
     [Inject] public HttpClient Http { get; set; } = default!;
     [Inject] public ISnackbar Snackbar { get; set; } = default!;
+    [Inject] public IDialogService Dialogs { get; set; } = default!;
 
     protected override async Task OnInitializedAsync()
     {
@@ -43,6 +46,7 @@ public partial class OtherCharts : ComponentBase, IDisposable
         // leaves them empty instead of stale.
         _countryCode = "";
         _zipUrl = "";
+        _access = null;
         _statusText = "";
         _hasError = false;
 
@@ -56,6 +60,7 @@ public partial class OtherCharts : ComponentBase, IDisposable
                 $"api/eAIP/chart-access/{Uri.EscapeDataString(country)}");
             if (response != null)
             {
+                _access = response;
                 _countryCode = response.CountryCode;
                 _zipUrl = response.BulkChartsUrl;
             }
@@ -76,6 +81,7 @@ public partial class OtherCharts : ComponentBase, IDisposable
             Snackbar.Add($"'{_country}' has no CountryCode configured in the eAIP table yet.", Severity.Warning);
             return;
         }
+        if (!await ConfirmRestrictionsAsync()) return;
 
         try
         {
@@ -113,6 +119,32 @@ public partial class OtherCharts : ComponentBase, IDisposable
             _statusText = ex.Message;
             Snackbar.Add($"Download failed: {ex.Message}", Severity.Error);
         }
+    }
+
+    // The official site's rules come first: true goes on with the download. Cancel stops; "site"
+    // shows the steps to get the charts from the official site instead. A failed check is shown
+    // as an "error" outcome.
+    private async Task<bool> ConfirmRestrictionsAsync()
+    {
+        CheckRestrictionsResponse check;
+        try
+        {
+            check = await Http.GetFromJsonAsync<CheckRestrictionsResponse>(
+                $"api/eAIP/check-restrictions/{Uri.EscapeDataString(_countryCode)}?chartUrl={Uri.EscapeDataString(_zipUrl)}") ?? new();
+        }
+        catch (Exception ex) { check = new CheckRestrictionsResponse { Outcome = "error", ErrorDetail = ex.Message }; }
+        var answer = await (await Dialogs.ShowAsync<ChartRestrictionsDialog>("", new DialogParameters<ChartRestrictionsDialog>
+        {
+            { d => d.Outcome, check.Outcome }, { d => d.ProviderUrl, check.ProviderUrl }, { d => d.ChartUrl, check.ChartUrl },
+            { d => d.RobotsContent, check.RobotsContent }, { d => d.ErrorDetail, check.ErrorDetail },
+        })).Result;
+        if (answer is { Canceled: false, Data: "site" } && _access != null)
+            await Dialogs.ShowAsync<OfficialChartGuideDialog>("", new DialogParameters<OfficialChartGuideDialog>
+            {
+                { d => d.Country, _access.Country }, { d => d.ProviderUrl, _access.ProviderUrl },
+                { d => d.Instructions, _access.GuideSteps }, { d => d.SearchText, _access.ArrIcao },
+            });
+        return answer is { Canceled: false, Data: "continue" };
     }
 
     private async Task PollStatusAsync(string countryCode, CancellationToken token)

@@ -195,3 +195,21 @@
         }
     };
 })();
+
+// ---------------------------------------------------------------- charts
+
+// The size an element is drawn at, in CSS pixels (the chart georeference turns clicks back into
+// the image's own pixels with it).
+window.getElementRenderedSize = function (el) {
+    const r = el.getBoundingClientRect();
+    return { width: r.width, height: r.height };
+};
+
+// Opens the official AIS site in a new tab and copies the text to search for there; true when the
+// tab opened.
+window.openOfficialChartSite = function (url, searchText) {
+    if (searchText && navigator.clipboard) navigator.clipboard.writeText(searchText).catch(function () { });
+    const tab = window.open(url, '_blank');
+    if (tab) tab.opener = null;
+    return !!tab;
+};
