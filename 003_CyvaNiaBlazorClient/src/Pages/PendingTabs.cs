@@ -16,10 +16,6 @@ public class PreventiveLights : ComponentBase { }
 
 public class FlightReports : ComponentBase { }
 
-public class NewAircraft : ComponentBase { }
-
-public class NewAircraft2 : ComponentBase { }
-
 public class FlightPlans : ComponentBase
 {
     [Parameter] public bool UseExternalMap { get; set; }
