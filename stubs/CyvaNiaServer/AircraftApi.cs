@@ -12,7 +12,7 @@ namespace CyvaNiaServer;
 public static class AircraftApi
 {
     /// <summary>The columns of one tab-delimited checklist row, in ChecklistItem's order.</summary>
-    public const string Columns = "Aircraft, Group, Sequence, Name, Action, Keywords[, NameOp, KeywordOp, Comments, FileName, Panel]";
+    private const string Columns = "Aircraft, Group, Sequence, Name, Action, Keywords[, NameOp, KeywordOp, Comments, FileName, Panel]";
 
     private record ImportRequest(string Aircraft, string Txt, bool ReplaceExisting);
 
