@@ -42,9 +42,13 @@ public class ToolsAircraftTests : BunitContext, IClassFixture<WebApplicationFact
 
     private IEnumerable<string> Snacks => Services.GetRequiredService<ISnackbar>().ShownSnackbars.Select(s => s.Message);
 
-    // Retried, since a load that ends between finding the button and clicking it renders it anew.
-    private static void Click(IRenderedComponent<IComponent> cut, string text) =>
-        cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
+    // Found and clicked on the renderer's own thread, so no render falls between the two; the handler
+    // is awaited outside any wait, which would block its renders.
+    private static Task Click(IRenderedComponent<IComponent> cut, string text)
+    {
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent.Trim() == text));
+        return cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new()));
+    }
 
     private static MudBaseInput<T> Input<T>(IRenderedComponent<IComponent> cut, string? label) =>
         cut.FindComponents<MudBaseInput<T>>().Select(c => c.Instance).First(i => i.Label == label);
@@ -62,26 +66,26 @@ public class ToolsAircraftTests : BunitContext, IClassFixture<WebApplicationFact
     public async Task AnAircraftIsAddedAndEditedWhileCancelDropsTheEdit()
     {
         var cut = Render<NewAircraft>();
-        Click(cut, "ADD");
-        Click(cut, "Confirm");
+        await Click(cut, "ADD");
+        await Click(cut, "Confirm");
         Assert.Contains("Aircraft Name is required.", Snacks);
 
         await Set(cut, "Aircraft Name (canonical)", "A350");
         await Set(cut, "Max takeoff weight (kg)", 280000);
-        Click(cut, "Confirm");
+        await Click(cut, "Confirm");
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".aircraft-form")));
         Assert.Contains("A350", await _server.GetFromJsonAsync<List<string>>("api/Aircraft/names") ?? []);
 
-        Click(cut, "EDIT");
+        await Click(cut, "EDIT");
         cut.WaitForAssertion(() => Assert.Equal(280000, Input<int>(cut, "Max takeoff weight (kg)").Value));
         await Set(cut, "Max takeoff weight (kg)", 1);
-        Click(cut, "Cancel");
+        await Click(cut, "Cancel");
         Assert.Equal(280000, (await Held("A350"))!.MaxTakeoffWeight);
 
-        Click(cut, "EDIT");
+        await Click(cut, "EDIT");
         cut.WaitForAssertion(() => Assert.Equal(280000, Input<int>(cut, "Max takeoff weight (kg)").Value));
         await Set(cut, "Landing length (m)", 1800);
-        Click(cut, "Confirm");
+        await Click(cut, "Confirm");
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".aircraft-form")));
         Assert.Equal(1800, (await Held("A350"))!.LandingLenght);
     }
@@ -90,14 +94,14 @@ public class ToolsAircraftTests : BunitContext, IClassFixture<WebApplicationFact
     public async Task FillFromAiShowsWhatTheServerHoldsOrSaysThereIsNoAi()
     {
         var cut = Render<NewAircraft>();
-        Click(cut, "ADD");
+        await Click(cut, "ADD");
         await Set(cut, "Aircraft Name (canonical)", "B738");
-        Click(cut, "Fill from AI");
+        await Click(cut, "Fill from AI");
         cut.WaitForAssertion(() => Assert.Equal(79000, Input<int>(cut, "Max takeoff weight (kg)").Value));
         Assert.Contains("No AI service", Input<string>(cut, "Comment").Value);
 
         await Set(cut, "Aircraft Name (canonical)", "Unknown");
-        Click(cut, "Fill from AI");
+        await Click(cut, "Fill from AI");
         cut.WaitForAssertion(() => Assert.Contains("AI fill failed (HTTP 503)", Snacks));
     }
 
@@ -107,14 +111,14 @@ public class ToolsAircraftTests : BunitContext, IClassFixture<WebApplicationFact
         Assert.Contains("FBW A32NX", await _server.GetFromJsonAsync<List<string>>("api/Aircraft/source-names/mobiflight") ?? []);
         var cut = Render<NewAircraft>();
         await Set(cut, "Existing aircraft (for EDIT)", "A320");
-        Click(cut, "EDIT");
+        await Click(cut, "EDIT");
         cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".mobi-detail-table tbody tr")));
 
         await Set(cut, "MobiFlight name (provider)", "FBW A32NX");
-        Click(cut, "Add provider");
+        await Click(cut, "Add provider");
         cut.WaitForAssertion(() => Assert.Contains("FBW A32NX", cut.FindAll(".mobi-detail-table tbody tr").Last().TextContent));
 
-        cut.FindAll(".mobi-detail-table tbody tr").Last().QuerySelector("button")!.Click();
+        await cut.InvokeAsync(() => cut.FindAll(".mobi-detail-table tbody tr").Last().QuerySelector("button")!.ClickAsync(new()));
         cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".mobi-detail-table tbody tr")));
         Assert.Single(await _server.GetFromJsonAsync<List<AircraftMobiFlightDetailDto>>("api/Aircraft/A320/mobiflight-details") ?? []);
     }
@@ -137,19 +141,19 @@ public class ToolsAircraftTests : BunitContext, IClassFixture<WebApplicationFact
         await Set(import, "Aircraft (target)", "B738");
         import.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(
             Pdf("BEFORE START", "Parking brake SET"), "list.pdf", contentType: "application/pdf"));
-        Click(import, "Extract with AI");
+        await Click(import, "Extract with AI");
         MudTextField<string> Review() => import.FindComponent<MudTextField<string>>().Instance;
         import.WaitForAssertion(() => Assert.Contains("Parking brake SET", Review().Value));
         Assert.Contains(Snacks, s => s.StartsWith("No AI service"));
 
         await import.InvokeAsync(() => Review().ValueChanged.InvokeAsync("B738\tBEFORE START\t1\tParking brake\tSET\tbrake\nB738\tAFTER START\t1\tFlaps\tSET\tflaps"));
-        Click(import, "Import → DB");
+        await Click(import, "Import → DB");
         import.WaitForAssertion(() => Assert.Contains(Snacks, s => s.StartsWith("Inserted 2 rows")));
         Assert.Equal(new[] { "BEFORE START", "AFTER START" }, await Sections("B738"));
 
         var card = Render<NewAircraft>();
         await Set(card, "Existing aircraft (for EDIT)", "B738");
-        Click(card, "EDIT");
+        await Click(card, "EDIT");
         card.WaitForAssertion(() => Assert.Contains("AFTER START", card.Markup));
     }
 
