@@ -3,14 +3,12 @@ using System.Linq;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using MobiFlight;
 using MudBlazor;
 using CyvaNia.Shared;
 using CyvaNiaBlazorClient.Components;
 
 namespace CyvaNiaBlazorClient.Pages
 {
-    [Route("/mobiflight")]
     public partial class MobiFlight : ComponentBase, System.IDisposable
     {
         /// <summary>

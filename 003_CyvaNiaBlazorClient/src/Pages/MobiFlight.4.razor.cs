@@ -4,7 +4,6 @@ using MudBlazor;
 using Microsoft.AspNetCore.Components;
 using CyvaNiaBlazorClient.Services;
 using CyvaNia.Shared;
-using CyvaNiaBlazorClient.Pages.Components;
 
 namespace CyvaNiaBlazorClient.Pages
 {

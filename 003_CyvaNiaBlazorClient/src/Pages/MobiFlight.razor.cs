@@ -26,12 +26,6 @@ namespace CyvaNiaBlazorClient.Pages
             return false;
         }
 
-        private sealed class ScriptItem
-        {
-            public string Label { get; set; } = "";
-            public List<string> LVars { get; set; } = new();
-        }
-
         private string _scriptsError;   // why the list is empty
         private int _mobiFlightOutputIndex;
         private InputEventDto _selectedEvent;

@@ -27,8 +27,6 @@ public class FlightPlans : ComponentBase
 
 public class Checklists : ComponentBase { }
 
-public class MobiFlight : ComponentBase { }
-
 public class Tools2 : ComponentBase { }
 
 public class Events : ComponentBase { }
