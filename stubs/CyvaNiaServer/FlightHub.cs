@@ -76,16 +76,5 @@ public class FlightHub(SimulatorState sim, NavData nav) : Hub
         await Clients.Caller.SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
     }
 
-    /// <summary>
-    /// A changed value is pushed to every connection that watches that variable.
-    /// </summary>
-    private async Task SetValue(string variable, double value)
-    {
-        if (sim.Values.TryGetValue(variable, out double old) && old == value)
-            return;
-        sim.Values[variable] = value;
-        foreach (var ((connectionId, _), variables) in sim.Watches)
-            if (variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
-                await Clients.Client(connectionId).SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
-    }
+    private Task SetValue(string variable, double value) => sim.SetAsync(Clients, variable, value);
 }

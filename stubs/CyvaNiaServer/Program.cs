@@ -10,6 +10,7 @@ builder.WebHost.UseStaticWebAssets();
 builder.Services.AddSignalR();
 builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
+builder.Services.AddSingleton<FlightControlsStore>();
 
 var app = builder.Build();
 
@@ -37,6 +38,7 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
+app.MapFlightControlsApi();
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 

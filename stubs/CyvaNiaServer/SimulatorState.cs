@@ -1,6 +1,7 @@
 // A stand-in for the CyvaNia server: a plain simulator state in place of the real simulator link.
 using System.Collections.Concurrent;
 using CyvaNia.Shared;
+using Microsoft.AspNetCore.SignalR;
 
 namespace CyvaNiaServer;
 
@@ -38,5 +39,22 @@ public class SimulatorState
             if (Values.TryGetValue(v.Variable, out double value))
                 result[v.Abbreviation] = value;
         return result;
+    }
+}
+
+public static class SimulatorStatePush
+{
+    /// <summary>
+    /// Sets a value and pushes it to every connection that watches that variable; an unchanged value
+    /// is not pushed again.
+    /// </summary>
+    public static async Task SetAsync(this SimulatorState sim, IHubClients<IClientProxy> clients, string variable, double value)
+    {
+        if (sim.Values.TryGetValue(variable, out double old) && old == value)
+            return;
+        sim.Values[variable] = value;
+        foreach (var ((connectionId, _), variables) in sim.Watches)
+            if (variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
+                await clients.Client(connectionId).SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
     }
 }
