@@ -34,21 +34,21 @@ public static class FlightControlsApi
             e.Hash == hash || e.Name.Equals(name?.Trim(), StringComparison.OrdinalIgnoreCase));
 
         var fc = app.MapGroup("/api/FlightControls");
-        fc.MapGet("AircraftTitle", () => store.Data.AircraftTitle);
+        fc.MapGet("AircraftTitle", () => sim.Texts.GetValueOrDefault("AircraftTitle", ""));
         fc.MapGet("EnumerateInputEvents", () => store.Data.InputEvents);
         fc.MapGet("ReadHeading", () => sim.Values.TryGetValue(heading, out double h)
             ? Results.Json(h) : Results.Text("The simulator has given no heading.", statusCode: 404));
 
-        // A triggered input event is kept under "IE:" and its name.
+        // A triggered input event is kept under its name.
         fc.MapPost("ReadInputEvents", (List<ulong> hashes) => hashes.Select(h =>
-            Event(h, null) is { } e && sim.Values.TryGetValue("IE:" + e.Name, out double v)
+            Event(h, null) is { } e && sim.Values.TryGetValue(e.Name, out double v)
                 ? new InputEventValueDto { Hash = h, Type = "Number", Number = v }
                 : new InputEventValueDto { Hash = h, Type = "NoReply" }));
         async Task<IResult> Trigger(TriggerBody b)
         {
             if (Event(b.EventHash ?? b.Hash, b.Name ?? b.EventName) is not { } e)
                 return Results.Text("The aircraft has no such input event.", statusCode: 404);
-            await sim.SetAsync(hub.Clients, "IE:" + e.Name, b.Value);
+            await sim.SetAsync(hub.Clients, e.Name, b.Value);
             return Results.Ok();
         }
         fc.MapPost("TriggerInputEvent", Trigger);

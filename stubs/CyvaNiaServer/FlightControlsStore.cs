@@ -23,7 +23,7 @@ public class FlightControlsStore
 
     /// <summary>
     /// Reads the sample from the data folder named by the "DataFolder" setting and seeds the simulator
-    /// state with its values (a value already held is kept).
+    /// state with its values and aircraft title (a value already held is kept).
     /// </summary>
     public FlightControlsStore(IConfiguration config, IWebHostEnvironment env, SimulatorState sim)
     {
@@ -32,6 +32,7 @@ public class FlightControlsStore
         Data = JsonSerializer.Deserialize<Sample>(File.ReadAllText(path), options)!;
         foreach (var (name, value) in Data.Values)
             sim.Values.TryAdd(name, value);
+        sim.Texts.TryAdd("AircraftTitle", Data.AircraftTitle);
         Staging = Data.Staging.ToList();
         _lastId = Staging.Select(r => r.Id).DefaultIfEmpty().Max();
     }
