@@ -4,6 +4,7 @@
 // the state, which later reads and the hub's watchers see.
 using System.Globalization;
 using System.Text.RegularExpressions;
+using brilaRen.Shared;
 using CyvaNia.Shared;
 using Microsoft.AspNetCore.SignalR;
 
@@ -82,6 +83,10 @@ public static class FlightControlsApi
                 Raw = held ? v.ToString(CultureInfo.InvariantCulture) : ""
             });
         });
+        // No PMDG data broadcast here: a field is known only when the state holds a value of that name.
+        fc.MapGet("pmdg-field", (string name) => sim.Values.TryGetValue(name, out double v)
+            ? new PmdgFieldValue { Receiving = true, Known = true, Value = v, Aircraft = sim.Texts.GetValueOrDefault("AircraftTitle", "") }
+            : new PmdgFieldValue());
         fc.MapPost("TransmitSimConnectEvent", async (SimEventBody b) =>
         {
             if (string.IsNullOrWhiteSpace(b.EventName)) return Results.Text("The event name is empty.", statusCode: 400);
