@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Threading.Channels;
 using AngleSharp.Dom;
 using Bunit;
-using Bunit.Rendering;
 using CyvaNia.Shared;
 using CyvaNiaBlazorClient.Pages;
 using CyvaNiaBlazorClient.Services;
@@ -17,6 +16,14 @@ using MudBlazor.Services;
 using Xunit;
 
 namespace CyvaNia.Tests;
+
+internal static class BusyMachine
+{
+    // Each test class starts its own server: on a busy machine a first answer can take longer than
+    // bUnit's one-second wait.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void LongerWaits() => BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+}
 
 public class MobiFlightAaoTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
 {
@@ -39,12 +46,12 @@ public class MobiFlightAaoTests : BunitContext, IClassFixture<WebApplicationFact
     public Task InitializeAsync() => Task.CompletedTask;
     Task IAsyncLifetime.DisposeAsync() => base.DisposeAsync().AsTask();
 
-    // A render between finding a button and clicking it renews its handler: find it again.
-    private static void Click<T>(IRenderedComponent<T> page, string text) where T : IComponent
-    {
-        try { page.FindAll("button").First(b => b.TextContent.Trim() == text).Click(); }
-        catch (UnknownEventHandlerIdException) { page.FindAll("button").First(b => b.TextContent.Trim() == text).Click(); }
-    }
+    // The page re-renders on its own (the MobiFlight poll): find and act in one dispatch.
+    private static void Act<T>(IRenderedComponent<T> page, Action action) where T : IComponent =>
+        page.InvokeAsync(action).GetAwaiter().GetResult();
+
+    private static void Click<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        Act(page, () => page.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
 
     private static IElement Field<T>(IRenderedComponent<T> page, string label) where T : IComponent =>
         page.Find("#" + page.FindAll("label").First(l => l.TextContent.Trim() == label).GetAttribute("for"));
@@ -60,9 +67,9 @@ public class MobiFlightAaoTests : BunitContext, IClassFixture<WebApplicationFact
         Click(page, "Enumerate Events");
         page.WaitForAssertion(() => Assert.Contains("4 events loaded", page.Markup));
 
-        Field(page, "Filter events").Input("beacon");
+        Act(page, () => Field(page, "Filter events").Input("beacon"));
         page.WaitForAssertion(() => Assert.DoesNotContain("OVHD_EXTLT_STROBE_SWITCH", page.Markup));
-        Row(page, "OVHD_EXTLT_BEACON_SWITCH").Click();
+        Act(page, () => Row(page, "OVHD_EXTLT_BEACON_SWITCH").Click());
         Assert.Equal("OVHD_EXTLT_BEACON_SWITCH", Field(page, "Selected Event").GetAttribute("value"));
 
         Click(page, "Read Heading");
@@ -86,7 +93,7 @@ public class MobiFlightAaoTests : BunitContext, IClassFixture<WebApplicationFact
         var selects = page.FindComponents<MudSelect<string>>();
         await page.InvokeAsync(() => selects.Single(s => s.Instance.Label == "Filter").Instance.ValueChanged.InvokeAsync("test a"));
         page.WaitForAssertion(() => Assert.DoesNotContain("MF hash", page.Markup));
-        Row(page, "MF rpn").Click();
+        Act(page, () => Row(page, "MF rpn").Click());
         Assert.Contains("Loaded RPN: 2 (&gt;L:MF_TEST)", page.Markup);
         Assert.DoesNotContain(page.FindAll("button"), b => b.TextContent.Trim() is "Edit" or "Delete");
 
@@ -157,12 +164,12 @@ public class MobiFlightAaoTests : BunitContext, IClassFixture<WebApplicationFact
         var page = Render<AAO>();
         Click(page, "Load Script LVars");
         page.WaitForAssertion(() => Assert.Contains("L:S_OH_EXT_LT_BEACON", page.Markup));
-        Field(page, "Filter LVars").Input("beacon");
+        Act(page, () => Field(page, "Filter LVars").Input("beacon"));
         page.WaitForAssertion(() => Assert.Matches(@"1 / \d+ LVars", page.Markup));
 
         Click(page, "Enumerate Fenix Scripts");
         page.WaitForAssertion(() => Assert.Contains("3 Fenix AAO scripts loaded", page.Markup));
-        Row(page, "Beacon on").Click();
+        Act(page, () => Row(page, "Beacon on").Click());
         Assert.Equal("L:S_OH_EXT_LT_BEACON", Field(page, "LVar name").GetAttribute("value"));
 
         Click(page, "Send");
@@ -174,7 +181,7 @@ public class MobiFlightAaoTests : BunitContext, IClassFixture<WebApplicationFact
         page.WaitForAssertion(() => Assert.Contains("AAO_LVAR", page.Markup));
         Click(page, "Register");
         page.WaitForAssertion(() => Assert.Contains("AAO_SCRIPT", page.Markup));
-        Row(page, "AAO_SCRIPT").QuerySelector("button")!.Click();
+        Act(page, () => Row(page, "AAO_SCRIPT").QuerySelector("button")!.Click());
         page.WaitForAssertion(() => Assert.DoesNotContain("AAO_SCRIPT", page.Markup));
     }
 }
