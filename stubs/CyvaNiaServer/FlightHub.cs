@@ -77,13 +77,15 @@ public class FlightHub(SimulatorState sim, NavData nav) : Hub
     }
 
     /// <summary>
-    /// A changed value is pushed to every connection that watches that variable.
+    /// A changed value is pushed to every connection as a flight update, and to every connection
+    /// that watches that variable.
     /// </summary>
     private async Task SetValue(string variable, double value)
     {
         if (sim.Values.TryGetValue(variable, out double old) && old == value)
             return;
         sim.Values[variable] = value;
+        await Clients.All.SendAsync("ReceiveFlightUpdate", sim.ToFlightUpdate());
         foreach (var ((connectionId, _), variables) in sim.Watches)
             if (variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
                 await Clients.Client(connectionId).SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));

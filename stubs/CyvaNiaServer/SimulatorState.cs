@@ -1,6 +1,7 @@
 // A stand-in for the CyvaNia server: a plain simulator state in place of the real simulator link.
 using System.Collections.Concurrent;
 using CyvaNia.Shared;
+using CyvaNiaBlazorClient.Models;
 
 namespace CyvaNiaServer;
 
@@ -39,4 +40,26 @@ public class SimulatorState
                 result[v.Abbreviation] = value;
         return result;
     }
+    /// <summary>
+    /// The flight envelope of what is held: each variable of the shared library's mappings, read
+    /// under its MSFS name, goes to its field; fields with no value stay 0.
+    /// </summary>
+    public FlightUpdate ToFlightUpdate()
+    {
+        var u = new FlightUpdate { Timestamp = DateTime.UtcNow };
+        foreach (var (key, set) in UpdateFields)
+            if (Values.TryGetValue(SimulatorVariableMappings.Get(key).Msfs.Name, out double value))
+                set(u, value);
+        return u;
+    }
+
+    private static readonly (string Key, Action<FlightUpdate, double> Set)[] UpdateFields =
+    [
+        ("LATITUDE", (u, v) => u.Latitude = v), ("LONGITUDE", (u, v) => u.Longitude = v),
+        ("ALTITUDE", (u, v) => u.Altitude = v), ("HEADING", (u, v) => u.Heading = v),
+        ("GROUNDSPEED", (u, v) => u.GroundSpeed = v), ("IAS", (u, v) => u.IndicatedAirspeed = v),
+        ("TAS", (u, v) => u.TrueAirspeed = v), ("VS", (u, v) => u.VerticalSpeed = v),
+        ("SPOILERSARMED", (u, v) => u.SpoilersArmed = (int)v), ("ONGROUND", (u, v) => u.Onground = (int)v),
+        ("COMBUSTION1", (u, v) => u.Combustion1 = (int)v), ("COMBUSTION2", (u, v) => u.Combustion2 = (int)v),
+    ];
 }

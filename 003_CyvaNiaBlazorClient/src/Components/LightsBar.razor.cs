@@ -374,14 +374,14 @@ public class LightsBar : ComponentBase, IDisposable
                     var value = double.Parse(ie.Groups[2].Value, CultureInfo.InvariantCulture);
                     using var siteResponse = await Http.PostAsJsonAsync(
                         "api/FlightControls/TriggerInputEventByName",
-                        new { eventName = ie.Groups[1].Value, value });
+                        new { name = ie.Groups[1].Value, value });
                     Console.WriteLine($"[LightsBar] {control.Label} {position.Label}: input event {ie.Groups[1].Value} = {value} -> {(int)siteResponse.StatusCode}");
                 }
                 // Only what is left after the input-event tokens are removed is sent as RPN. A
                 // piece made only of tokens is then empty and is skipped.
                 piece = IeRx.Replace(piece, "").Trim();
                 if (piece.Length == 0) continue;
-                using var response = await Http.PostAsJsonAsync("api/FlightControls/ExecuteRpn", new { rpnCode = piece });
+                using var response = await Http.PostAsJsonAsync("api/FlightControls/ExecuteRpn", new { rpn = piece });
                 Console.WriteLine($"[LightsBar] {control.Label} {position.Label}: {piece} -> {(int)response.StatusCode}");
             }
         }

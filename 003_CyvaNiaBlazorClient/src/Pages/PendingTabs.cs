@@ -12,8 +12,6 @@ public class MovingMap : ComponentBase
     [Parameter] public bool UseExternalMap { get; set; }
 }
 
-public class PreventiveLights : ComponentBase { }
-
 public class FlightReports : ComponentBase { }
 
 public class NewAircraft : ComponentBase { }

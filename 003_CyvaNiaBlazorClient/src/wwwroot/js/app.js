@@ -195,3 +195,45 @@
         }
     };
 })();
+
+// ---------------------------------------------------------------- voice and the lights bar
+(function () {
+    'use strict';
+
+    let voiceVolume = 1;
+
+    // The voice volume (0.1 to 1) for what the first officer says.
+    window.setSfmVolume = function (volume) {
+        voiceVolume = Number(volume) || 1;
+    };
+
+    // Speaks the text with the browser's speech API; the reason is only logged.
+    window.speakFirstOfficer = function (text, reason) {
+        if (!text || !window.speechSynthesis) return;
+        const u = new SpeechSynthesisUtterance(String(text));
+        u.volume = voiceVolume;
+        console.log('[FO] ' + text + (reason ? ' (' + reason + ')' : ''));
+        window.speechSynthesis.speak(u);
+    };
+
+    // Lets the element be dragged by its handle; its position is kept in localStorage.
+    window.sfmMakeDraggable = function (id, handleId, storageKey) {
+        const el = document.getElementById(id), handle = document.getElementById(handleId);
+        if (!el || !handle) return;
+        const saved = JSON.parse(localStorage.getItem(storageKey) || 'null');
+        if (saved) { el.style.left = saved.left; el.style.top = saved.top; el.style.bottom = 'auto'; }
+        handle.addEventListener('pointerdown', function (e) {
+            const dx = e.clientX - el.offsetLeft, dy = e.clientY - el.offsetTop;
+            function move(m) {
+                el.style.left = (m.clientX - dx) + 'px'; el.style.top = (m.clientY - dy) + 'px'; el.style.bottom = 'auto';
+            }
+            function up() {
+                document.removeEventListener('pointermove', move);
+                document.removeEventListener('pointerup', up);
+                localStorage.setItem(storageKey, JSON.stringify({ left: el.style.left, top: el.style.top }));
+            }
+            document.addEventListener('pointermove', move);
+            document.addEventListener('pointerup', up);
+        });
+    };
+})();
