@@ -49,13 +49,14 @@ public static class RulesApi
                 s.CurrentFlight().Events.Add(new CurrentFlightEventDto { RuleId = e.RuleId, Phase = e.Phase, Kind = e.Kind, Points = e.Points });
             return Results.Ok();
         });
+        // The flight under way is the one this server has been following since it started.
         reports.MapGet("current", (RulesStore s, SimulatorState sim) =>
         {
             lock (s.Lock)
             {
-                if (s.Flight == null) return Results.NotFound();
-                s.Flight.LastPhase = sim.Texts.TryGetValue("FlightPhase", out var phase) && phase.Length > 0 ? phase : s.Flight.LastPhase;
-                return Results.Ok(s.Flight);
+                var flight = s.CurrentFlight();
+                if (sim.Texts.TryGetValue("FlightPhase", out var phase) && phase.Length > 0) flight.LastPhase = phase;
+                return flight;
             }
         });
         reports.MapPost("current/first-phase", (FirstPhase body, RulesStore s) =>

@@ -17,10 +17,7 @@ public class RulesStore
     public string Pack { get; set; }
     public bool TrainingScores { get; set; }
 
-    /// <summary>
-    /// The flight under way: null until a rule event or the first phase is recorded.
-    /// </summary>
-    public CurrentFlightDto? Flight { get; set; }
+    private CurrentFlightDto? _flight;
 
     public RulesStore(IConfiguration config, IWebHostEnvironment env)
     {
@@ -39,6 +36,9 @@ public class RulesStore
     /// </summary>
     public void ResetAcarsRules() => AcarsRules = Load().AcarsRules;
 
+    /// <summary>
+    /// The flight under way, with its rule events and first phase; begun on first use.
+    /// </summary>
     public CurrentFlightDto CurrentFlight() =>
-        Flight ??= new CurrentFlightDto { FlightId = 1, StartUtc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+        _flight ??= new CurrentFlightDto { FlightId = 1, StartUtc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
 }
