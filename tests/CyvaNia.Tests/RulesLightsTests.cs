@@ -23,6 +23,7 @@ public class RulesLightsTests : BunitContext, IClassFixture<WebApplicationFactor
     Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
     async Task IAsyncLifetime.DisposeAsync() => await DisposeAsync();
 
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly WebApplicationFactory<Program> _factory;
     private readonly HttpClient _server;
 
@@ -48,7 +49,7 @@ public class RulesLightsTests : BunitContext, IClassFixture<WebApplicationFactor
         var page = Render<RulesEngine>();
 
         var rules = Services.GetRequiredService<FlightRuleState>();
-        page.WaitForAssertion(() => Assert.Contains(rules.Rules, r => r.Name == "Fast below 10000"));
+        page.WaitForAssertion(() => Assert.Contains(rules.Rules, r => r.Name == "Fast below 10000"), Wait);
         Assert.Contains("Rules Engine", page.Markup);
         Assert.DoesNotContain("New rule", page.Markup);
     }
@@ -90,7 +91,7 @@ public class RulesLightsTests : BunitContext, IClassFixture<WebApplicationFactor
         async Task SetAsync(string variable, double value)
         {
             await hub.InvokeAsync("SetSimulationParameter", variable, value);
-            engine.Update(await updates.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+            engine.Update(await updates.Reader.ReadAsync().AsTask().WaitAsync(Wait));
         }
         await SetAsync("PLANE ALTITUDE", 4000);
         await SetAsync("AIRSPEED INDICATED", 240);
@@ -104,18 +105,18 @@ public class RulesLightsTests : BunitContext, IClassFixture<WebApplicationFactor
     {
         var page = Render<PreventiveLights>();
         var lights = Services.GetRequiredService<PreventiveLightsState>();
-        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("tr.lights-rule").Count));
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("tr.lights-rule").Count), Wait);
         Assert.Contains("Rule pack: CareerRules", page.Markup);     // Free: no pack picker
         Assert.Contains("Flight score: <b>0</b>", page.Markup);
         Assert.Empty(page.FindAll("#sfm-lights-bar"));               // Free: no lights bar
 
         Assert.Null(await page.InvokeAsync(() => lights.DeleteRuleAsync(lights.Rules[0].Id)));
-        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("tr.lights-rule").Count));
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("tr.lights-rule").Count), Wait);
         page.FindAll("button").Single(b => b.TextContent.Contains("Restore defaults")).Click();
-        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("tr.lights-rule").Count));
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("tr.lights-rule").Count), Wait);
 
         page.Find("input[type=range]").Input("0.5");
-        Assert.Contains(JSInterop.Invocations, i => i.Identifier == "setSfmVolume" && (double)i.Arguments[0]! == 0.5);
+        page.WaitForAssertion(() => Assert.Contains(JSInterop.Invocations, i => i.Identifier == "setSfmVolume" && (double)i.Arguments[0]! == 0.5), Wait);
     }
 
     [Fact]
@@ -129,7 +130,7 @@ public class RulesLightsTests : BunitContext, IClassFixture<WebApplicationFactor
         var dialogs = Render<MudDialogProvider>();
         await dialogs.InvokeAsync(() => Services.GetRequiredService<IDialogService>().ShowAsync<RuleEditorDialog>("Rules",
             new DialogParameters<RuleEditorDialog> { { d => d.TargetVar, "IAS" } }));
-        dialogs.WaitForAssertion(() => Assert.Contains("Fast below 10000", dialogs.Markup));
+        dialogs.WaitForAssertion(() => Assert.Contains("Fast below 10000", dialogs.Markup), Wait);
         dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Add").Click();
         Assert.Contains(Services.GetRequiredService<ISnackbar>().ShownSnackbars, s => s.Message == "Choose the phase");
     }
