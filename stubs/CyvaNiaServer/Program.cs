@@ -10,6 +10,7 @@ builder.WebHost.UseStaticWebAssets();
 builder.Services.AddSignalR();
 builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
+builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
 builder.Services.AddSingleton<RulesStore>();
 
 var app = builder.Build();
@@ -36,10 +37,10 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
     return new { provider = chosen, key = map["Key"] ?? "", tileUrl = map["TileUrl"] ?? "" };
 });
 
-app.MapRulesApi();
-
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
+app.MapAircraftApi();
+app.MapRulesApi();
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 
