@@ -12,6 +12,7 @@ builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
 builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
 builder.Services.AddSingleton<FlightControlsStore>();
+builder.Services.AddSingleton<RulesStore>();
 
 var app = builder.Build();
 
@@ -41,6 +42,7 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapAircraftApi();
 app.MapFlightControlsApi();
+app.MapRulesApi();
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 

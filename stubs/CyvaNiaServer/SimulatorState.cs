@@ -2,6 +2,7 @@
 using System.Collections.Concurrent;
 using CyvaNia.Shared;
 using Microsoft.AspNetCore.SignalR;
+using CyvaNiaBlazorClient.Models;
 
 namespace CyvaNiaServer;
 
@@ -40,19 +41,42 @@ public class SimulatorState
                 result[v.Abbreviation] = value;
         return result;
     }
+    /// <summary>
+    /// The flight envelope of what is held: each variable of the shared library's mappings, read
+    /// under its MSFS name, goes to its field; fields with no value stay 0.
+    /// </summary>
+    public FlightUpdate ToFlightUpdate()
+    {
+        var u = new FlightUpdate { Timestamp = DateTime.UtcNow };
+        foreach (var (key, set) in UpdateFields)
+            if (Values.TryGetValue(SimulatorVariableMappings.Get(key).Msfs.Name, out double value))
+                set(u, value);
+        return u;
+    }
+
+    private static readonly (string Key, Action<FlightUpdate, double> Set)[] UpdateFields =
+    [
+        ("LATITUDE", (u, v) => u.Latitude = v), ("LONGITUDE", (u, v) => u.Longitude = v),
+        ("ALTITUDE", (u, v) => u.Altitude = v), ("HEADING", (u, v) => u.Heading = v),
+        ("GROUNDSPEED", (u, v) => u.GroundSpeed = v), ("IAS", (u, v) => u.IndicatedAirspeed = v),
+        ("TAS", (u, v) => u.TrueAirspeed = v), ("VS", (u, v) => u.VerticalSpeed = v),
+        ("SPOILERSARMED", (u, v) => u.SpoilersArmed = (int)v), ("ONGROUND", (u, v) => u.Onground = (int)v),
+        ("COMBUSTION1", (u, v) => u.Combustion1 = (int)v), ("COMBUSTION2", (u, v) => u.Combustion2 = (int)v),
+    ];
 }
 
 public static class SimulatorStatePush
 {
     /// <summary>
-    /// Sets a value and pushes it to every connection that watches that variable; an unchanged value
-    /// is not pushed again.
+    /// Sets a value and pushes it to every connection as a flight update, and to every connection that
+    /// watches that variable; an unchanged value is not pushed again.
     /// </summary>
     public static async Task SetAsync(this SimulatorState sim, IHubClients<IClientProxy> clients, string variable, double value)
     {
         if (sim.Values.TryGetValue(variable, out double old) && old == value)
             return;
         sim.Values[variable] = value;
+        await clients.All.SendAsync("ReceiveFlightUpdate", sim.ToFlightUpdate());
         foreach (var ((connectionId, _), variables) in sim.Watches)
             if (variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
                 await clients.Client(connectionId).SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
