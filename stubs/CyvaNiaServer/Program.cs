@@ -11,6 +11,8 @@ builder.Services.AddSignalR();
 builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
 builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
+builder.Services.AddSingleton<FlightControlsStore>();
+builder.Services.AddSingleton<RulesStore>();
 builder.Services.AddSingleton<ChartStore>();
 
 var app = builder.Build();
@@ -42,6 +44,8 @@ app.MapChartsApi();
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapAircraftApi();
+app.MapFlightControlsApi();
+app.MapRulesApi();
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 

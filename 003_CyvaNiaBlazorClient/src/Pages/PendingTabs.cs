@@ -12,8 +12,6 @@ public class MovingMap : ComponentBase
     [Parameter] public bool UseExternalMap { get; set; }
 }
 
-public class PreventiveLights : ComponentBase { }
-
 public class FlightReports : ComponentBase { }
 
 public class FlightPlans : ComponentBase
@@ -22,8 +20,6 @@ public class FlightPlans : ComponentBase
 }
 
 public class Checklists : ComponentBase { }
-
-public class MobiFlight : ComponentBase { }
 
 public class Tools2 : ComponentBase { }
 
