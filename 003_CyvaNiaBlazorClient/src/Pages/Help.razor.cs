@@ -56,9 +56,10 @@ public partial class Help : ComponentBase
         _editing = true;
     }
 
-    private void CancelEdit()
+    private async Task CancelEdit()
     {
         _editing = false;
+        await LoadContentAsync();
     }
 
     private async Task SaveAsync()
