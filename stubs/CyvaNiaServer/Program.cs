@@ -10,6 +10,7 @@ builder.WebHost.UseStaticWebAssets();
 builder.Services.AddSignalR();
 builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
+builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
 builder.Services.AddSingleton<HelpChatStore>();
 
 var app = builder.Build();
@@ -40,6 +41,7 @@ app.MapHelpChatApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
+app.MapAircraftApi();
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 
