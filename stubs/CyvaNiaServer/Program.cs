@@ -13,6 +13,7 @@ builder.Services.AddSingleton<NavData>();
 builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
 builder.Services.AddSingleton<FlightControlsStore>();
 builder.Services.AddSingleton<RulesStore>();
+builder.Services.AddSingleton<HelpChatStore>();
 builder.Services.AddSingleton<ChartStore>();
 
 var app = builder.Build();
@@ -39,6 +40,7 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
     return new { provider = chosen, key = map["Key"] ?? "", tileUrl = map["TileUrl"] ?? "" };
 });
 
+app.MapHelpChatApi();
 app.MapChartsApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
@@ -46,6 +48,9 @@ app.MapChartsApi();
 app.MapAircraftApi();
 app.MapFlightControlsApi();
 app.MapRulesApi();
+
+// Unknown api/ routes get a 404 rather than index.html; every other deep link
+// (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 
