@@ -53,9 +53,11 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
         Navigation.NavigateTo("/workspace?tab=introduction");
         var workspace = Render<Workspace>();
 
-        // The call comes after the last render, which is when WaitForState looks: poll instead.
-        Assert.True(SpinWait.SpinUntil(() => JSInterop.Invocations.Any(i => i.Identifier == "initializeMapWhenReady"), TimeSpan.FromSeconds(10)));
-        var init = JSInterop.Invocations.Single(i => i.Identifier == "initializeMapWhenReady");
+        // The call comes after the last render, which is when WaitForState looks: poll instead, on the
+        // renderer's thread, where the calls are recorded.
+        bool Called() => workspace.InvokeAsync(() => JSInterop.Invocations.Any(i => i.Identifier == "initializeMapWhenReady")).GetAwaiter().GetResult();
+        Assert.True(SpinWait.SpinUntil(Called, TimeSpan.FromSeconds(10)));
+        var init = JSInterop.Invocations.First(i => i.Identifier == "initializeMapWhenReady");
         Assert.Equal("local", init.Arguments[0]);
         Assert.Equal("Osm", init.Arguments[1]);
     }

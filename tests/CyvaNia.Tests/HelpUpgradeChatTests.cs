@@ -27,11 +27,19 @@ public class HelpUpgradeChatTests : BunitContext, IClassFixture<WebApplicationFa
         Services.AddScoped<LicenseService>();
     }
 
-    private static void Click<T>(IRenderedComponent<T> cut, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
-        cut.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
+    // Found and clicked on the renderer's own thread, so no render falls between the two.
+    private static Task Click<T>(IRenderedComponent<T> cut, string text) where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent.Contains(text)), Wait);
+        return cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains(text)).ClickAsync(new()));
+    }
 
-    private static IElement Field<T>(IRenderedComponent<T> cut, string label) where T : Microsoft.AspNetCore.Components.IComponent =>
-        cut.FindAll(".mud-input-control").First(c => c.TextContent.Contains(label)).QuerySelector("input, textarea")!;
+    private static IElement Field<T>(IRenderedComponent<T> cut, string label) where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        IElement field = null!;
+        cut.WaitForAssertion(() => field = cut.FindAll(".mud-input-control").First(c => c.TextContent.Contains(label)).QuerySelector("input, textarea")!, Wait);
+        return field;
+    }
 
     // MudBlazor's popover services only dispose asynchronously.
     public Task InitializeAsync() => Task.CompletedTask;
@@ -46,10 +54,10 @@ public class HelpUpgradeChatTests : BunitContext, IClassFixture<WebApplicationFa
         help.WaitForAssertion(() => Assert.NotEmpty(help.FindAll(".help-html h1")), Wait);
         Assert.StartsWith("%PDF", await _server.GetStringAsync(help.Find("a[href$='.pdf']").GetAttribute("href")));
 
-        Click(help, "Edit");
+        await Click(help, "Edit");
         Assert.Contains("# ", Field(help, "Markdown").GetAttribute("value") ?? Field(help, "Markdown").TextContent);
         Field(help, "Markdown").Input("# Typed title\n\n**bold** text");
-        Click(help, "Update");
+        await Click(help, "Update");
         help.WaitForAssertion(() => Assert.Equal("Typed title", help.Find(".help-html h1").TextContent), Wait);
 
         var reloaded = Render<Help>();
@@ -57,31 +65,31 @@ public class HelpUpgradeChatTests : BunitContext, IClassFixture<WebApplicationFa
     }
 
     [Fact]
-    public void HelpCancelDropsTheEdit()
+    public async Task HelpCancelDropsTheEdit()
     {
         var help = Render<Help>();
         help.WaitForAssertion(() => Assert.NotEmpty(help.FindAll(".help-html h1")), Wait);
 
-        Click(help, "Edit");
+        await Click(help, "Edit");
         Field(help, "Markdown").Input("# Dropped");
-        Click(help, "Cancel");
+        await Click(help, "Cancel");
         help.WaitForAssertion(() => Assert.NotEmpty(help.FindAll(".help-html h1")), Wait);
-        Click(help, "Edit");
+        await Click(help, "Edit");
 
         Assert.DoesNotContain("Dropped", help.Markup);
     }
 
     [Fact]
-    public void UpgradeShowsFreeAndTheRefusalsOfTrialAndActivation()
+    public async Task UpgradeShowsFreeAndTheRefusalsOfTrialAndActivation()
     {
         var upgrade = Render<Upgrade>();
         Assert.Contains("Current tier: Free", upgrade.Markup);
         Assert.Equal("/workspace?tab=moving-map", upgrade.FindAll("a").Single(a => a.TextContent.Contains("Back to app")).GetAttribute("href"));
 
-        Click(upgrade, "Start 15-day trial");
+        await Click(upgrade, "Start 15-day trial");
         upgrade.WaitForAssertion(() => Assert.Contains("Could not start trial.", Snacks), Wait);
         Field(upgrade, "License key").Change("abcd-1234");
-        Click(upgrade, "Activate");
+        await Click(upgrade, "Activate");
         upgrade.WaitForAssertion(() => Assert.Contains("Activation failed.", Snacks), Wait);
 
         Assert.False(Services.GetRequiredService<LicenseService>().MockMode);
@@ -107,9 +115,9 @@ public class HelpUpgradeChatTests : BunitContext, IClassFixture<WebApplicationFa
         Assert.DoesNotContain(chat.FindAll("button"), b => b.TextContent.Contains("Send"));
 
         var before = await _server.GetFromJsonAsync<List<string>>("api/chat/categories");
-        Click(chat, "Add");
+        await Click(chat, "Add");
         Field(chat, "New Category").Change("Tower");
-        Click(chat, "Add");
+        await Click(chat, "Add");
         chat.WaitForAssertion(() => Assert.Empty(Field(chat, "New Category").GetAttribute("value") ?? ""), Wait);
         Assert.Equal([.. before!, "Tower"], await _server.GetFromJsonAsync<List<string>>("api/chat/categories"));
 

@@ -131,7 +131,7 @@ public class RulesLightsTests : BunitContext, IClassFixture<WebApplicationFactor
         await dialogs.InvokeAsync(() => Services.GetRequiredService<IDialogService>().ShowAsync<RuleEditorDialog>("Rules",
             new DialogParameters<RuleEditorDialog> { { d => d.TargetVar, "IAS" } }));
         dialogs.WaitForAssertion(() => Assert.Contains("Fast below 10000", dialogs.Markup), Wait);
-        dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Add").Click();
-        Assert.Contains(Services.GetRequiredService<ISnackbar>().ShownSnackbars, s => s.Message == "Choose the phase");
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Add").ClickAsync(new()));
+        dialogs.WaitForAssertion(() => Assert.Contains(Services.GetRequiredService<ISnackbar>().ShownSnackbars, s => s.Message == "Choose the phase"), Wait);
     }
 }
