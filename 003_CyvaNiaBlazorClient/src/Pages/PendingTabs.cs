@@ -29,6 +29,4 @@ public class Checklists : ComponentBase { }
 
 public class MobiFlight : ComponentBase { }
 
-public class Tools2 : ComponentBase { }
-
 public class Events : ComponentBase { }

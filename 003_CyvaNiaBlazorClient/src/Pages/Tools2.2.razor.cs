@@ -103,14 +103,14 @@ namespace CyvaNiaBlazorClient.Pages
 
             var rule = SplitRules.FirstOrDefault(r =>
                 AircraftMatches(r.Aircraft) &&
-                string.Equals(r.Variable, concept.Variavel, StringComparison.OrdinalIgnoreCase));
+                string.Equals(r.Variavel, concept.Variavel, StringComparison.OrdinalIgnoreCase));
             // SplitRules holds value-type entries, so "not found" shows up as the default entry
-            // with a null Variable, not as a null rule.
-            if (rule.Variable != null)
+            // with a null Variavel, not as a null rule.
+            if (rule.Variavel != null)
             {
                 // Each switch number adds a name "VARIABLE:N". This lets rows saved per indexed
                 // switch be found along with the plain variable.
-                foreach (var switchNumber in rule.Switches)
+                foreach (var switchNumber in rule.Indexes)
                 {
                     names.Add($"{concept.Variavel}:{switchNumber}");
                 }
@@ -442,14 +442,14 @@ namespace CyvaNiaBlazorClient.Pages
         {
             var rule = SplitRules.FirstOrDefault(r =>
                 AircraftMatches(r.Aircraft) &&
-                string.Equals(r.Variable, concept.Variavel, StringComparison.OrdinalIgnoreCase));
-            if (rule.Variable == null) return concept.Abrev;
+                string.Equals(r.Variavel, concept.Variavel, StringComparison.OrdinalIgnoreCase));
+            if (rule.Variavel == null) return concept.Abrev;
 
             var numbers = Regex.Matches(variavel, @"\d+");
             // The switch suffix is added only when the variable holds exactly one number and that
             // number is one of the rule's switches. For example, "L:switch_12_73X" with switch 12
             // gives Abrev+"12". A name containing two numbers keeps the plain abbreviation.
-            return numbers.Count == 1 && int.TryParse(numbers[0].Value, out var n) && rule.Switches.Contains(n)
+            return numbers.Count == 1 && int.TryParse(numbers[0].Value, out var n) && rule.Indexes.Contains(n)
                 ? concept.Abrev + n
                 : concept.Abrev;
         }

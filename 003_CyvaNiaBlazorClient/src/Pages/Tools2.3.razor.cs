@@ -290,11 +290,11 @@ namespace CyvaNiaBlazorClient.Pages
             _candidates.Clear();
 
             var found = ComputeCandidates(concept);
-            var rule = SplitRules.FirstOrDefault(x => concept.Abrev.Contains(x.variant));
-            // A default tuple has a null whole, so this test means a split rule matched. The first
-            // rule whose variant appears in the abbreviation wins, and the match is
+            var rule = SplitRules.FirstOrDefault(x => concept.Abrev.Contains(x.Aircraft));
+            // A default tuple has a null Variavel, so this test means a split rule matched. The first
+            // rule whose Aircraft appears in the abbreviation wins, and the match is
             // case-sensitive.
-            bool split = rule.whole != null;
+            bool split = rule.Variavel != null;
             if (split)
             {
                 // A candidate with the concept's own name gains one per
@@ -306,7 +306,7 @@ namespace CyvaNiaBlazorClient.Pages
                     // Only an exact-name SimConnect candidate is expanded; the instances share its
                     // confidence and unit.
                     if (c.Source == "SimConnect" && string.Equals(c.Variable, concept.Variavel, StringComparison.OrdinalIgnoreCase))
-                        foreach (var n in rule.instances)
+                        foreach (var n in rule.Indexes)
                             expanded.Add((c.Source, c.Confidence, $"{c.Variable}:{n}", c.Unit, c.Evidence + ", instance " + n));
                 }
                 found = expanded;
@@ -320,7 +320,7 @@ namespace CyvaNiaBlazorClient.Pages
                 {
                     Simulador = MapSimToDbCatalogue(SetupState!.SelectedSimulator),
                     Name = ProfileName,
-                    Abrev = AbrevForSplitPart(variable),
+                    Abrev = SplitAbrev(concept, variable),
                     Variavel = variable,
                     Unidade = unit
                 };

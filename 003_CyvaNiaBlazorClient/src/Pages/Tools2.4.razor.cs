@@ -113,6 +113,13 @@ namespace CyvaNiaBlazorClient.Pages
             return abrev + (distinct ? ds[index] : (index + 1).ToString());
         }
 
+        // The one number in a variable name ("L:ENG_2_N1" -> "2"); null when it has none or several.
+        private static string dym(string variavel)
+        {
+            var m = Regex.Matches(variavel ?? "", @"\d+");
+            return m.Count == 1 ? m[0].Value : null;
+        }
+
         // The concept row's own text box. For concepts with no candidate or
         // without a suitable one: type the variable, press Enter or leave the
         // field and the mapping is saved.

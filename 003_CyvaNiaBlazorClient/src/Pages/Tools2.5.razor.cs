@@ -122,7 +122,7 @@ namespace CyvaNiaBlazorClient.Pages
 
                 // What each variable was named after / in which unit
                 var nameByXref = BuildWatchList()
-                    .ToDictionary(w => w.xref, w => (w.abrev, w.unit), StringComparer.OrdinalIgnoreCase);
+                    .ToDictionary(w => w.Origem, w => (w.Unidade, w.Fonte), StringComparer.OrdinalIgnoreCase);
 
                 var changes = new List<WatchChange>();
                 foreach (var kv in now)

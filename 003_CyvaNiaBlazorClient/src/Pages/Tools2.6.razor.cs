@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 
 namespace CyvaNiaBlazorClient.Pages
 {
-    [Route("/tools2")]
     public partial class Tools2 : ComponentBase, IDisposable
     {
         private List<DataRefsSql> _dataRefs = new();
@@ -184,10 +183,10 @@ namespace CyvaNiaBlazorClient.Pages
 
         private bool _useStandardWhenUnmapped = true;
         /// <summary>
-        /// One entry per Abrev, with counts of valid, changed and new rows, used to build
-        /// _planSummary.
+        /// One entry per phase, with its rows and counts of mapped, unmapped and trimmed variables,
+        /// filled by Propagate.
         /// </summary>
-        private List<(string Abrev, List<DataRefsSelSql> Items, int Valido, int Changed, int New)> _plan = new();
+        private List<(string Phase, List<DataRefsSelSql> Rows, int Mapped, int Unselected, int Trimmed)> _plan = new();
         private string _planAircraft = "";
         private string _planSummary = "";
 

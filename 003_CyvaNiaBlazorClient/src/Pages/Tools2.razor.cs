@@ -15,7 +15,6 @@ using CyvaNia.Shared;
 
 namespace CyvaNiaBlazorClient.Pages
 {
-    [Route("/tools2")]
     public partial class Tools2 : ComponentBase, IDisposable
     {
         private const int MaxSelected = 19;
