@@ -73,8 +73,16 @@ public class FlightHub(SimulatorState sim, NavData nav) : Hub
     {
         variables ??= new();
         sim.Watches[(Context.ConnectionId, kind)] = variables;
-        await Clients.Caller.SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
+        await Push(Clients.Caller, kind, variables);
     }
+
+    /// <summary>
+    /// Monitored values go out as ReceiveMonitorVariablesUpdate; dynamic ones inside a flight
+    /// update's DynamicVariables, where the client reads them.
+    /// </summary>
+    private Task Push(IClientProxy client, string kind, List<DynamicVarDefinition> variables) => kind == "Dynamic"
+        ? client.SendAsync("ReceiveFlightUpdate", new FlightUpdate { DynamicVariables = sim.ValuesFor(variables) })
+        : client.SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
 
     /// <summary>
     /// A changed value is pushed to every connection that watches that variable.
@@ -84,8 +92,8 @@ public class FlightHub(SimulatorState sim, NavData nav) : Hub
         if (sim.Values.TryGetValue(variable, out double old) && old == value)
             return;
         sim.Values[variable] = value;
-        foreach (var ((connectionId, _), variables) in sim.Watches)
+        foreach (var ((connectionId, kind), variables) in sim.Watches)
             if (variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
-                await Clients.Client(connectionId).SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
+                await Push(Clients.Client(connectionId), kind, variables);
     }
 }

@@ -10,6 +10,7 @@ builder.WebHost.UseStaticWebAssets();
 builder.Services.AddSignalR();
 builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
+builder.Services.AddSingleton<VariablesStore>();
 
 var app = builder.Build();
 
@@ -34,6 +35,8 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
     string chosen = known.FirstOrDefault(p => p.Equals(provider, StringComparison.OrdinalIgnoreCase)) ?? map["Provider"] ?? "";
     return new { provider = chosen, key = map["Key"] ?? "", tileUrl = map["TileUrl"] ?? "" };
 });
+
+app.MapVariablesApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.

@@ -650,11 +650,13 @@ public class Variables : ComponentBase, IDisposable
 
     /// <summary>
     /// The whole dictionary is replaced rather than merged, so a key absent from the latest update
-    /// goes blank. The update can arrive off the renderer's context, so the re-render is marshalled
-    /// through InvokeAsync.
+    /// goes blank. While paused the display keeps the values it shows. The update can arrive off
+    /// the renderer's context, so the re-render is marshalled through InvokeAsync.
     /// </summary>
     private void OnMonitorVariablesUpdateReceived(object? sender, Dictionary<string, double> values)
     {
+        if (_isPaused)
+            return;
         _monitorValues = values;
         InvokeAsync(StateHasChanged);
     }
