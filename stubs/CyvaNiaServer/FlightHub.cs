@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.SignalR;
 
 namespace CyvaNiaServer;
 
-public class FlightHub(SimulatorState sim, NavData nav) : Hub
+public class FlightHub(SimulatorState sim, NavData nav, IHubContext<FlightHub> hub) : Hub
 {
     public async Task<bool> ConnectToSimulator(string simType)
     {
@@ -69,11 +69,17 @@ public class FlightHub(SimulatorState sim, NavData nav) : Hub
         return base.OnDisconnectedAsync(exception);
     }
 
-    private async Task Watch(string kind, List<DynamicVarDefinition> variables)
+    /// <summary>
+    /// As from a simulator, the first values come on its next frame, after the request has
+    /// returned to the caller.
+    /// </summary>
+    private Task Watch(string kind, List<DynamicVarDefinition> variables)
     {
         variables ??= new();
         sim.Watches[(Context.ConnectionId, kind)] = variables;
-        await Push(Clients.Caller, kind, variables);
+        var caller = hub.Clients.Client(Context.ConnectionId);
+        _ = Task.Delay(50).ContinueWith(_ => Push(caller, kind, variables));
+        return Task.CompletedTask;
     }
 
     /// <summary>
