@@ -78,7 +78,7 @@ public class FlightHub(SimulatorState sim, NavData nav, IHubContext<FlightHub> h
         variables ??= new();
         sim.Watches[(Context.ConnectionId, kind)] = variables;
         var caller = hub.Clients.Client(Context.ConnectionId);
-        _ = Task.Delay(50).ContinueWith(_ => Push(caller, kind, variables));
+        _ = Task.Delay(500).ContinueWith(_ => Push(caller, kind, variables));
         return Task.CompletedTask;
     }
 
