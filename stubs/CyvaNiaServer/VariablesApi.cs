@@ -1,11 +1,12 @@
 // A stand-in for the CyvaNia server: the simulator variable catalogue, variable profiles, phase
 // profiles and their mappings, aircraft script lists and input events, for the Variables and
 // Tools2 pages. Catalogue data comes from Data/variables.json; what the client sends is kept in
-// memory; live values come from the plain simulator state.
+// memory; live values come from the plain simulator state; aircraft names from AircraftStore.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using brilaRen.Shared;
 using CyvaNia.Shared;
 using static CyvaNiaBlazorClient.Pages.Tools2;
 
@@ -13,13 +14,6 @@ namespace CyvaNiaServer;
 
 public class VariablesStore(IConfiguration config, IWebHostEnvironment env)
 {
-    public sealed class AircraftName
-    {
-        public string MobiFlightName { get; set; } = "";
-        public string Folder { get; set; } = "";
-        public string Title { get; set; } = "";
-    }
-
     public sealed class ScriptList
     {
         public string Aircraft { get; set; } = "";
@@ -31,7 +25,6 @@ public class VariablesStore(IConfiguration config, IWebHostEnvironment env)
     {
         public Dictionary<string, List<DataRefsSql>> DataRefs { get; set; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, List<PhaseProfileItem>> PhaseProfiles { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-        public List<AircraftName> Aircraft { get; set; } = new();
         public List<InputEventDto> InputEvents { get; set; } = new();
         public List<ScriptList> Scripts { get; set; } = new();
     }
@@ -150,14 +143,14 @@ public static class VariablesApi
             return Results.Ok(new { count = items.Count });
         });
 
-        // Aircraft names.
-        app.MapGet("/api/Aircraft/source-names/mobiflight", (VariablesStore store) => store.Data.Aircraft.Select(a => a.MobiFlightName).ToList());
-        app.MapGet("/api/Aircraft/match-title", (string? title, VariablesStore store) =>
-            store.Data.Aircraft.FirstOrDefault(a => a.Title.Length > 0 && (title ?? "").Contains(a.Title, StringComparison.OrdinalIgnoreCase)) is { } a
-                ? Results.Ok(new { folderChk = a.Folder, mobiFlightName = a.MobiFlightName })
+        // The aircraft held by AircraftStore: the one whose MobiFlight name is in the simulator's title, or whose folder is named.
+        IEnumerable<AircraftDto> Aircraft(AircraftStore store) => store.Names().Select(n => store.Find(n)!);
+        app.MapGet("/api/Aircraft/match-title", (string? title, AircraftStore store) =>
+            Aircraft(store).FirstOrDefault(a => a.MobiFlightName.Length > 0 && (title ?? "").Contains(a.MobiFlightName, StringComparison.OrdinalIgnoreCase)) is { } a
+                ? Results.Ok(new { folderChk = a.FolderCHK, mobiFlightName = a.MobiFlightName })
                 : Results.NotFound());
-        app.MapGet("/api/Aircraft/mobiflight-for-folder/{folder}", (string folder, VariablesStore store) =>
-            store.Data.Aircraft.FirstOrDefault(a => a.Folder.Equals(folder, StringComparison.OrdinalIgnoreCase))?.MobiFlightName ?? "");
+        app.MapGet("/api/Aircraft/mobiflight-for-folder/{folder}", (string folder, AircraftStore store) =>
+            Aircraft(store).FirstOrDefault(a => a.FolderCHK.Equals(folder, StringComparison.OrdinalIgnoreCase))?.MobiFlightName ?? "");
 
         // The simulator: its title and input events come from the plain simulator state.
         app.MapGet("/api/FlightControls/AircraftTitle", (SimulatorState sim) => sim.Texts.GetValueOrDefault("AircraftTitle", ""));

@@ -187,12 +187,12 @@ public class VariablesTools2Tests : BunitContext, IClassFixture<LiveStandIn>, IA
     [Fact]
     public void Tools2MapsPhaseVariablesAndPropagatesThePhaseProfiles()
     {
-        JSInterop.Setup<string>("localStorage.getItem", "sfm.profile.aircraft").SetResult("Fenix A320");
+        JSInterop.Setup<string>("localStorage.getItem", "sfm.profile.aircraft").SetResult("FenixA320 CFM SL");
         Setup.SelectedAircraft = "A320";
         var page = Show<Tools2>();
         // The aircraft kept in localStorage is the profile aircraft; its scripts auto-map three phase variables.
         page.WaitForAssertion(() => Assert.Contains("mapped 3 / 7 variables", page.Markup));
-        Assert.Equal("Fenix A320", Setup.ProfileAircraft);
+        Assert.Equal("FenixA320 CFM SL", Setup.ProfileAircraft);
 
         Press(page, () => page.FindAll(".mud-expand-panel-header").First(h => h.TextContent.Contains("Engine Start")));
         Assert.Contains("L:S_OH_EXT_LT_BEACON", Row(page, "LIGHT BEACON", 2).TextContent);
