@@ -78,28 +78,9 @@ public class FlightHub(SimulatorState sim, NavData nav, IHubContext<FlightHub> h
         variables ??= new();
         sim.Watches[(Context.ConnectionId, kind)] = variables;
         var caller = hub.Clients.Client(Context.ConnectionId);
-        _ = Task.Delay(500).ContinueWith(_ => Push(caller, kind, variables));
+        _ = Task.Delay(500).ContinueWith(_ => sim.PushAsync(caller, kind, variables));
         return Task.CompletedTask;
     }
 
-    /// <summary>
-    /// Monitored values go out as ReceiveMonitorVariablesUpdate; dynamic ones inside a flight
-    /// update's DynamicVariables, where the client reads them.
-    /// </summary>
-    private Task Push(IClientProxy client, string kind, List<DynamicVarDefinition> variables) => kind == "Dynamic"
-        ? client.SendAsync("ReceiveFlightUpdate", new FlightUpdate { DynamicVariables = sim.ValuesFor(variables) })
-        : client.SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
-
-    /// <summary>
-    /// A changed value is pushed to every connection that watches that variable.
-    /// </summary>
-    private async Task SetValue(string variable, double value)
-    {
-        if (sim.Values.TryGetValue(variable, out double old) && old == value)
-            return;
-        sim.Values[variable] = value;
-        foreach (var ((connectionId, kind), variables) in sim.Watches)
-            if (variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
-                await Push(Clients.Client(connectionId), kind, variables);
-    }
+    private Task SetValue(string variable, double value) => sim.SetAsync(Clients, variable, value);
 }

@@ -11,6 +11,9 @@ builder.Services.AddSignalR();
 builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
 builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
+builder.Services.AddSingleton<FlightControlsStore>();
+builder.Services.AddSingleton<RulesStore>();
+builder.Services.AddSingleton<HelpChatStore>();
 builder.Services.AddSingleton<VariablesStore>();
 
 var app = builder.Build();
@@ -37,10 +40,14 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
     return new { provider = chosen, key = map["Key"] ?? "", tileUrl = map["TileUrl"] ?? "" };
 });
 
+app.MapHelpChatApi();
+app.MapAircraftApi();
+app.MapFlightControlsApi();
+app.MapRulesApi();
+app.MapVariablesApi();
+
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
-app.MapAircraftApi();
-app.MapVariablesApi();
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 

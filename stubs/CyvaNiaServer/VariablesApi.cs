@@ -1,5 +1,5 @@
 // A stand-in for the CyvaNia server: the simulator variable catalogue, variable profiles, phase
-// profiles and their mappings, aircraft script lists and input events, for the Variables and
+// profiles and their mappings and aircraft script lists, for the Variables and
 // Tools2 pages. Catalogue data comes from Data/variables.json; what the client sends is kept in
 // memory; live values come from the plain simulator state; aircraft names from AircraftStore.
 using System.Collections.Concurrent;
@@ -25,7 +25,6 @@ public class VariablesStore(IConfiguration config, IWebHostEnvironment env)
     {
         public Dictionary<string, List<DataRefsSql>> DataRefs { get; set; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, List<PhaseProfileItem>> PhaseProfiles { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-        public List<InputEventDto> InputEvents { get; set; } = new();
         public List<ScriptList> Scripts { get; set; } = new();
     }
 
@@ -151,14 +150,6 @@ public static class VariablesApi
                 : Results.NotFound());
         app.MapGet("/api/Aircraft/mobiflight-for-folder/{folder}", (string folder, AircraftStore store) =>
             Aircraft(store).FirstOrDefault(a => a.FolderCHK.Equals(folder, StringComparison.OrdinalIgnoreCase))?.MobiFlightName ?? "");
-
-        // The simulator: its title and input events come from the plain simulator state.
-        app.MapGet("/api/FlightControls/AircraftTitle", (SimulatorState sim) => sim.Texts.GetValueOrDefault("AircraftTitle", ""));
-        app.MapGet("/api/FlightControls/EnumerateInputEvents", (VariablesStore store) => store.Data.InputEvents);
-        app.MapPost("/api/FlightControls/ReadInputEvents", (List<ulong> hashes, VariablesStore store, SimulatorState sim) =>
-            hashes.Select(h => store.Data.InputEvents.FirstOrDefault(e => e.Hash == h) is { } e && sim.Values.TryGetValue(e.Name, out double v)
-                ? new InputEventValueDto { Hash = h, Type = "Number", Number = v }
-                : new InputEventValueDto { Hash = h, Type = "NoReply" }).ToList());
     }
 
     private static bool Same(VarMapItem m, string? aircraft, string? csvVariable) =>

@@ -259,21 +259,21 @@ public class VariablesTools2Tests : BunitContext, IClassFixture<LiveStandIn>, IA
     public void Tools2ReadsInputEventValuesAgainstABaseline()
     {
         var page = Show<Tools2>();
-        _server.Sim.Values["LIGHTING_TAXI_1"] = 0;
-        _server.Sim.Values["LIGHTING_LANDING_1"] = 0;
+        _server.Sim.Values["OVHD_EXTLT_BEACON_SWITCH"] = 0;
+        _server.Sim.Values["OVHD_EXTLT_STROBE_SWITCH"] = 0;
 
         Press(page, "Enumerate Events");
-        page.WaitForAssertion(() => Assert.Contains("3 events loaded", page.Markup));
+        page.WaitForAssertion(() => Assert.Contains("4 events loaded", page.Markup));
         Press(page, "Read values");
-        page.WaitForAssertion(() => Assert.Contains("2 read, 1 without reply", page.Markup));
+        page.WaitForAssertion(() => Assert.Contains("2 read, 2 without reply", page.Markup));
         Press(page, "Set baseline");
-        _server.Sim.Values["LIGHTING_TAXI_1"] = 1;
+        _server.Sim.Values["OVHD_EXTLT_BEACON_SWITCH"] = 1;
         Press(page, "Read values");
         page.WaitForAssertion(() => Assert.Contains("1 changed since baseline", page.Markup));
 
         Type(page, () => page.FindAll(".mud-checkbox input").Last(), true, "onchange");
         var events = page.FindAll("table").Last().QuerySelectorAll("tbody tr");
-        Assert.Equal("LIGHTING_TAXI_1", Assert.Single(events).QuerySelector("td")!.TextContent);
+        Assert.Equal("OVHD_EXTLT_BEACON_SWITCH", Assert.Single(events).QuerySelector("td")!.TextContent);
     }
 
     [Fact]

@@ -12,8 +12,6 @@ public class MovingMap : ComponentBase
     [Parameter] public bool UseExternalMap { get; set; }
 }
 
-public class PreventiveLights : ComponentBase { }
-
 public class FlightReports : ComponentBase { }
 
 public class FlightPlans : ComponentBase
@@ -23,6 +21,5 @@ public class FlightPlans : ComponentBase
 
 public class Checklists : ComponentBase { }
 
-public class MobiFlight : ComponentBase { }
 
 public class Events : ComponentBase { }
