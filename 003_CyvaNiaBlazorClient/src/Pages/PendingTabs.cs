@@ -21,6 +21,5 @@ public class FlightPlans : ComponentBase
 
 public class Checklists : ComponentBase { }
 
-public class Tools2 : ComponentBase { }
 
 public class Events : ComponentBase { }
