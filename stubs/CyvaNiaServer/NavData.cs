@@ -10,16 +10,28 @@ namespace CyvaNiaServer;
 /// </summary>
 public class NavData(IConfiguration config, IWebHostEnvironment env)
 {
-    private readonly Lazy<List<Airport>> _airports = new(() =>
+    private readonly Lazy<List<NavAirport>> _airports = new(() =>
     {
         string path = Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data", "airports.json");
         var options = new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip };
-        return JsonSerializer.Deserialize<List<Airport>>(File.ReadAllText(path), options) ?? new();
+        return JsonSerializer.Deserialize<List<NavAirport>>(File.ReadAllText(path), options) ?? new();
     });
 
     /// <summary>
     /// Null when the sample data has no airport of that code.
     /// </summary>
-    public Airport? Find(string icao) =>
+    public NavAirport? Find(string icao) =>
         _airports.Value.FirstOrDefault(a => a.ICAO.Equals(icao?.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    public IReadOnlyList<NavAirport> Airports => _airports.Value;
+}
+
+/// <summary>
+/// An airport of the sample with the country and region it lies in.
+/// </summary>
+public class NavAirport : Airport
+{
+    public string Country { get; set; } = "";
+    public string Region { get; set; } = "";
+    public string IsoRegion { get; set; } = "";
 }

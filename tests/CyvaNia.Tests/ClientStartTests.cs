@@ -13,8 +13,12 @@ using Xunit;
 
 namespace CyvaNia.Tests;
 
-public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>
+public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
 {
+    // MudBlazor's popover services are disposed only asynchronously.
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+    Task IAsyncLifetime.DisposeAsync() => base.DisposeAsync().AsTask();
+
     private readonly HttpClient _server;
 
     public ClientStartTests(WebApplicationFactory<Program> factory)
@@ -26,6 +30,11 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
         Services.AddSingleton<MapState>();
         Services.AddSingleton<IFeatureGate, FeatureGate>();
         Services.AddScoped<LicenseService>();
+        Services.AddSingleton<Utils>();
+        Services.AddSingleton<SetupState>();
+        Services.AddSingleton<AirportState>();
+        Services.AddSingleton<FlightPlanState>();
+        Services.AddScoped<SetupAirports>();
     }
 
     private NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
@@ -34,6 +43,7 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
     public void WorkspaceShowsTheTabTheAddressNamesAndFollowsASwitch()
     {
         Navigation.NavigateTo("/workspace?tab=Introduction");
+        Render<MudBlazor.MudPopoverProvider>();
         var workspace = Render<Workspace>();
         Assert.Contains("Credits", workspace.Markup);
         Assert.Single(workspace.FindAll("#mapContainer"));
@@ -42,9 +52,9 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
         workspace.WaitForAssertion(() => Assert.Contains("Current tier: Free", workspace.Markup));
         Assert.Contains(JSInterop.Invocations, i => i.Identifier == "setActiveMapTargetForTab" && (string?)i.Arguments[0] == "upgrade");
 
-        // An unknown tab falls back to Setup, which is not in the build yet and renders nothing.
+        // An unknown tab falls back to Setup.
         Navigation.NavigateTo("/workspace?tab=nowhere");
-        workspace.WaitForAssertion(() => Assert.DoesNotContain("Current tier", workspace.Markup));
+        workspace.WaitForAssertion(() => Assert.Contains("setup-departure", workspace.Markup));
     }
 
     [Fact]
