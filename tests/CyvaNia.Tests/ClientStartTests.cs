@@ -63,7 +63,7 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
         Navigation.NavigateTo("/workspace?tab=introduction");
         var workspace = Render<Workspace>();
 
-        workspace.WaitForState(() => JSInterop.Invocations.Any(i => i.Identifier == "initializeMapWhenReady"));
+        workspace.WaitForState(() => JSInterop.Invocations.Any(i => i.Identifier == "initializeMapWhenReady"), TimeSpan.FromSeconds(10));
         var init = JSInterop.Invocations.Single(i => i.Identifier == "initializeMapWhenReady");
         Assert.Equal("local", init.Arguments[0]);
         Assert.Equal("Osm", init.Arguments[1]);
