@@ -14,6 +14,7 @@ builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
 builder.Services.AddSingleton<FlightControlsStore>();
 builder.Services.AddSingleton<RulesStore>();
 builder.Services.AddSingleton<HelpChatStore>();
+builder.Services.AddSingleton<VariablesStore>();
 builder.Services.AddSingleton<ChartStore>();
 
 var app = builder.Build();
@@ -48,6 +49,8 @@ app.MapChartsApi();
 app.MapAircraftApi();
 app.MapFlightControlsApi();
 app.MapRulesApi();
+app.MapVariablesApi();
+app.MapSetupApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
