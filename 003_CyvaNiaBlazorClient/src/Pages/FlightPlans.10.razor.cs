@@ -68,9 +68,9 @@ namespace CyvaNiaBlazorClient.Pages
                     return $"{ident}:+{info.MinAltitude:0}";
                 case AltitudeRestrictionType.AtOrBelow when info.MaxAltitude > 0:
                     return $"{ident}:-{info.MaxAltitude:0}";
-                case AltitudeRestrictionType.Between when info.MinAltitude > 0 && info.MaxAltitude > 0:
+                case AltitudeRestrictionType.BlockWindow when info.MinAltitude > 0 && info.MaxAltitude > 0:
                     return $"{ident}:B{info.MinAltitude:0}-{info.MaxAltitude:0}";
-                case AltitudeRestrictionType.At when info.MinAltitude > 0:
+                case AltitudeRestrictionType.Exact when info.MinAltitude > 0:
                     return $"{ident}:{info.MinAltitude:0}";
             }
 
@@ -83,7 +83,7 @@ namespace CyvaNiaBlazorClient.Pages
 
             // A missing or Unknown restriction marks the leg altitude with "~", so it reads as an
             // estimate rather than a restriction.
-            if (info == null || info.RestrictionType == AltitudeRestrictionType.Unknown)
+            if (info == null || info.RestrictionType == AltitudeRestrictionType.None)
             {
                 return $"{ident}:~{altitude:0}";
             }
@@ -112,11 +112,11 @@ namespace CyvaNiaBlazorClient.Pages
             {
                 AltitudeRestrictionType.AtOrAbove when minAlt != null => $"At or above {minAlt:0} ft",
                 AltitudeRestrictionType.AtOrBelow when maxAlt != null => $"At or below {maxAlt:0} ft",
-                AltitudeRestrictionType.Between when minAlt != null && maxAlt != null => $"Between {minAlt:0} and {maxAlt:0} ft",
-                AltitudeRestrictionType.At when minAlt != null => $"At {minAlt:0} ft",
-                AltitudeRestrictionType.FinalApproachFix => (minAlt != null ? $"Final approach fix: at or above {minAlt:0} ft" : maxAlt != null ? $"Final approach fix: at {maxAlt:0} ft" : "Final approach fix")
+                AltitudeRestrictionType.BlockWindow when minAlt != null && maxAlt != null => $"Between {minAlt:0} and {maxAlt:0} ft",
+                AltitudeRestrictionType.Exact when minAlt != null => $"At {minAlt:0} ft",
+                AltitudeRestrictionType.GlideSlope => (minAlt != null ? $"Final approach fix: at or above {minAlt:0} ft" : maxAlt != null ? $"Final approach fix: at {maxAlt:0} ft" : "Final approach fix")
                     + (glideSlope != null ? $", glide slope {glideSlope:0} ft" : ""),
-                AltitudeRestrictionType.VerticalDescentAngle => "VNAV step-down fix" + (glideSlope != null ? $", {glideSlope:0} ft" : ""),
+                AltitudeRestrictionType.VnavStepDown => "VNAV step-down fix" + (glideSlope != null ? $", {glideSlope:0} ft" : ""),
                 _ => null,
             };
 

@@ -293,7 +293,7 @@ namespace CyvaNiaBlazorClient.Pages
                     var tooLate = above && IsSimBriefTodName(waypoint.Ident);
 
                     waypointMarks[i].AltitudeDescription = altDesc?.Symbol ?? "";
-                    waypointMarks[i].RestrictionType = altDesc?.RestrictionType ?? AltitudeRestrictionType.AtAltitude;
+                    waypointMarks[i].RestrictionType = altDesc?.RestrictionType ?? AltitudeRestrictionType.Exact;
                     waypointMarks[i].MinAltitude = altDesc?.MinAltitude;
                     waypointMarks[i].MaxAltitude = altDesc?.MaxAltitude;
                     waypointMarks[i].GlideSlopeAltitude = altDesc?.GlideSlopeAltitude;
@@ -367,8 +367,8 @@ namespace CyvaNiaBlazorClient.Pages
                     waypointMarks[i].origem = classOf(validWaypoints[i]);
 
                 ShowOfpProceduresInCombos(pointsresponse.Ofp,
-                    validWaypoints.LastOrDefault(IsOfpStarFix)?.Ident,
-                    validWaypoints.FirstOrDefault(IsOfpSidFix)?.Ident);
+                    validWaypoints.LastOrDefault(IsOfpSidFix)?.Ident,
+                    validWaypoints.FirstOrDefault(IsOfpStarFix)?.Ident);
 
                 // The first segment starts at the departure airport, so the line leaves the origin
                 // instead of the first fix. Each later segment repeats the previous fix as its
@@ -413,7 +413,7 @@ namespace CyvaNiaBlazorClient.Pages
 
                     // Smooth the turns at the fly-by fixes
                     var smoothed = SuavizaRotaFlyBy(
-                        locs.Select(l => new CyvaNia.Shared.Location { Latitude = l.Latitude, Longitude = l.Longitude }).ToList(), 1.5, 12.0, 0.5);
+                        locs.Select(l => new CyvaNia.Shared.Location { Latitude = l.Latitude, Longitude = l.Longitude }).ToList(), 1.5, 12, 0.5);
 
                     // Only an enroute first segment gets the fixed name simbrief_route; every
                     // other segment name carries its index, so names stay distinct.
@@ -492,5 +492,30 @@ namespace CyvaNiaBlazorClient.Pages
                 Snackbar.Add($"Error drawing SimBrief route: {ex.Message}", Severity.Error);
             }
         }
+
+        // The OFP's fixes with coordinates, the SID and STAR vias read from them and the procedure
+        // of each fix on the chosen SID/STAR/approach, as DrawSimBriefRoute last set them.
+        private List<SimBriefWaypoint> validWaypoints = new();
+        private string sidVia = "", starVia = "", sidViaForKind = "", starViaForCons = "";
+        private Dictionary<string, ComboFix> comboFix = new(StringComparer.OrdinalIgnoreCase);
+
+        // A fix the OFP flies on its STAR; false past either end of the list.
+        private bool IsArrivalProcedureFix(int i) =>
+            i >= 0 && i < validWaypoints.Count && starViaForCons.Length > 0 && validWaypoints[i].IsVia == starViaForCons;
+
+        private bool IsComboCandidate(SimBriefWaypoint w) => comboFix.ContainsKey(w.Ident ?? "");
+
+        private bool IsOnSidVia(SimBriefWaypoint w) => w.IsVia == sidViaForKind;
+
+        private bool IsOfpSidFix(SimBriefWaypoint w) => sidVia.Length > 0 && w.IsVia == sidVia;
+
+        private bool IsOfpStarFix(SimBriefWaypoint w) => starVia.Length > 0 && w.IsVia == starVia;
+
+        // Segment class of an OFP fix: its SID or STAR, else the chosen procedure it lies on, else enroute.
+        private string classOf(SimBriefWaypoint w) =>
+            IsOfpSidFix(w) ? "sid"
+            : IsOfpStarFix(w) ? "star"
+            : comboFix.TryGetValue(w.Ident ?? "", out var c) ? c.Kind
+            : "enroute";
     }
 }

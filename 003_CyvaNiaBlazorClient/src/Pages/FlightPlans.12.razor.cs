@@ -94,10 +94,10 @@ namespace CyvaNiaBlazorClient.Pages
                     && double.IsFinite(a._longitude)
                     && (a._latitude != 0 || a._longitude != 0));
 
-            string selectedRunway = cpl(runway);
+            string selectedRunway = StripRunwayPrefix(runway);
             // The entry for the selected runway is preferred; otherwise any usable entry for the
             // airport, or null when none exists.
-            return airports.FirstOrDefault(a => cpl(a._runwident) == selectedRunway)
+            return airports.FirstOrDefault(a => StripRunwayPrefix(a._runwident) == selectedRunway)
                 ?? airports.FirstOrDefault();
         }
 
@@ -119,8 +119,8 @@ namespace CyvaNiaBlazorClient.Pages
 
             var departure = FindEndpointAirport(flightPlanDep, flightPlanDepRunway);
             var arrival = FindEndpointAirport(flightPlanArr, flightPlanArrRunway);
-            var departureCoordinates = await cpm(flightPlanDep, departure);
-            var arrivalCoordinates = await cpm(flightPlanArr, arrival);
+            var departureCoordinates = await ResolveAirportLocationAsync(flightPlanDep, departure);
+            var arrivalCoordinates = await ResolveAirportLocationAsync(flightPlanArr, arrival);
 
             // Both coordinates are needed to build the fit box, so nothing is drawn when either
             // lookup fails.
@@ -161,10 +161,10 @@ namespace CyvaNiaBlazorClient.Pages
                     true);
             }
 
-            double swLat = Math.Min(departureCoordinates.Value.lat, arrivalCoordinates.Value.lat);
-            double neLat = Math.Max(departureCoordinates.Value.lat, arrivalCoordinates.Value.lat);
-            double swLon = Math.Min(departureCoordinates.Value.lon, arrivalCoordinates.Value.lon);
-            double neLon = Math.Max(departureCoordinates.Value.lon, arrivalCoordinates.Value.lon);
+            double swLat = Math.Min(departureCoordinates.Value.Lat, arrivalCoordinates.Value.Lat);
+            double neLat = Math.Max(departureCoordinates.Value.Lat, arrivalCoordinates.Value.Lat);
+            double swLon = Math.Min(departureCoordinates.Value.Lon, arrivalCoordinates.Value.Lon);
+            double neLon = Math.Max(departureCoordinates.Value.Lon, arrivalCoordinates.Value.Lon);
 
             // When both endpoints share the same point the box has no size; it is widened by 0.05
             // degrees each way so the fit has an area to work with.
@@ -582,6 +582,28 @@ namespace CyvaNiaBlazorClient.Pages
 
                 StateHasChanged();
             }
+        }
+
+        // Threshold of a runway end, from the airport's runway thresholds; null when unknown.
+        private async Task<(double Lat, double Lon)?> RunwayThresholdAsync(string icao, string runway)
+        {
+            var line = await RunwayLineAsync(icao, runway);
+            return line is { } l ? (l.lat1, l.lon1) : null;
+        }
+
+        // A runway from its threshold to the threshold of the opposite end (09L -> 27R); null when
+        // either end is unknown.
+        private async Task<(double lat1, double lon1, double lat2, double lon2)?> RunwayLineAsync(string icao, string runway)
+        {
+            string rw = StripRw(runway);
+            string digits = new string(rw.TakeWhile(char.IsDigit).ToArray());
+            if (!int.TryParse(digits, out int n)) return null;
+            string side = rw[digits.Length..] switch { "L" => "R", "R" => "L", var s => s };
+            string opposite = $"{(n + 17) % 36 + 1:00}{side}";
+            var ends = (await ChartGeoref.GetRunwayThresholdsAsync(icao))
+                .ToDictionary(kv => StripRw(kv.Key), kv => kv.Value);
+            if (!ends.TryGetValue(rw, out var a) || !ends.TryGetValue(opposite, out var b)) return null;
+            return (a.Lat, a.Lon, b.Lat, b.Lon);
         }
     }
 }

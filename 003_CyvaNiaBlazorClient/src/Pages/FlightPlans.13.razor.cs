@@ -264,7 +264,7 @@ namespace CyvaNiaBlazorClient.Pages
                                .Where(t => string.Equals(t.Waypoint, fix, StringComparison.OrdinalIgnoreCase))
                                .GroupBy(t => t.Proc);
                     foreach (var g in sids.OrderBy(g => g.Key))
-                        _fixProcsRows.Add((icao, "SID", g.Key, cpp(g.Select(t => t.MyTransition))));
+                        _fixProcsRows.Add((icao, "SID", g.Key, JoinTransitionNames(g.Select(t => t.MyTransition))));
 
                     // STARs — raw sheet, grouped by procedure with the transitions listed.
                     List<RawStarDto> stars;
@@ -287,14 +287,14 @@ namespace CyvaNiaBlazorClient.Pages
                         .Where(s => string.Equals(s.FixIdentifier, fix, StringComparison.OrdinalIgnoreCase))
                         .GroupBy(s => s.SidstarApproachIdentifier ?? "")
                         .OrderBy(g => g.Key))
-                        _fixProcsRows.Add((icao, "STAR", g.Key, cpp(g.Select(s => s.TransitionIdentifier ?? ""))));
+                        _fixProcsRows.Add((icao, "STAR", g.Key, JoinTransitionNames(g.Select(s => s.TransitionIdentifier ?? ""))));
 
                     // Approaches.
                     var iaps = (await UtilsSvc.leIAPProcedures(Http, icao, AllApproaches))
                                .Where(t => string.Equals(t.Waypoint, fix, StringComparison.OrdinalIgnoreCase))
                                .GroupBy(t => t.Proc);
                     foreach (var g in iaps.OrderBy(g => g.Key))
-                        _fixProcsRows.Add((icao, "Approach", g.Key, cpp(g.Select(t => t.MyTransition))));
+                        _fixProcsRows.Add((icao, "Approach", g.Key, JoinTransitionNames(g.Select(t => t.MyTransition))));
                 }
                 Console.WriteLine($"[FixProcs] {fix} in {string.Join("/", airports)}: {_fixProcsRows.Count} procedures");
             }
@@ -423,7 +423,7 @@ namespace CyvaNiaBlazorClient.Pages
             {
                 // Map geometry is read apart from the panel legs, so a failure here still leaves
                 // the panel filled.
-                appGeo = await ApproachLegsWithGeometryAsync();
+                appGeo = await LoadApproachLegsForMapAsync();
             }
             catch (Exception ex) { Console.WriteLine("[Legs] approach geometry not read: " + ex.Message); }
             // Draw STAR THEN approach.
@@ -442,7 +442,7 @@ namespace CyvaNiaBlazorClient.Pages
             // Leaving 3D: draw the 2D badges back.
             if (was3)
             {
-                try { await FlightPathView.DrawBadgesAsync(JS, animate: true); }
+                try { await FlightPathView.DrawBadgesAsync(JS); }
                 catch (Exception ex) { Console.WriteLine("[SymbolView] badges: " + ex.Message); }
             }
             await RefreshApproachSymbolsAsync();
@@ -499,12 +499,12 @@ namespace CyvaNiaBlazorClient.Pages
                 return;
             }
 
-            var coords = new[] { new { Latitude = sidExit.Value.lat, Longitude = sidExit.Value.lon },
+            var coords = new[] { new { Latitude = sidExit.Value.Latitude, Longitude = sidExit.Value.Longitude },
                                  new { Latitude = best.Value.Lat,    Longitude = best.Value.Lon } };
             // The white dashed line has width 3 and opacity 0.9, and it is named so the transition
             // handler can remove it.
             await JS.InvokeVoidAsync("drawNamedPolyline", "direct_to_iap", coords, "#FFFFFF", 3, true, 0.9, "direct");
-            Console.WriteLine($"[DrawDirectToApproach] {sidExit.Value.label} -> {best.Value.Ident}");
+            Console.WriteLine($"[DrawDirectToApproach] {sidExit.Value.Name} -> {best.Value.Ident}");
         }
 
         /// <summary>

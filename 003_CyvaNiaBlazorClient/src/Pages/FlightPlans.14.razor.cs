@@ -8,6 +8,7 @@ using Microsoft.JSInterop;
 using MudBlazor;
 using brilaRen.Shared;
 using CyvaNia.Shared;
+using Transition = CyvaNia.Shared.Transition;
 
 namespace CyvaNiaBlazorClient.Pages
 {
@@ -49,7 +50,7 @@ namespace CyvaNiaBlazorClient.Pages
                     var aFixes = await RouteGenEndpoints.GetApproachFixesAsync(Http, ins.arr, proc, t);
                     // Only the first fix of each transition counts; fixes further along the
                     // approach never make a STAR match.
-                    if (aFixes.Count > 0) ins.starts.Add(aFixes[0].fix);
+                    if (aFixes.Count > 0) ins.starts.Add(aFixes[0].Name);
                 }
                 if (ins.starts.Count == 0)
                 {
@@ -71,7 +72,7 @@ namespace CyvaNiaBlazorClient.Pages
                 var groups = await BuildStarDrawGroupsAsync(ins.arr, () => runway, allStars);
                 // A STAR matches when its first fix (StarFirst) is one of the approach's first
                 // fixes, compared ignoring case because starts uses OrdinalIgnoreCase.
-                var matches = groups.Where(g => ins.starts.Contains(g.StarFirst))
+                var matches = groups.Where(g => ins.starts.Contains(g.WayPoints[0].Waypoint))
                                     .Select(g => g.Proc).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
                 Console.WriteLine($"[StarsToApproach] {proc}/{(string.IsNullOrWhiteSpace(transit) ? "(all transitions)" : transit)} starts at " +
@@ -314,11 +315,11 @@ namespace CyvaNiaBlazorClient.Pages
 
             // Procedures are only taken when the ICAO passed in is the page's current airport,
             // since the selections belong to that airport.
-            if (SameIcao(depIcao, DepartureIcao) && !string.IsNullOrWhiteSpace(selectedSidProc))
+            if (SameIdent(depIcao, DepartureIcao) && !string.IsNullOrWhiteSpace(selectedSidProc))
                 take(ProcFixes(_sidTransitions, selectedSidProc, selectedSidTransit),
                      "sid", selectedSidProc, selectedSidTransit, depIcao);
 
-            if (SameIcao(arrIcao, ArrivalIcao))
+            if (SameIdent(arrIcao, ArrivalIcao))
             {   // STAR before approach — a fix the two share stays with the STAR
                 if (!string.IsNullOrWhiteSpace(selectedStarProc))
                     take(ProcFixes(_starTransitions, selectedStarProc, selectedStarTransit),
@@ -330,7 +331,7 @@ namespace CyvaNiaBlazorClient.Pages
                         // the map.
                         take((await RouteGenEndpoints.GetApproachFixesAsync(
                                  Http, ArrivalIcao, selectedAppProc, selectedIacTransit))
-                                 .Select(f => f.fix),
+                                 .Select(f => f.Name),
                              "iap", selectedAppProc, selectedIacTransit, arrIcao);
                     }
                     catch (Exception ex)

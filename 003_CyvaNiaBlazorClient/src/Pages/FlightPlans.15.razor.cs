@@ -17,10 +17,10 @@ public partial class FlightPlans
         // A SimBrief briefing supplies its own route — never overwrite it with a chart transition list
         if (_lastSimBriefResponse != null && _lastRouteSource == "Simbrief") return;
 
-        bool sidChosen = cpx(selectedSidProc, selectedSidTransit, SidTransitNames);
-        bool starChosen = cpx(selectedStarProc, selectedStarTransit, StarTransitNames);
+        bool sidChosen = IsProcSelectionComplete(selectedSidProc, selectedSidTransit, SidTransitNames);
+        bool starChosen = IsProcSelectionComplete(selectedStarProc, selectedStarTransit, StarTransitNames);
         // A common approach counts as chosen on the procedure alone, without a transition.
-        bool appChosen = cpx(selectedAppProc, selectedIacTransit, IacTransitNames)
+        bool appChosen = IsProcSelectionComplete(selectedAppProc, selectedIacTransit, IacTransitNames)
                        || (_iacCommonChosen && !string.IsNullOrWhiteSpace(selectedAppProc));
 
         // A procedure picked without its transition gets no fixes — say so instead of a silently emptied box
@@ -108,20 +108,20 @@ public partial class FlightPlans
                 .Where(w => !_boxArrivalFixes.Contains(w) && !_boxDepartureFixes.Contains(w)).ToList();
             // An existing airport word in the box is reused, keeping any runway suffix the user
             // typed. Only when there is none is ICAO or ICAO/RWY built.
-            string D = boxWords.LastOrDefault(w => cpy(w) == arr) ?? (arrRwyBare != null ? arr + "/" + arrRwyBare : arr);
-            string O = boxWords.FirstOrDefault(w => dep.Length > 0 && cpy(w) == dep) ?? (depRwyBare != null && dep.Length > 0 ? dep + "/" + depRwyBare : dep);
+            string D = boxWords.LastOrDefault(w => FixIdent(w) == arr) ?? (arrRwyBare != null ? arr + "/" + arrRwyBare : arr);
+            string O = boxWords.FirstOrDefault(w => dep.Length > 0 && FixIdent(w) == dep) ?? (depRwyBare != null && dep.Length > 0 ? dep + "/" + depRwyBare : dep);
 
             // oi is -1 when no departure word is found, so Skip(oi + 1) then starts at the first
             // word.
-            int oi = boxWords.FindIndex(w => dep.Length > 0 && cpy(w) == dep);
+            int oi = boxWords.FindIndex(w => dep.Length > 0 && FixIdent(w) == dep);
             // The end of the user's middle section is the first arrival fix, then the last
             // arrival-airport word, and otherwise the end of the box. Example: "KAAA/09 X Y ABC
             // KBBB" with arrival[0] = "ABC" gives oi = 0 and ei = 3, so the middle is "X Y".
             int ei = arrival.Count > 0 ? boxWords.FindIndex(w => w == arrival[0]) : -1;
-            if (ei < 0) ei = boxWords.FindLastIndex(w => cpy(w) == arr);
+            if (ei < 0) ei = boxWords.FindLastIndex(w => FixIdent(w) == arr);
             if (ei < 0) ei = boxWords.Count;
             var middle = boxWords.Skip(oi + 1).Take(Math.Max(0, ei - oi - 1))
-                .Where(w => !departure.Contains(w) && cpy(w) != arr).ToList();
+                .Where(w => !departure.Contains(w) && FixIdent(w) != arr).ToList();
 
             var parts = new List<string>();
             if (O.Length > 0) parts.Add(O);

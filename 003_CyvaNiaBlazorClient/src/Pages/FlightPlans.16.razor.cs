@@ -270,7 +270,7 @@ namespace CyvaNiaBlazorClient.Pages
                 putdistances(false, placemarks);
                 await ResetVfrEditingStateAsync();
                 Snackbar.Add($"Loaded GPX with {placemarks.Count} point(s).", Severity.Success);
-                await DrawFlightPathOnMap(placemarks);
+                await DrawFlightPath(placemarks);
                 await FitMapToPlnWaypointsAsync(placemarks);
             }
             catch (Exception ex)
@@ -428,7 +428,7 @@ namespace CyvaNiaBlazorClient.Pages
                 putdistances(false, placemarks);
                 await ResetVfrEditingStateAsync();
                 Snackbar.Add($"Loaded {label} CSV — {raw.Count} pts → {placemarks.Count} pts after decimation.", Severity.Success);
-                await DrawFlightPathOnMap(placemarks);
+                await DrawFlightPath(placemarks);
                 await FitMapToPlnWaypointsAsync(placemarks);
             }
             catch (Exception ex)
@@ -521,7 +521,7 @@ namespace CyvaNiaBlazorClient.Pages
                     (double Lat, double Lon)? threshold = plnArrRwy.Length > 0
                         ? await RunwayThresholdAsync(placemarks[^1].Name, plnArrRwy)
                         : null;
-                    await DrawFlightPathOnMap(placemarks, threshold);
+                    await DrawFlightPath(placemarks, threshold is { } t ? new Location(t.Lat, t.Lon, 0) : null);
                 }
 
                 // Runs for both VFR and non-VFR plans. It needs at least one placemark, which the
@@ -591,7 +591,7 @@ namespace CyvaNiaBlazorClient.Pages
                 for (int i = 1; i < placemarks.Count - 1; i++)
                 {
                     if (placemarks[i].Altitude == 0) z++;
-                    var dist = Haversine(placemarks[i - 1].Latitude, placemarks[i-1].Longitude, placemarks[i].Latitude, placemarks[i].Longitude);
+                    var dist = UtilsSvc.Haversine(placemarks[i - 1].Latitude, placemarks[i-1].Longitude, placemarks[i].Latitude, placemarks[i].Longitude);
                     placemarks[i].distance = Math.Round(dist);
                     // Reads the next point's distance before this loop has set it, so it holds
                     // whatever value the loader left there.
@@ -628,6 +628,52 @@ namespace CyvaNiaBlazorClient.Pages
             double distanceFeet = distance * 3.28084;
             double altitudeFeet = Math.Tan(descentAngle * (Math.PI / 180)) * distanceFeet;
             return altitudePreviousWaypoint + altitudeFeet;
+        }
+
+        // The runways the route string names at its ends ("LPPT/03 ... LEMD/32L"); "" where none.
+        private static (string Dep, string Arr) RunwaysOfRoute(string route)
+        {
+            var t = (route ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            static string Rwy(string token) => token.Split('/', 2) is { Length: 2 } p ? p[1] : "";
+            return t.Length == 0 ? ("", "") : (Rwy(t[0]), Rwy(t[^1]));
+        }
+
+        // Zoom/pan the map to show every point of a loaded plan.
+        private async Task FitMapToPlnWaypointsAsync(List<PlaceMark> placemarks)
+        {
+            if (placemarks.Count == 0) return;
+            await JS.InvokeAsync<bool>("fitMapToBounds", placemarks.Min(p => p.Latitude), placemarks.Min(p => p.Longitude),
+                placemarks.Max(p => p.Latitude), placemarks.Max(p => p.Longitude), 80);
+        }
+
+        // Writes the plan on the map as a simulator PLN - fixes the simulator knows with their type
+        // and region, the rest as User points, the route string in its comment - and hands it to
+        // the server as the newest PLN (api/Utility/latest-pln), which "load the newest PLN" reads
+        // back. A VFR plan is saved as a ride.
+        private async Task SaveSimbriefFlightPlan(bool vfr = false)
+        {
+            var wps = PlaceMarkState.PlaceMarks.OrderBy(p => p.ordem).ToList();
+            if (wps.Count < 2) return;
+            string dep = (wps[0].Name ?? "").Trim(), arr = (wps[^1].Name ?? "").Trim();
+            var known = await ResolvePlnFixesAsync(wps, dep, arr);
+            var sb = new StringBuilder();
+            sb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+            sb.AppendLine("<SimBase.Document Type=\"AceXML\" version=\"1,0\">");
+            sb.AppendLine("    <FlightPlan.FlightPlan>");
+            if (brilaRen.Shared.RouteString.ToComment(_geoRefLocalities) is { } comment) sb.AppendLine("        " + comment);
+            sb.AppendLine($"        <Title>{EscapeXml(dep)} to {EscapeXml(arr)}</Title>");
+            sb.AppendLine($"        <FPType>{(vfr ? "VFR" : "IFR")}</FPType>");
+            sb.AppendLine($"        <DepartureID>{EscapeXml(dep)}</DepartureID>");
+            sb.AppendLine($"        <DestinationID>{EscapeXml(arr)}</DestinationID>");
+            for (int i = 0; i < wps.Count; i++)
+                sb.Append(known.TryGetValue(i, out var fx) ? BuildKnownWaypointXml(wps[i], fx) : BuildUserWaypointXml((wps[i].Name ?? "").Trim(), wps[i]));
+            sb.AppendLine("    </FlightPlan.FlightPlan>");
+            sb.AppendLine("</SimBase.Document>");
+            string name = (vfr ? _loadedRideBaseName ?? $"{dep}{arr}_ride" : $"{dep}{arr}") + ".pln";
+            var resp = await Http.PostAsJsonAsync("api/Utility/latest-pln", new LatestPlnDto { Filename = name, Content = sb.ToString() });
+            if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{name} not saved ({(int)resp.StatusCode})");
+            filePathG = name;
+            Console.WriteLine($"[FlightPlans] saved {name}: {wps.Count} points, {known.Count} known to the simulator");
         }
     }
 }

@@ -10,8 +10,8 @@ using Microsoft.JSInterop;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
-using SignalRCallBackErros;
 using CyvaNia.Shared;
+using Transition = CyvaNia.Shared.Transition;
 using brilaRen.Shared;
 using brilaRen.Shared.AeronauticalNavigation;
 
@@ -19,22 +19,6 @@ namespace CyvaNiaBlazorClient.Pages
 {
     public partial class FlightPlans : ComponentBase, IAsyncDisposable
     {
-        /// <summary>
-        /// Result of BuildThreeDegRamp. MinByIndex maps list indexes before the first restricted
-        /// fix to the ramp altitude there; TODListIndex is -1 when the peak is never reached.
-        /// </summary>
-        private sealed record ThreeDegRamp(
-            Dictionary<int, double> MinByIndex,
-            string RunwayFixName,
-            double MinAlt,
-            double PeakAlt,
-            // position where the ramp reaches the peak altitude; null when it never does
-            double? PeakLat,
-            double? PeakLon,
-            int TODListIndex,
-            double FirstFixLat,
-            double FirstFixLon);
-
         /// <summary>
         /// True for a non-empty name containing "TOP OF DESCENT" in any case, or equal to "TOD"
         /// after trimming.
@@ -59,7 +43,7 @@ namespace CyvaNiaBlazorClient.Pages
                 if (!isFix(i)) continue;
                 var info = infoAt(i);
                 if (info == null) continue;
-                if (info.RestrictionType == AltitudeRestrictionType.None || info.RestrictionType == AltitudeRestrictionType.Unknown) continue;
+                if (info.RestrictionType == AltitudeRestrictionType.None) continue;
                 // A positive maximum altitude wins over the minimum, so an "at or below" limit
                 // anchors the ramp at its ceiling.
                 double? restriction = info.MaxAltitude.HasValue && info.MaxAltitude.Value > 0 ? info.MaxAltitude : info.MinAltitude;

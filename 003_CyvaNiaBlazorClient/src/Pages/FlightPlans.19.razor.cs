@@ -129,7 +129,7 @@ public partial class FlightPlans : ComponentBase, IAsyncDisposable
     /// Records compare by value, so two ComboFix instances with the same Kind, Proc and Transit are
     /// equal and hash the same, for example as dictionary keys.
     /// </summary>
-    private sealed record ComboFix(string Kind, string Proc, string Transit);
+    private sealed record ComboFix(string Kind, string Proc, string Transit, string Owner = "");
 
     private sealed class SectionalChartDto
     {

@@ -789,4 +789,7 @@ public partial class FlightPlans : ComponentBase, IAsyncDisposable
             Snackbar.Add("Error: " + ex.Message, Severity.Error);
         }
     }
+
+    private static bool SelectedStarCoordEntryMatchesConnTransition(string[] entry, string transition) =>
+        entry.Length > 4 && SameIdent(entry[4], transition);
 }

@@ -122,7 +122,7 @@ namespace CyvaNiaBlazorClient.Pages
                         new PolylineLocation(airport.Latitude, airport.Longitude),
                         new PolylineLocation(m.Latitude, m.Longitude)
                     };
-                    await NovaPolylineLocs(seg, "georef_" + m.Name, "#FFD700", 2, dashed: true, tag: "georef_loc");
+                    await NovaPolylineLocs(seg, "georef_" + m.Name, "#FFD700", 2, isDashed: true, origem: "georef_loc");
                 }
 
                 await JS.InvokeVoidAsync("centerMap", result.Latitude, result.Longitude, 10);
@@ -205,8 +205,8 @@ namespace CyvaNiaBlazorClient.Pages
             arrAirportGeo = arrUp;
             searchstringDep = "";
             // Find airport in the loaded list (airports already filtered by aircraft type / purpose)
-            var depAirport = con(depUp, flightPlanDepRunway);
-            var arrAirport = con(arrUp, flightPlanArrRunway);
+            var depAirport = FindAirportRunway(depUp, flightPlanDepRunway);
+            var arrAirport = FindAirportRunway(arrUp, flightPlanArrRunway);
 
             // If either airport is missing, show a warning and stop
             var missing = new List<string>();
@@ -555,13 +555,13 @@ namespace CyvaNiaBlazorClient.Pages
             }
         }
 
-        private Task MakePlanFromRouteLineAsync() => MakePlanFromTextAsync(completeFP);
+        private Task MakePlanFromRouteLineAsync() => MakePlanFromTextAsync(completeFP, false);
 
         // Make Plan: uses the TEXT shown in the Flight Plan box (route builder / FR24 etc).
-        private Task MakePlanFromFlightPlanBoxAsync() => MakePlanFromTextAsync(_geoRefLocalities, fromBox: true);
+        private Task MakePlanFromFlightPlanBoxAsync() => MakePlanFromTextAsync(_geoRefLocalities, fromFlightPlanBox: true);
 
         // Save PLN: same FP text as MAKE PLAN, but writes the .pln file (still builds the plan).
-        private Task SavePlnFromFlightPlanBoxAsync() => MakePlanFromTextAsync(_geoRefLocalities, fromBox: true, savePln: true);
+        private Task SavePlnFromFlightPlanBoxAsync() => MakePlanFromTextAsync(_geoRefLocalities, fromFlightPlanBox: true, savePln: true);
     }
 
 }

@@ -57,8 +57,8 @@ namespace CyvaNiaBlazorClient.Pages
                 await JS.InvokeVoidAsync("removePolylinesByLayer", "flightPath");
                 // Drawn by phase; the plain line is the fallback.
                 if (!await DrawPhasedFlightPathAsync(placemarks, lineEnd))
-                    await JS.InvokeVoidAsync("drawFlightPath", FlyByPoints(placemarks.Select((p, i) => new Location(p.Latitude, p.Longitude, p.Name,
-                        (i < placemarks.Count - 1 && point_alt[i + 1] > 0 ? point_alt[i + 1] : null))).ToList()));
+                    await JS.InvokeVoidAsync("drawFlightPath", SuavizaRotaFlyBy(placemarks.Select((p, i) => new Location(p.Latitude, p.Longitude,
+                        i < placemarks.Count - 1 && placemarks[i + 1].Altitude > 0 ? placemarks[i + 1].Altitude : 0)).ToList()));
                 // The last placemark is the arrival airport.
                 var arrival_icao = placemarks.Count > 0 ? placemarks[^1].Name ?? "" : "";
                 bool IsOnProcedure(PlaceMark pm) => IsSidStarOrLegacyProcPhase(pm.origem);
@@ -270,6 +270,90 @@ namespace CyvaNiaBlazorClient.Pages
             {
                 Console.WriteLine($"ERROR drawing flight path: {ex.Message}");
             }
+        }
+
+        private static bool IsSidStarOrLegacyProcPhase(string? origem) =>
+            string.Equals(origem, "sid", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(origem, "star", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(origem, "iap", StringComparison.OrdinalIgnoreCase);
+
+        // The path in one line per phase (PhaseColors), smoothed at the fly-by fixes and ending at
+        // lineEnd when given. False when no point carries a phase: the caller then draws the plain line.
+        private async Task<bool> DrawPhasedFlightPathAsync(List<PlaceMark> placemarks, Location? lineEnd)
+        {
+            if (placemarks.Count < 2 || !placemarks.Any(p => PhaseColors.ContainsKey(p.origem ?? ""))) return false;
+            var runs = new List<(string Phase, List<Location> Points)>();
+            for (int to = 1; to < placemarks.Count; to++)
+            {
+                string phase = SegmentPhase(to, placemarks);
+                var from = placemarks[to - 1];
+                if (runs.Count == 0 || runs[^1].Phase != phase)
+                    runs.Add((phase, new List<Location> { new Location(from.Latitude, from.Longitude, from.Altitude) }));
+                var p = to == placemarks.Count - 1 && lineEnd is { } end ? end : new Location(placemarks[to].Latitude, placemarks[to].Longitude, placemarks[to].Altitude);
+                runs[^1].Points.Add(p);
+            }
+            for (int i = 0; i < runs.Count; i++)
+                await JS.InvokeVoidAsync("drawNamedPolyline", $"flightPath_{i}_{runs[i].Phase}",
+                    ConvertToPolylineLocations(SuavizaRotaFlyBy(runs[i].Points)), PhaseColors[runs[i].Phase], 4, false, 0.9, "flightPath");
+            return true;
+        }
+
+        // Speed limit (kt) at each fix of the arrival, from the same procedure data as the altitude
+        // descriptions; empty when none is known.
+        private async Task<Dictionary<string, double>> GetSpeedLimitsAsync(IEnumerable<DescentRateFix> fixes, string icao, string starProc)
+        {
+            var names = fixes.Select(f => f.Name).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            try
+            {
+                if (names.Count == 0 || string.IsNullOrWhiteSpace(icao)) return new(StringComparer.OrdinalIgnoreCase);
+                var resp = await Http.PostAsJsonAsync("api/PROC/speed-limits", new { icao, waypointNames = names, procedure = starProc ?? "" });
+                var data = resp.IsSuccessStatusCode ? (await resp.Content.ReadFromJsonAsync<SpeedLimitsResponse>())?.Data : null;
+                return new Dictionary<string, double>(data ?? new(), StringComparer.OrdinalIgnoreCase);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("[DescentRate] speed limits not read: " + ex.Message);
+                return new(StringComparer.OrdinalIgnoreCase);
+            }
+        }
+
+        // A fix with no restriction of its own takes the floor of the next fix with one (its
+        // ceiling, or its minimum when it has none) when its own altitude is lower or unknown.
+        private static List<DescentRateFix> RaiseFloorsToNextCeiling(List<DescentRateFix> fixes)
+        {
+            var result = new List<DescentRateFix>(fixes);
+            for (int i = 0; i < result.Count; i++)
+            {
+                if (result[i].Min is not null || result[i].Max is not null) continue;
+                var next = result.Skip(i + 1).FirstOrDefault(f => f.Min is not null || f.Max is not null);
+                double? floor = next?.Max ?? next?.Min;
+                if (floor is > 0 && !(result[i].Alt >= floor))
+                    result[i] = result[i] with { Alt = floor, AltWhy = $"floor of {next!.Name} ahead" };
+            }
+            return result;
+        }
+
+        // One badge per descending leg between fixes with an altitude: the vertical speed that
+        // loses the leg's height at the speed limit of the fix ahead (250 kt without one), along
+        // the leg. With the arrival's elevation given, the last leg runs down to the airport.
+        private List<FlightPathViewState.Badge> BuildDescentRates(List<DescentRateFix> fixes, Dictionary<string, double> speedLimits, string view,
+            double arrLat, double arrLon, brilaRen.Shared.FlapAdvisor.Model? flaps, ApproachSymbolBuilder.FinalGeometry? final, double? arrElevationFt)
+        {
+            var badges = new List<FlightPathViewState.Badge>();
+            var pts = fixes.Where(f => f.Alt is > 0).ToList();
+            if (arrElevationFt is { } elev) pts.Add(new DescentRateFix("", arrLat, arrLon, elev, true));
+            for (int i = 1; i < pts.Count; i++)
+            {
+                var (a, b) = (pts[i - 1], pts[i]);
+                double nm = HaversineNM(a.Lat, a.Lon, b.Lat, b.Lon);
+                if (nm < 0.5 || a.Alt <= b.Alt) continue;
+                double kt = speedLimits.TryGetValue(b.Name, out var lim) && lim > 0 ? lim : 250;
+                double fpm = (a.Alt!.Value - b.Alt!.Value) * kt / (60 * nm);
+                badges.Add(new FlightPathViewState.Badge($"-{fpm:0} fpm", (a.Lat + b.Lat) / 2, (a.Lon + b.Lon) / 2, "#263238",
+                    $"{a.Name} -> {b.Name}: {a.Alt:0} to {b.Alt:0} ft in {nm:0.0} NM at {kt:0} kt", $"fp_rate{view}_{i}", "#FFFFFF",
+                    TrueBearingDeg(a.Lat, a.Lon, b.Lat, b.Lon)));
+            }
+            return badges;
         }
     }
 }

@@ -140,6 +140,8 @@ public partial class FlightPlans : ComponentBase, IAsyncDisposable
     /// </summary>
     private static readonly Regex TerrainCheckpointNameRegex = new("^HT\\d+$", RegexOptions.Compiled);
 
+    private static bool IsTerrainCheckpointName(string? name) => TerrainCheckpointNameRegex.IsMatch(name ?? "");
+
     /// <summary>Finds the loaded airport by ident, preferring the entry for the given runway.</summary>
     private LGravaNavRunw? FindAirportRunway(string ident, string runway)
     {

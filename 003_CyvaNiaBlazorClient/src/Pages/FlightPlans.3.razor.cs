@@ -4,6 +4,7 @@ using Microsoft.JSInterop;
 using MudBlazor;
 using Newtonsoft.Json.Linq;
 using CyvaNia.Shared;
+using Transition = CyvaNia.Shared.Transition;
 using System.Globalization;
 using System.Net.Http.Json;
 
@@ -213,13 +214,12 @@ namespace CyvaNiaBlazorClient.Pages
             // read from the plate of the arrival airport in the Moving Map (none = no floor)
             if (string.Equals(FlightPlanState.ChartMinimumsIcao, arr, StringComparison.OrdinalIgnoreCase)
                 && selectedAppProc.Length > 0
-                && ChartMinimums.Pick(FlightPlanState.ChartMinimumsJson, selectedAppProc, 'C') is { } mda
-                && mda.valid)
+                && ChartMinimums.Pick(FlightPlanState.ChartMinimumsJson, selectedAppProc, 'C') is { } mda)
             {
-                foreach (PlaceMark fix in marks.Where(m => m.origem == "iap" && m.Altitude > 0 && m.Altitude < mda.altitude))
+                foreach (PlaceMark fix in marks.Where(m => m.origem == "iap" && m.Altitude > 0 && m.Altitude < mda.Minimum))
                 {
-                    Console.WriteLine($"[MakePlan] {fix.Name}: {fix.Altitude:0} ft below the chart's {mda.kind} - {mda.altitude:0} ft in the plan");
-                    fix.Altitude = (int)Math.Ceiling(mda.altitude);
+                    Console.WriteLine($"[MakePlan] {fix.Name}: {fix.Altitude:0} ft below the chart's {mda.Label} - {mda.Minimum:0} ft in the plan");
+                    fix.Altitude = (int)Math.Ceiling(mda.Minimum);
                 }
             }
             else if (selectedAppProc.Length > 0)

@@ -64,7 +64,7 @@ namespace CyvaNiaBlazorClient.Pages
             // Order by procedure layer, then by the order in which the points were unfolded.
             var ordered = unfolded
                 .Select((p, i) => new { p, i })
-                .OrderBy(x => coo(x.p.Layer))
+                .OrderBy(x => LayerOrder(x.p.Layer))
                 .ThenBy(x => x.i)
                 .Select(x => x.p)
                 .ToList();

@@ -132,8 +132,8 @@ namespace CyvaNiaBlazorClient.Pages
             if (!string.Equals(ofp.Destination?.Trim(), arr, StringComparison.OrdinalIgnoreCase)) return false;
             // An empty runway argument skips the runway check. When a runway is given, both sides
             // go through coq before they are compared.
-            if (depRwy.Length > 0 && coq(ofp.depRunway) != coq(depRwy)) return false;
-            if (arrRwy.Length > 0 && coq(ofp.arrRunway) != coq(arrRwy)) return false;
+            if (depRwy.Length > 0 && StripRw(ofp.depRunway) != StripRw(depRwy)) return false;
+            if (arrRwy.Length > 0 && StripRw(ofp.arrRunway) != StripRw(arrRwy)) return false;
             return true;
         }
 

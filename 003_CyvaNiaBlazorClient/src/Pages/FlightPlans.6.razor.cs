@@ -219,7 +219,7 @@ namespace CyvaNiaBlazorClient.Pages
 			// alone.
 			var reordered = GetOrderedVfrPlaceMarks();
 			for (int i = 1; i < reordered.Count; i++)
-				reordered[i].distance = Haversine(reordered[i - 1].Latitude, reordered[i - 1].Longitude, reordered[i].Latitude, reordered[i].Longitude);
+				reordered[i].distance = UtilsSvc.Haversine(reordered[i - 1].Latitude, reordered[i - 1].Longitude, reordered[i].Latitude, reordered[i].Longitude);
 		}
 
 		// Recomputes all high-terrain checkpoints adjacent to the moved waypoint, measuring over
@@ -629,8 +629,8 @@ namespace CyvaNiaBlazorClient.Pages
 			{
 				latitude = pm.Latitude,
 				longitude = pm.Longitude,
-				name = BuildMapLabel(pm),
-				tooltip = BuildMapTooltip(pm)
+				name = VfrPointLabel(pm),
+				tooltip = VfrPointTooltip(pm)
 			}).ToList();
 
 			await JS.InvokeVoidAsync("drawFlightPath", waypoints);
@@ -645,8 +645,8 @@ namespace CyvaNiaBlazorClient.Pages
             {
                 latitude = pm.Latitude,
                 longitude = pm.Longitude,
-                name = BuildMapLabel(pm),
-                tooltip = BuildMapTooltip(pm),
+                name = VfrPointLabel(pm),
+                tooltip = VfrPointTooltip(pm),
                 locked = pm.tipo == "dep" || pm.tipo == "arr"
             }).ToList();
 
@@ -659,8 +659,8 @@ namespace CyvaNiaBlazorClient.Pages
                 {
                     latitude = pm.Latitude,
                     longitude = pm.Longitude,
-                    name = BuildMapLabel(pm),
-                    tooltip = BuildMapTooltip(pm)
+                    name = VfrPointLabel(pm),
+                    tooltip = VfrPointTooltip(pm)
                 }).ToList()
                 : waypoints;
 
@@ -680,5 +680,8 @@ namespace CyvaNiaBlazorClient.Pages
                 );
             }
         }
+
+        private static double GetMagneticTrack(PlaceMark from, PlaceMark to) =>
+            brilaRen.Shared.MagneticVariation.ToMagnetic(BearingDegrees(from, to), from.Latitude, from.Longitude);
 	}
 }

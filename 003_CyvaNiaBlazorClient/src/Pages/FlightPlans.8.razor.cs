@@ -66,14 +66,14 @@ namespace CyvaNiaBlazorClient.Pages
                 var routeStart = new RouteWaypoint
                 {
                     Ident = sidExit?.Name ?? DepartureIcao,
-                    Lat = sidExit?.Lat ?? depInfo.Latitude,
-                    Lon = sidExit?.Lon ?? depInfo.Longitude
+                    Lat = sidExit?.Latitude ?? depInfo.Latitude,
+                    Lon = sidExit?.Longitude ?? depInfo.Longitude
                 };
                 var routeEnd = new RouteWaypoint
                 {
                     Ident = starEntry?.Name ?? ArrivalIcao,
-                    Lat = starEntry?.Lat ?? arrInfo.Latitude,
-                    Lon = starEntry?.Lon ?? arrInfo.Longitude
+                    Lat = starEntry?.Latitude ?? arrInfo.Latitude,
+                    Lon = starEntry?.Longitude ?? arrInfo.Longitude
                 };
 
                 // Talk back only about the pieces actually left dangling — a route without a
@@ -107,11 +107,11 @@ namespace CyvaNiaBlazorClient.Pages
                     ArrLat = arrInfo.Latitude,
                     ArrLon = arrInfo.Longitude,
                     SidExitIdent = sidExit?.Name ?? "",
-                    SidExitLat = sidExit?.Lat ?? 0,
-                    SidExitLon = sidExit?.Lon ?? 0,
+                    SidExitLat = sidExit?.Latitude ?? 0,
+                    SidExitLon = sidExit?.Longitude ?? 0,
                     StarEntryIdent = starEntry?.Name ?? "",
-                    StarEntryLat = starEntry?.Lat ?? 0,
-                    StarEntryLon = starEntry?.Lon ?? 0,
+                    StarEntryLat = starEntry?.Latitude ?? 0,
+                    StarEntryLon = starEntry?.Longitude ?? 0,
                     CruiseFt = Math.Clamp(genRouteCruiseFl, 10, 600) * 100,
                     BoxMarginDeg = 2.0,
                     SnapRadiusNm = 80.0,
@@ -329,7 +329,7 @@ namespace CyvaNiaBlazorClient.Pages
                                 && string.Equals(p.Name, f.Name, StringComparison.OrdinalIgnoreCase))) continue;
                             PlaceMarkState.PlaceMarks.Add(new PlaceMark
                             {
-                                Name = f.Name, Latitude = f.Lat, Longitude = f.Lon, Altitude = (int)Math.Round(f.Altitude),
+                                Name = f.Name, Latitude = f.Lat, Longitude = f.Lon, Altitude = (int)Math.Round(f.Mda),
                                 ordem = ord++, origem = "iap"
                             });
                         }
@@ -375,10 +375,8 @@ namespace CyvaNiaBlazorClient.Pages
                 }
                 catch (Exception ex) { Console.WriteLine($"[GenRoute] altitude descriptions failed: {ex.Message}"); }
 
-                // The same clamped cruise altitude as in the request is passed on. Climb and
-                // descent rates of 0 are passed to Apply.
-                RouteProfile.Apply(planMarks, cruiseFt: Math.Clamp(genRouteCruiseFl, 10, 600) * 100,
-                    climbFpm: 0, descentFpm: 0);
+                // The same clamped cruise altitude as in the request is passed on.
+                RouteProfile.Apply(planMarks, cruiseFt: Math.Clamp(genRouteCruiseFl, 10, 600) * 100);
 
                 PlaceMarkState.NotifyChanged();
 

@@ -179,7 +179,7 @@ namespace CyvaNiaBlazorClient.Pages
                     // An empty id means no earlier OFP was readable; the skip test below then
                     // never fires and the first matching plan is accepted, even if it was
                     // generated before this click.
-                    oldOfpId = LatestOfpId(pre?.Ofp);
+                    oldOfpId = OfpFingerprint(pre?.Ofp);
                 }
                 catch { /* no existing OFP */ }
                 if (oldOfpId.Length > 0)
@@ -221,7 +221,7 @@ namespace CyvaNiaBlazorClient.Pages
                             if (simBriefData != null && simBriefData.Success && simBriefData.Waypoints.Count > 0)
                             {
                                 // Skip the OFP that was already here before we asked for a new one.
-                                if (oldOfpId.Length > 0 && LatestOfpId(simBriefData.Ofp) == oldOfpId) { /* not refreshed yet; keep polling */ }
+                                if (oldOfpId.Length > 0 && OfpFingerprint(simBriefData.Ofp) == oldOfpId) { /* not refreshed yet; keep polling */ }
                                 else if (simBriefData.Origin.Equals(flightPlanDep, StringComparison.OrdinalIgnoreCase)
                                     && simBriefData.Destination.Equals(flightPlanArr, StringComparison.OrdinalIgnoreCase))
                                 {
@@ -342,7 +342,7 @@ namespace CyvaNiaBlazorClient.Pages
                     var uniq = ("allstars_" + star.StarName + "_" + branch.Name).Replace(" ", "_").Replace(":", "_");
                     await NovaPolylineLocs(locs, uniq, branch.HexColor, (int)Math.Round(branch.LineThickness), branch.IsDashed, "allstars");
 
-                    if (branch.Type == BranchType.Trailhead)
+                    if (branch.Type == BranchType.EnrouteTransition)
                     {
                         var startWp = branch.Waypoints[0];
 

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using MudBlazor;
 using CyvaNia.Shared;
+using Transition = CyvaNia.Shared.Transition;
 
 namespace CyvaNiaBlazorClient.Pages;
 
@@ -49,7 +50,7 @@ public partial class FlightPlans
             // mudacor changes only when the procedure changes, so all transitions of one STAR
             // share a label colour. forcor changes for every group, so each polyline gets its own
             // colour.
-            var myoldproc = groups[0].proc;
+            var myoldproc = groups[0].Proc;
             var locsRoute = new List<Location>();
             var nome = "";
             var forcor = 0;

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using brilaRen.Shared;
 using CyvaNia.Shared;
+using Transition = CyvaNia.Shared.Transition;
 using System.Text.Json;
 using System.Net.Http.Json;
 using System.Net.Http.Headers;
@@ -334,7 +335,7 @@ namespace CyvaNiaBlazorClient.Pages
             // An event that used procedures at this arrival limits ALL to its approaches and
             // STARs; otherwise every approach of every runway is shown.
             var ev = FlightPlanState.EventUsed?.FirstOrDefault(IsArrivalEventUsed);
-            var evApps = EventProceduresAtArrival(ev, "APP");
+            var evApps = EventProceduresAtArrival(ev, "IAP");
             var evStars = EventProceduresAtArrival(ev, "STAR");
             if (evApps.Count + evStars.Count > 0)
             {
@@ -491,5 +492,13 @@ namespace CyvaNiaBlazorClient.Pages
                 return null;
             }
         }
+
+        private bool IsArrivalEventUsed(EventUsedDto used) => SameIdent(used.Icao, flightPlanArr);
+
+        // Names of the event's procedures of one kind (IAP / SID / STAR / APPTR); empty without an event.
+        private static List<string> EventProceduresAtArrival(EventUsedDto? used, string kind) =>
+            (used?.Procedures ?? new List<EventUsedProcedure>())
+                .Where(p => string.Equals(p.Kind, kind, StringComparison.OrdinalIgnoreCase))
+                .SelectMany(p => p.Names).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 }

@@ -85,7 +85,7 @@ namespace CyvaNiaBlazorClient.Pages
                     // differing only in case still switches the box. persist: false keeps the
                     // click from saving the runway choice.
                     if (sidRwyMatch is not null && !string.Equals(sidRwyMatch, flightPlanDepRunway, StringComparison.Ordinal))
-                        await OnDepRunwayChanged(sidRwyMatch, persist: false);
+                        await OnDepRunwayChanged(sidRwyMatch, false);
 
                     var sidMatchProc = SidProcNames
                         .FirstOrDefault(n => string.Equals(n, procTrim, StringComparison.OrdinalIgnoreCase));
@@ -191,7 +191,7 @@ namespace CyvaNiaBlazorClient.Pages
                         if (rwyMatch is not null && !string.Equals(rwyMatch, flightPlanArrRunway, StringComparison.Ordinal))
                         {
                             Console.WriteLine($"[SyncCombosFromProcedureClick] IAP: switching arrival runway → Setup '{rwyMatch}'");
-                            await OnArrRunwayChanged(rwyMatch, persist: false);
+                            await OnArrRunwayChanged(rwyMatch, false);
                         }
                     }
 
@@ -229,7 +229,7 @@ namespace CyvaNiaBlazorClient.Pages
                         else if (_eventAwaitingTransition &&
                                  IacTransitNames.Any(n => string.IsNullOrWhiteSpace(n)))
                         {
-                            await EventCommonTrunkChosenAsync(importOfp: true);
+                            await EventCommonTrunkChosenAsync(fromMapClick: true);
                         }
                         else if (string.IsNullOrWhiteSpace(clickedTransit) &&
                                  IacTransitNames.Any(n => string.IsNullOrWhiteSpace(n)))

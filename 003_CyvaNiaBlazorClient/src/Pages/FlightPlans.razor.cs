@@ -18,7 +18,7 @@ namespace CyvaNiaBlazorClient.Pages
         private async Task PreviewOpenSkyAsync(List<PlaceMark> points)
         {
             // Each preview point is passed as (Latitude, Longitude), in that order.
-            var pts = points.Select(p => new az<double, double>(p.Latitude, p.Longitude)).ToList();
+            var pts = points.Select(p => new { p.Latitude, p.Longitude }).ToList();
             await JS.InvokeVoidAsync("drawNamedPolyline", "fr24_preview", pts, "#E65100", 2, false, 1.0, "opensky");
         }
 
@@ -125,6 +125,7 @@ namespace CyvaNiaBlazorClient.Pages
         [Inject] public Fr24TrackState Fr24TrackState { get; set; } = default!;
         [Inject] public IFeatureGate FeatureGate { get; set; } = default!;
         [Inject] public LicenseService License { get; set; } = default!;
+        [Inject] public ChartGeorefClientService ChartGeoref { get; set; } = default!;
 
         private async Task RecordFlightPlansDemoAsync(string controlName, string controlText, string action = "Click", string? notes = null)
         {

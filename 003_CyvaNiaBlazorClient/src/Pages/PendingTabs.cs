@@ -20,11 +20,6 @@ public class NewAircraft : ComponentBase { }
 
 public class NewAircraft2 : ComponentBase { }
 
-public class FlightPlans : ComponentBase
-{
-    [Parameter] public bool UseExternalMap { get; set; }
-}
-
 public class Checklists : ComponentBase { }
 
 public class MobiFlight : ComponentBase { }

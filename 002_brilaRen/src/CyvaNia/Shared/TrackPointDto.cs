@@ -15,5 +15,6 @@ namespace CyvaNia.Shared
         /// </summary>
         public int? AltitudeFt { get; set; }
         public double? SpeedKt { get; set; }
+        public double? HeadingDeg { get; set; }
     }
 }
