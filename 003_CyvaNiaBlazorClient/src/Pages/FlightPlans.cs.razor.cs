@@ -15,7 +15,6 @@ using CyvaNia.Shared;
 
 namespace CyvaNiaBlazorClient.Pages
 {
-    [Route("/flight-plans")]
     public partial class FlightPlans : IAsyncDisposable
     {
 

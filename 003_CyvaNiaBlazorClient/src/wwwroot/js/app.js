@@ -195,3 +195,88 @@
         }
     };
 })();
+
+// ---------------------------------------------------------------- Flight Plans
+
+// The functions the Flight Plans tab calls when it opens and when it marks its departure and
+// arrival airports, drawn on the shared Leaflet map.
+(function () {
+    'use strict';
+
+    let flightPlansRef = null;        // DotNetObjectReference of the Flight Plans page
+    const endpointMarkers = [];       // departure/arrival markers (drawAirportMarker(..., endpoint=true))
+    const airportMarkers = [];        // every other airport marker
+
+    function map() { return window.sfmMap || null; }
+
+    window.blazorSizing = {
+        getWindowSize: function () { return { width: window.innerWidth, height: window.innerHeight }; }
+    };
+
+    // The page hands itself over for the map's call-backs (pins, lines, double-clicks).
+    window.registerFlightPlansComponent = function (dotNetRef) { flightPlansRef = dotNetRef || null; };
+    window.unregisterFlightPlansComponent = function () { flightPlansRef = null; };
+    window.getFlightPlansComponent = function () { return flightPlansRef; };
+
+    function airportIcon(ident, heading) {
+        const rot = 'transform: rotate(' + (Number(heading) || 0) + 'deg);';
+        return L.divIcon({
+            className: 'sfm-airport-marker',
+            html: '<div class="sfm-airport-arrow" style="' + rot + '">&#x2191;</div>'
+                + '<div class="sfm-airport-label">' + String(ident || '').replace(/[<>&"]/g, '') + '</div>',
+            iconSize: [40, 40],
+            iconAnchor: [20, 20]
+        });
+    }
+
+    // An airport marker: an arrow along the runway heading (degrees) and the ident. Endpoint
+    // markers (the plan's departure and arrival) are kept apart so they can be cleared alone.
+    window.drawAirportMarker = function (lat, lon, ident, altitudeFt, length, country, kind, heading, selected, endpoint) {
+        const m = map();
+        if (!m) return;
+        const marker = L.marker([lat, lon], { icon: airportIcon(ident, heading), keyboard: false })
+            .bindTooltip(ident + ' ' + (altitudeFt | 0) + ' ft' + (country ? ' ' + country : '') + (length && length !== '0' ? ', runway ' + length : ''))
+            .addTo(m);
+        marker.sfmIdent = String(ident || '').toUpperCase();
+        (endpoint ? endpointMarkers : airportMarkers).push(marker);
+    };
+
+    function clear(list) {
+        const m = map();
+        list.splice(0).forEach(function (mk) { if (m) m.removeLayer(mk); });
+    }
+    window.clearEndpointAirportMarkers = function () { clear(endpointMarkers); };
+    window.clearAirportMarkers = function () { clear(airportMarkers); };
+
+    // Turns the markers of one airport to a heading, moving them to the runway's centre when it
+    // is given. Returns how many markers were turned.
+    window.rotateAirportMarker = function (icao, heading, lat, lon) {
+        const id = String(icao || '').toUpperCase();
+        let n = 0;
+        endpointMarkers.concat(airportMarkers).forEach(function (mk) {
+            if (mk.sfmIdent !== id) return;
+            mk.setIcon(airportIcon(id, heading));
+            if (typeof lat === 'number' && typeof lon === 'number') mk.setLatLng([lat, lon]);
+            n++;
+        });
+        return n;
+    };
+
+    // Fits the map to a box; false while the map is not there yet (the caller tries again).
+    window.fitMapToBounds = function (swLat, swLon, neLat, neLon, padding) {
+        const m = map();
+        if (!m) return false;
+        m.invalidateSize();
+        m.fitBounds([[swLat, swLon], [neLat, neLon]], { padding: [padding | 0, padding | 0] });
+        return true;
+    };
+
+    window.getMapZoom = function () { const m = map(); return m ? m.getZoom() : 0; };
+    window.setMapZoom = function (zoom) { const m = map(); if (m) m.setZoom(zoom); };
+
+    window.setMapMouseScrollEnabled = function (enabled) {
+        const m = map();
+        if (!m) return;
+        if (enabled) m.scrollWheelZoom.enable(); else m.scrollWheelZoom.disable();
+    };
+})();
