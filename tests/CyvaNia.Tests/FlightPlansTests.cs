@@ -1,0 +1,59 @@
+// The Flight Plans tab as the Workspace opens it (over the shared map), against the server stand-in.
+using System.Reflection;
+using Bunit;
+using CyvaNia.Shared;
+using CyvaNiaBlazorClient.Pages;
+using CyvaNiaBlazorClient.Services;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor.Services;
+using Xunit;
+
+namespace CyvaNia.Tests;
+
+public class FlightPlansTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
+{
+    public FlightPlansTests(WebApplicationFactory<Program> factory)
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddMudServices();
+        Services.AddSingleton(factory.CreateClient());
+        foreach (var t in new[] { typeof(Utils), typeof(MapState), typeof(AirportState), typeof(FlightPlanState), typeof(PlaceMarkState),
+                     typeof(FlightPathViewState), typeof(SetupState), typeof(Fr24TrackState) })
+            Services.AddSingleton(t);
+        Services.AddSingleton<IFeatureGate, FeatureGate>();
+        Services.AddScoped<LicenseService>();
+        Services.AddScoped<DemoRecorderService>();
+        Services.AddScoped<ChartGeorefClientService>();
+
+        // The page reads the window size on opening into its own (private) record.
+        var size = typeof(FlightPlans).GetNestedType("ScreenSize", BindingFlags.NonPublic)!;
+        var handler = typeof(BunitJSInteropSetupExtensions).GetMethods().Single(m => m.Name == "Setup"
+                && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(BunitJSInterop), typeof(string), typeof(object[]) }))
+            .MakeGenericMethod(size).Invoke(null, new object[] { JSInterop, "blazorSizing.getWindowSize", Array.Empty<object>() })!;
+        handler.GetType().GetMethod("SetResult")!.Invoke(handler, new[] { Activator.CreateInstance(size, 1600d, 900d) });
+        JSInterop.Setup<bool>("eval", "typeof window.registerFlightPlansComponent === 'function'").SetResult(true);
+    }
+
+    // MudBlazor's popover service is disposed only asynchronously.
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
+
+    [Fact]
+    public void TheTabOpensOverTheMapWithItsPanelsAndRegistersForTheMapsCallBacks()
+    {
+        Render<MudBlazor.MudPopoverProvider>();
+        var page = Render<FlightPlans>(p => p.Add(f => f.UseExternalMap, true));
+
+        page.WaitForAssertion(() => Assert.Contains(JSInterop.Invocations, i => i.Identifier == "registerFlightPlansComponent"));
+        Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "initializeMapWhenReady");   // the Workspace's map
+        // IFR by default: the bottom drawer lists the IFR routes of the pair.
+        Assert.Contains("IFR routes", page.Markup);
+
+        page.FindAll("button").First(b => b.TextContent.Trim() == "Plan").Click();
+        page.FindAll("button").First(b => b.TextContent.Trim() == "Route").Click();
+        Assert.Contains("Departure", page.Markup);
+        Assert.Contains("Approach transition", page.Markup);
+        Assert.Contains(page.FindAll("button"), b => b.TextContent.Trim() == "Make plan");
+    }
+}
