@@ -39,6 +39,7 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapAircraftApi();
+app.MapFlightPlansApi();
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 

@@ -40,18 +40,18 @@ public class FlightPlansTests : BunitContext, IClassFixture<WebApplicationFactor
     Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
 
     [Fact]
-    public void TheTabOpensOverTheMapWithItsPanelsAndRegistersForTheMapsCallBacks()
+    public async Task TheTabOpensOverTheMapWithItsPanelsAndRegistersForTheMapsCallBacks()
     {
         Render<MudBlazor.MudPopoverProvider>();
         var page = Render<FlightPlans>(p => p.Add(f => f.UseExternalMap, true));
 
-        page.WaitForAssertion(() => Assert.Contains(JSInterop.Invocations, i => i.Identifier == "registerFlightPlansComponent"));
+        await page.WaitForAssertionAsync(() => Assert.Contains(JSInterop.Invocations, i => i.Identifier == "registerFlightPlansComponent"));
         Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "initializeMapWhenReady");   // the Workspace's map
         // IFR by default: the bottom drawer lists the IFR routes of the pair.
         Assert.Contains("IFR routes", page.Markup);
 
-        page.FindAll("button").First(b => b.TextContent.Trim() == "Plan").Click();
-        page.FindAll("button").First(b => b.TextContent.Trim() == "Route").Click();
+        await page.FindAll("button").First(b => b.TextContent.Trim() == "Plan").ClickAsync(new());
+        await page.FindAll("button").First(b => b.TextContent.Trim() == "Route").ClickAsync(new());
         Assert.Contains("Departure", page.Markup);
         Assert.Contains("Approach transition", page.Markup);
         Assert.Contains(page.FindAll("button"), b => b.TextContent.Trim() == "Make plan");

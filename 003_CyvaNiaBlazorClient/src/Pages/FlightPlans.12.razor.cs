@@ -587,8 +587,9 @@ namespace CyvaNiaBlazorClient.Pages
         // Threshold of a runway end, from the airport's runway thresholds; null when unknown.
         private async Task<(double Lat, double Lon)?> RunwayThresholdAsync(string icao, string runway)
         {
-            var line = await RunwayLineAsync(icao, runway);
-            return line is { } l ? (l.lat1, l.lon1) : null;
+            foreach (var (ident, end) in await ChartGeoref.GetRunwayThresholdsAsync(icao))
+                if (StripRw(ident) == StripRw(runway)) return (end.Lat, end.Lon);
+            return null;
         }
 
         // A runway from its threshold to the threshold of the opposite end (09L -> 27R); null when
