@@ -18,8 +18,6 @@ public class FlightReports : ComponentBase { }
 
 public class Checklists : ComponentBase { }
 
-public class MobiFlight : ComponentBase { }
-
 public class Tools2 : ComponentBase { }
 
 public class Events : ComponentBase { }
