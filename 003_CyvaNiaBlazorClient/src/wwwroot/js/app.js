@@ -216,7 +216,10 @@
     // The page hands itself over for the map's call-backs (pins, lines, double-clicks).
     window.registerFlightPlansComponent = function (dotNetRef) { flightPlansRef = dotNetRef || null; };
     window.unregisterFlightPlansComponent = function () { flightPlansRef = null; };
-    window.getFlightPlansComponent = function () { return flightPlansRef; };
+
+    // Called once the page is up. No part of the page draws a chart (no chart element, no other
+    // chart call), so there is nothing to set up.
+    window.initializeChart = function () { };
 
     function airportIcon(ident, heading) {
         const rot = 'transform: rotate(' + (Number(heading) || 0) + 'deg);';
