@@ -12,6 +12,8 @@ builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
 builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
 builder.Services.AddSingleton<FlightControlsStore>();
+builder.Services.AddSingleton<RulesStore>();
+builder.Services.AddSingleton<HelpChatStore>();
 
 var app = builder.Build();
 
@@ -37,11 +39,14 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
     return new { provider = chosen, key = map["Key"] ?? "", tileUrl = map["TileUrl"] ?? "" };
 });
 
-// Unknown api/ routes get a 404 rather than index.html; every other deep link
-// (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
+app.MapHelpChatApi();
 app.MapAircraftApi();
 app.MapFlightControlsApi();
+app.MapRulesApi();
 app.MapFlightPlansApi();
+
+// Unknown api/ routes get a 404 rather than index.html; every other deep link
+// (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 
