@@ -35,6 +35,10 @@ public class FlightPlansTests : BunitContext, IClassFixture<WebApplicationFactor
         JSInterop.Setup<bool>("eval", "typeof window.registerFlightPlansComponent === 'function'").SetResult(true);
     }
 
+    // Finds and clicks in one dispatch: the page re-renders as its loads come back.
+    private static Task Click(IRenderedComponent<FlightPlans> page, string text) =>
+        page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
+
     // MudBlazor's popover service is disposed only asynchronously.
     Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
     Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
@@ -48,12 +52,28 @@ public class FlightPlansTests : BunitContext, IClassFixture<WebApplicationFactor
         await page.WaitForAssertionAsync(() => Assert.Contains(JSInterop.Invocations, i => i.Identifier == "registerFlightPlansComponent"));
         Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "initializeMapWhenReady");   // the Workspace's map
         // IFR by default: the bottom drawer lists the IFR routes of the pair.
-        Assert.Contains("IFR routes", page.Markup);
+        await page.WaitForAssertionAsync(() => Assert.Contains("IFR routes", page.Markup));
 
-        await page.FindAll("button").First(b => b.TextContent.Trim() == "Plan").ClickAsync(new());
-        await page.FindAll("button").First(b => b.TextContent.Trim() == "Route").ClickAsync(new());
+        await Click(page, "Plan");
+        await Click(page, "Route");
         Assert.Contains("Departure", page.Markup);
         Assert.Contains("Approach transition", page.Markup);
         Assert.Contains(page.FindAll("button"), b => b.TextContent.Trim() == "Make plan");
+    }
+
+    [Fact]
+    public async Task TheDepartureAndArrivalChosenInSetupFillIn()
+    {
+        Render<MudBlazor.MudPopoverProvider>();
+        var page = Render<FlightPlans>(p => p.Add(f => f.UseExternalMap, true));
+        await page.WaitForAssertionAsync(() => Assert.Contains(JSInterop.Invocations, i => i.Identifier == "registerFlightPlansComponent"));
+
+        // What Setup hands on when both airports and their runways are chosen.
+        await page.InvokeAsync(() => Services.GetRequiredService<FlightPlanState>().SetFlightPlan("LPPT", "02", "LPFR", "10"));
+        await Click(page, "Plan");
+
+        await page.WaitForAssertionAsync(() => Assert.Equal(new[] { "LPPT", "LPFR" },
+            page.FindAll("input").Select(i => i.GetAttribute("value")).Where(v => v is "LPPT" or "LPFR")));
+        Assert.Contains("IFR routes LPPT-LPFR", page.Markup);
     }
 }
