@@ -76,9 +76,23 @@ public static class SimulatorStatePush
         if (sim.Values.TryGetValue(variable, out double old) && old == value)
             return;
         sim.Values[variable] = value;
-        await clients.All.SendAsync("ReceiveFlightUpdate", sim.ToFlightUpdate());
-        foreach (var ((connectionId, _), variables) in sim.Watches)
-            if (variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
-                await clients.Client(connectionId).SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
+        var dynamic = sim.Watches.Keys.Where(k => k.Kind == "Dynamic").Select(k => k.ConnectionId).ToList();
+        await clients.AllExcept(dynamic).SendAsync("ReceiveFlightUpdate", sim.ToFlightUpdate());
+        foreach (var ((connectionId, kind), variables) in sim.Watches)
+            if (kind == "Dynamic" || variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
+                await sim.PushAsync(clients.Client(connectionId), kind, variables);
+    }
+
+    /// <summary>
+    /// Monitored values go out as ReceiveMonitorVariablesUpdate; dynamic ones inside the flight
+    /// update's DynamicVariables, where the client reads them.
+    /// </summary>
+    public static Task PushAsync(this SimulatorState sim, IClientProxy client, string kind, List<DynamicVarDefinition> variables)
+    {
+        if (kind != "Dynamic")
+            return client.SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
+        var update = sim.ToFlightUpdate();
+        update.DynamicVariables = sim.ValuesFor(variables);
+        return client.SendAsync("ReceiveFlightUpdate", update);
     }
 }

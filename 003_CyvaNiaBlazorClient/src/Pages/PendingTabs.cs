@@ -16,6 +16,5 @@ public class FlightReports : ComponentBase { }
 
 public class Checklists : ComponentBase { }
 
-public class Tools2 : ComponentBase { }
 
 public class Events : ComponentBase { }
