@@ -1,6 +1,7 @@
 // A stand-in for the CyvaNia server: the routes the Flight Plans tab calls when it opens, marks its
 // departure and arrival airports and loads the procedures of their runways, answered by filtering
-// the sample airports and the sample procedures (Data/procedures.json).
+// the sample airports and the sample procedures (Data/procedures.json); and the newest PLN, which is
+// the one the client saved last (kept in memory).
 using System.Text.Json;
 using CyvaNia.Shared;
 
@@ -33,6 +34,11 @@ public static class FlightPlansApi
 
     private sealed record StarRequest(string DestIcao, string Runway);
 
+    /// <summary>The plan the client saved last (SaveSimbriefFlightPlan), which "load the newest PLN" reads back.</summary>
+    private sealed record PlnFile(string Filename, string Content, DateTime SavedAt);
+
+    private static PlnFile? _latestPln;
+
     public static void MapFlightPlansApi(this WebApplication app)
     {
         // One threshold per runway end: where the runway starts.
@@ -50,5 +56,12 @@ public static class FlightPlansApi
         // The names of the approaches to a runway.
         app.MapGet("/api/Transition/approach/by-runway/{icao}/{runway}", (string icao, string runway, HttpContext http) =>
             Results.Ok(Rows(http, "IAP", icao, runway).Select(p => p.Proc).Distinct()));
+
+        app.MapPost("/api/Utility/latest-pln", (PlnFile pln) =>
+        {
+            _latestPln = pln with { SavedAt = DateTime.UtcNow };
+            return Results.Ok();
+        });
+        app.MapGet("/api/Utility/latest-pln", () => _latestPln is null ? Results.NotFound() : Results.Ok(_latestPln));
     }
 }
