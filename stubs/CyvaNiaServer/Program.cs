@@ -45,6 +45,7 @@ app.MapAircraftApi();
 app.MapFlightControlsApi();
 app.MapRulesApi();
 app.MapVariablesApi();
+app.MapSetupApi();
 app.MapFlightPlansApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
