@@ -33,6 +33,7 @@ public class FlightPlansTests : BunitContext, IClassFixture<WebApplicationFactor
             .MakeGenericMethod(size).Invoke(null, new object[] { JSInterop, "blazorSizing.getWindowSize", Array.Empty<object>() })!;
         handler.GetType().GetMethod("SetResult")!.Invoke(handler, new[] { Activator.CreateInstance(size, 1600d, 900d) });
         JSInterop.Setup<bool>("eval", "typeof window.registerFlightPlansComponent === 'function'").SetResult(true);
+        JSInterop.Setup<bool>("fitMapToBounds", _ => true).SetResult(true);
     }
 
     // Finds and clicks in one dispatch: the page re-renders as its loads come back.
@@ -62,7 +63,7 @@ public class FlightPlansTests : BunitContext, IClassFixture<WebApplicationFactor
     }
 
     [Fact]
-    public async Task TheDepartureAndArrivalChosenInSetupFillIn()
+    public async Task TheDepartureAndArrivalChosenInSetupFillInAndAreMarkedOnTheMap()
     {
         Render<MudBlazor.MudPopoverProvider>();
         var page = Render<FlightPlans>(p => p.Add(f => f.UseExternalMap, true));
@@ -75,5 +76,9 @@ public class FlightPlansTests : BunitContext, IClassFixture<WebApplicationFactor
         await page.WaitForAssertionAsync(() => Assert.Equal(new[] { "LPPT", "LPFR" },
             page.FindAll("input").Select(i => i.GetAttribute("value")).Where(v => v is "LPPT" or "LPFR")));
         Assert.Contains("IFR routes LPPT-LPFR", page.Markup);
+        // Marked where the stand-in's airports put them, and the map fitted to both.
+        await page.WaitForAssertionAsync(() => Assert.Equal(new[] { "LPFR", "LPPT" }, JSInterop.Invocations
+            .Where(i => i.Identifier == "drawAirportMarker").Select(i => (string)i.Arguments[2]!).Order()));
+        Assert.Contains(JSInterop.Invocations, i => i.Identifier == "fitMapToBounds");
     }
 }
