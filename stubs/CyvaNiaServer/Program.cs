@@ -51,6 +51,7 @@ app.MapFlightControlsApi();
 app.MapRulesApi();
 app.MapVariablesApi();
 app.MapSetupApi();
+app.MapFlightPlansApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.

@@ -12,11 +12,6 @@ public class MovingMap : ComponentBase
 
 public class FlightReports : ComponentBase { }
 
-public class FlightPlans : ComponentBase
-{
-    [Parameter] public bool UseExternalMap { get; set; }
-}
-
 public class Checklists : ComponentBase { }
 
 
