@@ -18,19 +18,36 @@ public static class FlightPlansApi
 
     private static List<ProcedureRow>? _procedures;
 
-    private static List<ProcedureRow> Procedures(IConfiguration config, IWebHostEnvironment env) =>
-        _procedures ??= JsonSerializer.Deserialize<List<ProcedureRow>>(
+    // Each row takes its position from the sample fixes/navaids, or the runway threshold for RWnn.
+    private static List<ProcedureRow> Procedures(IConfiguration config, IWebHostEnvironment env, NavSample nav, NavData airports) =>
+        _procedures ??= (JsonSerializer.Deserialize<List<ProcedureRow>>(
             File.ReadAllText(Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data", "procedures.json")),
-            new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip }) ?? new();
+            new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip }) ?? new())
+            .Select(p =>
+            {
+                var rw = airports.Find(p.Icao)?.Runways.FirstOrDefault(r => "RW" + r.Identifier == p.Waypoint);
+                (p.Latitude, p.Longitude) = rw != null ? (rw.StartLatitude, rw.StartLongitude)
+                    : nav.Point(p.Waypoint, p.Icao) is { } f ? (f.Latitude, f.Longitude) : (0, 0);
+                p.MyLocation = new Location(p.Latitude, p.Longitude, p.Altitude);
+                return p;
+            }).ToList();
 
     private static string Rw(string? r) => (r ?? "").Trim().ToUpperInvariant() is var s && s.StartsWith("RW") ? s[2..] : s;
 
     // The rows of one kind at the airport, for the runway ("ALL" or none = every runway).
     private static IEnumerable<ProcedureRow> Rows(HttpContext http, string kind, string icao, string? runway) =>
-        Procedures(http.RequestServices.GetRequiredService<IConfiguration>(), http.RequestServices.GetRequiredService<IWebHostEnvironment>())
+        Procedures(http.RequestServices.GetRequiredService<IConfiguration>(), http.RequestServices.GetRequiredService<IWebHostEnvironment>(),
+                http.RequestServices.GetRequiredService<NavSample>(), http.RequestServices.GetRequiredService<NavData>())
             .Where(p => p.Kind == kind && p.Icao.Equals(icao, StringComparison.OrdinalIgnoreCase)
                 && (Rw(runway) is "" or "ALL" || p.Runway == "" || Rw(p.Runway) == Rw(runway)))
             .OrderBy(p => p.Proc).ThenBy(p => p.MyTransition).ThenBy(p => p.SequenceNumber);
+
+    private static string Csv(params object[] f) => string.Join(",", f.Select(v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)));
+
+    private static IEnumerable<string> ApproachRows(HttpContext http, string icao, string proc, string transition) =>
+        Rows(http, "IAP", icao, null).Where(p => p.Proc == proc && p.MyTransition == transition)
+            .Concat(transition == "" ? [] : Rows(http, "IAP", icao, null).Where(p => p.Proc == proc && p.MyTransition == ""))
+            .Select(p => Csv(p.Waypoint, p.Latitude, p.Longitude, p.Altitude));
 
     private sealed record StarRequest(string DestIcao, string Runway);
 
@@ -50,6 +67,23 @@ public static class FlightPlansApi
         // The names of the approaches to a runway.
         app.MapGet("/api/Transition/approach/by-runway/{icao}/{runway}", (string icao, string runway, HttpContext http) =>
             Results.Ok(Rows(http, "IAP", icao, runway).Select(p => p.Proc).Distinct()));
+
+        app.MapGet("/api/PROC/GetIAPProcedures/{icao}/{runway}", (string icao, string runway, HttpContext http) =>
+            Results.Ok(new { data = Rows(http, "IAP", icao, runway).Cast<Transition>() }));
+
+        app.MapGet("/api/Transition/approach/transitions/{icao}/{proc}", (string icao, string proc, HttpContext http) =>
+            Results.Ok(Rows(http, "IAP", icao, null).Where(p => p.Proc == proc && p.MyTransition != "").Select(p => p.MyTransition).Distinct()));
+
+        // A STAR's fixes "ident,lat,lon,alt,transition,seq" (ALL = every transition).
+        app.MapGet("/api/PROC/{icao}/{proc}/{transition}", (string icao, string proc, string transition, string? runway, HttpContext http) =>
+            Results.Ok(new { data = Rows(http, "STAR", icao, runway).Where(p => p.Proc == proc && (transition == "ALL" || p.MyTransition == transition))
+                .Select(p => Csv(p.Waypoint, p.Latitude, p.Longitude, p.Altitude, p.MyTransition, p.SequenceNumber)) }));
+
+        // An approach's fixes "ident,lat,lon,alt": its transition, then the common segment.
+        app.MapGet("/api/IAP/route/{icao}/{proc}/{transition}", (string icao, string proc, string transition, HttpContext http) =>
+            Results.Ok(new { data = ApproachRows(http, icao, proc, transition) }));
+        app.MapGet("/api/IAP/route-ext/{icao}/{proc}", (string icao, string proc, HttpContext http) =>
+            Results.Ok(new { data = ApproachRows(http, icao, proc, "") }));
 
         app.MapPost("/api/Utility/latest-pln", (PlnFile pln) =>
         {
