@@ -79,6 +79,16 @@ public static class FlightPlansApi
             Results.Ok(new { data = Rows(http, "STAR", icao, runway).Where(p => p.Proc == proc && (transition == "ALL" || p.MyTransition == transition))
                 .Select(p => Csv(p.Waypoint, p.Latitude, p.Longitude, p.Altitude, p.MyTransition, p.SequenceNumber)) }));
 
+        // Every STAR row of the airport in its coded form; the route type follows the transition
+        // (none = common route, RWnn = runway transition, else an en-route transition).
+        app.MapGet("/api/PROC/GetAllStarsRaw/{icao}", (string icao, HttpContext http) =>
+            Results.Ok(Rows(http, "STAR", icao, null).Select(p => new brilaRen.Shared.RawStarRow
+            {
+                SIDSTARApproachIdentifier = p.Proc, FixIdentifier = p.Waypoint, FixLatitude = p.Latitude, FixLongitude = p.Longitude,
+                Altitude_1 = p.Altitude, SequenceNumber = p.SequenceNumber, TransitionIdentifier = p.MyTransition,
+                RouteType = p.MyTransition == "" ? "2" : p.MyTransition.StartsWith("RW") ? "3" : "1", PathAndTermination = "TF", TurnDirection = ""
+            })));
+
         // An approach's fixes "ident,lat,lon,alt": its transition, then the common segment.
         app.MapGet("/api/IAP/route/{icao}/{proc}/{transition}", (string icao, string proc, string transition, HttpContext http) =>
             Results.Ok(new { data = ApproachRows(http, icao, proc, transition) }));

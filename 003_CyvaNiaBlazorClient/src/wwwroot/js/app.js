@@ -342,3 +342,373 @@ window.openOfficialChartSite = function (url, searchText) {
         if (enabled) m.scrollWheelZoom.enable(); else m.scrollWheelZoom.disable();
     };
 })();
+
+// ---------------------------------------------------------------- Flight Plans: drawing
+// Procedures, routes, pins and the VFR plan on the shared Leaflet map, and the map's call-backs
+// to the page (registerFlightPlansComponent).
+(function () {
+    'use strict';
+
+    const lines = [];   // { name, layer, line, proc, trans, hidden }
+    const pins = [];    // { tag, layer, name, marker, hidden, owner }
+    const hiddenLayers = {};
+    let vfrLayer = null, legsLayer = null, symbolsLayer = null, sectional = null;
+
+    function map() { return window.sfmMap || null; }
+    function ref() { return window.sfmFlightPlansRef || null; }
+    function call(method) {
+        const r = ref();
+        if (!r) return;
+        r.invokeMethodAsync.apply(r, arguments).catch(function (e) { console.warn('[map] ' + method + ':', e); });
+    }
+    function lc(s) { return String(s == null ? '' : s).toLowerCase(); }
+    function esc(s) { return String(s == null ? '' : s).replace(/[<>&"]/g, function (c) { return '&#' + c.charCodeAt(0) + ';'; }); }
+    // A point as [lat, lon] from any of the shapes the page sends.
+    function ll(p) {
+        if (Array.isArray(p)) return [+p[0], +p[1]];
+        return [+(p.latitude ?? p.Latitude ?? p.lat ?? p.Lat), +(p.longitude ?? p.Longitude ?? p.lon ?? p.Lon ?? p.lng)];
+    }
+    function pts(list) { return (list || []).map(ll).filter(function (q) { return isFinite(q[0]) && isFinite(q[1]); }); }
+
+    // "LPPT_sid_ESP1U_RW20_PT201…" names a procedure line: its procedure and transition.
+    function procOf(name) {
+        const m = /_(sid|star|iap)_([^_]+)_([^_]*)/i.exec(name || '');
+        return m ? { proc: m[2], trans: m[3] } : { proc: '', trans: '' };
+    }
+    function shown(item, on) {
+        const m = map();
+        const layerOff = hiddenLayers[lc(item.layer)];
+        const obj = item.line || item.marker;
+        if (!m || !obj) return;
+        if (on && !layerOff && !item.hidden) { if (!m.hasLayer(obj)) obj.addTo(m); } else m.removeLayer(obj);
+    }
+    function drop(list, test) {
+        const m = map();
+        for (let i = list.length - 1; i >= 0; i--)
+            if (test(list[i])) { if (m) m.removeLayer(list[i].line || list[i].marker); list.splice(i, 1); }
+    }
+
+    // ---- lines
+    function addLine(name, coords, style, layer, tooltip) {
+        const m = map();
+        if (!m) return;
+        window.removePolyline(name);
+        const line = L.polyline(pts(coords), style);
+        if (tooltip) line.bindTooltip(esc(tooltip), { sticky: true });
+        line.on('click', function () { call('PolylineClickedNear', name, layer || ''); });
+        const p = procOf(name);
+        const item = { name: name, layer: layer || 'default', line: line, proc: p.proc, trans: p.trans, hidden: false };
+        lines.push(item);
+        shown(item, true);
+    }
+    window.drawNamedPolyline = function (name, coords, color, width, dashed, opacity, layer) {
+        addLine(name, coords, { color: color, weight: width || 3, opacity: opacity == null ? 0.8 : opacity, dashArray: dashed ? '8 6' : null }, layer, name);
+    };
+    window.drawPolyline = function (name, coords, color, width, tooltip, layer) {
+        addLine(name, coords, { color: color, weight: width || 3, opacity: 0.9 }, layer, tooltip);
+    };
+    window.removePolyline = function (name) { drop(lines, function (l) { return l.name === name; }); };
+    window.deletePolylinesPrefix = function (prefix) { drop(lines, function (l) { return l.name.indexOf(prefix) === 0; }); };
+    window.removePolylinesByLayer = function (layer) { drop(lines, function (l) { return lc(l.layer) === lc(layer); }); };
+    window.clearAllPolylines = function () { drop(lines, function () { return true; }); };
+
+    // A line or pin names a runway as RWnn; one naming another runway than rw does not match.
+    function otherRunway(text, rw) {
+        const want = String(rw || '').toUpperCase().replace(/^RW/, '');
+        const found = String(text || '').toUpperCase().match(/RW\d{2}[LCR]?/g);
+        return !!found && want !== '' && found.every(function (f) { return f.slice(2) !== want; });
+    }
+    window.removePolylinesByLayerNotMatchingRunway = function (layer, rw) {
+        drop(lines, function (l) { return lc(l.layer) === lc(layer) && otherRunway(l.name, rw); });
+    };
+    window.deletePinsNotMatchingRunway = function (layer, rw) {
+        drop(pins, function (p) { return lc(p.tag).indexOf(lc(layer)) === 0 && otherRunway(p.tag, rw); });
+    };
+
+    // Shows only the lines (and labels) of one procedure of the layer; an empty procedure hides
+    // them all. A transition keeps only that transition's lines.
+    window.filterPolylinesByProc = function (layer, proc, transition, trunk) {
+        const want = lc(proc);
+        lines.forEach(function (l) {
+            if (lc(l.layer) !== lc(layer)) return;
+            l.hidden = want === '' || lc(l.proc) !== want || (transition != null && !trunk && lc(l.trans) !== lc(transition));
+            shown(l, true);
+        });
+        pins.forEach(function (p) {
+            const m = new RegExp('^' + lc(layer) + '_(?:[^_]*_)?([^:_]+):').exec(lc(p.tag));
+            if (!m) return;
+            p.hidden = want === '' || m[1] !== want;
+            shown(p, true);
+        });
+    };
+    // Shows every line of the layer again (for the runway, when given); returns how many.
+    window.unfoldVisibleProcedures = function (layer, rw) {
+        let n = 0;
+        lines.concat(pins).forEach(function (l) {
+            if (lc(l.layer) !== lc(layer) && lc(l.tag || '').indexOf(lc(layer)) !== 0) return;
+            l.hidden = otherRunway(l.name || l.tag, rw);
+            shown(l, true);
+            if (l.line && !l.hidden) n++;
+        });
+        return n;
+    };
+    window.unfoldVisibleProcedure = window.unfoldVisibleProcedures;
+    window.setIapAllApproaches = function (on) { window.sfmIapAll = !!on; };
+    window.styleAllIapLines = function () {
+        let n = 0;
+        lines.forEach(function (l) { if (lc(l.layer) === 'iap' && !l.hidden) { l.line.setStyle({ weight: 3, opacity: 0.9 }); n++; } });
+        return n;
+    };
+    // The procedure fixes labelled on visible lines, for "use as arrival".
+    window.getUnfoldedProcedurePoints = function () {
+        return pins.filter(function (p) { return !p.hidden && /^polywp_(star|iap)_/.test(p.tag); }).map(function (p) {
+            const m = /^polywp_(star|iap)_([^:]*):([^_]*)_(.*)$/.exec(p.tag) || [];
+            const at = p.marker.getLatLng();
+            return { lat: at.lat, lon: at.lng, altitude: 0, layer: m[1] || '', ident: m[4] || p.name, proc: m[2] || '', transition: m[3] || '', tag: p.tag };
+        });
+    };
+    // The drawn procedure lines are hidden under the coded legs (drawProcedureLegs) of the same procedures.
+    window.hideProcedureLinesUnderLegs = function (starProc, appProc, starTrans, appTrans) {
+        lines.forEach(function (l) {
+            const proc = lc(l.layer) === 'star' ? starProc : lc(l.layer) === 'iap' ? appProc : '';
+            if (proc && lc(l.proc) === lc(proc)) { l.hidden = true; shown(l, false); }
+        });
+    };
+
+    // ---- pins
+    function addPin(tag, layer, name, lat, lon, html, tooltip, anchor) {
+        const m = map();
+        if (!m || !isFinite(lat) || !isFinite(lon)) return;
+        tag = String(tag || '');
+        if (tag) drop(pins, function (p) { return p.tag === tag && p.name === name; });
+        const marker = L.marker([lat, lon], { icon: L.divIcon({ className: 'sfm-pin', html: html, iconSize: null, iconAnchor: anchor || [0, 0] }), keyboard: false });
+        if (tooltip) marker.bindTooltip(esc(tooltip).replace(/\n/g, '<br>'));
+        marker.on('click', function () { call('PinClickedNear', name, lat, lon, tag); });
+        const item = { tag: tag, layer: layer || 'default', name: name, marker: marker, hidden: false };
+        pins.push(item);
+        shown(item, true);
+    }
+    function box(text, bg, fg, extra) {
+        return '<div style="display:inline-block;white-space:nowrap;padding:1px 4px;border-radius:3px;font:bold 11px sans-serif;background:'
+            + esc(bg) + ';color:' + esc(fg) + ';' + (extra || '') + '">' + esc(text).replace(/\n/g, '<br>') + '</div>';
+    }
+    window.drawWaypointBadge = function (label, lat, lon, bg, layer, tooltip, tag, fg) {
+        addPin(tag, layer, label, lat, lon, box(label, bg || '#FFD700', fg || '#000', 'border:1px solid #333;'), tooltip, [-6, 10]);
+    };
+    window.drawWaypointLabel = function (label, lat, lon, color, layer, tooltip, tag, bg, border, fontSize) {
+        addPin(tag, layer, label, lat, lon, box(label, bg || 'rgba(0,0,0,0.6)', color || '#fff',
+            'border:' + (border | 0 || 1) + 'px solid ' + esc(color || '#fff') + ';' + (fontSize ? 'font-size:' + (fontSize | 0) + 'px;' : '')), tooltip, [-6, 10]);
+    };
+    window.drawSegmentLabel = function (label, lat, lon, bearing, tooltip, tag, fg, bg) {
+        const b = ((+bearing || 0) % 180 + 180) % 180 - 90;   // along the leg, never upside down
+        addPin(tag, 'segment', label, lat, lon, box(label, bg || '#fff', fg || '#000', 'transform:rotate(' + b + 'deg);'), tooltip, [20, 8]);
+    };
+    window.drawDotMarker = function (name, lat, lon, color, layer, tag) {
+        addPin(tag, layer, name, lat, lon, '<div style="width:10px;height:10px;border-radius:5px;background:' + esc(color) + ';border:1px solid #000"></div>'
+            + '<div style="font:bold 11px sans-serif;color:' + esc(color) + '">' + esc(name) + '</div>', name, [5, 5]);
+    };
+    window.deletePinsbyTagPrefix = function (prefix) { drop(pins, function (p) { return p.tag.indexOf(prefix) === 0; }); };
+    window.hasPinsWithTagPrefix = function (prefix) { return pins.some(function (p) { return p.tag.indexOf(prefix) === 0; }); };
+    window.stampPinsOwner = function (prefix, owner) { pins.forEach(function (p) { if (p.tag.indexOf(prefix) === 0) p.owner = owner; }); };
+    window.removeWaypointsByLayer = function (layer) { drop(pins, function (p) { return lc(p.layer) === lc(layer); }); };
+    window.clearAllWaypointLabels = function () { drop(pins, function () { return true; }); };
+    window.clearLayer = function (layer) {
+        window.removePolylinesByLayer(layer);
+        drop(pins, function (p) { return lc(p.layer) === lc(layer) || lc(p.tag).indexOf(lc(layer) + '_') === 0; });
+    };
+    window.toggleLayerVisibility = function (layer, visible) {
+        hiddenLayers[lc(layer)] = !visible;
+        lines.concat(pins).forEach(function (x) { if (lc(x.layer) === lc(layer)) shown(x, true); });
+    };
+
+    // ---- view
+    window.centerMap = function (lat, lon, zoom) { const m = map(); if (m) m.setView([lat, lon], zoom || m.getZoom()); };
+    window.fitMapToVisibleLayer = function (layer) {
+        const m = map();
+        const b = L.latLngBounds([]);
+        lines.forEach(function (l) { if (lc(l.layer) === lc(layer) && !l.hidden) b.extend(l.line.getBounds()); });
+        if (m && b.isValid()) m.fitBounds(b, { padding: [60, 60] });
+    };
+
+    // ---- the flown path, coded legs, airways, symbols
+    window.drawFlightPath = function (points) {
+        window.removePolylinesByLayer('flightPath');
+        addLine('flight_path', points, { color: '#00E5FF', weight: 3, opacity: 0.9 }, 'flightPath', null);
+    };
+    window.drawProcedureLegs = function (segments) {
+        const m = map();
+        if (!m) return;
+        window.clearProcedureLegs();
+        legsLayer = L.layerGroup((segments || []).map(function (s) {
+            return L.polyline(pts(s.coordinates), { color: s.kind === 'arc' ? '#00C853' : '#FFEB3B', weight: 3, dashArray: s.kind === 'vector' ? '6 6' : null })
+                .bindTooltip(esc(s.tooltip || ''), { sticky: true });
+        })).addTo(m);
+    };
+    window.clearProcedureLegs = function () { if (legsLayer && map()) map().removeLayer(legsLayer); legsLayer = null; };
+    window.drawAirwayCorridorSegments = function (segs) {
+        (segs || []).forEach(function (s, i) {
+            addLine('awy_corridor_' + i, [[s.fromLat, s.fromLon], [s.toLat, s.toLon]], { color: '#FFA500', weight: 8, opacity: 0.35 }, 'airways', s.awy);
+        });
+    };
+    window.drawApproachSymbols = function (markers) {
+        const m = map();
+        if (!m) return;
+        window.clearApproachSymbols();
+        symbolsLayer = L.layerGroup((markers || []).map(function (s) {
+            const size = s.size || 12;
+            const shape = s.shape === 'circle' ? 'border-radius:50%;' : s.shape === 'triangle' ? 'clip-path:polygon(50% 0,100% 100%,0 100%);' : '';
+            return L.marker([s.lat, s.lon], { icon: L.divIcon({ className: 'sfm-pin', iconSize: [size, size], iconAnchor: [size / 2, size / 2],
+                html: '<div style="width:' + size + 'px;height:' + size + 'px;background:' + esc(s.color) + ';' + shape + '"></div>'
+                    + (s.label ? '<div style="font:bold 10px sans-serif;color:' + esc(s.color) + '">' + esc(s.label) + '</div>' : '') }) })
+                .bindTooltip(esc(s.title || s.name || ''));
+        })).addTo(m);
+    };
+    window.clearApproachSymbols = function () { if (symbolsLayer && map()) map().removeLayer(symbolsLayer); symbolsLayer = null; };
+
+    // ---- the VFR plan: markers (draggable while editing), segment click/double-click
+    window.setVfrEditPlan = function (waypoints, editable) {
+        const m = map();
+        if (!m) return;
+        if (vfrLayer) m.removeLayer(vfrLayer);
+        vfrLayer = L.layerGroup().addTo(m);
+        if (!editable) return;
+        const wps = waypoints || [];
+        wps.forEach(function (w, i) {
+            const mk = L.marker([w.latitude, w.longitude], { draggable: !w.locked, title: w.tooltip || w.name,
+                icon: L.divIcon({ className: 'sfm-pin', iconAnchor: [-6, 10], iconSize: null, html: box(w.name, w.locked ? '#90CAF9' : '#FFEB3B', '#000') }) });
+            mk.on('dragend', function () { const at = mk.getLatLng(); call('UpdateVfrWaypoint', i, at.lat, at.lng); });
+            vfrLayer.addLayer(mk);
+        });
+        for (let i = 0; i + 1 < wps.length; i++) {
+            const seg = L.polyline([[wps[i].latitude, wps[i].longitude], [wps[i + 1].latitude, wps[i + 1].longitude]], { color: '#000', opacity: 0.01, weight: 14 });
+            seg.on('click', function (e) { L.DomEvent.stop(e); call('SetVfrSelectedSegment', i); });
+            seg.on('dblclick', function (e) { L.DomEvent.stop(e); call('SetVfrSelectedSegment', i); call('InsertVfrWaypointAtSegment', e.latlng.lat, e.latlng.lng); });
+            vfrLayer.addLayer(seg);
+        }
+    };
+
+    // A double-click on the map goes to the page (VFR waypoints), not to zooming.
+    function onMapDblClick(e) { call('MyMapMouseDoubleClick', e.latlng.lat, e.latlng.lng); }
+    const previousRegister = window.registerFlightPlansComponent;
+    window.registerFlightPlansComponent = function (dotNetRef) {
+        previousRegister(dotNetRef);
+        window.sfmFlightPlansRef = dotNetRef || null;
+        (window.sfmMapReady || Promise.resolve(map())).then(function (m) {
+            if (!m) return;
+            m.doubleClickZoom.disable();
+            m.off('dblclick', onMapDblClick).on('dblclick', onMapDblClick);
+        });
+    };
+    const previousUnregister = window.unregisterFlightPlansComponent;
+    window.unregisterFlightPlansComponent = function () {
+        previousUnregister();
+        window.sfmFlightPlansRef = null;
+        const m = map();
+        if (m) { m.off('dblclick', onMapDblClick); m.doubleClickZoom.enable(); }
+    };
+
+    // ---- the traced image over the map: double-clicks become map points; a dragged box on it
+    let tracing = null;
+    function imagePoint(img, e) {
+        const r = img.getBoundingClientRect();
+        return { x: (e.clientX - r.left) * img.naturalWidth / r.width, y: (e.clientY - r.top) * img.naturalHeight / r.height };
+    }
+    window.setupRouteTracingOverlay = function (imgId, dotNetRef) {
+        window.disposeRouteTracingOverlay();
+        const img = document.getElementById(imgId);
+        const m = map();
+        if (!img || !m) return;
+        const onDbl = function (e) {
+            e.preventDefault(); e.stopPropagation();
+            const r = m.getContainer().getBoundingClientRect();
+            const at = m.containerPointToLatLng([e.clientX - r.left, e.clientY - r.top]);
+            dotNetRef.invokeMethodAsync('OnImageRouteDblClick', at.lat, at.lng);
+        };
+        img.addEventListener('dblclick', onDbl);
+        tracing = { img: img, onDbl: onDbl };
+    };
+    window.disposeRouteTracingOverlay = function () {
+        if (tracing) tracing.img.removeEventListener('dblclick', tracing.onDbl);
+        tracing = null;
+    };
+    let rect = null;
+    window.setupImageRectDraw = function (imgId, dotNetRef) {
+        window.clearImageRectOverlay();
+        const img = document.getElementById(imgId);
+        if (!img || !img.parentNode) return;
+        const box = document.createElement('div');
+        box.style.cssText = 'position:absolute;border:2px dashed #FFEB3B;pointer-events:none;display:none';
+        img.parentNode.appendChild(box);
+        let start = null;
+        const down = function (e) { e.preventDefault(); start = { e: e, p: imagePoint(img, e) }; };
+        const move = function (e) {
+            if (!start) return;
+            const pr = img.parentNode.getBoundingClientRect();
+            box.style.display = 'block';
+            box.style.left = (Math.min(start.e.clientX, e.clientX) - pr.left) + 'px';
+            box.style.top = (Math.min(start.e.clientY, e.clientY) - pr.top) + 'px';
+            box.style.width = Math.abs(e.clientX - start.e.clientX) + 'px';
+            box.style.height = Math.abs(e.clientY - start.e.clientY) + 'px';
+        };
+        const up = function (e) {
+            if (!start) return;
+            const a = start.p, b = imagePoint(img, e);
+            start = null;
+            dotNetRef.invokeMethodAsync('OnImageRectDefined', Math.min(a.x, b.x), Math.min(a.y, b.y), Math.max(a.x, b.x), Math.max(a.y, b.y));
+        };
+        img.addEventListener('mousedown', down);
+        document.addEventListener('mousemove', move);
+        document.addEventListener('mouseup', up);
+        rect = { img: img, box: box, down: down, move: move, up: up };
+    };
+    window.clearImageRectOverlay = function () {
+        if (!rect) return;
+        rect.img.removeEventListener('mousedown', rect.down);
+        document.removeEventListener('mousemove', rect.move);
+        document.removeEventListener('mouseup', rect.up);
+        rect.box.remove();
+        rect = null;
+    };
+    // The part of the image inside the box (natural pixels), as a PNG data URL.
+    window.cropImageToRect = function (imgId, x1, y1, x2, y2) {
+        const img = document.getElementById(imgId);
+        if (!img) return null;
+        const c = document.createElement('canvas');
+        c.width = Math.max(1, Math.round(x2 - x1)); c.height = Math.max(1, Math.round(y2 - y1));
+        c.getContext('2d').drawImage(img, x1, y1, c.width, c.height, 0, 0, c.width, c.height);
+        return c.toDataURL('image/png');
+    };
+
+    // ---- overlays: the sectional tiles come from the stand-in; radar is an outside service
+    window.addSectionalLayer = function (url, bbox, opacity) {
+        const m = map();
+        if (!m) return false;
+        window.removeSectionalLayer();
+        const b = Array.isArray(bbox) && bbox.length === 2 ? L.latLngBounds([bbox[0][1], bbox[0][0]], [bbox[1][1], bbox[1][0]]) : undefined;
+        sectional = L.tileLayer(url, { bounds: b, opacity: opacity == null ? 0.7 : opacity, maxZoom: 19 }).addTo(m);
+        return true;
+    };
+    window.removeSectionalLayer = function () { if (sectional && map()) map().removeLayer(sectional); sectional = null; };
+    window.setSectionalOpacity = function (o) { if (sectional) sectional.setOpacity(o); };
+    window.addRainviewerLayer = function () { console.warn('[map] radar: the service is not here'); return null; };
+    window.removeRainviewerLayer = function () { };
+    window.setRainviewerOpacity = function () { };
+    window.clearFr24Track = function () { window.removePolylinesByLayer('fr24'); };
+    window.clearFr24WpMarkers = function () { window.removeWaypointsByLayer('fr24'); };
+
+    // ---- files and windows
+    window.triggerFilePicker = function (selector) { const el = document.querySelector(selector); if (el) el.click(); };
+    function download(name, blob) {
+        const a = document.createElement('a');
+        a.href = URL.createObjectURL(blob);
+        a.download = name;
+        document.body.appendChild(a);
+        a.click();
+        setTimeout(function () { URL.revokeObjectURL(a.href); a.remove(); }, 0);
+    }
+    window.downloadTextFile = function (name, text) { download(name, new Blob([text], { type: 'text/plain' })); };
+    window.downloadCsvFile = function (name, isBase64, data) {
+        download(name, new Blob([isBase64 ? Uint8Array.from(atob(data), function (c) { return c.charCodeAt(0); }) : data], { type: 'text/csv' }));
+    };
+    window.openPopup = function (url, name, features) { const w = window.open(url, name, features); return !!w; };
+})();
