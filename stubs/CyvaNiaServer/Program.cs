@@ -54,6 +54,7 @@ app.MapVariablesApi();
 app.MapSetupApi();
 app.MapFlightPlansApi();
 app.MapNavaidsApi();
+app.MapRoutesApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
