@@ -14,7 +14,6 @@ using CyvaNiaBlazorClient.Services;
 
 namespace CyvaNiaBlazorClient.Pages
 {
-    [Route("/checklist")]
     public partial class Checklists : ComponentBase, IDisposable
     {
         private bool _initialized;
@@ -80,6 +79,9 @@ namespace CyvaNiaBlazorClient.Pages
                     .Where(group => group.Value.Count > 0);
             }
         }
+
+        private static bool ItemMatches(ChecklistItem item, string search) =>
+            (item.Keywords ?? "").Contains(search, StringComparison.OrdinalIgnoreCase);
         private List<string> aircrafts
         {
             get => ChecklistState.Aircrafts;

@@ -21,8 +21,6 @@ public class FlightPlans : ComponentBase
     [Parameter] public bool UseExternalMap { get; set; }
 }
 
-public class Checklists : ComponentBase { }
-
 public class MobiFlight : ComponentBase { }
 
 public class Tools2 : ComponentBase { }
