@@ -34,6 +34,13 @@ public class ChecklistStore
         }
     }
 
+    /// <summary>Runs a change on the held rows, by aircraft, under the store's lock; a new row takes
+    /// the id that the second argument gives.</summary>
+    public T Change<T>(Func<Dictionary<string, List<ChecklistItem>>, Func<int>, T> change)
+    {
+        lock (_lock) return change(_rows, () => _nextId++);
+    }
+
     /// <summary>The sections (groups) of the aircraft's checklist, in the order they first come.</summary>
     public List<ChecklistSectionDto> Sections(string aircraft) =>
         Rows(aircraft).GroupBy(r => r.Group ?? "")

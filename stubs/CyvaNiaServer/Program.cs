@@ -11,6 +11,7 @@ builder.Services.AddSignalR();
 builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
 builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
+builder.Services.AddSingleton<PanelStore>();
 
 var app = builder.Build();
 
@@ -39,6 +40,7 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapAircraftApi();
+app.MapChecklistsApi();
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 
