@@ -655,6 +655,45 @@ public partial class Checklists : ComponentBase
         StateHasChanged();
     }
 
+    // ------- The checklist run: the section's Must items in ChecklistConfirmDialog -------
+
+    [Inject] private IDialogService DialogService { get; set; } = default!;
+    private bool _itemPanelVisible;
+    private string _itemPanelImage = "";
+    private string _itemPanelText = "";
+    private string _itemPanel = "";
+
+    private async Task RunChecklistAsync(string group)
+    {
+        var items = checklistGroups.GetValueOrDefault(group)?.Where(i => i.Prioritary).ToList() ?? new();
+        await DialogService.ShowAsync<CyvaNiaBlazorClient.Components.ChecklistConfirmDialog>(group,
+            new DialogParameters<CyvaNiaBlazorClient.Components.ChecklistConfirmDialog>
+            {
+                { x => x.Description, group },
+                { x => x.Items, items },
+                { x => x.OnShowPanelRequested, EventCallback.Factory.Create<ChecklistItem>(this, ShowItemPanelAsync) },
+            },
+            new DialogOptions { Position = DialogPosition.BottomCenter, MaxWidth = MaxWidth.Large, BackdropClick = false });
+    }
+
+    // The image button of a checklist row: its panel in PanelImageViewer, to label its control.
+    private async Task ShowItemPanelAsync(ChecklistItem item)
+    {
+        _itemPanel = System.IO.Path.GetFileNameWithoutExtension(item.FileName ?? "");
+        try
+        {
+            var result = await Http.GetFromJsonAsync<PanelImageResponse>(
+                $"api/checklists/panel-image/{Uri.EscapeDataString(item.Aircraft ?? "")}/{Uri.EscapeDataString(_itemPanel)}");
+            _itemPanelImage = result?.ImageDataUrl ?? "";
+            _itemPanelText = string.IsNullOrWhiteSpace(item.NameOp) ? item.NameC ?? "" : item.NameOp;
+            _itemPanelVisible = true;
+        }
+        catch (Exception ex)
+        {
+            Snackbar.Add($"Error loading panel image: {ex.Message}", Severity.Error);
+        }
+    }
+
     // ------- Generacion de las reglas de fase con la IA: solo la primera vez -------
 
     // Las reglas se generan UNA vez por aeronave.

@@ -195,3 +195,108 @@
         }
     };
 })();
+
+// ---------------------------------------------------------------- Checklists: panel images and the checklist voice
+(function () {
+    'use strict';
+
+    // A point of the page on an <img> (shown whole, scaled to fit), in the image's own pixels.
+    function imagePoint(img, clientX, clientY) {
+        const r = img.getBoundingClientRect();
+        const scale = Math.min(r.width / img.naturalWidth, r.height / img.naturalHeight);
+        const left = r.left + (r.width - img.naturalWidth * scale) / 2, top = r.top + (r.height - img.naturalHeight * scale) / 2;
+        return { scaledX: (clientX - left) / scale, scaledY: (clientY - top) / scale };
+    }
+
+    window.getImageCoordinates = function (clientX, clientY, imageId) {
+        return imagePoint(document.getElementById(imageId), clientX, clientY);
+    };
+
+    // Draws the image and its labels on the canvas and downloads the result as a PNG.
+    window.drawAndSaveImage = function (imageId, canvasId, overlays, aircraft, panel) {
+        const img = document.getElementById(imageId), canvas = document.getElementById(canvasId);
+        canvas.width = img.naturalWidth;
+        canvas.height = img.naturalHeight;
+        const ctx = canvas.getContext('2d');
+        ctx.drawImage(img, 0, 0);
+        ctx.font = 'bold 16px sans-serif';
+        ctx.textAlign = 'center';
+        ctx.textBaseline = 'middle';
+        ctx.fillStyle = 'white';
+        ctx.shadowColor = 'black';
+        ctx.shadowBlur = 2;
+        (overlays || []).forEach(function (o) { ctx.fillText(o.text, o.x, o.y); });
+        const a = document.createElement('a');
+        a.href = canvas.toDataURL('image/png');
+        a.download = (aircraft || 'aircraft') + '-' + (panel || 'panel') + '.png';
+        a.click();
+    };
+
+    // A double-click on the panel overlay image (#panelOverlayImg) calls OnImageDoubleClicked(x, y)
+    // with the point in image pixels.
+    let overlay = null;
+    window.initPanelImageOverlay = function (dotNetRef) {
+        window.disposePanelImageOverlay();
+        const img = document.getElementById('panelOverlayImg');
+        if (!img) return;
+        const handler = function (e) {
+            const p = imagePoint(img, e.clientX, e.clientY);
+            dotNetRef.invokeMethodAsync('OnImageDoubleClicked', p.scaledX, p.scaledY);
+        };
+        img.addEventListener('dblclick', handler);
+        overlay = { img: img, handler: handler };
+    };
+    window.disposePanelImageOverlay = function () {
+        if (overlay) overlay.img.removeEventListener('dblclick', overlay.handler);
+        overlay = null;
+    };
+
+    // The captain's lines, with the browser's speech API; the reason is only logged.
+    window.speakCaptain = function (text, reason) {
+        if (!text || !window.speechSynthesis) return;
+        const u = new SpeechSynthesisUtterance(String(text));
+        u.pitch = 0.8;
+        console.log('[CPT] ' + text + (reason ? ' (' + reason + ')' : ''));
+        window.speechSynthesis.speak(u);
+    };
+
+    // Speech recognition for the checklist dialog: each phrase heard goes to OnVoiceHeard(text, word),
+    // word "checked", "exec" or "" (no command); a refused microphone and repeated network errors
+    // go to OnVoiceState.
+    let recognition = null;
+    window.checklistVoice = {
+        supported: function () { return !!(window.SpeechRecognition || window.webkitSpeechRecognition); },
+        start: function (dotNetRef) {
+            window.checklistVoice.stop();
+            const r = recognition = new (window.SpeechRecognition || window.webkitSpeechRecognition)();
+            let networkErrors = 0;
+            r.continuous = true;
+            r.lang = 'en-US';
+            r.onresult = function (e) {
+                networkErrors = 0;
+                const text = e.results[e.results.length - 1][0].transcript.trim();
+                const word = /\bcheck(ed)?\b/i.test(text) ? 'checked' : /\bexec(ute)?\b/i.test(text) ? 'exec' : '';
+                dotNetRef.invokeMethodAsync('OnVoiceHeard', text, word);
+            };
+            r.onerror = function (e) {
+                if (e.error === 'not-allowed' || e.error === 'service-not-allowed') {
+                    recognition = null;
+                    dotNetRef.invokeMethodAsync('OnVoiceState', 'denied');
+                } else if (e.error === 'network' && ++networkErrors === 3) {
+                    dotNetRef.invokeMethodAsync('OnVoiceState', 'network');
+                }
+            };
+            // The browser ends a session now and then: it listens again, a second later, until stopped.
+            r.onend = function () {
+                setTimeout(function () { if (recognition === r) try { r.start(); } catch (x) { } }, 1000);
+            };
+            r.start();
+            return true;
+        },
+        stop: function () {
+            const r = recognition;
+            recognition = null;
+            if (r) r.stop();
+        }
+    };
+})();
