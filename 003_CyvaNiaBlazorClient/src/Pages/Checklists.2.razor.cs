@@ -658,10 +658,6 @@ public partial class Checklists : ComponentBase
     // ------- The checklist run: the section's Must items in ChecklistConfirmDialog -------
 
     [Inject] private IDialogService DialogService { get; set; } = default!;
-    private bool _itemPanelVisible;
-    private string _itemPanelImage = "";
-    private string _itemPanelText = "";
-    private string _itemPanel = "";
 
     private async Task RunChecklistAsync(string group)
     {
@@ -676,17 +672,27 @@ public partial class Checklists : ComponentBase
             new DialogOptions { Position = DialogPosition.BottomCenter, MaxWidth = MaxWidth.Large, BackdropClick = false });
     }
 
-    // The image button of a checklist row: its panel in PanelImageViewer, to label its control.
+    // The image button of a checklist row: its panel in PanelImageViewer, over the checklist, to
+    // label its control; the viewer's Close closes it.
     private async Task ShowItemPanelAsync(ChecklistItem item)
     {
-        _itemPanel = System.IO.Path.GetFileNameWithoutExtension(item.FileName ?? "");
+        var panel = System.IO.Path.GetFileNameWithoutExtension(item.FileName ?? "");
         try
         {
             var result = await Http.GetFromJsonAsync<PanelImageResponse>(
-                $"api/checklists/panel-image/{Uri.EscapeDataString(item.Aircraft ?? "")}/{Uri.EscapeDataString(_itemPanel)}");
-            _itemPanelImage = result?.ImageDataUrl ?? "";
-            _itemPanelText = string.IsNullOrWhiteSpace(item.NameOp) ? item.NameC ?? "" : item.NameOp;
-            _itemPanelVisible = true;
+                $"api/checklists/panel-image/{Uri.EscapeDataString(item.Aircraft ?? "")}/{Uri.EscapeDataString(panel)}");
+            IDialogReference? viewer = null;
+            viewer = await DialogService.ShowAsync<CyvaNiaBlazorClient.Components.PanelImageViewer>(panel,
+                new DialogParameters<CyvaNiaBlazorClient.Components.PanelImageViewer>
+                {
+                    { x => x.ShowViewer, true },
+                    { x => x.ImageSrc, result?.ImageDataUrl ?? "" },
+                    { x => x.OverlayText, string.IsNullOrWhiteSpace(item.NameOp) ? item.NameC ?? "" : item.NameOp },
+                    { x => x.SelectedAircraft, item.Aircraft ?? "" },
+                    { x => x.SelectedPanel, panel },
+                    { x => x.OnShowViewerChanged, EventCallback.Factory.Create<bool>(this, shown => { if (!shown) viewer?.Close(); }) },
+                },
+                new DialogOptions { NoHeader = true, FullScreen = true });
         }
         catch (Exception ex)
         {
