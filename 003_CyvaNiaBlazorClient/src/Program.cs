@@ -110,6 +110,7 @@ builder.Services.AddScoped<FAAChartService>();
 builder.Services.AddScoped<ChartGeorefClientService>();
 builder.Services.AddScoped<SpainChartsPrefetch>();
 builder.Services.AddScoped<EventTrafficState>();
+builder.Services.AddScoped<Automation>();
 
 var host = builder.Build();
 

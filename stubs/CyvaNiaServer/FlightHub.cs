@@ -11,6 +11,9 @@ public class FlightHub(SimulatorState sim, NavData nav) : Hub
     {
         sim.Connected = true;
         await Clients.Caller.SendAsync("SimulatorConnected", true);
+        // A simulator's first frame: the position held so far, if there is one.
+        if (sim.Values.ContainsKey(SimulatorVariableMappings.Get("LATITUDE").Msfs.Name))
+            await Clients.Caller.SendAsync("ReceiveFlightUpdate", sim.ToFlightUpdate());
         return true;
     }
 

@@ -43,6 +43,9 @@ app.MapHelpChatApi();
 app.MapAircraftApi();
 app.MapFlightControlsApi();
 app.MapRulesApi();
+app.MapDemoApi();
+app.MapWeatherApi();
+app.MapAutomationApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.

@@ -7,11 +7,6 @@ namespace CyvaNiaBlazorClient.Pages;
 
 public class Setup : ComponentBase { }
 
-public class MovingMap : ComponentBase
-{
-    [Parameter] public bool UseExternalMap { get; set; }
-}
-
 public class FlightReports : ComponentBase { }
 
 public class FlightPlans : ComponentBase

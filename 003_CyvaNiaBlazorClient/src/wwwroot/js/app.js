@@ -237,3 +237,88 @@
         });
     };
 })();
+
+// ---------------------------------------------------------------- the Moving Map and what was said
+(function () {
+    'use strict';
+
+    function map() { return window.sfmMap || null; }
+    let aircraft = null, centred = false, movingMapRef = null;
+    const traffic = [], points = [];
+    let track = null;
+
+    // The aircraft: an arrow turned to its heading, its altitude in the tooltip. The map centres on it
+    // the first time.
+    window.updateAircraftMarker = function (lat, lon, heading, altitudeFt) {
+        const m = map();
+        if (!m) return;
+        const icon = L.divIcon({
+            className: 'sfm-aircraft', iconSize: [28, 28], iconAnchor: [14, 14],
+            html: '<svg viewBox="0 0 24 24" width="28" height="28" style="transform:rotate(' + (Number(heading) || 0) + 'deg)">' +
+                '<path d="M12 2 L19 21 L12 17 L5 21 Z" fill="#ffd400" stroke="#000" stroke-width="1"/></svg>'
+        });
+        if (!aircraft) aircraft = L.marker([lat, lon], { icon: icon, zIndexOffset: 1000 }).bindTooltip('').addTo(m);
+        else { aircraft.setLatLng([lat, lon]); aircraft.setIcon(icon); }
+        aircraft.setTooltipContent(Math.round(altitudeFt) + ' ft');
+        if (!centred) { centred = true; m.setView([lat, lon], 11); }
+    };
+
+    // A double-click on the map, while the Moving Map shows, goes to its MapDoubleClick(lat, lon).
+    window.registerMovingMapComponent = function (dotNetRef) {
+        movingMapRef = dotNetRef || null;
+        Promise.resolve(window.sfmMapReady || map()).then(function (m) {
+            if (!m || m.sfmMovingMapClicks) return;
+            m.sfmMovingMapClicks = true;
+            m.on('dblclick', function (e) {
+                const tab = window.sfmActiveMapTab;
+                if (movingMapRef && (tab == null || tab === 'moving-map'))
+                    movingMapRef.invokeMethodAsync('MapDoubleClick', e.latlng.lat, e.latlng.lng);
+            });
+        });
+    };
+    window.unregisterMovingMapComponent = function () { movingMapRef = null; };
+
+    function clear(list) {
+        const m = map();
+        list.splice(0).forEach(function (layer) { if (m) m.removeLayer(layer); });
+    }
+
+    // The selected event's pilots, as Events hands them to the map.
+    window.drawEventTraffic = function (pilots) {
+        clear(traffic);
+        const m = map();
+        if (!m) return;
+        (pilots || []).forEach(function (p) {
+            traffic.push(L.circleMarker([p.latitude, p.longitude], { radius: 5, color: '#00e5ff', weight: 2, fillOpacity: 0.6 })
+                .bindTooltip(p.callsign + ' ' + p.departure + '-' + p.arrival).addTo(m));
+        });
+    };
+
+    // A point chosen with a double-click, labelled with its name and action.
+    window.drawMovingMapPoint = function (name, lat, lon, action) {
+        const m = map();
+        if (!m) return;
+        points.push(L.circleMarker([lat, lon], { radius: 6, color: action === 'TARGET' ? '#ff1744' : '#ffffff', weight: 2 })
+            .bindTooltip((name ? name + ' ' : '') + action, { permanent: true }).addTo(m));
+    };
+
+    // The FR24 track the map shows ([[lat, lon], …]; empty clears it).
+    window.drawFr24TrackLine = function (latLons) {
+        const m = map();
+        if (track && m) m.removeLayer(track);
+        track = m && latLons && latLons.length > 1 ? L.polyline(latLons, { color: '#E65100', weight: 2 }).addTo(m) : null;
+    };
+
+    // Every spoken line is kept, with who said it and why, for the app bar's "What was said".
+    const said = [];
+    function keep(who, speak) {
+        return function (text, reason) {
+            if (text) said.push({ time: new Date().toLocaleTimeString(), who: who, text: String(text), why: reason ? String(reason) : '' });
+            if (speak) return speak.apply(this, arguments);
+        };
+    }
+    window.speakFirstOfficer = keep('FO', window.speakFirstOfficer);
+    if (window.speakCaptain) window.speakCaptain = keep('CPT', window.speakCaptain);
+    window.getSpeechHistory = function () { return said.slice(); };
+    window.clearSpeechHistory = function () { said.length = 0; };
+})();
