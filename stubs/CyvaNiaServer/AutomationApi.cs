@@ -95,7 +95,7 @@ public static class AutomationApi
         api.MapGet("status", (bool includeWaypoints) => Status(includeWaypoints));
         api.MapPost("preview", (FlightAutomationPreviewRequest r) =>
             Points(r.Csv, 0) is { Count: > 0 } points ? Results.Json(points) : Error("The route has no rows of latitude,longitude."));
-        api.MapPost("start", async (FlightAutomationRequest r) =>
+        api.MapPost("start", (FlightAutomationRequest r) =>
         {
             if (!sim.Connected) return Error("The simulator is not connected.", 409);
             var points = Points(r.Csv, r.ApproachSpeedKt);
@@ -103,9 +103,9 @@ public static class AutomationApi
             Finish("stopped");
             run.Points = points;
             run.Point = 0;
-            // With no position held yet, the aircraft starts at the first point.
+            // With no position held yet, the aircraft starts at the first point (pushed with the first step).
             if (!sim.Values.ContainsKey(Name("LATITUDE")))
-                await SetPositionAsync(points[0].Latitude, points[0].Longitude, points[0].Altitude, 0, 0);
+                (sim.Values[Name("LATITUDE")], sim.Values[Name("LONGITUDE")]) = (points[0].Latitude, points[0].Longitude);
             run.Active = true;
             run.Status = $"flying to point 1 of {points.Count}";
             run.Timer = new Timer(_ => _ = StepAsync(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
