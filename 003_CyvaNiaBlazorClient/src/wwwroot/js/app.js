@@ -266,7 +266,12 @@
     // A double-click on the map, while the Moving Map shows, goes to its MapDoubleClick(lat, lon).
     window.registerMovingMapComponent = function (dotNetRef) {
         movingMapRef = dotNetRef || null;
-        Promise.resolve(window.sfmMapReady || map()).then(function (m) {
+        // The Workspace may create the map after this page's first render.
+        (function attach() {
+            if (!window.sfmMapReady) { setTimeout(attach, 200); return; }
+            window.sfmMapReady.then(listen);
+        })();
+        function listen(m) {
             if (!m || m.sfmMovingMapClicks) return;
             m.sfmMovingMapClicks = true;
             m.on('dblclick', function (e) {
@@ -274,7 +279,7 @@
                 if (movingMapRef && (tab == null || tab === 'moving-map'))
                     movingMapRef.invokeMethodAsync('MapDoubleClick', e.latlng.lat, e.latlng.lng);
             });
-        });
+        }
     };
     window.unregisterMovingMapComponent = function () { movingMapRef = null; };
 
