@@ -13,8 +13,12 @@ using Xunit;
 
 namespace CyvaNia.Tests;
 
-public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>
+public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
 {
+    // MudBlazor's popover service (the layout's tooltips) disposes only asynchronously.
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+    async Task IAsyncLifetime.DisposeAsync() => await DisposeAsync();
+
     private readonly HttpClient _server;
 
     public ClientStartTests(WebApplicationFactory<Program> factory)
@@ -26,6 +30,7 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
         Services.AddSingleton<MapState>();
         Services.AddSingleton<IFeatureGate, FeatureGate>();
         Services.AddScoped<LicenseService>();
+        Services.AddScoped<DemoRecorderService>();
     }
 
     private NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
@@ -64,6 +69,7 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
     public void TheTabBarListsTheWorkspaceTabsAndMarksTheActiveOne()
     {
         Navigation.NavigateTo("/workspace?tab=help");
+        Render<MudBlazor.MudPopoverProvider>();
         var layout = Render<MainLayout>();
 
         var links = layout.FindAll("a.app-tab");

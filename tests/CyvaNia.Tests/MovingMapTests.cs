@@ -139,9 +139,10 @@ public class MovingMapTests : BunitContext, IClassFixture<MovingMapTests.Live>, 
         cut.WaitForAssertion(() => Assert.True(Get<SignalRFlightService>().IsConnected));
         await _server.Services.GetRequiredService<IHubContext<FlightHub>>().Clients.All.SendAsync("FirstOfficerCallout", "V one");
         // Speaking renders nothing: the call is polled for.
-        for (int n = 0; n < 100 && !JSInterop.Invocations.Any(i => i.Identifier == "speakFirstOfficer"); n++) await Task.Delay(100);
-        Assert.Contains(JSInterop.Invocations["speakFirstOfficer"],
-            i => (string)i.Arguments[0]! == "V one" && (string)i.Arguments[1]! == "first officer callout");
+        bool Spoken() => JSInterop.Invocations.Any(i => i.Identifier == "speakFirstOfficer"
+            && (string)i.Arguments[0]! == "V one" && (string)i.Arguments[1]! == "first officer callout");
+        for (int n = 0; n < 100 && !await cut.InvokeAsync(Spoken); n++) await Task.Delay(100);
+        Assert.True(await cut.InvokeAsync(Spoken));
 
     }
 
