@@ -245,7 +245,6 @@
     function map() { return window.sfmMap || null; }
     let aircraft = null, centred = false, movingMapRef = null;
     const traffic = [], points = [];
-    let track = null;
 
     // The aircraft: an arrow turned to its heading, its altitude in the tooltip. The map centres on it
     // the first time.
@@ -305,13 +304,6 @@
         if (!m) return;
         points.push(L.circleMarker([lat, lon], { radius: 6, color: action === 'TARGET' ? '#ff1744' : '#ffffff', weight: 2 })
             .bindTooltip((name ? name + ' ' : '') + action, { permanent: true }).addTo(m));
-    };
-
-    // The FR24 track the map shows ([[lat, lon], …]; empty clears it).
-    window.drawFr24TrackLine = function (latLons) {
-        const m = map();
-        if (track && m) m.removeLayer(track);
-        track = m && latLons && latLons.length > 1 ? L.polyline(latLons, { color: '#E65100', weight: 2 }).addTo(m) : null;
     };
 
     // Every spoken line is kept, with who said it and why, for the app bar's "What was said".
