@@ -14,6 +14,7 @@ builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
 builder.Services.AddSingleton<FlightControlsStore>();
 builder.Services.AddSingleton<RulesStore>();
 builder.Services.AddSingleton<HelpChatStore>();
+builder.Services.AddSingleton<VariablesStore>();
 
 var app = builder.Build();
 
@@ -43,6 +44,8 @@ app.MapHelpChatApi();
 app.MapAircraftApi();
 app.MapFlightControlsApi();
 app.MapRulesApi();
+app.MapVariablesApi();
+app.MapSetupApi();
 app.MapDemoApi();
 app.MapWeatherApi();
 app.MapAutomationApi();
