@@ -158,8 +158,11 @@ public class MovingMapTests : BunitContext, IClassFixture<MovingMapTests.Live>, 
 
         var traffic = Get<EventTrafficState>();
         cut.InvokeAsync(() => { traffic.Select(new NetworkEvent { Title = "Lisbon Fly-in", Network = "IVAO", Airports = ["LPPT"] }); traffic.SetShowOnMap(true); });
-        cut.WaitForAssertion(() => Assert.Contains("Lisbon Fly-in: 1 pilots", cut.Find("#event-traffic").TextContent));
-        Assert.Contains(JSInterop.Invocations["drawEventTraffic"], i => i.Arguments[0] is List<EventTrafficPilot> { Count: 1 } p && p[0].Callsign == "TAP123");
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains("Lisbon Fly-in: 1 pilots", cut.Find("#event-traffic").TextContent);
+            Assert.Contains(JSInterop.Invocations["drawEventTraffic"], i => i.Arguments[0] is List<EventTrafficPilot> { Count: 1 } p && p[0].Callsign == "TAP123");
+        });
     }
 
     [Fact]
