@@ -247,7 +247,7 @@
     const traffic = [], points = [];
 
     // The aircraft: an arrow turned to its heading, its altitude in the tooltip. The map centres on it
-    // the first time.
+    // the first time, and follows it when it leaves the view.
     window.updateAircraftMarker = function (lat, lon, heading, altitudeFt) {
         const m = map();
         if (!m) return;
@@ -260,6 +260,7 @@
         else { aircraft.setLatLng([lat, lon]); aircraft.setIcon(icon); }
         aircraft.setTooltipContent(Math.round(altitudeFt) + ' ft');
         if (!centred) { centred = true; m.setView([lat, lon], 11); }
+        else if (!m.getBounds().contains([lat, lon])) m.panTo([lat, lon]);
     };
 
     // A double-click on the map, while the Moving Map shows, goes to its MapDoubleClick(lat, lon).
