@@ -15,6 +15,7 @@ builder.Services.AddSingleton<FlightControlsStore>();
 builder.Services.AddSingleton<RulesStore>();
 builder.Services.AddSingleton<HelpChatStore>();
 builder.Services.AddSingleton<VariablesStore>();
+builder.Services.AddSingleton<ChartStore>();
 
 var app = builder.Build();
 
@@ -41,11 +42,16 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
 });
 
 app.MapHelpChatApi();
+app.MapChartsApi();
+
+// Unknown api/ routes get a 404 rather than index.html; every other deep link
+// (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapAircraftApi();
 app.MapFlightControlsApi();
 app.MapRulesApi();
 app.MapVariablesApi();
 app.MapSetupApi();
+app.MapFlightPlansApi();
 app.MapDemoApi();
 app.MapWeatherApi();
 app.MapAutomationApi();

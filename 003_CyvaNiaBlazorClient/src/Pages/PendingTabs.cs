@@ -7,11 +7,6 @@ namespace CyvaNiaBlazorClient.Pages;
 
 public class FlightReports : ComponentBase { }
 
-public class FlightPlans : ComponentBase
-{
-    [Parameter] public bool UseExternalMap { get; set; }
-}
-
 public class Checklists : ComponentBase { }
 
 public class Events : ComponentBase { }
