@@ -306,10 +306,15 @@ namespace CyvaNiaBlazorClient.Pages
 
         async Task LoadRecordingsAsync()
         {
+            try { _recordings = await Http.GetFromJsonAsync<List<EventRecordingDto>>("api/Events/recordings") ?? new(); }
+            catch (Exception ex) { Console.WriteLine($"[Events] recordings not read: {ex.Message}"); }
         }
 
+        // The desktop's account of its recorder comes with the recording status.
         async Task LoadDesktopAliveAsync()
         {
+            try { _desktopAlive = await Http.GetFromJsonAsync<DesktopAliveDto>("api/Events/recordings/health"); await InvokeAsync(StateHasChanged); }
+            catch (Exception ex) { Console.WriteLine($"[Events] desktop status not read: {ex.Message}"); }
         }
 
         // The warning, when the desktop cannot be writing to the Drive folder.

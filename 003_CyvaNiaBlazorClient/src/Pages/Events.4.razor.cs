@@ -74,6 +74,22 @@ public partial class Events : ComponentBase, IDisposable
                 b3.CloseComponent();
             }));
             b2.CloseComponent();
+            // Recording every event and its status: only in a build that records.
+            if (CanRecord)
+            {
+                b2.OpenComponent<MudSwitch<bool>>(32);
+                b2.AddComponentParameter(33, "Value", _autoRecord);
+                b2.AddComponentParameter(34, "ValueChanged", EventCallback.Factory.Create<bool>(this, OnAutoRecordChangedAsync));
+                b2.AddComponentParameter(35, "Color", Color.Primary);
+                b2.AddComponentParameter(36, "Label", "Record every event");
+                b2.CloseComponent();
+                b2.OpenComponent<MudButton>(37);
+                b2.AddComponentParameter(38, "Variant", Variant.Text);
+                b2.AddComponentParameter(39, "Size", Size.Small);
+                b2.AddComponentParameter(40, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleHealthAsync));
+                b2.AddAttribute(41, "ChildContent", (RenderFragment)(b3 => b3.AddContent(42, "Recording status")));
+                b2.CloseComponent();
+            }
             // The spacer pushes the network filter buttons to the right edge of the header row.
             b2.OpenComponent<MudSpacer>(47);
             b2.CloseComponent();
@@ -109,6 +125,34 @@ public partial class Events : ComponentBase, IDisposable
             }));
             b2.CloseComponent();
             b2.CloseElement();
+
+            // The recordings: the desktop's warning, the status when opened, one chip per recording.
+            if (CanRecord)
+            {
+                if (DesktopAliveWarning() is { } warning)
+                {
+                    b2.OpenComponent<MudAlert>(70);
+                    b2.AddComponentParameter(71, "Severity", Severity.Warning);
+                    b2.AddComponentParameter(72, "Dense", true);
+                    b2.AddAttribute(73, "ChildContent", (RenderFragment)(b3 => b3.AddContent(74, warning)));
+                    b2.CloseComponent();
+                }
+                if (_healthOpen)
+                {
+                    b2.OpenElement(75, "div");
+                    b2.AddAttribute(76, "style", "font-size: 12px;");
+                    b2.AddContent(77, (RenderFragment)RecordingHealthView);
+                    b2.CloseElement();
+                }
+                foreach (var rec in _recordings)
+                {
+                    b2.OpenComponent<MudChip<string>>(78);
+                    b2.AddComponentParameter(79, "Size", Size.Small);
+                    b2.AddComponentParameter(80, "OnClose", EventCallback.Factory.Create<MudChip<string>>(this, _ => StopOrCancelAsync(rec)));
+                    b2.AddAttribute(81, "ChildContent", RecordingChipContent(rec));
+                    b2.CloseComponent();
+                }
+            }
 
             // Immediate makes ValueChanged fire on every keystroke instead of on blur, so the
             // table filters as the user types.
@@ -530,6 +574,8 @@ public partial class Events : ComponentBase, IDisposable
                 // The recording is looked up once and passed to every route block below, so all
                 // routes compare against the same flight.
                 var recording = RecordingOf(ev);
+                if (CanRecord)
+                    b2.AddContent(403, RecordingContent(ev, recording));
                 // Suggested airport routes appear only when the event publishes no routes of its
                 // own. The two route sections are therefore never shown together.
                 if (ev.Routes.Count == 0 && _airportRoutes.Count > 0)

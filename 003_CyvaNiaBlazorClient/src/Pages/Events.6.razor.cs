@@ -16,7 +16,7 @@ namespace CyvaNiaBlazorClient.Pages
         /// default deserialization binds them. String members default to empty and lists to new
         /// instances, so absent fields never read as null.
         /// </summary>
-        private sealed class RecordingHealthDto
+        private sealed partial class RecordingHealthDto
         {
             public string build { get; set; } = "";
             public string lastAutoError { get; set; } = "";

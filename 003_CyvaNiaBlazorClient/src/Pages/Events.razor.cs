@@ -133,12 +133,12 @@ namespace CyvaNiaBlazorClient.Pages
 			foreach (var icao in arrivals)
 			{
 				var approach = _atc.Where(b => b.Position.StartsWith(icao + "_")
-					&& FacilityType(b) is "APP" or "DEP").Select(b => b.Position).Distinct().ToList();
+					&& FacilityOf(b) is "APP" or "DEP").Select(b => b.Position).Distinct().ToList();
 				// The area match uses the first two letters of the ICAO code, so any CTR or FSS
 				// position sharing that prefix counts; an ICAO code shorter than two characters
 				// would throw here.
 				var area = _atc.Where(b => b.Position.StartsWith(icao.Substring(0, 2))
-					&& FacilityType(b) is "CTR" or "FSS").Select(b => b.Position).Distinct().ToList();
+					&& FacilityOf(b) is "CTR" or "FSS").Select(b => b.Position).Distinct().ToList();
 
 				if (approach.Count > 0)
 					yield return (icao, string.Join(", ", approach) + " booked: vectors are likely - few STARs and approaches flown to the end", "#b26a00");
@@ -244,8 +244,8 @@ namespace CyvaNiaBlazorClient.Pages
 				Console.WriteLine("[Events] ATIS runways: " + ex.Message);
 			}
 
-			(string, string, string) depInUse = dep.Length > 0 ? RunwayFromAtis(atis, dep, false) : ("", "", "");
-			(string, string, string) arrInUse = RunwayFromAtis(atis, arr, true);
+			(string, string, string) depInUse = dep.Length > 0 ? RunwayFor(dep, false, atis) : ("", "", "");
+			(string, string, string) arrInUse = RunwayFor(arr, true, atis);
 			// Kept to detect whether the ATIS or the user changed the arrival runway, which is the
 			// only case that reloads approaches.
 			var previousArrRunway = plan.ArrRunway;
@@ -257,9 +257,9 @@ namespace CyvaNiaBlazorClient.Pages
 			if (!plan.ArrPicked)
 				plan.ArrRunway = arrInUse.Item1;
 			plan.DepFrom = depInUse.Item2;
-			plan.DepNote = depInUse.Item3 + RunwayChoiceNote(plan.DepRunway, depInUse.Item1);
+			plan.DepNote = depInUse.Item3 + MismatchNote(plan.DepRunway, depInUse.Item1);
 			plan.ArrFrom = arrInUse.Item2;
-			plan.ArrNote = arrInUse.Item3 + RunwayChoiceNote(plan.ArrRunway, arrInUse.Item1);
+			plan.ArrNote = arrInUse.Item3 + MismatchNote(plan.ArrRunway, arrInUse.Item1);
 			_runwaysCheckedAt = DateTime.UtcNow;
 
 			// An unchanged or empty arrival runway skips the approach request and only re-renders.

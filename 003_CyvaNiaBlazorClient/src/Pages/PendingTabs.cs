@@ -12,8 +12,6 @@ public class MovingMap : ComponentBase
     [Parameter] public bool UseExternalMap { get; set; }
 }
 
-public class FlightReports : ComponentBase { }
-
 public class FlightPlans : ComponentBase
 {
     [Parameter] public bool UseExternalMap { get; set; }
@@ -22,5 +20,3 @@ public class FlightPlans : ComponentBase
 public class Checklists : ComponentBase { }
 
 public class Tools2 : ComponentBase { }
-
-public class Events : ComponentBase { }

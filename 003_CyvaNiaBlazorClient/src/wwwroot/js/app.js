@@ -237,3 +237,21 @@
         });
     };
 })();
+
+// The outbox's e-mail: the message goes on the clipboard as HTML (and text), then the mail draft
+// opens. When the clipboard is refused, the draft opens with the text in its address instead.
+// Answers whether the clipboard took it.
+window.sfmOpenMailWithBody = async function (url, html, text, bodyParam) {
+    let pasted = false;
+    try {
+        await navigator.clipboard.write([new ClipboardItem({
+            'text/html': new Blob([html], { type: 'text/html' }),
+            'text/plain': new Blob([text], { type: 'text/plain' })
+        })]);
+        pasted = true;
+    } catch (e) {
+        console.warn('[outbox] clipboard refused:', e);
+    }
+    window.open(pasted ? url : url + bodyParam, '_blank');
+    return pasted;
+};
