@@ -14,6 +14,7 @@ builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
 builder.Services.AddSingleton<FlightControlsStore>();
 builder.Services.AddSingleton<RulesStore>();
 builder.Services.AddSingleton<HelpChatStore>();
+builder.Services.AddSingleton<EventsStore>();
 
 var app = builder.Build();
 
@@ -43,6 +44,7 @@ app.MapHelpChatApi();
 app.MapAircraftApi();
 app.MapFlightControlsApi();
 app.MapRulesApi();
+app.MapEventsApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
