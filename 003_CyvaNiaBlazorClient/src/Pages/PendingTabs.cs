@@ -10,9 +10,4 @@ public class MovingMap : ComponentBase
     [Parameter] public bool UseExternalMap { get; set; }
 }
 
-public class FlightPlans : ComponentBase
-{
-    [Parameter] public bool UseExternalMap { get; set; }
-}
-
 public class Checklists : ComponentBase { }

@@ -238,6 +238,110 @@
     };
 })();
 
+// ---------------------------------------------------------------- charts
+
+// The size an element is drawn at, in CSS pixels (the chart georeference turns clicks back into
+// the image's own pixels with it).
+window.getElementRenderedSize = function (el) {
+    const r = el.getBoundingClientRect();
+    return { width: r.width, height: r.height };
+};
+
+// Opens the official AIS site in a new tab and copies the text to search for there; true when the
+// tab opened.
+window.openOfficialChartSite = function (url, searchText) {
+    if (searchText && navigator.clipboard) navigator.clipboard.writeText(searchText).catch(function () { });
+    const tab = window.open(url, '_blank');
+    if (tab) tab.opener = null;
+    return !!tab;
+};
+// ---------------------------------------------------------------- Flight Plans
+
+// The functions the Flight Plans tab calls when it opens and when it marks its departure and
+// arrival airports, drawn on the shared Leaflet map.
+(function () {
+    'use strict';
+
+    let flightPlansRef = null;        // DotNetObjectReference of the Flight Plans page
+    const endpointMarkers = [];       // departure/arrival markers (drawAirportMarker(..., endpoint=true))
+    const airportMarkers = [];        // every other airport marker
+
+    function map() { return window.sfmMap || null; }
+
+    window.blazorSizing = {
+        getWindowSize: function () { return { width: window.innerWidth, height: window.innerHeight }; }
+    };
+
+    // The page hands itself over for the map's call-backs (pins, lines, double-clicks).
+    window.registerFlightPlansComponent = function (dotNetRef) { flightPlansRef = dotNetRef || null; };
+    window.unregisterFlightPlansComponent = function () { flightPlansRef = null; };
+
+    // Called once the page is up. No part of the page draws a chart (no chart element, no other
+    // chart call), so there is nothing to set up.
+    window.initializeChart = function () { };
+
+    function airportIcon(ident, heading) {
+        const rot = 'transform: rotate(' + (Number(heading) || 0) + 'deg);';
+        return L.divIcon({
+            className: 'sfm-airport-marker',
+            html: '<div class="sfm-airport-arrow" style="' + rot + '">&#x2191;</div>'
+                + '<div class="sfm-airport-label">' + String(ident || '').replace(/[<>&"]/g, '') + '</div>',
+            iconSize: [40, 40],
+            iconAnchor: [20, 20]
+        });
+    }
+
+    // An airport marker: an arrow along the runway heading (degrees) and the ident. Endpoint
+    // markers (the plan's departure and arrival) are kept apart so they can be cleared alone.
+    window.drawAirportMarker = function (lat, lon, ident, altitudeFt, length, country, kind, heading, selected, endpoint) {
+        const m = map();
+        if (!m) return;
+        const marker = L.marker([lat, lon], { icon: airportIcon(ident, heading), keyboard: false })
+            .bindTooltip(ident + ' ' + (altitudeFt | 0) + ' ft' + (country ? ' ' + country : '') + (length && length !== '0' ? ', runway ' + length : ''))
+            .addTo(m);
+        marker.sfmIdent = String(ident || '').toUpperCase();
+        (endpoint ? endpointMarkers : airportMarkers).push(marker);
+    };
+
+    function clear(list) {
+        const m = map();
+        list.splice(0).forEach(function (mk) { if (m) m.removeLayer(mk); });
+    }
+    window.clearEndpointAirportMarkers = function () { clear(endpointMarkers); };
+    window.clearAirportMarkers = function () { clear(airportMarkers); };
+
+    // Turns the markers of one airport to a heading, moving them to the runway's centre when it
+    // is given. Returns how many markers were turned.
+    window.rotateAirportMarker = function (icao, heading, lat, lon) {
+        const id = String(icao || '').toUpperCase();
+        let n = 0;
+        endpointMarkers.concat(airportMarkers).forEach(function (mk) {
+            if (mk.sfmIdent !== id) return;
+            mk.setIcon(airportIcon(id, heading));
+            if (typeof lat === 'number' && typeof lon === 'number') mk.setLatLng([lat, lon]);
+            n++;
+        });
+        return n;
+    };
+
+    // Fits the map to a box; false while the map is not there yet (the caller tries again).
+    window.fitMapToBounds = function (swLat, swLon, neLat, neLon, padding) {
+        const m = map();
+        if (!m) return false;
+        m.invalidateSize();
+        m.fitBounds([[swLat, swLon], [neLat, neLon]], { padding: [padding | 0, padding | 0] });
+        return true;
+    };
+
+    window.getMapZoom = function () { const m = map(); return m ? m.getZoom() : 0; };
+    window.setMapZoom = function (zoom) { const m = map(); if (m) m.setZoom(zoom); };
+
+    window.setMapMouseScrollEnabled = function (enabled) {
+        const m = map();
+        if (!m) return;
+        if (enabled) m.scrollWheelZoom.enable(); else m.scrollWheelZoom.disable();
+    };
+})();
 // The outbox's e-mail: the message goes on the clipboard as HTML (and text), then the mail draft
 // opens. When the clipboard is refused, the draft opens with the text in its address instead.
 // Answers whether the clipboard took it.
