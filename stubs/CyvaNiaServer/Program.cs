@@ -16,6 +16,7 @@ builder.Services.AddSingleton<RulesStore>();
 builder.Services.AddSingleton<HelpChatStore>();
 builder.Services.AddSingleton<VariablesStore>();
 builder.Services.AddSingleton<ChartStore>();
+builder.Services.AddSingleton<EventsStore>();
 
 var app = builder.Build();
 
@@ -52,8 +53,8 @@ app.MapRulesApi();
 app.MapVariablesApi();
 app.MapSetupApi();
 app.MapFlightPlansApi();
+app.MapEventsApi();
 app.MapDemoApi();
-app.MapWeatherApi();
 app.MapAutomationApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link

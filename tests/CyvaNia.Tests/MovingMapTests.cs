@@ -125,11 +125,11 @@ public class MovingMapTests : BunitContext, IClassFixture<MovingMapTests.Live>, 
     [Fact]
     public void TheWeatherCardShowsTheDepartureAndArrivalMetars()
     {
-        Get<FlightPlanState>().SetFlightPlan("LPPT", "", "LPPR", "");
+        Get<FlightPlanState>().SetFlightPlan("LPPT", "", "EGLL", "");
         var cut = Show();
-        cut.WaitForAssertion(() => Assert.Contains("LPPR 131100Z 18018G28KT", cut.Markup));
-        Assert.Contains("LPPT 131100Z 34012KT", cut.Markup);
-        Assert.Contains("IFR", cut.Markup);
+        cut.WaitForAssertion(() => Assert.Contains("EGLL 131750Z 25015KT", cut.Markup));
+        Assert.Contains("LPPT 131800Z 01012KT", cut.Markup);
+        Assert.Contains("MVFR", cut.Markup);
     }
 
     [Fact]
