@@ -65,12 +65,16 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
         var workspace = Render<Workspace>();
 
         // The call comes after the last render, which is when WaitForState looks: poll instead, on the
-        // renderer's thread, where the calls are recorded.
-        bool Called() => workspace.InvokeAsync(() => JSInterop.Invocations.Any(i => i.Identifier == "initializeMapWhenReady")).GetAwaiter().GetResult();
-        Assert.True(SpinWait.SpinUntil(Called, TimeSpan.FromSeconds(10)));
-        var init = JSInterop.Invocations.First(i => i.Identifier == "initializeMapWhenReady");
-        Assert.Equal("local", init.Arguments[0]);
-        Assert.Equal("Osm", init.Arguments[1]);
+        // renderer's thread; a call recorded from another thread while looking only means look again.
+        IReadOnlyList<object?> Init()
+        {
+            try { return workspace.InvokeAsync(() => JSInterop.Invocations.Where(i => i.Identifier == "initializeMapWhenReady").Select(i => i.Arguments).FirstOrDefault()).GetAwaiter().GetResult() ?? []; }
+            catch (InvalidOperationException) { return []; }
+        }
+        IReadOnlyList<object?> init = [];
+        Assert.True(SpinWait.SpinUntil(() => (init = Init()).Count > 0, TimeSpan.FromSeconds(10)));
+        Assert.Equal("local", init[0]);
+        Assert.Equal("Osm", init[1]);
     }
 
     [Fact]
