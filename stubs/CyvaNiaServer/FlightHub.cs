@@ -5,12 +5,15 @@ using Microsoft.AspNetCore.SignalR;
 
 namespace CyvaNiaServer;
 
-public class FlightHub(SimulatorState sim, NavData nav) : Hub
+public class FlightHub(SimulatorState sim, NavData nav, IHubContext<FlightHub> hub) : Hub
 {
     public async Task<bool> ConnectToSimulator(string simType)
     {
         sim.Connected = true;
         await Clients.Caller.SendAsync("SimulatorConnected", true);
+        // A simulator's first frame: the position held so far, if there is one.
+        if (sim.Values.ContainsKey(SimulatorVariableMappings.Get("LATITUDE").Msfs.Name))
+            await Clients.Caller.SendAsync("ReceiveFlightUpdate", sim.ToFlightUpdate());
         return true;
     }
 
@@ -69,23 +72,18 @@ public class FlightHub(SimulatorState sim, NavData nav) : Hub
         return base.OnDisconnectedAsync(exception);
     }
 
-    private async Task Watch(string kind, List<DynamicVarDefinition> variables)
+    /// <summary>
+    /// As from a simulator, the first values come on its next frame, after the request has
+    /// returned to the caller.
+    /// </summary>
+    private Task Watch(string kind, List<DynamicVarDefinition> variables)
     {
         variables ??= new();
         sim.Watches[(Context.ConnectionId, kind)] = variables;
-        await Clients.Caller.SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
+        var caller = hub.Clients.Client(Context.ConnectionId);
+        _ = Task.Delay(500).ContinueWith(_ => sim.PushAsync(caller, kind, variables));
+        return Task.CompletedTask;
     }
 
-    /// <summary>
-    /// A changed value is pushed to every connection that watches that variable.
-    /// </summary>
-    private async Task SetValue(string variable, double value)
-    {
-        if (sim.Values.TryGetValue(variable, out double old) && old == value)
-            return;
-        sim.Values[variable] = value;
-        foreach (var ((connectionId, _), variables) in sim.Watches)
-            if (variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
-                await Clients.Client(connectionId).SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
-    }
+    private Task SetValue(string variable, double value) => sim.SetAsync(Clients, variable, value);
 }

@@ -11,6 +11,12 @@ builder.Services.AddSignalR();
 builder.Services.AddSingleton<SimulatorState>();
 builder.Services.AddSingleton<NavData>();
 builder.Services.AddSingleton<AircraftStore>().AddSingleton<ChecklistStore>();
+builder.Services.AddSingleton<FlightControlsStore>();
+builder.Services.AddSingleton<RulesStore>();
+builder.Services.AddSingleton<HelpChatStore>();
+builder.Services.AddSingleton<VariablesStore>();
+builder.Services.AddSingleton<ChartStore>();
+builder.Services.AddSingleton<EventsStore>();
 builder.Services.AddSingleton<PanelStore>();
 
 var app = builder.Build();
@@ -37,10 +43,24 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
     return new { provider = chosen, key = map["Key"] ?? "", tileUrl = map["TileUrl"] ?? "" };
 });
 
+app.MapHelpChatApi();
+app.MapChartsApi();
+
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapAircraftApi();
+app.MapFlightControlsApi();
+app.MapRulesApi();
+app.MapVariablesApi();
+app.MapSetupApi();
+app.MapFlightPlansApi();
+app.MapEventsApi();
+app.MapDemoApi();
+app.MapAutomationApi();
 app.MapChecklistsApi();
+
+// Unknown api/ routes get a 404 rather than index.html; every other deep link
+// (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapFallback("/api/{**rest}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 

@@ -1,6 +1,8 @@
 // A stand-in for the CyvaNia server: a plain simulator state in place of the real simulator link.
 using System.Collections.Concurrent;
 using CyvaNia.Shared;
+using Microsoft.AspNetCore.SignalR;
+using CyvaNiaBlazorClient.Models;
 
 namespace CyvaNiaServer;
 
@@ -38,5 +40,59 @@ public class SimulatorState
             if (Values.TryGetValue(v.Variable, out double value))
                 result[v.Abbreviation] = value;
         return result;
+    }
+    /// <summary>
+    /// The flight envelope of what is held: each variable of the shared library's mappings, read
+    /// under its MSFS name, goes to its field; fields with no value stay 0.
+    /// </summary>
+    public FlightUpdate ToFlightUpdate()
+    {
+        var u = new FlightUpdate { Timestamp = DateTime.UtcNow };
+        foreach (var (key, set) in UpdateFields)
+            if (Values.TryGetValue(SimulatorVariableMappings.Get(key).Msfs.Name, out double value))
+                set(u, value);
+        return u;
+    }
+
+    private static readonly (string Key, Action<FlightUpdate, double> Set)[] UpdateFields =
+    [
+        ("LATITUDE", (u, v) => u.Latitude = v), ("LONGITUDE", (u, v) => u.Longitude = v),
+        ("ALTITUDE", (u, v) => u.Altitude = v), ("HEADING", (u, v) => u.Heading = v),
+        ("GROUNDSPEED", (u, v) => u.GroundSpeed = v), ("IAS", (u, v) => u.IndicatedAirspeed = v),
+        ("TAS", (u, v) => u.TrueAirspeed = v), ("VS", (u, v) => u.VerticalSpeed = v),
+        ("SPOILERSARMED", (u, v) => u.SpoilersArmed = (int)v), ("ONGROUND", (u, v) => u.Onground = (int)v),
+        ("COMBUSTION1", (u, v) => u.Combustion1 = (int)v), ("COMBUSTION2", (u, v) => u.Combustion2 = (int)v),
+    ];
+}
+
+public static class SimulatorStatePush
+{
+    /// <summary>
+    /// Sets a value and pushes it to every connection as a flight update, and to every connection that
+    /// watches that variable; an unchanged value is not pushed again.
+    /// </summary>
+    public static async Task SetAsync(this SimulatorState sim, IHubClients<IClientProxy> clients, string variable, double value)
+    {
+        if (sim.Values.TryGetValue(variable, out double old) && old == value)
+            return;
+        sim.Values[variable] = value;
+        var dynamic = sim.Watches.Keys.Where(k => k.Kind == "Dynamic").Select(k => k.ConnectionId).ToList();
+        await clients.AllExcept(dynamic).SendAsync("ReceiveFlightUpdate", sim.ToFlightUpdate());
+        foreach (var ((connectionId, kind), variables) in sim.Watches)
+            if (kind == "Dynamic" || variables.Any(v => v.Variable.Equals(variable, StringComparison.OrdinalIgnoreCase)))
+                await sim.PushAsync(clients.Client(connectionId), kind, variables);
+    }
+
+    /// <summary>
+    /// Monitored values go out as ReceiveMonitorVariablesUpdate; dynamic ones inside the flight
+    /// update's DynamicVariables, where the client reads them.
+    /// </summary>
+    public static Task PushAsync(this SimulatorState sim, IClientProxy client, string kind, List<DynamicVarDefinition> variables)
+    {
+        if (kind != "Dynamic")
+            return client.SendAsync("ReceiveMonitorVariablesUpdate", sim.ValuesFor(variables));
+        var update = sim.ToFlightUpdate();
+        update.DynamicVariables = sim.ValuesFor(variables);
+        return client.SendAsync("ReceiveFlightUpdate", update);
     }
 }

@@ -13,8 +13,12 @@ using Xunit;
 
 namespace CyvaNia.Tests;
 
-public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>
+public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
 {
+    // MudBlazor's popover services are disposed only asynchronously.
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+    Task IAsyncLifetime.DisposeAsync() => base.DisposeAsync().AsTask();
+
     private readonly HttpClient _server;
 
     public ClientStartTests(WebApplicationFactory<Program> factory)
@@ -26,6 +30,12 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
         Services.AddSingleton<MapState>();
         Services.AddSingleton<IFeatureGate, FeatureGate>();
         Services.AddScoped<LicenseService>();
+        Services.AddSingleton<Utils>();
+        Services.AddSingleton<SetupState>();
+        Services.AddSingleton<AirportState>();
+        Services.AddSingleton<FlightPlanState>();
+        Services.AddScoped<SetupAirports>();
+        Services.AddScoped<DemoRecorderService>();
     }
 
     private NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
@@ -34,6 +44,7 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
     public void WorkspaceShowsTheTabTheAddressNamesAndFollowsASwitch()
     {
         Navigation.NavigateTo("/workspace?tab=Introduction");
+        Render<MudBlazor.MudPopoverProvider>();
         var workspace = Render<Workspace>();
         Assert.Contains("Credits", workspace.Markup);
         Assert.Single(workspace.FindAll("#mapContainer"));
@@ -42,9 +53,9 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
         workspace.WaitForAssertion(() => Assert.Contains("Current tier: Free", workspace.Markup));
         Assert.Contains(JSInterop.Invocations, i => i.Identifier == "setActiveMapTargetForTab" && (string?)i.Arguments[0] == "upgrade");
 
-        // An unknown tab falls back to Setup, which is not in the build yet and renders nothing.
+        // An unknown tab falls back to Setup.
         Navigation.NavigateTo("/workspace?tab=nowhere");
-        workspace.WaitForAssertion(() => Assert.DoesNotContain("Current tier", workspace.Markup));
+        workspace.WaitForAssertion(() => Assert.Contains("setup-departure", workspace.Markup));
     }
 
     [Fact]
@@ -53,16 +64,24 @@ public class ClientStartTests : BunitContext, IClassFixture<WebApplicationFactor
         Navigation.NavigateTo("/workspace?tab=introduction");
         var workspace = Render<Workspace>();
 
-        workspace.WaitForState(() => JSInterop.Invocations.Any(i => i.Identifier == "initializeMapWhenReady"));
-        var init = JSInterop.Invocations.Single(i => i.Identifier == "initializeMapWhenReady");
-        Assert.Equal("local", init.Arguments[0]);
-        Assert.Equal("Osm", init.Arguments[1]);
+        // The call comes after the last render, which is when WaitForState looks: poll instead, on the
+        // renderer's thread; a call recorded from another thread while looking only means look again.
+        IReadOnlyList<object?> Init()
+        {
+            try { return workspace.InvokeAsync(() => JSInterop.Invocations.Where(i => i.Identifier == "initializeMapWhenReady").Select(i => i.Arguments).FirstOrDefault()).GetAwaiter().GetResult() ?? []; }
+            catch (InvalidOperationException) { return []; }
+        }
+        IReadOnlyList<object?> init = [];
+        Assert.True(SpinWait.SpinUntil(() => (init = Init()).Count > 0, TimeSpan.FromSeconds(10)));
+        Assert.Equal("local", init[0]);
+        Assert.Equal("Osm", init[1]);
     }
 
     [Fact]
     public void TheTabBarListsTheWorkspaceTabsAndMarksTheActiveOne()
     {
         Navigation.NavigateTo("/workspace?tab=help");
+        Render<MudBlazor.MudPopoverProvider>();
         var layout = Render<MainLayout>();
 
         var links = layout.FindAll("a.app-tab");

@@ -300,3 +300,250 @@
         }
     };
 })();
+
+// ---------------------------------------------------------------- voice and the lights bar
+(function () {
+    'use strict';
+
+    let voiceVolume = 1;
+
+    // The voice volume (0.1 to 1) for what the first officer says.
+    window.setSfmVolume = function (volume) {
+        voiceVolume = Number(volume) || 1;
+    };
+
+    // Speaks the text with the browser's speech API; the reason is only logged.
+    window.speakFirstOfficer = function (text, reason) {
+        if (!text || !window.speechSynthesis) return;
+        const u = new SpeechSynthesisUtterance(String(text));
+        u.volume = voiceVolume;
+        console.log('[FO] ' + text + (reason ? ' (' + reason + ')' : ''));
+        window.speechSynthesis.speak(u);
+    };
+
+    // Lets the element be dragged by its handle; its position is kept in localStorage.
+    window.sfmMakeDraggable = function (id, handleId, storageKey) {
+        const el = document.getElementById(id), handle = document.getElementById(handleId);
+        if (!el || !handle) return;
+        const saved = JSON.parse(localStorage.getItem(storageKey) || 'null');
+        if (saved) { el.style.left = saved.left; el.style.top = saved.top; el.style.bottom = 'auto'; }
+        handle.addEventListener('pointerdown', function (e) {
+            const dx = e.clientX - el.offsetLeft, dy = e.clientY - el.offsetTop;
+            function move(m) {
+                el.style.left = (m.clientX - dx) + 'px'; el.style.top = (m.clientY - dy) + 'px'; el.style.bottom = 'auto';
+            }
+            function up() {
+                document.removeEventListener('pointermove', move);
+                document.removeEventListener('pointerup', up);
+                localStorage.setItem(storageKey, JSON.stringify({ left: el.style.left, top: el.style.top }));
+            }
+            document.addEventListener('pointermove', move);
+            document.addEventListener('pointerup', up);
+        });
+    };
+})();
+
+// ---------------------------------------------------------------- charts
+
+// The size an element is drawn at, in CSS pixels (the chart georeference turns clicks back into
+// the image's own pixels with it).
+window.getElementRenderedSize = function (el) {
+    const r = el.getBoundingClientRect();
+    return { width: r.width, height: r.height };
+};
+
+// Opens the official AIS site in a new tab and copies the text to search for there; true when the
+// tab opened.
+window.openOfficialChartSite = function (url, searchText) {
+    if (searchText && navigator.clipboard) navigator.clipboard.writeText(searchText).catch(function () { });
+    const tab = window.open(url, '_blank');
+    if (tab) tab.opener = null;
+    return !!tab;
+};
+// ---------------------------------------------------------------- Flight Plans
+
+// The functions the Flight Plans tab calls when it opens and when it marks its departure and
+// arrival airports, drawn on the shared Leaflet map.
+(function () {
+    'use strict';
+
+    let flightPlansRef = null;        // DotNetObjectReference of the Flight Plans page
+    const endpointMarkers = [];       // departure/arrival markers (drawAirportMarker(..., endpoint=true))
+    const airportMarkers = [];        // every other airport marker
+
+    function map() { return window.sfmMap || null; }
+
+    window.blazorSizing = {
+        getWindowSize: function () { return { width: window.innerWidth, height: window.innerHeight }; }
+    };
+
+    // The page hands itself over for the map's call-backs (pins, lines, double-clicks).
+    window.registerFlightPlansComponent = function (dotNetRef) { flightPlansRef = dotNetRef || null; };
+    window.unregisterFlightPlansComponent = function () { flightPlansRef = null; };
+
+    // Called once the page is up. No part of the page draws a chart (no chart element, no other
+    // chart call), so there is nothing to set up.
+    window.initializeChart = function () { };
+
+    function airportIcon(ident, heading) {
+        const rot = 'transform: rotate(' + (Number(heading) || 0) + 'deg);';
+        return L.divIcon({
+            className: 'sfm-airport-marker',
+            html: '<div class="sfm-airport-arrow" style="' + rot + '">&#x2191;</div>'
+                + '<div class="sfm-airport-label">' + String(ident || '').replace(/[<>&"]/g, '') + '</div>',
+            iconSize: [40, 40],
+            iconAnchor: [20, 20]
+        });
+    }
+
+    // An airport marker: an arrow along the runway heading (degrees) and the ident. Endpoint
+    // markers (the plan's departure and arrival) are kept apart so they can be cleared alone.
+    window.drawAirportMarker = function (lat, lon, ident, altitudeFt, length, country, kind, heading, selected, endpoint) {
+        const m = map();
+        if (!m) return;
+        const marker = L.marker([lat, lon], { icon: airportIcon(ident, heading), keyboard: false })
+            .bindTooltip(ident + ' ' + (altitudeFt | 0) + ' ft' + (country ? ' ' + country : '') + (length && length !== '0' ? ', runway ' + length : ''))
+            .addTo(m);
+        marker.sfmIdent = String(ident || '').toUpperCase();
+        (endpoint ? endpointMarkers : airportMarkers).push(marker);
+    };
+
+    function clear(list) {
+        const m = map();
+        list.splice(0).forEach(function (mk) { if (m) m.removeLayer(mk); });
+    }
+    window.clearEndpointAirportMarkers = function () { clear(endpointMarkers); };
+    window.clearAirportMarkers = function () { clear(airportMarkers); };
+
+    // Turns the markers of one airport to a heading, moving them to the runway's centre when it
+    // is given. Returns how many markers were turned.
+    window.rotateAirportMarker = function (icao, heading, lat, lon) {
+        const id = String(icao || '').toUpperCase();
+        let n = 0;
+        endpointMarkers.concat(airportMarkers).forEach(function (mk) {
+            if (mk.sfmIdent !== id) return;
+            mk.setIcon(airportIcon(id, heading));
+            if (typeof lat === 'number' && typeof lon === 'number') mk.setLatLng([lat, lon]);
+            n++;
+        });
+        return n;
+    };
+
+    // Fits the map to a box; false while the map is not there yet (the caller tries again).
+    window.fitMapToBounds = function (swLat, swLon, neLat, neLon, padding) {
+        const m = map();
+        if (!m) return false;
+        m.invalidateSize();
+        m.fitBounds([[swLat, swLon], [neLat, neLon]], { padding: [padding | 0, padding | 0] });
+        return true;
+    };
+
+    window.getMapZoom = function () { const m = map(); return m ? m.getZoom() : 0; };
+    window.setMapZoom = function (zoom) { const m = map(); if (m) m.setZoom(zoom); };
+
+    window.setMapMouseScrollEnabled = function (enabled) {
+        const m = map();
+        if (!m) return;
+        if (enabled) m.scrollWheelZoom.enable(); else m.scrollWheelZoom.disable();
+    };
+})();
+// The outbox's e-mail: the message goes on the clipboard as HTML (and text), then the mail draft
+// opens. When the clipboard is refused, the draft opens with the text in its address instead.
+// Answers whether the clipboard took it.
+window.sfmOpenMailWithBody = async function (url, html, text, bodyParam) {
+    let pasted = false;
+    try {
+        await navigator.clipboard.write([new ClipboardItem({
+            'text/html': new Blob([html], { type: 'text/html' }),
+            'text/plain': new Blob([text], { type: 'text/plain' })
+        })]);
+        pasted = true;
+    } catch (e) {
+        console.warn('[outbox] clipboard refused:', e);
+    }
+    window.open(pasted ? url : url + bodyParam, '_blank');
+    return pasted;
+};
+
+// ---------------------------------------------------------------- the Moving Map and what was said
+(function () {
+    'use strict';
+
+    function map() { return window.sfmMap || null; }
+    let aircraft = null, centred = false, movingMapRef = null;
+    const traffic = [], points = [];
+
+    // The aircraft: an arrow turned to its heading, its altitude in the tooltip. The map centres on it
+    // the first time, and follows it when it leaves the view.
+    window.updateAircraftMarker = function (lat, lon, heading, altitudeFt) {
+        const m = map();
+        if (!m) return;
+        const icon = L.divIcon({
+            className: 'sfm-aircraft', iconSize: [28, 28], iconAnchor: [14, 14],
+            html: '<svg viewBox="0 0 24 24" width="28" height="28" style="transform:rotate(' + (Number(heading) || 0) + 'deg)">' +
+                '<path d="M12 2 L19 21 L12 17 L5 21 Z" fill="#ffd400" stroke="#000" stroke-width="1"/></svg>'
+        });
+        if (!aircraft) aircraft = L.marker([lat, lon], { icon: icon, zIndexOffset: 1000 }).bindTooltip('').addTo(m);
+        else { aircraft.setLatLng([lat, lon]); aircraft.setIcon(icon); }
+        aircraft.setTooltipContent(Math.round(altitudeFt) + ' ft');
+        if (!centred) { centred = true; m.setView([lat, lon], 11); }
+        else if (!m.getBounds().contains([lat, lon])) m.panTo([lat, lon]);
+    };
+
+    // A double-click on the map, while the Moving Map shows, goes to its MapDoubleClick(lat, lon).
+    window.registerMovingMapComponent = function (dotNetRef) {
+        movingMapRef = dotNetRef || null;
+        // The Workspace may create the map after this page's first render.
+        (function attach() {
+            if (!window.sfmMapReady) { setTimeout(attach, 200); return; }
+            window.sfmMapReady.then(listen);
+        })();
+        function listen(m) {
+            if (!m || m.sfmMovingMapClicks) return;
+            m.sfmMovingMapClicks = true;
+            m.on('dblclick', function (e) {
+                const tab = window.sfmActiveMapTab;
+                if (movingMapRef && (tab == null || tab === 'moving-map'))
+                    movingMapRef.invokeMethodAsync('MapDoubleClick', e.latlng.lat, e.latlng.lng);
+            });
+        }
+    };
+    window.unregisterMovingMapComponent = function () { movingMapRef = null; };
+
+    function clear(list) {
+        const m = map();
+        list.splice(0).forEach(function (layer) { if (m) m.removeLayer(layer); });
+    }
+
+    // The selected event's pilots, as Events hands them to the map.
+    window.drawEventTraffic = function (pilots) {
+        clear(traffic);
+        const m = map();
+        if (!m) return;
+        (pilots || []).forEach(function (p) {
+            traffic.push(L.circleMarker([p.latitude, p.longitude], { radius: 5, color: '#00e5ff', weight: 2, fillOpacity: 0.6 })
+                .bindTooltip(p.callsign + ' ' + p.departure + '-' + p.arrival).addTo(m));
+        });
+    };
+
+    // A point chosen with a double-click, labelled with its name and action.
+    window.drawMovingMapPoint = function (name, lat, lon, action) {
+        const m = map();
+        if (!m) return;
+        points.push(L.circleMarker([lat, lon], { radius: 6, color: action === 'TARGET' ? '#ff1744' : '#ffffff', weight: 2 })
+            .bindTooltip((name ? name + ' ' : '') + action, { permanent: true }).addTo(m));
+    };
+
+    // Every spoken line is kept, with who said it and why, for the app bar's "What was said".
+    const said = [];
+    function keep(who, speak) {
+        return function (text, reason) {
+            if (text) said.push({ time: new Date().toLocaleTimeString(), who: who, text: String(text), why: reason ? String(reason) : '' });
+            if (speak) return speak.apply(this, arguments);
+        };
+    }
+    window.speakFirstOfficer = keep('FO', window.speakFirstOfficer);
+    if (window.speakCaptain) window.speakCaptain = keep('CPT', window.speakCaptain);
+    window.getSpeechHistory = function () { return said.slice(); };
+    window.clearSpeechHistory = function () { said.length = 0; };
+})();
