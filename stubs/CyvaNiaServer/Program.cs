@@ -17,6 +17,8 @@ builder.Services.AddSingleton<RulesStore>();
 builder.Services.AddSingleton<HelpChatStore>();
 builder.Services.AddSingleton<VariablesStore>();
 builder.Services.AddSingleton<ChartStore>();
+builder.Services.AddSingleton<EventsStore>();
+builder.Services.AddSingleton<PanelStore>();
 
 var app = builder.Build();
 
@@ -55,6 +57,10 @@ app.MapSetupApi();
 app.MapFlightPlansApi();
 app.MapNavaidsApi();
 app.MapRoutesApi();
+app.MapEventsApi();
+app.MapDemoApi();
+app.MapAutomationApi();
+app.MapChecklistsApi();
 
 // Unknown api/ routes get a 404 rather than index.html; every other deep link
 // (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.

@@ -655,6 +655,51 @@ public partial class Checklists : ComponentBase
         StateHasChanged();
     }
 
+    // ------- The checklist run: the section's Must items in ChecklistConfirmDialog -------
+
+    [Inject] private IDialogService DialogService { get; set; } = default!;
+
+    private async Task RunChecklistAsync(string group)
+    {
+        var items = checklistGroups.GetValueOrDefault(group)?.Where(i => i.Prioritary).ToList() ?? new();
+        await DialogService.ShowAsync<CyvaNiaBlazorClient.Components.ChecklistConfirmDialog>(group,
+            new DialogParameters<CyvaNiaBlazorClient.Components.ChecklistConfirmDialog>
+            {
+                { x => x.Description, group },
+                { x => x.Items, items },
+                { x => x.OnShowPanelRequested, EventCallback.Factory.Create<ChecklistItem>(this, ShowItemPanelAsync) },
+            },
+            new DialogOptions { Position = DialogPosition.BottomCenter, MaxWidth = MaxWidth.Large, BackdropClick = false });
+    }
+
+    // The image button of a checklist row: its panel in PanelImageViewer, over the checklist, to
+    // label its control; the viewer's Close closes it.
+    private async Task ShowItemPanelAsync(ChecklistItem item)
+    {
+        var panel = System.IO.Path.GetFileNameWithoutExtension(item.FileName ?? "");
+        try
+        {
+            var result = await Http.GetFromJsonAsync<PanelImageResponse>(
+                $"api/checklists/panel-image/{Uri.EscapeDataString(item.Aircraft ?? "")}/{Uri.EscapeDataString(panel)}");
+            IDialogReference? viewer = null;
+            viewer = await DialogService.ShowAsync<CyvaNiaBlazorClient.Components.PanelImageViewer>(panel,
+                new DialogParameters<CyvaNiaBlazorClient.Components.PanelImageViewer>
+                {
+                    { x => x.ShowViewer, true },
+                    { x => x.ImageSrc, result?.ImageDataUrl ?? "" },
+                    { x => x.OverlayText, string.IsNullOrWhiteSpace(item.NameOp) ? item.NameC ?? "" : item.NameOp },
+                    { x => x.SelectedAircraft, item.Aircraft ?? "" },
+                    { x => x.SelectedPanel, panel },
+                    { x => x.OnShowViewerChanged, EventCallback.Factory.Create<bool>(this, shown => { if (!shown) viewer?.Close(); }) },
+                },
+                new DialogOptions { NoHeader = true, FullScreen = true });
+        }
+        catch (Exception ex)
+        {
+            Snackbar.Add($"Error loading panel image: {ex.Message}", Severity.Error);
+        }
+    }
+
     // ------- Generacion de las reglas de fase con la IA: solo la primera vez -------
 
     // Las reglas se generan UNA vez por aeronave.

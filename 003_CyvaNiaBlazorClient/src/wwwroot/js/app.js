@@ -196,6 +196,111 @@
     };
 })();
 
+// ---------------------------------------------------------------- Checklists: panel images and the checklist voice
+(function () {
+    'use strict';
+
+    // A point of the page on an <img> (shown whole, scaled to fit), in the image's own pixels.
+    function imagePoint(img, clientX, clientY) {
+        const r = img.getBoundingClientRect();
+        const scale = Math.min(r.width / img.naturalWidth, r.height / img.naturalHeight);
+        const left = r.left + (r.width - img.naturalWidth * scale) / 2, top = r.top + (r.height - img.naturalHeight * scale) / 2;
+        return { scaledX: (clientX - left) / scale, scaledY: (clientY - top) / scale };
+    }
+
+    window.getImageCoordinates = function (clientX, clientY, imageId) {
+        return imagePoint(document.getElementById(imageId), clientX, clientY);
+    };
+
+    // Draws the image and its labels on the canvas and downloads the result as a PNG.
+    window.drawAndSaveImage = function (imageId, canvasId, overlays, aircraft, panel) {
+        const img = document.getElementById(imageId), canvas = document.getElementById(canvasId);
+        canvas.width = img.naturalWidth;
+        canvas.height = img.naturalHeight;
+        const ctx = canvas.getContext('2d');
+        ctx.drawImage(img, 0, 0);
+        ctx.font = 'bold 16px sans-serif';
+        ctx.textAlign = 'center';
+        ctx.textBaseline = 'middle';
+        ctx.fillStyle = 'white';
+        ctx.shadowColor = 'black';
+        ctx.shadowBlur = 2;
+        (overlays || []).forEach(function (o) { ctx.fillText(o.text, o.x, o.y); });
+        const a = document.createElement('a');
+        a.href = canvas.toDataURL('image/png');
+        a.download = (aircraft || 'aircraft') + '-' + (panel || 'panel') + '.png';
+        a.click();
+    };
+
+    // A double-click on the panel overlay image (#panelOverlayImg) calls OnImageDoubleClicked(x, y)
+    // with the point in image pixels.
+    let overlay = null;
+    window.initPanelImageOverlay = function (dotNetRef) {
+        window.disposePanelImageOverlay();
+        const img = document.getElementById('panelOverlayImg');
+        if (!img) return;
+        const handler = function (e) {
+            const p = imagePoint(img, e.clientX, e.clientY);
+            dotNetRef.invokeMethodAsync('OnImageDoubleClicked', p.scaledX, p.scaledY);
+        };
+        img.addEventListener('dblclick', handler);
+        overlay = { img: img, handler: handler };
+    };
+    window.disposePanelImageOverlay = function () {
+        if (overlay) overlay.img.removeEventListener('dblclick', overlay.handler);
+        overlay = null;
+    };
+
+    // The captain's lines, with the browser's speech API; the reason is only logged.
+    window.speakCaptain = function (text, reason) {
+        if (!text || !window.speechSynthesis) return;
+        const u = new SpeechSynthesisUtterance(String(text));
+        u.pitch = 0.8;
+        console.log('[CPT] ' + text + (reason ? ' (' + reason + ')' : ''));
+        window.speechSynthesis.speak(u);
+    };
+
+    // Speech recognition for the checklist dialog: each phrase heard goes to OnVoiceHeard(text, word),
+    // word "checked", "exec" or "" (no command); a refused microphone and repeated network errors
+    // go to OnVoiceState.
+    let recognition = null;
+    window.checklistVoice = {
+        supported: function () { return !!(window.SpeechRecognition || window.webkitSpeechRecognition); },
+        start: function (dotNetRef) {
+            window.checklistVoice.stop();
+            const r = recognition = new (window.SpeechRecognition || window.webkitSpeechRecognition)();
+            let networkErrors = 0;
+            r.continuous = true;
+            r.lang = 'en-US';
+            r.onresult = function (e) {
+                networkErrors = 0;
+                const text = e.results[e.results.length - 1][0].transcript.trim();
+                const word = /\bcheck(ed)?\b/i.test(text) ? 'checked' : /\bexec(ute)?\b/i.test(text) ? 'exec' : '';
+                dotNetRef.invokeMethodAsync('OnVoiceHeard', text, word);
+            };
+            r.onerror = function (e) {
+                if (e.error === 'not-allowed' || e.error === 'service-not-allowed') {
+                    recognition = null;
+                    dotNetRef.invokeMethodAsync('OnVoiceState', 'denied');
+                } else if (e.error === 'network' && ++networkErrors === 3) {
+                    dotNetRef.invokeMethodAsync('OnVoiceState', 'network');
+                }
+            };
+            // The browser ends a session now and then: it listens again, a second later, until stopped.
+            r.onend = function () {
+                setTimeout(function () { if (recognition === r) try { r.start(); } catch (x) { } }, 1000);
+            };
+            r.start();
+            return true;
+        },
+        stop: function () {
+            const r = recognition;
+            recognition = null;
+            if (r) r.stop();
+        }
+    };
+})();
+
 // ---------------------------------------------------------------- voice and the lights bar
 (function () {
     'use strict';
@@ -342,6 +447,7 @@ window.openOfficialChartSite = function (url, searchText) {
         if (enabled) m.scrollWheelZoom.enable(); else m.scrollWheelZoom.disable();
     };
 })();
+<<<<<<< HEAD
 
 // ---------------------------------------------------------------- Flight Plans: drawing
 // Procedures, routes, pins and the VFR plan on the shared Leaflet map, and the map's call-backs
@@ -711,4 +817,105 @@ window.openOfficialChartSite = function (url, searchText) {
         download(name, new Blob([isBase64 ? Uint8Array.from(atob(data), function (c) { return c.charCodeAt(0); }) : data], { type: 'text/csv' }));
     };
     window.openPopup = function (url, name, features) { const w = window.open(url, name, features); return !!w; };
+=======
+// The outbox's e-mail: the message goes on the clipboard as HTML (and text), then the mail draft
+// opens. When the clipboard is refused, the draft opens with the text in its address instead.
+// Answers whether the clipboard took it.
+window.sfmOpenMailWithBody = async function (url, html, text, bodyParam) {
+    let pasted = false;
+    try {
+        await navigator.clipboard.write([new ClipboardItem({
+            'text/html': new Blob([html], { type: 'text/html' }),
+            'text/plain': new Blob([text], { type: 'text/plain' })
+        })]);
+        pasted = true;
+    } catch (e) {
+        console.warn('[outbox] clipboard refused:', e);
+    }
+    window.open(pasted ? url : url + bodyParam, '_blank');
+    return pasted;
+};
+
+// ---------------------------------------------------------------- the Moving Map and what was said
+(function () {
+    'use strict';
+
+    function map() { return window.sfmMap || null; }
+    let aircraft = null, centred = false, movingMapRef = null;
+    const traffic = [], points = [];
+
+    // The aircraft: an arrow turned to its heading, its altitude in the tooltip. The map centres on it
+    // the first time, and follows it when it leaves the view.
+    window.updateAircraftMarker = function (lat, lon, heading, altitudeFt) {
+        const m = map();
+        if (!m) return;
+        const icon = L.divIcon({
+            className: 'sfm-aircraft', iconSize: [28, 28], iconAnchor: [14, 14],
+            html: '<svg viewBox="0 0 24 24" width="28" height="28" style="transform:rotate(' + (Number(heading) || 0) + 'deg)">' +
+                '<path d="M12 2 L19 21 L12 17 L5 21 Z" fill="#ffd400" stroke="#000" stroke-width="1"/></svg>'
+        });
+        if (!aircraft) aircraft = L.marker([lat, lon], { icon: icon, zIndexOffset: 1000 }).bindTooltip('').addTo(m);
+        else { aircraft.setLatLng([lat, lon]); aircraft.setIcon(icon); }
+        aircraft.setTooltipContent(Math.round(altitudeFt) + ' ft');
+        if (!centred) { centred = true; m.setView([lat, lon], 11); }
+        else if (!m.getBounds().contains([lat, lon])) m.panTo([lat, lon]);
+    };
+
+    // A double-click on the map, while the Moving Map shows, goes to its MapDoubleClick(lat, lon).
+    window.registerMovingMapComponent = function (dotNetRef) {
+        movingMapRef = dotNetRef || null;
+        // The Workspace may create the map after this page's first render.
+        (function attach() {
+            if (!window.sfmMapReady) { setTimeout(attach, 200); return; }
+            window.sfmMapReady.then(listen);
+        })();
+        function listen(m) {
+            if (!m || m.sfmMovingMapClicks) return;
+            m.sfmMovingMapClicks = true;
+            m.on('dblclick', function (e) {
+                const tab = window.sfmActiveMapTab;
+                if (movingMapRef && (tab == null || tab === 'moving-map'))
+                    movingMapRef.invokeMethodAsync('MapDoubleClick', e.latlng.lat, e.latlng.lng);
+            });
+        }
+    };
+    window.unregisterMovingMapComponent = function () { movingMapRef = null; };
+
+    function clear(list) {
+        const m = map();
+        list.splice(0).forEach(function (layer) { if (m) m.removeLayer(layer); });
+    }
+
+    // The selected event's pilots, as Events hands them to the map.
+    window.drawEventTraffic = function (pilots) {
+        clear(traffic);
+        const m = map();
+        if (!m) return;
+        (pilots || []).forEach(function (p) {
+            traffic.push(L.circleMarker([p.latitude, p.longitude], { radius: 5, color: '#00e5ff', weight: 2, fillOpacity: 0.6 })
+                .bindTooltip(p.callsign + ' ' + p.departure + '-' + p.arrival).addTo(m));
+        });
+    };
+
+    // A point chosen with a double-click, labelled with its name and action.
+    window.drawMovingMapPoint = function (name, lat, lon, action) {
+        const m = map();
+        if (!m) return;
+        points.push(L.circleMarker([lat, lon], { radius: 6, color: action === 'TARGET' ? '#ff1744' : '#ffffff', weight: 2 })
+            .bindTooltip((name ? name + ' ' : '') + action, { permanent: true }).addTo(m));
+    };
+
+    // Every spoken line is kept, with who said it and why, for the app bar's "What was said".
+    const said = [];
+    function keep(who, speak) {
+        return function (text, reason) {
+            if (text) said.push({ time: new Date().toLocaleTimeString(), who: who, text: String(text), why: reason ? String(reason) : '' });
+            if (speak) return speak.apply(this, arguments);
+        };
+    }
+    window.speakFirstOfficer = keep('FO', window.speakFirstOfficer);
+    if (window.speakCaptain) window.speakCaptain = keep('CPT', window.speakCaptain);
+    window.getSpeechHistory = function () { return said.slice(); };
+    window.clearSpeechHistory = function () { said.length = 0; };
+>>>>>>> main
 })();
