@@ -447,7 +447,6 @@ window.openOfficialChartSite = function (url, searchText) {
         if (enabled) m.scrollWheelZoom.enable(); else m.scrollWheelZoom.disable();
     };
 })();
-<<<<<<< HEAD
 
 // ---------------------------------------------------------------- Flight Plans: drawing
 // Procedures, routes, pins and the VFR plan on the shared Leaflet map, and the map's call-backs
@@ -817,7 +816,8 @@ window.openOfficialChartSite = function (url, searchText) {
         download(name, new Blob([isBase64 ? Uint8Array.from(atob(data), function (c) { return c.charCodeAt(0); }) : data], { type: 'text/csv' }));
     };
     window.openPopup = function (url, name, features) { const w = window.open(url, name, features); return !!w; };
-=======
+})();
+
 // The outbox's e-mail: the message goes on the clipboard as HTML (and text), then the mail draft
 // opens. When the clipboard is refused, the draft opens with the text in its address instead.
 // Answers whether the clipboard took it.
@@ -917,5 +917,4 @@ window.sfmOpenMailWithBody = async function (url, html, text, bodyParam) {
     if (window.speakCaptain) window.speakCaptain = keep('CPT', window.speakCaptain);
     window.getSpeechHistory = function () { return said.slice(); };
     window.clearSpeechHistory = function () { said.length = 0; };
->>>>>>> main
 })();
