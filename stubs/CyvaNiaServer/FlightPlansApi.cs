@@ -14,6 +14,9 @@ public static class FlightPlansApi
     {
         public string Kind { get; set; } = "";
         public string Runway { get; set; } = "";
+        /// <summary>A holding at this fix: its inbound magnetic course (0 = none) and turn side.</summary>
+        public double HoldCourse { get; set; }
+        public bool HoldRight { get; set; }
     }
 
     private static List<ProcedureRow>? _procedures;
@@ -48,6 +51,8 @@ public static class FlightPlansApi
         Rows(http, "IAP", icao, null).Where(p => p.Proc == proc && p.MyTransition == transition)
             .Concat(transition == "" ? [] : Rows(http, "IAP", icao, null).Where(p => p.Proc == proc && p.MyTransition == ""))
             .Select(p => Csv(p.Waypoint, p.Latitude, p.Longitude, p.Altitude));
+
+    private sealed record AltitudeRequest(string Icao, List<string> WaypointNames, string Procedure, string Transition);
 
     private sealed record StarRequest(string DestIcao, string Runway);
 
@@ -94,6 +99,36 @@ public static class FlightPlansApi
             Results.Ok(new { data = ApproachRows(http, icao, proc, transition) }));
         app.MapGet("/api/IAP/route-ext/{icao}/{proc}", (string icao, string proc, HttpContext http) =>
             Results.Ok(new { data = ApproachRows(http, icao, proc, "") }));
+
+        // The approach's hold (the first of its rows that has one).
+        app.MapGet("/api/IAP/holding-pattern/{icao}/{proc}", (string icao, string proc, HttpContext http) =>
+            Rows(http, "IAP", icao, null).FirstOrDefault(p => p.Proc == proc && p.HoldCourse > 0) is { } h
+                ? Results.Ok(new { found = true, fixIdent = h.Waypoint, lat = h.Latitude, lon = h.Longitude, altitudeFt = h.Altitude, magneticCourseDeg = h.HoldCourse, isRightTurn = h.HoldRight })
+                : Results.Ok(new { found = false }));
+
+        // The approach fixes with their role codes (4th column: A = initial, B = intermediate,
+        // F = final approach fix; a runway gets G in the 1st).
+        app.MapGet("/api/IAP/waypoint-roles/{icao}/{proc}", (string icao, string proc, string? transition, HttpContext http) =>
+        {
+            var rows = Rows(http, "IAP", icao, null).Where(p => p.Proc == proc && (p.MyTransition == "" || p.MyTransition == (transition ?? ""))).ToList();
+            var common = rows.Where(p => p.MyTransition == "").ToList();
+            return Results.Ok(new { data = rows.Select(p => new
+            {
+                ident = p.Waypoint, lat = p.Latitude, lon = p.Longitude, pathAndTermination = "TF", altitude = p.Altitude,
+                wdc1 = p.Waypoint.StartsWith("RW") ? "G" : "E", wdc2 = "", wdc3 = "",
+                wdc4 = p.MyTransition != "" ? (p.SequenceNumber == 1 ? "A" : "") : p == common.FirstOrDefault() ? "B" : common.Count > 2 && p == common[^2] ? "F" : ""
+            }) });
+        });
+
+        // The sample's altitudes as "at" constraints of the named fixes of one procedure.
+        app.MapPost("/api/PROC/altitude-descriptions", (AltitudeRequest req, HttpContext http) => Results.Ok(new
+        {
+            data = Procedures(http.RequestServices.GetRequiredService<IConfiguration>(), http.RequestServices.GetRequiredService<IWebHostEnvironment>(),
+                    http.RequestServices.GetRequiredService<NavSample>(), http.RequestServices.GetRequiredService<NavData>())
+                .Where(p => p.Icao.Equals(req.Icao, StringComparison.OrdinalIgnoreCase) && p.Proc == req.Procedure && req.WaypointNames.Contains(p.Waypoint) && p.Altitude > 0)
+                .GroupBy(p => p.Waypoint)
+                .ToDictionary(g => g.Key, g => new AltitudeConstraintInfo { RestrictionType = AltitudeRestrictionType.Exact, MinAltitude = g.First().Altitude, MaxAltitude = g.First().Altitude, Symbol = "", Code = "@" })
+        }));
 
         app.MapPost("/api/Utility/latest-pln", (PlnFile pln) =>
         {

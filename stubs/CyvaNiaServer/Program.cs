@@ -57,6 +57,7 @@ app.MapSetupApi();
 app.MapFlightPlansApi();
 app.MapNavaidsApi();
 app.MapRoutesApi();
+app.MapOutsideServicesApi();
 app.MapEventsApi();
 app.MapDemoApi();
 app.MapAutomationApi();
