@@ -59,8 +59,11 @@ public class FlightPlansJobsTests : BunitContext, IClassFixture<WebApplicationFa
         var page = Render<FlightPlans>(p => p.Add(f => f.UseExternalMap, true));
         await page.WaitForAssertionAsync(() => Assert.Contains(JSInterop.Invocations, i => i.Identifier == "registerFlightPlansComponent"));
         await page.InvokeAsync(() => Services.GetRequiredService<FlightPlanState>().SetFlightPlan("LPPT", "20", "LPFR", "28"));
+        // Picked once the page has taken the airports in (both marked), as a user would.
+        await page.WaitForAssertionAsync(() => Assert.Equal(2, JSInterop.Invocations.Count(i => i.Identifier == "drawAirportMarker")));
         await Click(page, "Plan");
         await Pick(page, "Dep runway", "20");
+        await page.WaitForAssertionAsync(() => Assert.Contains(Lines(), n => n.StartsWith("LPPT_sid_")));
         await Pick(page, "Arr runway", "28");
         await Click(page, "Route");
         return page;
@@ -76,7 +79,7 @@ public class FlightPlansJobsTests : BunitContext, IClassFixture<WebApplicationFa
 
     private async Task MakePlanAsync(IRenderedComponent<FlightPlans> page, string text)
     {
-        await page.WaitForAssertionAsync(() => Assert.Contains(Lines(), n => n.StartsWith("LPPT_sid_")));
+        await page.WaitForAssertionAsync(() => Assert.Contains(Lines(), n => n.StartsWith("LPFR_iap_")));
         await page.InvokeAsync(() => page.FindComponents<MudTextField<string>>().Single(f => f.Instance.Label == "Flight plan").Instance.ValueChanged.InvokeAsync(text));
         await Click(page, "Make plan");
     }
