@@ -94,6 +94,11 @@ public static class FlightPlansApi
                 RouteType = p.MyTransition == "" ? "2" : p.MyTransition.StartsWith("RW") ? "3" : "1", PathAndTermination = "TF", TurnDirection = ""
             })));
 
+        // A SID transition's fixes "ident,lat,lon,alt".
+        app.MapGet("/api/PROC/waypoints/{icao}/{proc}/{transition}", (string icao, string proc, string transition, HttpContext http) =>
+            Results.Ok(new { data = Rows(http, "SID", icao, null).Where(p => p.Proc == proc && p.MyTransition == transition)
+                .Select(p => Csv(p.Waypoint, p.Latitude, p.Longitude, p.Altitude)) }));
+
         // An approach's fixes "ident,lat,lon,alt": its transition, then the common segment.
         app.MapGet("/api/IAP/route/{icao}/{proc}/{transition}", (string icao, string proc, string transition, HttpContext http) =>
             Results.Ok(new { data = ApproachRows(http, icao, proc, transition) }));
