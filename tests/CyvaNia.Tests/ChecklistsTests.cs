@@ -41,8 +41,13 @@ public class ChecklistsTests : BunitContext, IClassFixture<WebApplicationFactory
 
     private IEnumerable<string> Snacks => Services.GetRequiredService<ISnackbar>().ShownSnackbars.Select(s => s.Message);
 
-    private static void Click(IRenderedComponent<IComponent> cut, string text) =>
-        cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
+    // Found and clicked in one dispatch on the renderer's thread, so no render falls between the two; the
+    // handler (which may wait on a dialog) is not awaited, and the test's own waits follow it.
+    private static Task Click(IRenderedComponent<IComponent> cut, string text)
+    {
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent.Trim() == text));
+        return cut.InvokeAsync(() => { _ = cut.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new()); });
+    }
 
     private static async Task Set<T>(IRenderedComponent<IComponent> cut, string? label, T value)
     {
@@ -51,9 +56,11 @@ public class ChecklistsTests : BunitContext, IClassFixture<WebApplicationFactory
         await cut.InvokeAsync(() => input!.ValueChanged.InvokeAsync(value));
     }
 
-    // Retried, since a reload that ends in between renders the row anew.
-    private static void RowButton(IRenderedComponent<IComponent> cut, Func<IReadOnlyList<AngleSharp.Dom.IElement>, AngleSharp.Dom.IElement> row, int button) =>
-        cut.WaitForAssertion(() => row(cut.FindAll("tbody tr")).QuerySelectorAll("button")[button].Click());
+    private static Task RowButton(IRenderedComponent<IComponent> cut, Func<IReadOnlyList<AngleSharp.Dom.IElement>, AngleSharp.Dom.IElement> row, int button)
+    {
+        cut.WaitForAssertion(() => Assert.True(row(cut.FindAll("tbody tr")).QuerySelectorAll("button").Length > button));
+        return cut.InvokeAsync(() => { _ = row(cut.FindAll("tbody tr")).QuerySelectorAll("button")[button].ClickAsync(new()); });
+    }
 
     private static Task Tick(IRenderedComponent<IComponent> cut, int box, bool value = true) =>
         cut.InvokeAsync(() => cut.FindComponents<MudCheckBox<bool>>()[box].Instance.ValueChanged.InvokeAsync(value));
@@ -123,21 +130,21 @@ public class ChecklistsTests : BunitContext, IClassFixture<WebApplicationFactory
     {
         var cut = await Open("B738", Sample);
         var dialog = Render<MudDialogProvider>();
-        RowButton(cut, r => r[1], 0);
+        await RowButton(cut, r => r[1], 0);
         await Set(dialog, "Name (what to check)", "APU MASTER SWITCH");
-        Click(dialog, "Save");
+        await Click(dialog, "Save");
         await Held("B738", r => r[1].NameC == "APU MASTER SWITCH");
         cut.WaitForAssertion(() => Assert.Contains("APU MASTER SWITCH", Names(cut)));
 
-        RowButton(cut, r => r[0], 1);
+        await RowButton(cut, r => r[0], 1);
         await Set(dialog, "Name (what to check)", "EXT PWR");
-        Click(dialog, "Insert");
+        await Click(dialog, "Insert");
         await Held("B738", r => r[1] is { Sequence: "1.5", NameC: "EXT PWR", Prioritary: true });
         cut.WaitForAssertion(() => Assert.Contains("EXT PWR", Names(cut)));
 
         JSInterop.Setup<bool>("confirm", i => i.Arguments[0]!.ToString()!.Contains("FLAPS")).SetResult(false);
-        RowButton(cut, r => r[^1], 2);
-        RowButton(cut, r => r[0], 2);
+        await RowButton(cut, r => r[^1], 2);
+        await RowButton(cut, r => r[0], 2);
         await Held("B738", r => string.Join(",", r.Select(i => i.NameC)) == "EXT PWR,APU MASTER SWITCH,APU START,FLAPS");
     }
 
@@ -148,10 +155,10 @@ public class ChecklistsTests : BunitContext, IClassFixture<WebApplicationFactory
         cut.FindAll("tbody tr")[2].Click();
         await Set(cut, "keyword", "APU PWR");
         await Set(cut, "name / tag", "");
-        Click(cut, "Upd Table");
-        Assert.Contains("Aircraft, Name, and Sequence are required", Snacks);
+        await Click(cut, "Upd Table");
+        cut.WaitForAssertion(() => Assert.Contains("Aircraft, Name, and Sequence are required", Snacks));
         await Set(cut, "name / tag", "anything");
-        Click(cut, "Upd Table");
+        await Click(cut, "Upd Table");
         await Held("C172", r => r[2].Keywords == "APU PWR");
     }
 
@@ -161,7 +168,7 @@ public class ChecklistsTests : BunitContext, IClassFixture<WebApplicationFactory
         var cut = await Open("E190", Sample);
         await Set(cut, "Move section", "BEFORE TAXI");
         await Set(cut, "into section", "PRE-FLIGHT");
-        Click(cut, "Move");
+        await Click(cut, "Move");
         cut.WaitForAssertion(() => Assert.Equal(["PRE-FLIGHT"], cut.FindComponents<MudExpansionPanel>().Select(p => p.Instance.Text)));
         Assert.Equal("4", (await Rows("E190"))[3].Sequence);
     }
@@ -179,11 +186,11 @@ public class ChecklistsTests : BunitContext, IClassFixture<WebApplicationFactory
         var page = (Checklists)cut.Instance;
         await cut.InvokeAsync(() => page.OnImageDoubleClicked(200, 100));
         cut.WaitForAssertion(() => Assert.NotEqual(blank, cut.Find("#panelOverlayImg").GetAttribute("src")));
-        Click(cut, "Undo last");
+        await Click(cut, "Undo last");
         cut.WaitForAssertion(() => Assert.Equal(blank, cut.Find("#panelOverlayImg").GetAttribute("src")));
 
         await cut.InvokeAsync(() => page.OnImageDoubleClicked(200, 100));
-        Click(cut, "Save");
+        await Click(cut, "Save");
         await Held("A320", r => r[2] is { FileName: "OVERHEAD.png", HighlightBox: "142,86,116,28" });
 
         await Set(cut, "Aircraft", "A320");
@@ -219,7 +226,7 @@ public class ChecklistsTests : BunitContext, IClassFixture<WebApplicationFactory
         var dialogs = Render<MudDialogProvider>();
         foreach (int row in new[] { 1, 3 })
             await Tick(cut, row);
-        Click(cut, "Run the Must items");
+        await Click(cut, "Run the Must items");
         dialogs.WaitForAssertion(() => Assert.Equal(2, dialogs.FindAll(".sfm-checklist-dialog tbody tr").Count));
         IReadOnlyList<IRenderedComponent<MudCheckBox<bool>>> Boxes() => dialogs.FindComponents<MudCheckBox<bool>>();
         Assert.True(Boxes()[1].Instance.Disabled);
@@ -228,7 +235,7 @@ public class ChecklistsTests : BunitContext, IClassFixture<WebApplicationFactory
         dialogs.WaitForAssertion(() => Assert.False(Boxes()[1].Instance.Disabled));
         Assert.True(dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Confirm").HasAttribute("disabled"));
         await dialogs.InvokeAsync(() => Boxes()[1].Instance.ValueChanged.InvokeAsync(true));
-        Click(dialogs, "Confirm");
+        await Click(dialogs, "Confirm");
         dialogs.WaitForAssertion(() => Assert.Empty(dialogs.FindAll(".sfm-checklist-dialog")));
         Assert.Contains(JSInterop.Invocations["speakCaptain"], i => (string)i.Arguments[0]! == "PRE-FLIGHT checklist complete");
     }
