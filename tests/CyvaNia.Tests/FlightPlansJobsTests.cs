@@ -23,23 +23,7 @@ public class FlightPlansJobsTests : BunitContext, IClassFixture<WebApplicationFa
     public FlightPlansJobsTests(WebApplicationFactory<Program> factory)
     {
         _http = factory.CreateClient();
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddMudServices();
-        Services.AddSingleton(_http);
-        foreach (var t in new[] { typeof(Utils), typeof(MapState), typeof(AirportState), typeof(FlightPlanState), typeof(PlaceMarkState),
-                     typeof(FlightPathViewState), typeof(SetupState), typeof(Fr24TrackState) })
-            Services.AddSingleton(t);
-        Services.AddSingleton<IFeatureGate, FeatureGate>();
-        Services.AddScoped<LicenseService>();
-        Services.AddScoped<DemoRecorderService>();
-        Services.AddScoped<ChartGeorefClientService>();
-        var size = typeof(FlightPlans).GetNestedType("ScreenSize", BindingFlags.NonPublic)!;
-        var handler = typeof(BunitJSInteropSetupExtensions).GetMethods().Single(m => m.Name == "Setup"
-                && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(BunitJSInterop), typeof(string), typeof(object[]) }))
-            .MakeGenericMethod(size).Invoke(null, new object[] { JSInterop, "blazorSizing.getWindowSize", Array.Empty<object>() })!;
-        handler.GetType().GetMethod("SetResult")!.Invoke(handler, new[] { Activator.CreateInstance(size, 1600d, 900d) });
-        JSInterop.Setup<bool>("eval", "typeof window.registerFlightPlansComponent === 'function'").SetResult(true);
-        JSInterop.Setup<bool>("fitMapToBounds", _ => true).SetResult(true);
+        FlightPlansTests.Register(this, _http);
     }
 
     Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;

@@ -13,27 +13,30 @@ namespace CyvaNia.Tests;
 
 public class FlightPlansTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
 {
-    public FlightPlansTests(WebApplicationFactory<Program> factory)
+    public FlightPlansTests(WebApplicationFactory<Program> factory) => Register(this, factory.CreateClient());
+
+    // The services the page and the Workspace's map hand it, and the JS answers it waits for on opening.
+    internal static void Register(BunitContext test, HttpClient http)
     {
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddMudServices();
-        Services.AddSingleton(factory.CreateClient());
+        test.JSInterop.Mode = JSRuntimeMode.Loose;
+        test.Services.AddMudServices();
+        test.Services.AddSingleton(http);
         foreach (var t in new[] { typeof(Utils), typeof(MapState), typeof(AirportState), typeof(FlightPlanState), typeof(PlaceMarkState),
                      typeof(FlightPathViewState), typeof(SetupState), typeof(Fr24TrackState) })
-            Services.AddSingleton(t);
-        Services.AddSingleton<IFeatureGate, FeatureGate>();
-        Services.AddScoped<LicenseService>();
-        Services.AddScoped<DemoRecorderService>();
-        Services.AddScoped<ChartGeorefClientService>();
+            test.Services.AddSingleton(t);
+        test.Services.AddSingleton<IFeatureGate, FeatureGate>();
+        test.Services.AddScoped<LicenseService>();
+        test.Services.AddScoped<DemoRecorderService>();
+        test.Services.AddScoped<ChartGeorefClientService>();
 
         // The page reads the window size on opening into its own (private) record.
         var size = typeof(FlightPlans).GetNestedType("ScreenSize", BindingFlags.NonPublic)!;
         var handler = typeof(BunitJSInteropSetupExtensions).GetMethods().Single(m => m.Name == "Setup"
                 && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(BunitJSInterop), typeof(string), typeof(object[]) }))
-            .MakeGenericMethod(size).Invoke(null, new object[] { JSInterop, "blazorSizing.getWindowSize", Array.Empty<object>() })!;
+            .MakeGenericMethod(size).Invoke(null, new object[] { test.JSInterop, "blazorSizing.getWindowSize", Array.Empty<object>() })!;
         handler.GetType().GetMethod("SetResult")!.Invoke(handler, new[] { Activator.CreateInstance(size, 1600d, 900d) });
-        JSInterop.Setup<bool>("eval", "typeof window.registerFlightPlansComponent === 'function'").SetResult(true);
-        JSInterop.Setup<bool>("fitMapToBounds", _ => true).SetResult(true);
+        test.JSInterop.Setup<bool>("eval", "typeof window.registerFlightPlansComponent === 'function'").SetResult(true);
+        test.JSInterop.Setup<bool>("fitMapToBounds", _ => true).SetResult(true);
     }
 
     // Finds and clicks in one dispatch: the page re-renders as its loads come back.
