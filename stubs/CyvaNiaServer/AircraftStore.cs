@@ -25,7 +25,7 @@ public class AircraftStore
 
     public AircraftStore(IConfiguration config, IWebHostEnvironment env)
     {
-        string path = Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data", "aircraft.json");
+        string path = NavData.DataPath(env, config, "aircraft.json");
         var sample = JsonSerializer.Deserialize<Sample>(File.ReadAllText(path),
             new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip }) ?? new();
         foreach (var a in sample.Aircraft) Add(a);

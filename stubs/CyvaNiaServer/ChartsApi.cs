@@ -23,7 +23,7 @@ public static class ChartsApi
 
     public static void MapChartsApi(this WebApplication app)
     {
-        string charts = Path.Combine(app.Environment.ContentRootPath, app.Configuration["DataFolder"] ?? "Data", "charts");
+        string charts = NavData.DataPath(app.Environment, app.Configuration, "charts");
         const string noAi = "No AI chart reader is available here.";
 
         // FAA charts: Data/charts/faa/{ICAO}_{group}_{NAME}.png, one placeholder image per chart.

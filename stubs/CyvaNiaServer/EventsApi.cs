@@ -37,7 +37,7 @@ public class EventsStore
     /// </summary>
     public EventsStore(IConfiguration config, IWebHostEnvironment env)
     {
-        string folder = Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data");
+        string folder = NavData.DataPath(env, config);
         Data = JsonSerializer.Deserialize<EventsData>(File.ReadAllText(Path.Combine(folder, "events.json")))!;
         Metars = JsonSerializer.Deserialize<List<MetarReport>>(File.ReadAllText(Path.Combine(folder, "metar.json")))!;
         var days = TimeSpan.FromDays((DateTime.UtcNow.Date - Data.Reference.ToUniversalTime().Date).Days);

@@ -27,7 +27,7 @@ public class FlightControlsStore
     /// </summary>
     public FlightControlsStore(IConfiguration config, IWebHostEnvironment env, SimulatorState sim)
     {
-        string path = Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data", "flightcontrols.json");
+        string path = NavData.DataPath(env, config, "flightcontrols.json");
         var options = new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip };
         Data = JsonSerializer.Deserialize<Sample>(File.ReadAllText(path), options)!;
         foreach (var (name, value) in Data.Values)

@@ -24,7 +24,7 @@ public static class FlightPlansApi
     // Each row takes its position from the sample fixes/navaids, or the runway threshold for RWnn.
     private static List<ProcedureRow> Procedures(IConfiguration config, IWebHostEnvironment env, NavSample nav, NavData airports) =>
         _procedures ??= (JsonSerializer.Deserialize<List<ProcedureRow>>(
-            File.ReadAllText(Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data", "procedures.json")),
+            File.ReadAllText(NavData.DataPath(env, config, "procedures.json")),
             new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip }) ?? new())
             .Select(p =>
             {

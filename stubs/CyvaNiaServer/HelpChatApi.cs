@@ -20,7 +20,7 @@ public class HelpChatStore
 
     public HelpChatStore(IConfiguration config, IWebHostEnvironment env)
     {
-        string folder = Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data");
+        string folder = NavData.DataPath(env, config);
         _markdown = File.ReadAllText(Path.Combine(folder, "help.md"));
         var chat = JsonSerializer.Deserialize<ChatData>(File.ReadAllText(Path.Combine(folder, "chat.json")), JsonSerializerOptions.Web)!;
         _categories = chat.Categories;

@@ -12,10 +12,16 @@ public class NavData(IConfiguration config, IWebHostEnvironment env)
 {
     private readonly Lazy<List<NavAirport>> _airports = new(() =>
     {
-        string path = Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data", "airports.json");
+        string path = DataPath(env, config, "airports.json");
         var options = new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip };
         return JsonSerializer.Deserialize<List<NavAirport>>(File.ReadAllText(path), options) ?? new();
     });
+
+    /// <summary>
+    /// A path in the data folder named by the "DataFolder" setting, relative to the content root.
+    /// </summary>
+    public static string DataPath(IHostEnvironment env, IConfiguration config, params string[] names) =>
+        Path.Combine([env.ContentRootPath, config["DataFolder"] ?? "Data", .. names]);
 
     /// <summary>
     /// Null when the sample data has no airport of that code.

@@ -10,7 +10,7 @@ public class NavSample(IConfiguration config, IWebHostEnvironment env, NavData a
     private sealed record File(List<NavPoint> Navaids, List<NavPoint> Fixes, List<Airway> Airways);
 
     private readonly Lazy<File> _data = new(() => JsonSerializer.Deserialize<File>(
-        System.IO.File.ReadAllText(Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data", "navdata.json")),
+        System.IO.File.ReadAllText(NavData.DataPath(env, config, "navdata.json")),
         new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip })!);
 
     public IReadOnlyList<NavPoint> Navaids => _data.Value.Navaids;

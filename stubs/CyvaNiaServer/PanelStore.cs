@@ -24,7 +24,7 @@ public class PanelStore
 
     public PanelStore(IConfiguration config, IWebHostEnvironment env)
     {
-        _data = Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data");
+        _data = NavData.DataPath(env, config);
         _failures = new(JsonSerializer.Deserialize<Dictionary<string, List<FailurePage>>>(
             File.ReadAllText(Path.Combine(_data, "failures.json")),
             new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip })!, StringComparer.OrdinalIgnoreCase);

@@ -21,7 +21,7 @@ public class RulesStore
 
     public RulesStore(IConfiguration config, IWebHostEnvironment env)
     {
-        _path = Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data", "rules.json");
+        _path = NavData.DataPath(env, config, "rules.json");
         var sample = Load();
         FlightRules = sample.FlightRules;
         AcarsRules = sample.AcarsRules;

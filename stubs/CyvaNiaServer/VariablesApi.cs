@@ -30,7 +30,7 @@ public class VariablesStore(IConfiguration config, IWebHostEnvironment env)
 
     private readonly Lazy<SampleData> _data = new(() =>
     {
-        string path = Path.Combine(env.ContentRootPath, config["DataFolder"] ?? "Data", "variables.json");
+        string path = NavData.DataPath(env, config, "variables.json");
         var options = new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip, PropertyNameCaseInsensitive = true };
         var data = JsonSerializer.Deserialize<SampleData>(File.ReadAllText(path), options) ?? new();
         data.DataRefs = new(data.DataRefs, StringComparer.OrdinalIgnoreCase);
