@@ -367,7 +367,6 @@ window.openOfficialChartSite = function (url, searchText) {
 (function () {
     'use strict';
 
-    let flightPlansRef = null;        // DotNetObjectReference of the Flight Plans page
     const endpointMarkers = [];       // departure/arrival markers (drawAirportMarker(..., endpoint=true))
     const airportMarkers = [];        // every other airport marker
 
@@ -376,10 +375,6 @@ window.openOfficialChartSite = function (url, searchText) {
     window.blazorSizing = {
         getWindowSize: function () { return { width: window.innerWidth, height: window.innerHeight }; }
     };
-
-    // The page hands itself over for the map's call-backs (pins, lines, double-clicks).
-    window.registerFlightPlansComponent = function (dotNetRef) { flightPlansRef = dotNetRef || null; };
-    window.unregisterFlightPlansComponent = function () { flightPlansRef = null; };
 
     // Called once the page is up. No part of the page draws a chart (no chart element, no other
     // chart call), so there is nothing to set up.
@@ -692,11 +687,10 @@ window.openOfficialChartSite = function (url, searchText) {
         }
     };
 
-    // A double-click on the map goes to the page (VFR waypoints), not to zooming.
+    // The page hands itself over for the map's call-backs (pins, lines, double-clicks); a
+    // double-click on the map goes to the page (VFR waypoints), not to zooming.
     function onMapDblClick(e) { call('MyMapMouseDoubleClick', e.latlng.lat, e.latlng.lng); }
-    const previousRegister = window.registerFlightPlansComponent;
     window.registerFlightPlansComponent = function (dotNetRef) {
-        previousRegister(dotNetRef);
         window.sfmFlightPlansRef = dotNetRef || null;
         (window.sfmMapReady || Promise.resolve(map())).then(function (m) {
             if (!m) return;
@@ -704,9 +698,7 @@ window.openOfficialChartSite = function (url, searchText) {
             m.off('dblclick', onMapDblClick).on('dblclick', onMapDblClick);
         });
     };
-    const previousUnregister = window.unregisterFlightPlansComponent;
     window.unregisterFlightPlansComponent = function () {
-        previousUnregister();
         window.sfmFlightPlansRef = null;
         const m = map();
         if (m) { m.off('dblclick', onMapDblClick); m.doubleClickZoom.enable(); }
