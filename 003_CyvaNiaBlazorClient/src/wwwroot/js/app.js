@@ -98,6 +98,12 @@
         return map;
     }
 
+    // Runs then(map) once the Workspace has created the map, which may be after a page's first render.
+    window.sfmWhenMap = function (then) {
+        if (!window.sfmMapReady) { setTimeout(function () { window.sfmWhenMap(then); }, 200); return; }
+        window.sfmMapReady.then(then);
+    };
+
     // Called by Workspace (and FlightPlans) once the map key is known. Returns at once; the map
     // comes up when #mapContainer is in the page. Later code can await window.sfmMapReady.
     window.initializeMapWhenReady = function (key, provider) {
@@ -692,8 +698,8 @@ window.openOfficialChartSite = function (url, searchText) {
     function onMapDblClick(e) { call('MyMapMouseDoubleClick', e.latlng.lat, e.latlng.lng); }
     window.registerFlightPlansComponent = function (dotNetRef) {
         window.sfmFlightPlansRef = dotNetRef || null;
-        (window.sfmMapReady || Promise.resolve(map())).then(function (m) {
-            if (!m) return;
+        window.sfmWhenMap(function (m) {
+            if (!m || !window.sfmFlightPlansRef) return;
             m.doubleClickZoom.disable();
             m.off('dblclick', onMapDblClick).on('dblclick', onMapDblClick);
         });
@@ -856,11 +862,7 @@ window.sfmOpenMailWithBody = async function (url, html, text, bodyParam) {
     // A double-click on the map, while the Moving Map shows, goes to its MapDoubleClick(lat, lon).
     window.registerMovingMapComponent = function (dotNetRef) {
         movingMapRef = dotNetRef || null;
-        // The Workspace may create the map after this page's first render.
-        (function attach() {
-            if (!window.sfmMapReady) { setTimeout(attach, 200); return; }
-            window.sfmMapReady.then(listen);
-        })();
+        window.sfmWhenMap(listen);
         function listen(m) {
             if (!m || m.sfmMovingMapClicks) return;
             m.sfmMovingMapClicks = true;
