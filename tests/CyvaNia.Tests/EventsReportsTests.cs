@@ -96,7 +96,8 @@ public class EventsReportsTests : BunitContext, IClassFixture<WebApplicationFact
         var cut = Render<FlightReports>();
         cut.WaitForAssertion(() => Assert.Contains("Outbox (3)", cut.Markup), TimeSpan.FromSeconds(10));
 
-        var director = cut.FindComponents<MudTextField<string>>().First();   // the first row's
+        IRenderedComponent<MudTextField<string>> director = null!;           // the first row's, once drawn
+        cut.WaitForAssertion(() => director = cut.FindComponents<MudTextField<string>>().First(), TimeSpan.FromSeconds(10));
         await cut.InvokeAsync(() => director.Instance.ValueChanged.InvokeAsync("Director <dir@portugal-vacc.example>"));
         await ClickIn(cut, "Porto Overload", 0);                                  // keep the contacts
         Assert.Contains("Portugal vACC: contacts kept.", Snacks);
