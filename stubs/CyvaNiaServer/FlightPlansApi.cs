@@ -4,6 +4,7 @@
 // the one the client saved last (kept in memory).
 using System.Text.Json;
 using CyvaNia.Shared;
+using PlnFixDto = CyvaNiaBlazorClient.Pages.FlightPlans.PlnFixDto;
 
 namespace CyvaNiaServer;
 
@@ -60,6 +61,10 @@ public static class FlightPlansApi
     private sealed record PlnFile(string Filename, string Content, DateTime SavedAt);
 
     private static PlnFile? _latestPln;
+
+    private sealed record PlnPoint(string Name, double Lat, double Lon);
+
+    private sealed record PlnFixRequest(List<string> Names, List<PlnPoint> Points);
 
     public static void MapFlightPlansApi(this WebApplication app)
     {
@@ -141,5 +146,25 @@ public static class FlightPlansApi
             return Results.Ok();
         });
         app.MapGet("/api/Utility/latest-pln", () => _latestPln is null ? Results.NotFound() : Results.Ok(_latestPln));
+
+        // How the simulator's database knows each asked point, in order: an airport (its region is the ICAO
+        // code's first two letters), else the navaid (VOR/NDB) or fix (Intersection) of that name nearest the
+        // point, a fix with the airport whose procedures name it (of the plan's departure and arrival); an unknown
+        // name gets an empty type.
+        app.MapPost("/api/PlnFix/resolve", (PlnFixRequest req, HttpContext http, NavSample nav, NavData airports) =>
+        {
+            var procedures = Procedures(http.RequestServices.GetRequiredService<IConfiguration>(), http.RequestServices.GetRequiredService<IWebHostEnvironment>(), nav, airports)
+                .Where(p => req.Names.Contains(p.Icao, StringComparer.OrdinalIgnoreCase)).ToList();
+            return Results.Ok(req.Points.Select(pt => airports.Find(pt.Name) is { } a
+                ? new PlnFixDto { Ident = a.ICAO, Type = "Airport", Region = a.ICAO[..2] }
+                : nav.Navaids.Concat(nav.Fixes).Where(p => p.Ident.Equals(pt.Name, StringComparison.OrdinalIgnoreCase))
+                    .MinBy(p => Math.Pow(p.Latitude - pt.Lat, 2) + Math.Pow(p.Longitude - pt.Lon, 2)) is { } f
+                ? new PlnFixDto
+                {
+                    Ident = f.Ident, Type = nav.Navaids.Contains(f) ? f.Type.StartsWith("NDB") ? "NDB" : "VOR" : "Intersection", Region = f.Region,
+                    Airport = nav.Navaids.Contains(f) ? "" : procedures.FirstOrDefault(p => p.Waypoint == f.Ident)?.Icao ?? ""
+                }
+                : new PlnFixDto { Ident = pt.Name }));
+        });
     }
 }

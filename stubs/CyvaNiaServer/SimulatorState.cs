@@ -51,6 +51,12 @@ public class SimulatorState
         foreach (var (key, set) in UpdateFields)
             if (Values.TryGetValue(SimulatorVariableMappings.Get(key).Msfs.Name, out double value))
                 set(u, value);
+        // Engine N1 (%), read under MSFS's TURB ENG N1:1 .. :4; the average, least and most are of the engines held.
+        var n1 = Enumerable.Range(1, 4).Select(e => Values.TryGetValue($"TURB ENG N1:{e}", out double v) ? v : (double?)null).ToList();
+        (u.N1_1, u.N1_2, u.N1_3, u.N1_4) = (n1[0] ?? 0, n1[1] ?? 0, n1[2] ?? 0, n1[3] ?? 0);
+        var held = n1.OfType<double>().ToList();
+        if (held.Count > 0)
+            (u.n1Avg, u.n1Min, u.n1Max) = (held.Average(), held.Min(), held.Max());
         return u;
     }
 

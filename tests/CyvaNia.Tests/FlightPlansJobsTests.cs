@@ -113,6 +113,10 @@ public class FlightPlansJobsTests : BunitContext, IClassFixture<WebApplicationFa
         await page.WaitForAssertionAsync(() => Assert.Empty(Marks.PlaceMarks));
         await Click(page, "Newest PLN");
         await page.WaitForAssertionAsync(() => Assert.Equal(new[] { "LPPT", "ESP", "ABALO", "FAR", "LPFR" }, Marks.PlaceMarks.Select(m => m.Name).Distinct()));
+        // Written with the types the sample knows them by, so the departure comes back as the airport, not as a
+        // second point with an altitude badge.
+        await page.WaitForAssertionAsync(() => Assert.Equal(new[] { "ESP", "ABALO", "FAR" },
+            Services.GetRequiredService<FlightPathViewState>().NormalBadges.Select(b => b.Label.Split(':')[0])));
     }
 
     [Fact]

@@ -67,6 +67,7 @@ public class MovingMapTests : BunitContext, IClassFixture<MovingMapTests.Live>, 
         JSInterop.Mode = JSRuntimeMode.Loose;
         DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         Services.AddMudServices();
+        Services.AddScoped<ISnackbar>(sp => new QuietSnackbar(ActivatorUtilities.CreateInstance<SnackbarService>(sp)));
         Services.AddLogging();
         Services.AddSingleton(_http);
         Services.AddSingleton<NavigationManager>(new At(server.Address));
@@ -182,6 +183,35 @@ public class MovingMapTests : BunitContext, IClassFixture<MovingMapTests.Live>, 
         var calc = Get<ApproachCalcState>();
         Assert.Equal(("20", "LPPT 20", 38.7971, true), (Get<FlightPlanState>().ArrivalRunway, calc.TargetIdent, calc.TargetLat, calc.ApproachCalcsActive));
         cut.WaitForAssertion(() => Assert.Contains("LPPT 20", cut.Find("#approach-calc").TextContent));
+    }
+
+    [Fact]
+    public async Task ARunwayIsRefusedVisiblyAndARefusedOneIsNotKeptInThePlan()
+    {
+        var cut = Show();
+        var shown = Get<ISnackbar>();
+        await Click(cut, "Runway");
+        cut.WaitForAssertion(() => Assert.Contains(shown.ShownSnackbars, s => s.Message == "Set the arrival airport first."));
+
+        Get<FlightPlanState>().SetFlightPlan("LPPT", "", "EGLL", "");
+        var running = Click(cut, "Runway");
+        _dialogs!.WaitForAssertion(() => Assert.Contains("09L, 27R", _dialogs.Markup));
+        await _dialogs.InvokeAsync(() => _dialogs.Find(".mud-dialog input").InputAsync(new ChangeEventArgs { Value = "33" }));
+        await Click(_dialogs, "Ok");
+        await running;
+        Assert.Contains(shown.ShownSnackbars, s => s.Message == "EGLL has no runway 33 in the airport data.");
+        Assert.Equal("", Get<FlightPlanState>().ArrivalRunway);
+    }
+
+    [Fact]
+    public async Task TaxiingWithThrustAboveIdleGetsASpokenTaxiCall()
+    {
+        var cut = await ConnectedAsync();
+        await using var sim = await _server.HubAsync();
+        foreach (var (name, value) in new[] { ("SIM ON GROUND", 1.0), ("TURB ENG N1:1", 35.0), ("TURB ENG N1:2", 33.0), ("GROUND VELOCITY", 12.0) })
+            await sim.InvokeAsync("SetSimulationParameter", name, value);
+        cut.WaitForAssertion(() => Assert.Contains(JSInterop.Invocations["speakFirstOfficer"],
+            i => (string)i.Arguments[0]! == "Thrust idle" && ((string)i.Arguments[1]!).StartsWith("taxi: Taxi 12 kt · N1 34 %")));
     }
 
     [Fact]

@@ -110,8 +110,10 @@ public class RulesLightsTests : BunitContext, IClassFixture<WebApplicationFactor
         Assert.Contains("Flight score: <b>0</b>", page.Markup);
         Assert.Empty(page.FindAll("#sfm-lights-bar"));               // Free: no lights bar
 
-        Assert.Null(await page.InvokeAsync(() => lights.DeleteRuleAsync(lights.Rules[0].Id)));
+        // The row's delete, beside its edit pencil.
+        await page.InvokeAsync(() => page.FindAll("tr.lights-rule")[0].QuerySelectorAll("button")[1].ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("tr.lights-rule").Count), Wait);
+        Assert.DoesNotContain("Overspeed below 10000 ft", page.Markup);
         page.FindAll("button").Single(b => b.TextContent.Contains("Restore defaults")).Click();
         page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("tr.lights-rule").Count), Wait);
 

@@ -97,6 +97,27 @@ public class SetupTests : BunitContext, IClassFixture<SetupTests.Server>, IAsync
     }
 
     [Fact]
+    public async Task TheAirportListsFollowTheRunwayFilterAndAnIcaoTypedForAnotherCountry()
+    {
+        Render<MudPopoverProvider>();
+        var page = Render<Workspace>();
+        page.WaitForState(() => page.FindAll(".setup-departure .mud-select").Count > 0);
+        await Pick(page, "Country", 0, "Portugal");
+        IEnumerable<string> Airports() => page.FindComponents<MudSelect<string>>().First(s => s.Instance.Label == "Airport")
+            .FindComponents<MudSelectItem<string>>().Select(i => i.Instance.Value!);
+        page.WaitForAssertion(() => Assert.Equal(new[] { "LPPT", "LPPR", "LPFR" }, Airports()));
+
+        await page.InvokeAsync(() => page.FindComponent<MudNumericField<int>>().Instance.ValueChanged.InvokeAsync(3000));
+        page.WaitForAssertion(() => Assert.Equal(new[] { "LPPT", "LPPR" }, Airports()));
+
+        await page.InvokeAsync(() => page.FindComponents<MudTextField<string>>().Where(t => t.Instance.Label == "ICAO")
+            .ElementAt(0).Instance.ValueChanged.InvokeAsync("EGLL"));
+        Assert.Equal(("United Kingdom", "England"), (State.SelectedCountryDep, State.SelectedRegionDep));
+        Assert.Equal(new[] { "England", "Scotland" }, State.RegionsDep);
+        page.WaitForAssertion(() => Assert.Equal(new[] { "EGLL" }, Airports()));
+    }
+
+    [Fact]
     public async Task TheRunwayLengthFilterKeepsOnlyTheRunwaysOnItsSide()
     {
         var airports = new AirportState();

@@ -187,10 +187,10 @@ public class VariablesTools2Tests : BunitContext, IClassFixture<LiveStandIn>, IA
     [Fact]
     public void Tools2MapsPhaseVariablesAndPropagatesThePhaseProfiles()
     {
-        JSInterop.Setup<string>("localStorage.getItem", "sfm.profile.aircraft").SetResult("FenixA320 CFM SL");
         Setup.SelectedAircraft = "A320";
         var page = Show<Tools2>();
-        // The aircraft kept in localStorage is the profile aircraft; its scripts auto-map three phase variables.
+        // The simulator's aircraft, its title matched to a MobiFlight name, is the profile aircraft; its scripts
+        // auto-map three phase variables.
         page.WaitForAssertion(() => Assert.Contains("mapped 3 / 7 variables", page.Markup));
         Assert.Equal("FenixA320 CFM SL", Setup.ProfileAircraft);
 
@@ -219,15 +219,22 @@ public class VariablesTools2Tests : BunitContext, IClassFixture<LiveStandIn>, IA
     [Fact]
     public void Tools2ImportsAScriptListForTheAircraft()
     {
-        JSInterop.Setup<string>("localStorage.getItem", "sfm.profile.aircraft").SetResult("PMDG 737-800");
-        var page = Show<Tools2>();
-        page.WaitForAssertion(() => Assert.Contains("No script list for PMDG 737-800", page.Markup));
+        // A simulator title no aircraft's MobiFlight name matches: the aircraft kept in localStorage is the profile's.
+        string title = _server.Sim.Texts["AircraftTitle"];
+        _server.Sim.Texts["AircraftTitle"] = "PMDG 737-800 BW";
+        try
+        {
+            JSInterop.Setup<string>("localStorage.getItem", "sfm.profile.aircraft").SetResult("PMDG 737-800");
+            var page = Show<Tools2>();
+            page.WaitForAssertion(() => Assert.Contains("No script list for PMDG 737-800", page.Markup));
 
-        page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText(
-            "<presets><preset><label>Beacon on</label><code>4501 (&gt;K:ROTOR_BRAKE)</code></preset></presets>", "lights.xml"));
+            page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText(
+                "<presets><preset><label>Beacon on</label><code>4501 (&gt;K:ROTOR_BRAKE)</code></preset></presets>", "lights.xml"));
 
-        page.WaitForAssertion(() => Assert.Contains("Scripts (1 / 1)", page.Markup));
-        Assert.Contains("4501 (&gt;K:ROTOR_BRAKE)", Row(page, "Beacon on", 2).InnerHtml);
+            page.WaitForAssertion(() => Assert.Contains("Scripts (1 / 1)", page.Markup));
+            Assert.Contains("4501 (&gt;K:ROTOR_BRAKE)", Row(page, "Beacon on", 2).InnerHtml);
+        }
+        finally { _server.Sim.Texts["AircraftTitle"] = title; }
     }
 
     [Fact]

@@ -15,7 +15,7 @@ namespace CyvaNiaBlazorClient.Pages
         /// One display name shared by every PremiumGate on the page, so all locked controls name
         /// the same feature.
         /// </summary>
-        private const string GateName = "MobiFlight editing and sending";
+        internal const string GateName = "MobiFlight editing and sending";
 
         /// <summary>
         /// The whole page is built by hand on the RenderTreeBuilder. Every sequence number must be

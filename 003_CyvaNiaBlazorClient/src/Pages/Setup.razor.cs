@@ -24,8 +24,23 @@ public partial class Setup
     {
         _countries = await UtilsSvc.lecountries(Http);
         // The choices live in SetupState, so a return to the tab lists the airports again.
+        await LoadShownAirportsAsync();
+    }
+
+    private async Task LoadShownAirportsAsync()
+    {
         if (SetupState.SelectedCountryDep.Length > 0) await LoadAirportsAsync(true);
         if (SetupState.SelectedCountryArr.Length > 0) await LoadAirportsAsync(false);
+    }
+
+    /// <summary>
+    /// The runway length filter narrows the airport lists already shown, so they are loaded again.
+    /// </summary>
+    private async Task OnRunwayFilterAsync(Action set)
+    {
+        set();
+        await LoadShownAirportsAsync();
+        SetupState.NotifyStateChanged();
     }
 
     private void Set(Action set)
@@ -66,9 +81,23 @@ public partial class Setup
         else _arrAirports = airports;
     }
 
-    private Task OnAirportAsync(bool departure, string icao) =>
-        SetupAirports.SetAsync(departure ? icao : SetupState.DepartureIcao, departure ? SetupState.DestinationIcao : icao,
+    /// <summary>
+    /// An airport of another country (a typed ICAO) sets that side's country and region, so its region and
+    /// airport lists are loaded again.
+    /// </summary>
+    private async Task OnAirportAsync(bool departure, string icao)
+    {
+        string country = departure ? SetupState.SelectedCountryDep : SetupState.SelectedCountryArr;
+        await SetupAirports.SetAsync(departure ? icao : SetupState.DepartureIcao, departure ? SetupState.DestinationIcao : icao,
             SetupState.SelectedArrivalRunway, SetupState.SelectedDepartureRunway);
+        string now = departure ? SetupState.SelectedCountryDep : SetupState.SelectedCountryArr;
+        if (now == country) return;
+        var regions = await UtilsSvc.leRegions(Http, now);
+        if (departure) SetupState.RegionsDep = regions;
+        else SetupState.RegionsArr = regions;
+        await LoadAirportsAsync(departure);
+        SetupState.NotifyStateChanged();
+    }
 
     private Task OnRunwayAsync(bool departure, string runway) =>
         SetupAirports.SetAsync(SetupState.DepartureIcao, SetupState.DestinationIcao,
