@@ -189,6 +189,7 @@ public class MovingMapTests : BunitContext, IClassFixture<MovingMapTests.Live>, 
     public async Task ARunwayIsRefusedVisiblyAndARefusedOneIsNotKeptInThePlan()
     {
         var cut = Show();
+        cut.WaitForAssertion(() => Assert.True(Get<SignalRFlightService>().IsConnected));
         var shown = Get<ISnackbar>();
         await Click(cut, "Runway");
         cut.WaitForAssertion(() => Assert.Contains(shown.ShownSnackbars, s => s.Message == "Set the arrival airport first."));
