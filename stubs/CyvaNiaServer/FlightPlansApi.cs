@@ -23,8 +23,11 @@ public static class FlightPlansApi
     private static List<ProcedureRow>? _procedures;
 
     // Each row takes its position from the sample fixes/navaids, or the runway threshold for RWnn.
-    private static List<ProcedureRow> Procedures(IConfiguration config, IWebHostEnvironment env, NavSample nav, NavData airports) =>
-        _procedures ??= (JsonSerializer.Deserialize<List<ProcedureRow>>(
+    private static List<ProcedureRow> Procedures(HttpContext http) => _procedures ??= Load(http.RequestServices.GetRequiredService<IConfiguration>(),
+        http.RequestServices.GetRequiredService<IWebHostEnvironment>(), http.RequestServices.GetRequiredService<NavSample>(), http.RequestServices.GetRequiredService<NavData>());
+
+    private static List<ProcedureRow> Load(IConfiguration config, IWebHostEnvironment env, NavSample nav, NavData airports) =>
+        (JsonSerializer.Deserialize<List<ProcedureRow>>(
             File.ReadAllText(NavData.DataPath(env, config, "procedures.json")),
             new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip }) ?? new())
             .Select(p =>
@@ -40,8 +43,7 @@ public static class FlightPlansApi
 
     // The rows of one kind at the airport, for the runway ("ALL" or none = every runway).
     private static IEnumerable<ProcedureRow> Rows(HttpContext http, string kind, string icao, string? runway) =>
-        Procedures(http.RequestServices.GetRequiredService<IConfiguration>(), http.RequestServices.GetRequiredService<IWebHostEnvironment>(),
-                http.RequestServices.GetRequiredService<NavSample>(), http.RequestServices.GetRequiredService<NavData>())
+        Procedures(http)
             .Where(p => p.Kind == kind && p.Icao.Equals(icao, StringComparison.OrdinalIgnoreCase)
                 && (Rw(runway) is "" or "ALL" || p.Runway == "" || Rw(p.Runway) == Rw(runway)))
             .OrderBy(p => p.Proc).ThenBy(p => p.MyTransition).ThenBy(p => p.SequenceNumber);
@@ -133,8 +135,7 @@ public static class FlightPlansApi
         // The sample's altitudes as "at" constraints of the named fixes of one procedure.
         app.MapPost("/api/PROC/altitude-descriptions", (AltitudeRequest req, HttpContext http) => Results.Ok(new
         {
-            data = Procedures(http.RequestServices.GetRequiredService<IConfiguration>(), http.RequestServices.GetRequiredService<IWebHostEnvironment>(),
-                    http.RequestServices.GetRequiredService<NavSample>(), http.RequestServices.GetRequiredService<NavData>())
+            data = Procedures(http)
                 .Where(p => p.Icao.Equals(req.Icao, StringComparison.OrdinalIgnoreCase) && p.Proc == req.Procedure && req.WaypointNames.Contains(p.Waypoint) && p.Altitude > 0)
                 .GroupBy(p => p.Waypoint)
                 .ToDictionary(g => g.Key, g => new AltitudeConstraintInfo { RestrictionType = AltitudeRestrictionType.Exact, MinAltitude = g.First().Altitude, MaxAltitude = g.First().Altitude, Symbol = "", Code = "@" })
@@ -153,18 +154,19 @@ public static class FlightPlansApi
         // name gets an empty type.
         app.MapPost("/api/PlnFix/resolve", (PlnFixRequest req, HttpContext http, NavSample nav, NavData airports) =>
         {
-            var procedures = Procedures(http.RequestServices.GetRequiredService<IConfiguration>(), http.RequestServices.GetRequiredService<IWebHostEnvironment>(), nav, airports)
-                .Where(p => req.Names.Contains(p.Icao, StringComparer.OrdinalIgnoreCase)).ToList();
-            return Results.Ok(req.Points.Select(pt => airports.Find(pt.Name) is { } a
-                ? new PlnFixDto { Ident = a.ICAO, Type = "Airport", Region = a.ICAO[..2] }
-                : nav.Navaids.Concat(nav.Fixes).Where(p => p.Ident.Equals(pt.Name, StringComparison.OrdinalIgnoreCase))
-                    .MinBy(p => Math.Pow(p.Latitude - pt.Lat, 2) + Math.Pow(p.Longitude - pt.Lon, 2)) is { } f
-                ? new PlnFixDto
+            var procedures = Procedures(http).Where(p => req.Names.Contains(p.Icao, StringComparer.OrdinalIgnoreCase)).ToList();
+            PlnFixDto Resolve(PlnPoint pt)
+            {
+                if (airports.Find(pt.Name) is { } a) return new() { Ident = a.ICAO, Type = "Airport", Region = a.ICAO[..2] };
+                if (nav.Nearest(pt.Name, pt.Lat, pt.Lon) is not { } f) return new() { Ident = pt.Name };
+                bool navaid = nav.Navaids.Contains(f);
+                return new()
                 {
-                    Ident = f.Ident, Type = nav.Navaids.Contains(f) ? f.Type.StartsWith("NDB") ? "NDB" : "VOR" : "Intersection", Region = f.Region,
-                    Airport = nav.Navaids.Contains(f) ? "" : procedures.FirstOrDefault(p => p.Waypoint == f.Ident)?.Icao ?? ""
-                }
-                : new PlnFixDto { Ident = pt.Name }));
+                    Ident = f.Ident, Type = !navaid ? "Intersection" : f.Type.StartsWith("NDB") ? "NDB" : "VOR", Region = f.Region,
+                    Airport = navaid ? "" : procedures.FirstOrDefault(p => p.Waypoint == f.Ident)?.Icao ?? ""
+                };
+            }
+            return Results.Ok(req.Points.Select(Resolve));
         });
     }
 }

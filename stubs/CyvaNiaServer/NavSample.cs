@@ -20,11 +20,13 @@ public class NavSample(IConfiguration config, IWebHostEnvironment env, NavData a
     private static bool Same(string a, string? b) => a.Equals(b?.Trim(), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The navaid, else the fix, of that ident nearest the airport (first when the airport is unknown).</summary>
-    public NavPoint? Point(string ident, string? nearIcao = null)
-    {
-        var all = Navaids.Concat(Fixes).Where(p => Same(p.Ident, ident));
-        return airports.Find(nearIcao ?? "") is { } a
-            ? all.MinBy(p => Math.Pow(p.Latitude - a.Latitude, 2) + Math.Pow(p.Longitude - a.Longitude, 2))
-            : all.FirstOrDefault();
-    }
+    public NavPoint? Point(string ident, string? nearIcao = null) =>
+        airports.Find(nearIcao ?? "") is { } a
+            ? Nearest(ident, a.Latitude, a.Longitude)
+            : Navaids.Concat(Fixes).FirstOrDefault(p => Same(p.Ident, ident));
+
+    /// <summary>The navaid or fix of that ident nearest the position.</summary>
+    public NavPoint? Nearest(string ident, double latitude, double longitude) =>
+        Navaids.Concat(Fixes).Where(p => Same(p.Ident, ident))
+            .MinBy(p => Math.Pow(p.Latitude - latitude, 2) + Math.Pow(p.Longitude - longitude, 2));
 }
