@@ -47,8 +47,6 @@ app.MapGet("/api/config/mapconfig", (string? provider, IConfiguration config) =>
 app.MapHelpChatApi();
 app.MapChartsApi();
 
-// Unknown api/ routes get a 404 rather than index.html; every other deep link
-// (/workspace?tab=setup, /ivao/callback…) gets the client's index.html.
 app.MapAircraftApi();
 app.MapFlightControlsApi();
 app.MapRulesApi();

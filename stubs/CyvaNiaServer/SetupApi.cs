@@ -1,5 +1,5 @@
 // A stand-in for the CyvaNia server: the Setup tab's airport routes, each answered by filtering the
-// sample navigation data (NavData).
+// sample navigation data (NavData), and its Procedures panel's api/SimNavdata routes.
 using CyvaNia.Shared;
 
 namespace CyvaNiaServer;
@@ -49,7 +49,32 @@ public static class SetupApi
 
         // The airports chosen in Setup; nothing here reads them back.
         app.MapPost("/api/Config/globals", () => Results.Ok());
+
+        // The Setup tab's Procedures panel (SimNavdataPanel). The stand-in plays MSFS and has no
+        // simulator and no Little Navmap reader, so no procedures are ever loaded: only the switch
+        // and the last load's message are kept.
+        bool enabled = true;
+        string message = "";
+        object Status() => new
+        {
+            activeSim = Sim, enabled, inUse = false, readerBundled = false, busy = false, message,
+            simulators = new[] { new { sim = Sim, loaded = false, converted = "", airports = 0, rows = 0, littleNavmapDb = (string?)null } },
+        };
+        var navdata = app.MapGroup("/api/SimNavdata");
+        navdata.MapGet("status", Status);
+        navdata.MapPost("enabled", (EnabledRequest r) => { enabled = r.Enabled; return Status(); });
+        navdata.MapPost("load", (LoadRequest r) =>
+        {
+            message = string.IsNullOrWhiteSpace(r.Path)
+                ? $"Nothing loaded: no {Sim} and no Little Navmap reader can be reached from this server."
+                : $"Nothing loaded: this server has no Little Navmap reader, so {r.Path} was not read.";
+            return Status();
+        });
     }
+
+    private const string Sim = "MSFS";
+    private sealed record EnabledRequest(bool Enabled);
+    private sealed record LoadRequest(string? Sim, string? Path);
 
     private static bool Same(string a, string b) => a.Equals(b, StringComparison.OrdinalIgnoreCase);
 }

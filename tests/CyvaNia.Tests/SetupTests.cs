@@ -118,6 +118,22 @@ public class SetupTests : BunitContext, IClassFixture<SetupTests.Server>, IAsync
     }
 
     [Fact]
+    public async Task TheProceduresPanelOnSetupEndsALoadFromTheSimulatorInTheServersMessage()
+    {
+        Render<MudPopoverProvider>();
+        var page = Render<Workspace>();
+        var load = page.WaitForElement("button:not([disabled]).mud-button-outlined");
+        Assert.Contains("Load from simulator", load.TextContent);
+
+        await load.ClickAsync(new());
+
+        const string message = "Nothing loaded: no MSFS and no Little Navmap reader can be reached from this server.";
+        var said = Assert.Single(Services.GetRequiredService<ISnackbar>().ShownSnackbars);
+        Assert.Equal((Severity.Warning, message), (said.Severity, said.Message));
+        Assert.Contains(message, page.Markup);
+    }
+
+    [Fact]
     public async Task TheRunwayLengthFilterKeepsOnlyTheRunwaysOnItsSide()
     {
         var airports = new AirportState();
