@@ -155,8 +155,8 @@ public class ChartsTests : BunitContext, IClassFixture<WebApplicationFactory<Pro
         page.WaitForAssertion(() => Assert.Contains("Official charts for Portugal", page.Markup));
         Assert.Contains("Open AD 2 (aerodromes)", page.Markup);
         Click(page, "Open official site in new tab");
-        var open = JSInterop.Invocations.Single(i => i.Identifier == "openOfficialChartSite");
-        Assert.Equal(new object[] { "https://www.nav.pt/nav/aip-portugal", "LPPR" }, open.Arguments);
+        page.WaitForAssertion(() => Assert.Equal(new object[] { "https://www.nav.pt/nav/aip-portugal", "LPPR" },
+            Assert.Single(JSInterop.Invocations["openOfficialChartSite"]).Arguments));
         Assert.Contains("\"idle\"", await _server.GetStringAsync("api/OtherCharts/download-status/PT"));
     }
 }
