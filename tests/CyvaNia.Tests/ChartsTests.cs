@@ -121,8 +121,8 @@ public class ChartsTests : BunitContext, IClassFixture<WebApplicationFactory<Pro
         Click(page, "Apply");
 
         // The chart was drawn from 40.687 N 73.84 W (top left) to 40.586 N 73.74 W (bottom right).
-        var saved = page.WaitForElement(".faa-chart-corners").TextContent.Trim();
-        Assert.StartsWith("Georeferenced: top left 40.687", saved);
+        var saved = "";
+        page.WaitForAssertion(() => Assert.StartsWith("Georeferenced: top left 40.687", saved = page.Find(".faa-chart-corners").TextContent.Trim()));
         Assert.Contains("bottom right 40.586", saved);
         var again = Render<FAACharts>();
         List(again, "KJFK");

@@ -123,7 +123,7 @@ public class HelpUpgradeChatTests : BunitContext, IClassFixture<WebApplicationFa
 
         var row = await _server.GetFromJsonAsync<List<CyvaNia.Shared.QuickPromptDto>>("api/chat/getall");
         chat.FindAll("tbody tr")[0].Click();
-        Assert.Equal(row![0].Prompt, Field(chat, "Question").GetAttribute("value") ?? Field(chat, "Question").TextContent);
-        Assert.Contains(row[0].Answer, chat.Find(".chat-bottom-half").TextContent);
+        chat.WaitForAssertion(() => Assert.Equal(row![0].Prompt, Field(chat, "Question").GetAttribute("value") ?? Field(chat, "Question").TextContent));
+        Assert.Contains(row![0].Answer, chat.Find(".chat-bottom-half").TextContent);
     }
 }
