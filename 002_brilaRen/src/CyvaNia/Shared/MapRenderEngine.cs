@@ -55,8 +55,8 @@ namespace CyvaNia.Shared
 
             if (headingDegrees != 0)
             {
-                // Turns the map by minus the heading so that the heading points up on screen.
-                double rotationRadians = -headingDegrees * (Math.PI / 180.0);
+                // Turns the map counter-clockwise by the heading so that the heading points up on screen.
+                double rotationRadians = headingDegrees * (Math.PI / 180.0);
                 double cosTheta = Math.Cos(rotationRadians);
                 double sinTheta = Math.Sin(rotationRadians);
 
