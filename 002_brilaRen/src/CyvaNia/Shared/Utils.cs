@@ -1770,7 +1770,7 @@ namespace CyvaNia.Shared
             {
                 string myvalues;
                 string mypath;
-                string[] doarpt = airportorigin.Split(',');
+                string[] doarpt = airportorigin.Split(airportorigin.Contains(';') ? ';' : ',');
                 Location loc1 = new Location(System.Convert.ToDouble(doarpt[1]), System.Convert.ToDouble(doarpt[2]), System.Convert.ToInt32(doarpt[3]));
                 double tfCatDis = 0;
                 try
@@ -1812,17 +1812,18 @@ namespace CyvaNia.Shared
                                     if (zpoly.Count() == 0)
                                     {
                                         zpoly = DrawRectangleAroundLine(loc01, loc2);
-                                        OrderLocations(zpoly);
+                                        locations = OrderLocations(zpoly).Skip(4).ToList();
                                         zpoly.Clear();
                                         zpoly.Add(locations[0]);
                                         zpoly.Add(locations[1]);
                                         zpoly.Add(locations[2]);
                                         zpoly.Add(locations[3]);
                                     }
-                                    double wlat = Math.Round(Convert.ToDouble(navvalues[1]), 3);
-                                    double wlong = Math.Round(Convert.ToDouble(navvalues[2]), 3);
+                                    double wlat = Math.Round(Convert.ToDouble(navvalues[1], CultureInfo.InvariantCulture), 3);
+                                    double wlong = Math.Round(Convert.ToDouble(navvalues[2], CultureInfo.InvariantCulture), 3);
 
                                     Location navloc = new Location(wlat, wlong, int.Parse(navvalues[3]));
+                                    tfCatDis = HaversineDistance(loc1, navloc);
                                     // When debug is "yes", every matching navaid is accepted
                                     // without the polygon test.
                                     if (debug == "yes")
@@ -1883,12 +1884,12 @@ namespace CyvaNia.Shared
                             // Ordering by descending distance and taking the last gives the
                             // smallest distance.
                             var usefulnavs = listaveocrfin.OrderByDescending(x => x._distance).Last();
-                            linha = ident + "," + usefulnavs._latitude.ToString() + "," +
-                            usefulnavs._longitude.ToString() + "," + usefulnavs._altura.ToString();
+                            linha = ident + "," + usefulnavs._latitude.ToString(CultureInfo.InvariantCulture) + "," +
+                            usefulnavs._longitude.ToString(CultureInfo.InvariantCulture) + "," + usefulnavs._altura.ToString();
                         }
                         else if (listaveocrfin.Count() == 1)
                         {
-                            linha = listaveocrfin[0]._ident + "," + listaveocrfin[0]._latitude.ToString() + "," + listaveocrfin[0]._longitude.ToString() + "," +
+                            linha = listaveocrfin[0]._ident + "," + listaveocrfin[0]._latitude.ToString(CultureInfo.InvariantCulture) + "," + listaveocrfin[0]._longitude.ToString(CultureInfo.InvariantCulture) + "," +
                             listaveocrfin[0]._altura.ToString();
                         }
                         else
@@ -1899,7 +1900,7 @@ namespace CyvaNia.Shared
                     else
                     if (listaveocrfin.Count() == 1)
                     {
-                        linha = listaveocrfin[0]._ident + "," + listaveocrfin[0]._latitude.ToString() + "," + listaveocrfin[0]._longitude.ToString() + "," +
+                        linha = listaveocrfin[0]._ident + "," + listaveocrfin[0]._latitude.ToString(CultureInfo.InvariantCulture) + "," + listaveocrfin[0]._longitude.ToString(CultureInfo.InvariantCulture) + "," +
                         listaveocrfin[0]._altura.ToString() + "," + listaveocrfin[0]._icaocode;
                     }
                     else
@@ -3132,9 +3133,9 @@ namespace CyvaNia.Shared
                 // This branch reads only a leading hemisphere letter. A trailing one is matched
                 // but not applied.
                 directions = match.Groups[1].Value;
-                degrees = double.Parse(match.Groups[2].Value);
-                minutes = double.Parse(match.Groups[3].Value);
-                seconds = double.Parse(match.Groups[4].Value);
+                degrees = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+                minutes = double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
+                seconds = double.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture);
 
                 coordinate = degrees + minutes / 60 + seconds / 3600;
                 if (directions == "S" || directions == "W")
