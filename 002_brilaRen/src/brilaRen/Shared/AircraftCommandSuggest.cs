@@ -180,9 +180,9 @@ public static class AircraftCommandSuggest
             foreach (var entry in doc.RootElement.EnumerateArray())
             {
                 if (entry.ValueKind != JsonValueKind.Object) continue;
-                // An item number given as a string or a fraction fails TryGetInt32 and the entry
-                // is skipped.
-                if (!entry.TryGetProperty("i", out var iElement) || !iElement.TryGetInt32(out var number)) continue;
+                // An item number given as a string or a fraction fails the kind check or TryGetInt32
+                // and the entry is skipped.
+                if (!entry.TryGetProperty("i", out var iElement) || iElement.ValueKind != JsonValueKind.Number || !iElement.TryGetInt32(out var number)) continue;
                 if (number < 1 || number > items.Count || !seen.Add(number)) continue;
                 if (!entry.TryGetProperty("labels", out var arr) || arr.ValueKind != JsonValueKind.Array) continue;
                 var chosen = new List<string>();
