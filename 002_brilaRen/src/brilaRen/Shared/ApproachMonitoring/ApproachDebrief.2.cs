@@ -136,7 +136,7 @@ namespace brilaRen.Shared.ApproachMonitoring
                     // errors, and at 0 NM the division would be by zero.
                     if (checkGlideSlope && toThrNm > 0.3)
                     {
-                        double devDeg = Math.Atan((h - c.TchFt) / (toThrNm * FtPerNm)) * 180 / Math.PI - c.PathAngleDeg;
+                        double devDeg = Math.Atan((h - c.TchFt) / (toThrNm * FtPerNm)) * 180 / Math.PI - (c.PathAngleDeg > 0 ? c.PathAngleDeg : 3.0);
                         Note("VERTICAL", Math.Abs(devDeg) > GsDotDeg, x, () => $"{(devDeg > 0 ? "above" : "below")} the glide slope by {Math.Abs(devDeg):0.00}° at {h:0} ft (more than 1 dot, {GsDotDeg:0.00}°)");
                     }
                     else if (mode == ApproachGuidanceMode.RnpRnav)
@@ -180,7 +180,7 @@ namespace brilaRen.Shared.ApproachMonitoring
             // --- The go-around: starts at the lowest altitude, then climbs. ---
             int ga = -1;
             double gaLowH = double.MaxValue;
-            var after = all.Take(gate).ToList();
+            var after = all.Skip(gate).ToList();
             for (int i = 0; i < after.Count; i++)
                 if (AglFt(after[i]) < gaLowH) { gaLowH = AglFt(after[i]); ga = i; }
             // A go-around is recognised only if the lowest point is under 1500 ft above the
@@ -195,9 +195,9 @@ namespace brilaRen.Shared.ApproachMonitoring
                 r.Findings.Add(new("MINIMUMS", false, $"Minimums: {c.MinimumLabel}.", null));
                 if (ga >= 0)
                 {
-                    // ga indexes after, which starts at index 0 of all, so the same index is valid
-                    // in all.
-                    var below = all[ga];
+                    // ga indexes after, which starts at the approach start in all, so it is read
+                    // from after.
+                    var below = after[ga];
                     // Altitudes here are compared as altitudes, not heights above the threshold,
                     // because the DA/MDA is charted as an altitude.
                     bool b = below.AltFt < mda - FixMarginFt;
@@ -314,7 +314,7 @@ namespace brilaRen.Shared.ApproachMonitoring
                 }
                 if (ga >= 0)
                 {
-                    var bottom = all[ga];
+                    var bottom = after[ga];
                     // Where, along the final course, the go-around was begun.
                     double along = AlongNm(refPt, refCourse, bottom);
                     // The reference point is the MAPt, so a positive along-course distance is
