@@ -101,7 +101,7 @@ public static class ApproachTelemetryBridge
         // glide slope dots; on LPV geometry it fails only on an explicit integrity loss.
         var hasVertical = mode switch
         {
-            ApproachGuidanceMode.IlsLocalizer => c.IlsStation?.HasGlideSlope ?? receiverGs != null,
+            ApproachGuidanceMode.IlsLocalizer => c.IlsStation?.HasGlideSlope ?? (gsSignalled && receiverGs != null),
             ApproachGuidanceMode.RnpRnav => lpvGeometry ? s.IntegrityAvailable != false : s.VerticalDeviationFt != null,
             _ => false,
         };
