@@ -18,10 +18,14 @@ public static class CoordinateText
         int latSign = 1, lonSign = 1;
 
         // Without hemisphere letters the numbers split evenly, first half latitude and second half
-        // longitude. The count must be even and six at most, and both values stay positive.
+        // longitude. The count must be even and six at most, and a minus before a half's first
+        // number puts that value south or west.
         if (!tokens.Any(t => t.Length == 1 && char.IsLetter(t[0])))
         {
             if (tokens.Count % 2 != 0 || tokens.Count > 6) return false;
+            var signs = Regex.Matches(cleaned, @"-?\d+(?:\.\d+)?").Select(m => m.Value[0] == '-' ? -1 : 1).ToList();
+            latSign = signs[0];
+            lonSign = signs[tokens.Count / 2];
             latTokens = tokens.Take(tokens.Count / 2).ToList();
             lonTokens = tokens.Skip(tokens.Count / 2).ToList();
         }
