@@ -41,9 +41,9 @@ public static class EventChartPack {
         }
         if (pick is null) {
             why = "no ATIS and no wind to choose by: both directions";
-            // With nothing to choose by, the two lowest runway numbers are returned. These need
-            // not be reciprocals of each other.
-            return dirs.OrderBy(d => int.Parse(d.Dir)).Take(2).ToList();
+            // With nothing to choose by, the lowest runway number is taken, and its reciprocal is
+            // added below.
+            pick = dirs.OrderBy(d => int.Parse(d.Dir)).First();
         }
         var two = new List<(string, List<string>)> { pick.Value };
         // Wraps the reciprocal into 1..36 rather than 0..35: 9 -> 27, 27 -> 9, 18 -> 36 and 36 ->
