@@ -52,10 +52,10 @@ public static class HoldingClearance
         if (!m.Success || !double.TryParse(m.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) || v <= 0) return (null, null);
         string unit = m.Groups[2].Value;
         if (unit is "NM" or "MILE" or "MILES" or "MI")
-            return v <= 30 ? (null, v) : (null, null);
+            return v <= 30 ? (v, null) : (null, null);
         // A bare number of 5 or less is read as minutes. Above 5, up to 30, it is read as miles.
-        if (unit.Length == 0 && v > 5) return v <= 30 ? (null, v) : (null, null);   // bare number = NM
-        return v <= 5 ? (v, null) : (null, null);
+        if (unit.Length == 0 && v > 5) return v <= 30 ? (v, null) : (null, null);   // bare number = NM
+        return v <= 5 ? (null, v) : (null, null);
     }
 
     /// <summary>Expect-further-clearance time — UTC HHMM (optional trailing Z or ':'). Rolls to
