@@ -79,6 +79,9 @@ public static class ProcedureLegMap
                 }
             }
 
+            // The arc's tangent points lie R·tan(turn/2) from the fix; both pieces must hold them.
+            double lead = TurnRadiusNm * Math.Tan(Rad(TurnDeg(p, m, n)) / 2);
+            if (d1 < lead || d2 < lead) continue;
             IReadOnlyList<CyvaNia.Shared.Location> arc = gen.GenerateFlyByArc(P1, M, P2, TurnRadiusNm, 12);
             if (arc.Count < 2) continue;
             // The middle point of the arc goes to both segments (Take(mid + 1) and Skip(mid)), so
