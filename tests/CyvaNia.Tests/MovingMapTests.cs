@@ -213,6 +213,11 @@ public class MovingMapTests : BunitContext, IClassFixture<MovingMapTests.Live>, 
             await sim.InvokeAsync("SetSimulationParameter", name, value);
         cut.WaitForAssertion(() => Assert.Contains(JSInterop.Invocations["speakFirstOfficer"],
             i => (string)i.Arguments[0]! == "Thrust idle" && ((string)i.Arguments[1]!).StartsWith("taxi: Taxi 12 kt · N1 34 %")));
+
+        // Rolling idle goes up to N1 30 %, so back at 28 % it is plain taxiing again.
+        foreach (var (name, value) in new[] { ("TURB ENG N1:1", 28.0), ("TURB ENG N1:2", 28.0) })
+            await sim.InvokeAsync("SetSimulationParameter", name, value);
+        cut.WaitForAssertion(() => Assert.Equal("Taxi 12 kt · N1 28 %", cut.Find("#taxi-advice").TextContent));
     }
 
     [Fact]

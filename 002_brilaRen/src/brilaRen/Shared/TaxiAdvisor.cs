@@ -13,7 +13,7 @@ public static class TaxiAdvisor
     public const double MaxTurnKt = 10d;
 
     /// <summary>Rolling idle ≈ N1 26-30 % on a Boeing; above that it is push, not taxi.</summary>
-    public const double IdleN1Max = 26d;
+    public const double IdleN1Max = 30d;
 
     /// <summary>Speed from which the aircraft counts as rolling after breakaway.</summary>
     public const double BreakawayKt = 5d;
