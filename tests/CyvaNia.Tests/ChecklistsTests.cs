@@ -240,5 +240,19 @@ public class ChecklistsTests : BunitContext, IClassFixture<WebApplicationFactory
         Assert.Contains(JSInterop.Invocations["speakCaptain"], i => (string)i.Arguments[0]! == "PRE-FLIGHT checklist complete");
     }
 
+    [Fact]
+    public async Task RowsWithoutASequenceCanBeTickedAndConfirmed()
+    {
+        var cut = await Open("A321", "PRE-FLIGHT||BATTERY 1|ON|PWR|BAT 1", "PRE-FLIGHT||APU START|ON|APU|APU START");
+        var dialogs = Render<MudDialogProvider>();
+        foreach (int row in new[] { 1, 2 })
+            await Tick(cut, row);
+        await Click(cut, "Run the Must items");
+        dialogs.WaitForAssertion(() => Assert.Equal(2, dialogs.FindAll(".sfm-checklist-dialog tbody tr").Count));
+
+        await dialogs.InvokeAsync(() => dialogs.FindComponents<MudCheckBox<bool>>()[0].Instance.ValueChanged.InvokeAsync(true));
+        dialogs.WaitForAssertion(() => Assert.False(dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Confirm").HasAttribute("disabled")));
+    }
+
     private static string Svg(string dataUrl) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(dataUrl.Split(',')[1]));
 }

@@ -406,11 +406,10 @@ public class ChecklistConfirmDialog : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// A checklist counts as complete when the number of ticked entries in _checked reaches the
-    /// number of items. Entries are keyed by Sequence, and rows whose Sequence is null all share
-    /// the key "".
+    /// A checklist counts as complete when every item reads as ticked in _checked. Entries are
+    /// keyed by Sequence, and rows whose Sequence is null all share the key "".
     /// </summary>
-    private bool AllChecked => Items != null && Items.Count > 0 && _checked.Count(kv => kv.Value) >= Items.Count;
+    private bool AllChecked => Items != null && Items.Count > 0 && Items.All(i => GetChecked(i.Sequence));
     private Dictionary<string, bool> _checked = new();
     private int _currentIndex;
     private bool _busy;
