@@ -55,7 +55,7 @@ namespace CyvaNiaBlazorClient.Components
             builder.AddComponentParameter(6, "Open", IsOpen);
             // The drawer reports open and close changes here through an EventCallback bound to
             // this component. That makes this component re-render after the change.
-            builder.AddComponentParameter(7, "OpenChanged", EventCallback.Factory.Create<bool>(this, (Action<bool>)(value => IsOpen = value)));
+            builder.AddComponentParameter(7, "OpenChanged", EventCallback.Factory.Create<bool>(this, (Func<bool, Task>)(async value => { IsOpen = value; await IsOpenChanged.InvokeAsync(value); })));
             builder.AddAttribute(8, "ChildContent", (RenderFragment)BuildDrawerContent);
             builder.CloseComponent();
             // 352 sits above every sequence the form can reach. The last button starts at 341, and
