@@ -402,10 +402,18 @@ namespace CyvaNiaBlazorClient.Components
         {
             // The row object itself is changed and sent whole, so the checkbox shows the new state
             // straight away.
+            var previous = r.Active;
             r.Active = v;
             try
             {
-                await Http.PutAsJsonAsync($"api/flightrule/{r.Id}", r);
+                var resp = await Http.PutAsJsonAsync($"api/flightrule/{r.Id}", r);
+                if (!resp.IsSuccessStatusCode)
+                {
+                    r.Active = previous;
+                    var body = await resp.Content.ReadAsStringAsync();
+                    Snackbar.Add("Update failed: " + body, Severity.Error);
+                    return;
+                }
                 RuleState.NotifyChanged();
             }
             catch (Exception ex)
