@@ -457,14 +457,23 @@ public partial class Checklists : ComponentBase
         var prevFileName = prev?.FileName ?? "";
         var prevBox = prev?.HighlightBox ?? "";
 
-        var resp = await Http.PostAsJsonAsync("api/ChecklistControls/save-item", new
+        HttpResponseMessage resp;
+        try
         {
-            aircraft = selectedAircraft,
-            nameC,
-            nameOp = text,
-            panel = selectedPanel ?? "",
-            highlightBox = _pendingBox
-        });
+            resp = await Http.PostAsJsonAsync("api/ChecklistControls/save-item", new
+            {
+                aircraft = selectedAircraft,
+                nameC,
+                nameOp = text,
+                panel = selectedPanel ?? "",
+                highlightBox = _pendingBox
+            });
+        }
+        catch (Exception ex)
+        {
+            Snackbar.Add("Not saved: " + ex.Message, Severity.Error);
+            return;
+        }
         if (!resp.IsSuccessStatusCode)
         {
             Snackbar.Add("Not saved: " + await resp.Content.ReadAsStringAsync(), Severity.Error);
