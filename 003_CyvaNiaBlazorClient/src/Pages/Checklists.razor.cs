@@ -440,9 +440,9 @@ namespace CyvaNiaBlazorClient.Pages
 
                 // " pushbuttons" is removed before " pushbutton". The other order would turn "X
                 // pushbuttons" into "Xs" instead of "X".
-                nameOp = selected.NameOp.Replace(" pushbuttons", "").Replace(" pushbutton", "").Replace(" selector", "").Replace(" switch", "");
+                nameOp = (selected.NameOp ?? "").Replace(" pushbuttons", "").Replace(" pushbutton", "").Replace(" selector", "").Replace(" switch", "");
                 sequence = selected.Sequence;
-                namec = selected.NameC.Replace(" pushbuttons", "").Replace(" pushbutton", "").Replace(" selector", "").Replace(" switch", "");
+                namec = (selected.NameC ?? "").Replace(" pushbuttons", "").Replace(" pushbutton", "").Replace(" selector", "").Replace(" switch", "");
                 prioritary = selected.Prioritary;
                 comments = selected.Comments;
                 var filename = selected.FileName;
