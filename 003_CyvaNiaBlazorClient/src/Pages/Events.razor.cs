@@ -168,15 +168,18 @@ namespace CyvaNiaBlazorClient.Pages
 				if (resp.IsSuccessStatusCode)
 				{
 					var list = await resp.Content.ReadFromJsonAsync<List<AtcBookingDto>>();
+					if (!ReferenceEquals(Traffic.Selected, ev)) return;
 					_atc = list ?? new();
 				}
 				else
 				{
-					_atcMessage = await resp.Content.ReadAsStringAsync();
+					var message = await resp.Content.ReadAsStringAsync();
+					if (!ReferenceEquals(Traffic.Selected, ev)) return;
+					_atcMessage = message;
 				}
 
-				// A reply that lands after the user chose another event stops here; _atc has
-				// already been overwritten, so the flag and re-render in finally still run.
+				// A reply that lands after the user chose another event stops before _atc is
+				// written; the flag and re-render in finally still run.
 				if (!ReferenceEquals(Traffic.Selected, ev)) return;
 				Console.WriteLine($"[Events] {_atc.Count} ATC booking(s) for {ev.Title}");
 			}
