@@ -537,10 +537,10 @@ namespace CyvaNiaBlazorClient.Pages
                     // The STAR search uses the current departure and destination endpoints.
                     string[] originParts = MyGlobalsConn.airportorigin.Split(',');
                     string[] destinationParts = MyGlobalsConn.airportdestino.Split(',');
-                    double originLatitude = Convert.ToDouble(originParts[1]);
-                    double originLongitude = Convert.ToDouble(originParts[2]);
-                    double destinationLatitude = Convert.ToDouble(destinationParts[1]);
-                    double destinationLongitude = Convert.ToDouble(destinationParts[2]);
+                    double originLatitude = Convert.ToDouble(originParts[1], CultureInfo.InvariantCulture);
+                    double originLongitude = Convert.ToDouble(originParts[2], CultureInfo.InvariantCulture);
+                    double destinationLatitude = Convert.ToDouble(destinationParts[1], CultureInfo.InvariantCulture);
+                    double destinationLongitude = Convert.ToDouble(destinationParts[2], CultureInfo.InvariantCulture);
                     var origin = new Location(originLatitude, originLongitude, 0);
                     var destination = new Location(destinationLatitude, destinationLongitude, 0);
                     _starTransitions = await UtilsSvc.leSTARProcedures(Http, flightPlanArr, runway, origin, destination);

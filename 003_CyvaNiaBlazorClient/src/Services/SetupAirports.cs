@@ -166,7 +166,7 @@ namespace CyvaNiaBlazorClient.Services
                     _setup.SelectedRegionDep = info.RegionName;
                     MyGlobalsConn.PaisOrigem = info.CountryName;
                     // Stored as "ICAO,lat,lon " with a trailing space.
-                    MyGlobalsConn.airportorigin = $"{icao},{info.Latitude},{info.Longitude} ";
+                    MyGlobalsConn.airportorigin = FormattableString.Invariant($"{icao},{info.Latitude},{info.Longitude} ");
                     _utils.DepartureRunway = selected;
                 }
                 else
@@ -176,7 +176,7 @@ namespace CyvaNiaBlazorClient.Services
                     _setup.SelectedCountryArr = info.CountryName;
                     _setup.SelectedRegionArr = info.RegionName;
                     MyGlobalsConn.PaisDestino = info.CountryName;
-                    MyGlobalsConn.airportdestino = $"{icao},{info.Latitude},{info.Longitude} ";
+                    MyGlobalsConn.airportdestino = FormattableString.Invariant($"{icao},{info.Latitude},{info.Longitude} ");
                     // Only the arrival side sets a runway on MyGlobalsConn.
                     MyGlobalsConn.runwayArr = selected;
                     _utils.ArrivalRunway = selected;
