@@ -33,10 +33,10 @@ public partial class FlightPlans : ComponentBase, IAsyncDisposable
 
             var origin = MyGlobalsConn.airportorigin.Split(',');
             var dest = MyGlobalsConn.airportdestino.Split(',');
-            var lat1 = Convert.ToDouble(origin[1]);
-            var lon1 = Convert.ToDouble(origin[2]);
-            var lat2 = Convert.ToDouble(dest[1]);
-            var lon2 = Convert.ToDouble(dest[2]);
+            var lat1 = Convert.ToDouble(origin[1], CultureInfo.InvariantCulture);
+            var lon1 = Convert.ToDouble(origin[2], CultureInfo.InvariantCulture);
+            var lat2 = Convert.ToDouble(dest[1], CultureInfo.InvariantCulture);
+            var lon2 = Convert.ToDouble(dest[2], CultureInfo.InvariantCulture);
 
             var locationDest = new Location(lat1, lon1, 0);
             var locationArr = new Location(lat2, lon2, 0);

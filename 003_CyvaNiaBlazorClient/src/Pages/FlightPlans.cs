@@ -265,8 +265,8 @@ namespace CyvaNiaBlazorClient.Pages
                 {
                     var orig = MyGlobalsConn.airportorigin.Split(',');
                     var dest = MyGlobalsConn.airportdestino.Split(',');
-                    origin = new Location(Convert.ToDouble(orig[1]), Convert.ToDouble(orig[2]), 0);
-                    destination = new Location(Convert.ToDouble(dest[1]), Convert.ToDouble(dest[2]), 0);
+                    origin = new Location(Convert.ToDouble(orig[1], System.Globalization.CultureInfo.InvariantCulture), Convert.ToDouble(orig[2], System.Globalization.CultureInfo.InvariantCulture), 0);
+                    destination = new Location(Convert.ToDouble(dest[1], System.Globalization.CultureInfo.InvariantCulture), Convert.ToDouble(dest[2], System.Globalization.CultureInfo.InvariantCulture), 0);
                 }
                 catch
                 {
