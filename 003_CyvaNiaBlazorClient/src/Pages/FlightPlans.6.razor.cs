@@ -269,7 +269,7 @@ namespace CyvaNiaBlazorClient.Pages
 						peakIdx = k;
 				}
 
-				int endpointMax = Math.Max(a.Altitude, b.Altitude);
+				int endpointMax = Math.Max(TerrainOf(a), TerrainOf(b));
 				bool flagged = elevations[peakIdx] > endpointMax + HighTerrainMarginFt;
 
 				Console.WriteLine($"[RefreshHighTerrainNear] leg {a.Name}->{b.Name}: " +
