@@ -33,7 +33,7 @@ namespace CyvaNiaBlazorClient.Pages
                 var ts = DateTimeOffset.FromUnixTimeSeconds(p.TimestampUnix).UtcDateTime;
                 // A missing altitude or speed becomes an empty field, so every row keeps five
                 // columns.
-                sb.AppendLine($"{ts:yyyy-MM-ddTHH:mm:ssZ},{p.Lat},{p.Lon},{p.AltitudeFt?.ToString() ?? ""},{p.SpeedKt?.ToString() ?? ""}");
+                sb.AppendLine(FormattableString.Invariant($"{ts:yyyy-MM-ddTHH:mm:ssZ},{p.Lat},{p.Lon},{p.AltitudeFt},{p.SpeedKt}"));
             }
 
             var callsign = _fr24SelectedFlight?.Callsign ?? "Unknown";
