@@ -72,6 +72,27 @@ public class RulesLightsTests : BunitContext, IClassFixture<WebApplicationFactor
     }
 
     [Fact]
+    public async Task ARuleUpdatedInTheEditorKeepsItsSequenceAndNotes()
+    {
+        var rule = new FlightRule { Name = "Steep descent", Simulador = "MSFS", Aircraft = "A321", TargetVar = "VS", Var1 = "VS", Op1 = "<", Value1 = -2500,
+            Color = "red", Active = true, Sequence = 7, Comment = "from the SOP", Comments = "checked" };
+        (await _server.PostAsJsonAsync("api/flightrule", rule)).EnsureSuccessStatusCode();
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        await dialogs.InvokeAsync(() => Services.GetRequiredService<IDialogService>().ShowAsync<RuleEditorDialog>("Rules",
+            new DialogParameters<RuleEditorDialog> { { d => d.TargetVar, "VS" } }));
+        dialogs.WaitForAssertion(() => Assert.Contains("Steep descent", dialogs.Markup), Wait);
+
+        await dialogs.InvokeAsync(() => dialogs.FindAll("tr").Single(r => r.TextContent.Contains("Steep descent")).QuerySelectorAll("button")[0].ClickAsync(new()));
+        dialogs.WaitForAssertion(() => Assert.Contains("Editing rule #", dialogs.Markup), Wait);
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").First(b => b.TextContent.Trim() == "Update rule").ClickAsync(new()));
+        dialogs.WaitForAssertion(() => Assert.Contains(Services.GetRequiredService<ISnackbar>().ShownSnackbars, s => s.Message == "Rule saved"), Wait);
+
+        var saved = Assert.Single((await _server.GetFromJsonAsync<List<FlightRule>>("api/flightrule?targetVar=VS"))!);
+        Assert.Equal((7, "from the SOP", "checked"), (saved.Sequence, saved.Comment, saved.Comments));
+    }
+
+    [Fact]
     public async Task ALightTurnsRedWhenTheSimulatorCrossesItsCondition()
     {
         await using var hub = new HubConnectionBuilder()

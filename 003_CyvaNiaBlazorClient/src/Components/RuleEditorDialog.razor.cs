@@ -125,6 +125,8 @@ namespace CyvaNiaBlazorClient.Components
                 Message = r.Message,
                 Speak = r.Speak,
                 Pilot = r.Pilot,
+                Sequence = r.Sequence,
+                Comment = r.Comment,
                 Comments = r.Comments,
                 ConfirmSeconds = r.ConfirmSeconds,
                 Active = r.Active
@@ -220,7 +222,10 @@ namespace CyvaNiaBlazorClient.Components
                 Color = r.Color,
                 Message = r.Message,
                 Speak = r.Speak,
+                WhenPhase = r.WhenPhase,
                 Pilot = r.Pilot,
+                Sequence = r.Sequence,
+                Comment = r.Comment,
                 Comments = r.Comments,
                 Active = r.Active
             };

@@ -352,7 +352,7 @@ public partial class RulesEngine : ComponentBase
     private async Task StartEdit(FlightRule r)
     {
         // Works on a new object, so edits in the form don't show in the table until saved and
-        // reloaded; Pilot, Sequence and the notes are not carried over.
+        // reloaded.
         _editing = new FlightRule
         {
             Id = r.Id,
@@ -379,7 +379,12 @@ public partial class RulesEngine : ComponentBase
             Color = r.Color,
             Message = r.Message,
             Speak = r.Speak,
-            Active = r.Active
+            Active = r.Active,
+            WhenPhase = r.WhenPhase,
+            Pilot = r.Pilot,
+            Sequence = r.Sequence,
+            Comment = r.Comment,
+            Comments = r.Comments
         };
         _useSecond = !string.IsNullOrEmpty(_editing.Var2);
         _useThird = !string.IsNullOrEmpty(_editing.Var3);
