@@ -209,7 +209,8 @@ public class Workspace : ComponentBase, IDisposable
 
             // The server now chooses between the pre-configured Azure Maps and the free OpenStreetMap (shared quotas: when Azure
             // is busy, OSM commonly is free); we load the map with the key and the provider it returns.
-            MapConfigResponse mapConfig = await Http.GetFromJsonAsync<MapConfigResponse>(configUri);
+            MapConfigResponse mapConfig = null;
+            try { mapConfig = await Http.GetFromJsonAsync<MapConfigResponse>(configUri); } catch { }
             // A null response or a null Key both end up as empty, which takes the "no map key"
             // branch below.
             string azureMapsKey = mapConfig?.Key ?? string.Empty;
