@@ -110,7 +110,7 @@ public sealed class CalculatedVariablesState : IDisposable
             // A fix that yields neither floor nor ceiling imposes nothing to check.
             if (floor == null && ceiling == null) continue;
             yield return new RestrictionCheck.Fix(m.Name ?? "", m.Latitude, m.Longitude, floor, ceiling,
-                Label(floor, ceiling));
+                Label(ceiling, floor));
         }
     }
 
