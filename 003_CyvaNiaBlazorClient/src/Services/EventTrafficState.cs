@@ -89,7 +89,12 @@ public class EventTrafficState : IDisposable
             Error = "Traffic unavailable: " + ex.Message;
             Console.WriteLine("[Events] " + Error);
         }
-        finally { _busy = false; }
+        finally
+        {
+            _busy = false;
+            // A selection made while this request was pending was turned away as busy; load it now.
+            if (ev != Selected) _ = RefreshAsync();
+        }
         Changed?.Invoke();
     }
 
