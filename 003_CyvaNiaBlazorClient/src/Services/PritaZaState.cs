@@ -17,6 +17,7 @@ namespace CyvaNiaBlazorClient.Services
         public event Action? OnStateChanged;
 
         private Dictionary<string, PritaZaDto> _hashes = new();
+        private int _loadVersion;
 
         public PritaZaState(HttpClient http) => _http = http;
 
@@ -24,6 +25,7 @@ namespace CyvaNiaBlazorClient.Services
         public async Task LoadForAircraftAsync(string aircraft)
         {
             CurrentAircraft = aircraft;
+            int version = ++_loadVersion;
             // Hashes are cleared before the fetch, so lookups return 0 while loading and after a
             // failed or blank-aircraft load.
             _hashes.Clear();
@@ -35,6 +37,7 @@ namespace CyvaNiaBlazorClient.Services
                 // Escaping keeps aircraft names with spaces or slashes as one path segment.
                 string encoded = Uri.EscapeDataString(aircraft);
                 var dtos = await _http.GetFromJsonAsync<List<PritaZaDto>>("api/FlightControls/PritaZa/ByAircraft/" + encoded);
+                if (version != _loadVersion) return;
                 if (dtos != null)
                     foreach (var d in dtos)
                         if (!string.IsNullOrEmpty(d.Function))
