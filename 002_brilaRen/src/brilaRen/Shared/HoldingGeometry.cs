@@ -13,10 +13,10 @@ public static class HoldingGeometry
     public static double TurnRadiusNm(double kt) => kt / 3600 * 120 / (2 * Math.PI);
 
     public sealed record Shapes(
-        List<(double Lon, double Lat)> Racetrack,
-        List<List<(double Lon, double Lat)>> SectorLines,
-        List<(string Label, double Lon, double Lat)> SectorLabels,
-        List<(double Lon, double Lat)> EntryPath);
+        List<(double Lat, double Lon)> Racetrack,
+        List<List<(double Lat, double Lon)>> SectorLines,
+        List<(string Label, double Lat, double Lon)> SectorLabels,
+        List<(double Lat, double Lon)> EntryPath);
 
     /// <summary>Dead-reckons the pattern and the entry from the fix. X east, Y north.</summary>
     public static Shapes Build(HoldDefinition h, HoldEntryKind entry, double speedKt, double altFt,
@@ -63,7 +63,7 @@ public static class HoldingGeometry
             // arrival heading before the recommended entry is looked up.
             HoldEntryKind sector = HoldingEntry.Recommend(h.InboundTrueDeg, h.RightTurns, HoldingEntry.To360(mid + 180)).Entry;
             var t = Geo(h, Off(mid, sectorNm * 0.75));
-            sectorLabels.Add((HoldingEntry.Name(sector).ToUpperInvariant(), t.Lon, t.Lat));
+            sectorLabels.Add((HoldingEntry.Name(sector).ToUpperInvariant(), t.Lat, t.Lon));
         }
 
         // The path the plane flies in, from the arrival heading (or one typical for the entry).
@@ -114,7 +114,7 @@ public static class HoldingGeometry
     /// <summary>
     /// Bearing and distance become east and north offsets in nm; a 090° bearing gives (nm, 0).
     /// </summary>
-    private static (double Lon, double Lat) Off(double brgDeg, double nm)
+    private static (double X, double Y) Off(double brgDeg, double nm)
     {
         double r = brgDeg * Math.PI / 180;
         return (nm * Math.Sin(r), nm * Math.Cos(r));
@@ -122,9 +122,9 @@ public static class HoldingGeometry
 
     /// <summary>
     /// Flat projection with 60 nm per degree of latitude and longitude shrunk by cos(latitude); the
-    /// returned pair is latitude then longitude, though its elements are named Lon and Lat.
+    /// returned pair is latitude then longitude.
     /// </summary>
-    private static (double Lon, double Lat) Geo(HoldDefinition h, (double X, double Y) p)
+    private static (double Lat, double Lon) Geo(HoldDefinition h, (double X, double Y) p)
         => (h.Lat + p.Y / 60, h.Lon + p.X / (60 * Math.Cos(h.Lat * Math.PI / 180)));
 
     private sealed class Flyer
