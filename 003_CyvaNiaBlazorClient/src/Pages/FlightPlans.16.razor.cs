@@ -598,8 +598,8 @@ namespace CyvaNiaBlazorClient.Pages
                     actualDist = placemarks[i].distance - placemarks[i + 1].distance;
                     totalDist += actualDist;
                     // Adds a 3° slope over the leg length to the previous point's altitude.
-                    // Example: a 10 nm leg gives 10 × 3.28084 × tan 3° ≈ 1.72 ft, since the
-                    // distance goes in as nautical miles and not as feet.
+                    // The leg length is in metres (Utils.Haversine), so 3.28084 turns it into
+                    // feet. Example: a 10 nm leg, 18520 m, gives 18520 × 3.28084 × tan 3° ≈ 3184 ft.
                     double altitude = CalculateRequiredAltitude(actualDist, Convert.ToDouble(placemarks[(i-1)].Altitude));
                     int intAltitude = (int)Math.Round(altitude);
 
