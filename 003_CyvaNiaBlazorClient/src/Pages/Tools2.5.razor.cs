@@ -134,9 +134,9 @@ namespace CyvaNiaBlazorClient.Pages
                     // not as a change.
                     if (Math.Abs(kv.Value - before) < 1e-6) continue;
 
-                    var (abrev, unit) = nameByXref.TryGetValue(kv.Key, out var t)
+                    var (unit, source) = nameByXref.TryGetValue(kv.Key, out var t)
                         ? t : ("Number", "");
-                    changes.Add(new WatchChange(kv.Key, abrev, before, kv.Value, unit));
+                    changes.Add(new WatchChange(kv.Key, unit, before, kv.Value, source));
                 }
 
                 // Named variables are listed before plain numbers, then by name and variable for a
