@@ -168,6 +168,8 @@ namespace CyvaNiaBlazorClient.Pages
 				if (resp.IsSuccessStatusCode)
 				{
 					var list = await resp.Content.ReadFromJsonAsync<List<AtcBookingDto>>();
+					// A reply that lands after the user chose another event stops before _atc is
+					// written; the flag and re-render in finally still run.
 					if (!ReferenceEquals(Traffic.Selected, ev)) return;
 					_atc = list ?? new();
 				}
@@ -178,9 +180,6 @@ namespace CyvaNiaBlazorClient.Pages
 					_atcMessage = message;
 				}
 
-				// A reply that lands after the user chose another event stops before _atc is
-				// written; the flag and re-render in finally still run.
-				if (!ReferenceEquals(Traffic.Selected, ev)) return;
 				Console.WriteLine($"[Events] {_atc.Count} ATC booking(s) for {ev.Title}");
 			}
 			catch (Exception ex)
