@@ -75,7 +75,8 @@ namespace brilaRen.Shared.ApproachMonitoring
             double stLat = c.StationLat ?? (mapt?.Lat ?? c.ThresholdLat);    // the station, else the MAPt, else the threshold
             double stLon = c.StationLon ?? (mapt?.Lon ?? c.ThresholdLon);
             // A missing or zero path angle falls back to 3°. tan(3°) is about 0.0524.
-            double tan = Math.Tan((c.PathAngleDeg > 0 ? c.PathAngleDeg : 3.0) * Math.PI / 180.0);
+            double pathDeg = c.PathAngleDeg > 0 ? c.PathAngleDeg : 3.0;
+            double tan = Math.Tan(pathDeg * Math.PI / 180.0);
             bool checkGlideSlope = mode == ApproachGuidanceMode.Lpv ||
                                    (mode == ApproachGuidanceMode.IlsLocalizer &&
                                     "GIJ".IndexOf(ApproachStabilityEngine.TypeLetter(c.ApproachIdent)) >= 0);
@@ -136,7 +137,7 @@ namespace brilaRen.Shared.ApproachMonitoring
                     // errors, and at 0 NM the division would be by zero.
                     if (checkGlideSlope && toThrNm > 0.3)
                     {
-                        double devDeg = Math.Atan((h - c.TchFt) / (toThrNm * FtPerNm)) * 180 / Math.PI - (c.PathAngleDeg > 0 ? c.PathAngleDeg : 3.0);
+                        double devDeg = Math.Atan((h - c.TchFt) / (toThrNm * FtPerNm)) * 180 / Math.PI - pathDeg;
                         Note("VERTICAL", Math.Abs(devDeg) > GsDotDeg, x, () => $"{(devDeg > 0 ? "above" : "below")} the glide slope by {Math.Abs(devDeg):0.00}° at {h:0} ft (more than 1 dot, {GsDotDeg:0.00}°)");
                     }
                     else if (mode == ApproachGuidanceMode.RnpRnav)
