@@ -11,7 +11,9 @@ public static class CoordinateText
         // Degree, minute and second marks and separators become spaces, so "50°30'N" splits into
         // its numbers and hemisphere letter.
         string cleaned = Regex.Replace((text ?? "").ToUpperInvariant(), @"[°º'""′″:,;]", " ");
-        var tokens = Regex.Matches(cleaned, @"\d+(?:\.\d+)?|[NSEW]").Select(m => m.Value).ToList();
+        // A minus sign is kept apart from its number, in the first group.
+        var matches = Regex.Matches(cleaned, @"(-?)(\d+(?:\.\d+)?|[NSEW])");
+        var tokens = matches.Select(m => m.Groups[2].Value).ToList();
         if (tokens.Count == 0) return false;
 
         List<string> latTokens, lonTokens;
@@ -23,9 +25,8 @@ public static class CoordinateText
         if (!tokens.Any(t => t.Length == 1 && char.IsLetter(t[0])))
         {
             if (tokens.Count % 2 != 0 || tokens.Count > 6) return false;
-            var signs = Regex.Matches(cleaned, @"-?\d+(?:\.\d+)?").Select(m => m.Value[0] == '-' ? -1 : 1).ToList();
-            latSign = signs[0];
-            lonSign = signs[tokens.Count / 2];
+            latSign = matches[0].Groups[1].Length > 0 ? -1 : 1;
+            lonSign = matches[tokens.Count / 2].Groups[1].Length > 0 ? -1 : 1;
             latTokens = tokens.Take(tokens.Count / 2).ToList();
             lonTokens = tokens.Skip(tokens.Count / 2).ToList();
         }
