@@ -19,10 +19,11 @@ namespace CyvaNia.Tests;
 public class ChartsTests : BunitContext, IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
 {
     private readonly HttpClient _server;
+    private readonly LateReplies _late = new();
 
     public ChartsTests(WebApplicationFactory<Program> factory)
     {
-        _server = factory.CreateClient();
+        _server = factory.CreateDefaultClient(_late);
         JSInterop.Mode = JSRuntimeMode.Loose;
         DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         Services.AddMudServices();
@@ -30,6 +31,17 @@ public class ChartsTests : BunitContext, IClassFixture<WebApplicationFactory<Pro
         Services.AddSingleton(_server);
         Services.AddScoped<FAAChartService>();
         Services.AddScoped<ChartGeorefClientService>();
+    }
+
+    // Holds a country's chart-access reply until the test lets it go.
+    private sealed class LateReplies : DelegatingHandler
+    {
+        public TaskCompletionSource? Gate;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            if (Gate != null && request.RequestUri!.AbsolutePath.EndsWith("chart-access/Brazil")) await Gate.Task;
+            return await base.SendAsync(request, token);
+        }
     }
 
     // MudBlazor's popover service is disposed only asynchronously.
@@ -134,6 +146,15 @@ public class ChartsTests : BunitContext, IClassFixture<WebApplicationFactory<Pro
     public async Task ACountrysPackageDownloadsAfterItsRulesAndIsIndexed()
     {
         var page = RenderWithDialogs<OtherCharts>();
+        // Brazil's reply arrives after Portugal was chosen: Portugal's empty link stays.
+        _late.Gate = new();
+        var brazil = page.InvokeAsync(() => page.FindComponent<MudSelect<string>>().Instance.ValueChanged.InvokeAsync("Brazil"));
+        await page.InvokeAsync(() => page.FindComponent<MudSelect<string>>().Instance.ValueChanged.InvokeAsync("Portugal"));
+        _late.Gate.SetResult();
+        _late.Gate = null;
+        await brazil;
+        Assert.Equal("", page.FindComponent<MudTextField<string>>().Instance.Value);
+
         await page.InvokeAsync(() => page.FindComponent<MudSelect<string>>().Instance.ValueChanged.InvokeAsync("Brazil"));
         page.WaitForAssertion(() => Assert.Equal("sample/BR.zip", page.FindComponent<MudTextField<string>>().Instance.Value));
 

@@ -86,6 +86,17 @@ public class HoldingCoachTests
     }
 }
 
+public class HoldingClearanceTests
+{
+    [Fact]
+    public void AWrittenRadialGivesTheOppositeInboundCourse()
+    {
+        var parsed = HoldingClearance.ParseInbound("R090");
+        Assert.Equal(270, parsed.Inbound);
+        Assert.Equal(90, parsed.Radial);
+    }
+}
+
 public class WaypointStyleResolverTests
 {
     [Fact]

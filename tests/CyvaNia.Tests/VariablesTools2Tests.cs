@@ -116,7 +116,7 @@ public class VariablesTools2Tests : BunitContext, IClassFixture<LiveStandIn>, IA
         var page = Show<Variables>();
         page.WaitForAssertion(() => Assert.Contains("TRANSPONDER CODE:index", page.Markup));
         Type(page, () => page.FindAll(".variables-toolbar input")[0], "light");
-        Assert.Equal(3, page.FindAll("table")[0].QuerySelectorAll("tbody tr").Length);
+        Assert.Equal(4, page.FindAll("table")[0].QuerySelectorAll("tbody tr").Length);
         Press(page, () => Row(page, "LIGHT BEACON"));
         Press(page, () => Row(page, "LIGHT TAXI"));
         Press(page, () => Row(page, "LIGHT TAXI", 1));
@@ -152,6 +152,17 @@ public class VariablesTools2Tests : BunitContext, IClassFixture<LiveStandIn>, IA
         Press(page, "Resume");
         await _server.SetAsync("AIRSPEED INDICATED", 170);
         page.WaitForAssertion(() => Assert.Contains("170", Row(page, "AIRSPEED INDICATED", 1).TextContent));
+
+        // Two variables with the same initials each keep their own value, and so does the one left.
+        Press(page, () => Row(page, "LIGHT LANDING"));
+        Press(page, () => Row(page, "LIGHT LOGO"));
+        await _server.SetAsync("LIGHT LANDING", 1);
+        await _server.SetAsync("LIGHT LOGO", 0);
+        Press(page, "Connect");
+        string Value(string variable) => Row(page, variable, 1).QuerySelectorAll("td")[2].TextContent.Trim();
+        page.WaitForAssertion(() => Assert.Equal(("1", "0"), (Value("LIGHT LANDING"), Value("LIGHT LOGO"))));
+        Press(page, () => Row(page, "LIGHT LOGO", 1));
+        Assert.Equal("1", Value("LIGHT LANDING"));
     }
 
     [Fact]
@@ -159,7 +170,7 @@ public class VariablesTools2Tests : BunitContext, IClassFixture<LiveStandIn>, IA
     {
         Setup.VariableProfileName = "Tools2 lights";
         var page = Show<Tools2>();
-        page.WaitForAssertion(() => Assert.Contains("Variables (12)", page.Markup));
+        page.WaitForAssertion(() => Assert.Contains("Variables (13)", page.Markup));
 
         Type(page, () => page.Find(".tools2-card input"), "landing");
         Assert.Single(page.FindAll("table")[0].QuerySelectorAll("tbody tr"));
@@ -241,7 +252,7 @@ public class VariablesTools2Tests : BunitContext, IClassFixture<LiveStandIn>, IA
     public async Task Tools2ReadsALiveValueAndFindsWhatASwitchChanged()
     {
         var page = Show<Tools2>();
-        page.WaitForAssertion(() => Assert.Contains("Variables (12)", page.Markup));
+        page.WaitForAssertion(() => Assert.Contains("Variables (13)", page.Markup));
         Type(page, () => Field(page, "Add variable"), "L:S_OH_EXT_LT_BEACON");
         Press(page, "Add");
         await _server.SetAsync("L:S_OH_EXT_LT_BEACON", 0);

@@ -58,7 +58,8 @@ public partial class OtherCharts : ComponentBase, IDisposable
         {
             var response = await Http.GetFromJsonAsync<ChartAccessResponse>(
                 $"api/eAIP/chart-access/{Uri.EscapeDataString(country)}");
-            if (response != null)
+            // A late reply for a country that is no longer selected is dropped.
+            if (response != null && _country == country)
             {
                 _access = response;
                 _countryCode = response.CountryCode;

@@ -593,10 +593,10 @@ public class Variables : ComponentBase, IDisposable
     /// Builds a short key from the first character of each word, splitting on space, underscore,
     /// colon, slash and hyphen, upper-cased and cut to at most 6 characters. For example, "GENERAL
     /// ENG RPM:1" gives "GER1" and "PLANE_ALTITUDE" gives "PA". Whitespace or empty input gives "".
-    /// Live values are looked up by this key, so two variables with the same initials map to the
-    /// same entry.
+    /// Live values are looked up by this key, so a key that another selected variable already holds
+    /// gets a number: "LIGHT LOGO" beside "LIGHT LANDING" gives "LL2".
     /// </summary>
-    private static string GenerateAbbreviation(string variable)
+    private string GenerateAbbreviation(string variable)
     {
         if (string.IsNullOrWhiteSpace(variable))
             return "";
@@ -606,10 +606,14 @@ public class Variables : ComponentBase, IDisposable
             .Select(word => char.ToUpperInvariant(word[0]));
 
         var abbreviation = string.Concat(parts);
-
-        return abbreviation.Length <= 6
+        abbreviation = abbreviation.Length <= 6
             ? abbreviation
             : abbreviation.Substring(0, 6);
+
+        var key = abbreviation;
+        for (var n = 2; _monitorVariables.Any(x => x.Abrev == key); n++)
+            key = abbreviation + n;
+        return key;
     }
 
     /// <summary>

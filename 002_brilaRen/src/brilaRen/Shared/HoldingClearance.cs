@@ -13,7 +13,7 @@ public static class HoldingClearance
     /// opposite course (1..360) and the second the written radial modulo 360;
     /// a bare number fills only the first. Returns <c>(null,null)</c> when
     /// unreadable.</summary>
-    public static (int? Radial, int? Inbound) ParseInbound(string? text)
+    public static (int? Inbound, int? Radial) ParseInbound(string? text)
     {
         string t = (text ?? "").Trim().ToUpperInvariant().Replace("°", "");
         if (t.Length == 0) return (null, null);
